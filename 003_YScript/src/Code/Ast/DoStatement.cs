@@ -1,0 +1,13 @@
+namespace YScript.Code.Ast
+{
+    /// <summary>
+    /// Explicit block that opens its own scope.
+    /// </summary>
+    public class DoStatement : BlockStatement
+    {
+        public override void Accept(IAstVisitor visitor)
+        {
+            visitor.Visit(this);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+namespace YScript.Code
+{
+    /// <summary>
+    /// What an instruction operand refers to.
+    /// </summary>
+    public enum InstrOperandType
+    {
+        Unused,
+        Register,
+        Constant,
+        Value,
+        UpValue,
+        Jump,
+        RegisterConst,
+        Function
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+
+namespace YScript.Dotnet
+{
+	[AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct, AllowMultiple = false, Inherited = true)]
+	public sealed class MetaTableAttribute : Attribute
+	{
+		/// <summary>
+		/// Null means no explicit metatable type is given for the marked class or struct.
+		/// </summary>
+		public MetaTableAttribute(Type metataTableType = null)
+		{
+			MetataTableType = metataTableType;
+		}
+
+		public Type MetataTableType { get; private set; }
+
+	}
+}

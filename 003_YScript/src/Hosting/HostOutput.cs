@@ -1,0 +1,11 @@
+namespace YScript.Hosting
+{
+    /// <summary>
+    /// Which host output stream to write to.
+    /// </summary>
+    public enum HostOutput
+    {
+        Standard,
+        Error,
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace YScript
+{
+    /// <summary>
+    /// Called for an error that no protected call catches.
+    /// </summary>
+    public delegate void PanicFunction(object userData, Exception error);
+}

@@ -1,0 +1,659 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using YScript.Code;
+using YScript.Runtime.Memory;
+using YScript.Runtime.Stack;
+
+namespace YScript.Runtime.Values
+{
+    /// <summary>
+    /// Hybrid table: a dense 1-based array part plus a doubly linked hash list indexed by three
+    /// dictionaries (integer, string, other keys). Iteration walks the array part first, then the
+    /// node list in insertion order.
+    /// </summary>
+    public sealed class Table : CollectableObject, IMetaValue
+    {
+        public Table Metatable { get; set; }
+        private readonly List<StackSlot> _arrayPart = new List<StackSlot>();
+        private TableNode _hashHead;
+        private TableNode _hashTail;
+        private int _nodeCount;
+        private readonly Dictionary<long, TableNode> _intIndex = new Dictionary<long, TableNode>();
+        private readonly Dictionary<string, TableNode> _stringIndex = new Dictionary<string, TableNode>();
+        private readonly Dictionary<StackSlot, TableNode> _index = new Dictionary<StackSlot, TableNode>();
+
+        public int ArrayLength => _arrayPart.Count;
+        public int TableLength => _arrayPart.Count + _nodeCount;
+
+        /// <summary>
+        /// Starts true so the first non-nil write triggers a cleanup pass; any nil stored later
+        /// sets it again.
+        /// </summary>
+        private bool _havingNilEntries = true;     //  Table 中是否存在 nil 值数据
+        /// <summary>
+        /// Reentrancy guard: CollectNilEntries calls SetNode, which can call CollectNilEntries
+        /// again.
+        /// </summary>
+        private bool _collectingNilEntries;
+
+        protected override void TraverseForMark(Action<ICollectableObject> mark, Func<ICollectableObject, bool> isAlive)
+        {
+            // Weak mode comes from the metatable "__mode" field: "k" weakens keys, "v" weakens
+            // values, "kv" both. Any other value keeps both strong.
+            var metamode = Metatable?.Get("__mode");
+            string modeName = metamode.HasValue ? (string)metamode.Value : null;
+            bool mode_key = modeName == "k" || modeName == "kv";
+            bool mode_value = modeName == "v" || modeName == "kv";
+
+            // 先遍历数组
+            int gcCount = 0;    //  已经被标记回收的项的数量，当数量不为0时，需要重新整理表
+            for (int i = 0, cnt = _arrayPart.Count; i < cnt; i++)
+            {
+                ICollectableObject obj;
+                if ((obj = _arrayPart[i].RawValue as ICollectableObject) != null)
+                {
+                    // 弱表
+                    if (mode_value)
+                    {
+                        if (isAlive(obj) == false)
+                        {
+                            // A dead value in the array leaves a hole; it is counted so the array
+                            // can be compacted after the walk.
+                            _arrayPart[i].SetNil();
+                            gcCount++;
+                        }
+                    }
+                    else
+                        mark(obj);
+                }
+            }
+            // 遍历表
+            var node = _hashHead;
+            while (node != null)
+            {
+                bool needClearNode = false;
+                ICollectableObject obj;
+                // key 和 value 只要其中一个被回收，整个项就会被回收
+                if ((obj = node.Key.RawValue as ICollectableObject) != null)
+                {
+                    // 弱表
+                    if (mode_key)
+                    {
+                        if (isAlive(obj) == false)
+                            needClearNode = true;
+                    }
+                    else
+                        mark(obj);
+                }
+
+                if ((obj = node.Value.RawValue as ICollectableObject) != null)
+                {
+                    // 弱表
+                    if (mode_value)
+                    {
+                        if (isAlive(obj) == false)
+                            needClearNode = true;
+                    }
+                    else
+                        mark(obj);
+                }
+                if (needClearNode)
+                {
+                    // Next is read before unlinking because RemoveNode leaves this node's links
+                    // intact but the loop must not depend on them.
+                    var next = node.Next;
+                    RemoveNode(node);
+                    node = next;
+                    gcCount++;
+                    continue;
+                }
+                node = node.Next;
+            }
+            // 标记 Metatable
+            if (Metatable != null)
+                mark(Metatable);
+            // Compacting is deferred to after marking so the array is not reshaped while it is
+            // still being walked.
+            if (gcCount > 0)
+            {
+                CollectNilEntries();
+            }
+        }
+
+        protected override void Free()
+        {
+            Clear();
+        }
+
+        /// <summary>
+        /// Copies the value into a fresh slot, so later writes to the source do not change what the
+        /// table holds.
+        /// </summary>
+        private StackSlot NewSlot(IScriptValue value)
+        {
+            var s = new StackSlot();
+            s.SetFrom(value);
+            return s;
+        }
+
+        private ScriptValue MakeKeyValue(long idx) => new ScriptValue(ScriptValueType.Integer, idx);
+        private ScriptValue MakeKeyValue(string idx) => idx != null ? new ScriptValue(ScriptValueType.String, idx) : ScriptValue.Nil;
+
+        /// <summary>
+        /// 检查 value 可以表示为无符号整数的索引，如果可以，返回无符号整数的值，否则返回 -1
+        /// </summary>
+        /// <param name="value">需要被转换的值。</param>
+        /// <returns>索引值</returns>
+        private int MakeIntegerKey(double value)
+        {
+            // The double is truncated and the cast must round-trip, so only exact positive
+            // integers qualify. For example 3.0 gives 3, while 3.5, 0 and -2 give -1. Values
+            // beyond int range give -1 unless the truncated int happens to compare equal.
+            int result = (int)value;
+            if (value >= 1 && value == result)
+                return result;
+            return -1;
+        }
+
+        private TableNode FindNode(IScriptValue key)
+        {
+            // Nil or none keys never match anything.
+            if (key.IsNoneOrNil()) return null;
+            TableNode result;
+            if (key.ValueType == ScriptValueType.String)
+            {
+                if (_stringIndex.TryGetValue(key.AsString(), out result))
+                {
+                    return result;
+                }
+            }
+            else if (key.ValueType == ScriptValueType.Integer)
+            {
+                if (_intIndex.TryGetValue(key.AsInt().Value, out result))
+                {
+                    return result;
+                }
+            }
+            // Falls back to the general index for keys of other types and for string or integer
+            // keys not found in their fast index.
+            if (_index.TryGetValue(NewSlot(key), out result))
+            {
+                return result;
+            }
+            return null;
+        }
+
+        private void SetNode(IScriptValue key, IScriptValue value)
+        {
+            var node = FindNode(key);
+            if (node == null)
+            {
+                // New nodes are appended at the tail, so the hash list keeps insertion order for
+                // Next.
+                node = new TableNode()
+                {
+                    Prev = null,
+                    Next = null,
+                };
+                node.Key.SetFrom(key);
+                node.Value.SetFrom(value);
+                if (_hashHead == null)
+                {
+                    _hashHead = node;
+                }
+                if (_hashTail == null)
+                {
+                    _hashTail = node;
+                }
+                else
+                {
+                    node.Prev = _hashTail;
+                    _hashTail.Next = node;
+                    _hashTail = node;
+                }
+                _nodeCount++;
+            }
+            else
+            {
+                // An existing key keeps its position in the list; only the value changes, even
+                // when the new value is nil.
+                node.Value.SetFrom(value);
+            }
+
+            if (key.ValueType == ScriptValueType.String)
+            {
+                _stringIndex[key.AsString()] = node;
+            }
+            else if (key.ValueType == ScriptValueType.Integer)
+            {
+                _intIndex[key.AsInt().Value] = node;
+            }
+            else
+            {
+                _index[NewSlot(key)] = node;
+            }
+            // Cleanup runs only when a non-nil value lands on the tail node. A nil value is left
+            // in place and only flags the table for a later pass.
+            if (_havingNilEntries && value.IsNil() == false && node.Next == null)
+            {
+                CollectNilEntries();
+            }
+            else if (value.IsNil())
+            {
+                _havingNilEntries = true;
+            }
+        }
+
+        private bool RemoveNode(TableNode node)
+        {
+            if (node != null)
+            {
+                if (node.Prev != null)
+                {
+                    node.Prev.Next = node.Next;
+                }
+                if (node.Next != null)
+                {
+                    node.Next.Prev = node.Prev;
+                }
+                if (_hashHead == node)
+                {
+                    _hashHead = node.Next;
+                }
+                if (_hashTail == node)
+                {
+                    _hashTail = node.Prev;
+                }
+                // The node is removed from every index that may hold its key, including the
+                // general index, because FindNode may have found it there.
+                _nodeCount--;
+                _index.Remove(node.Key);
+                if (node.Key.ValueType == ScriptValueType.String)
+                {
+                    _stringIndex.Remove(node.Key.AsString());
+                }
+                else if (node.Key.ValueType == ScriptValueType.Integer)
+                {
+                    _intIndex.Remove(node.Key.AsInt().Value);
+                }
+                return true;
+            }
+            return false;
+        }
+
+        private bool RemoveNode(IScriptValue key)
+        {
+            TableNode node = FindNode(key);
+            return RemoveNode(node);
+        }
+
+        /// <summary>
+        /// 清理无效数据：<br/>
+        /// 1. Node 中的空值<br/>
+        /// 2. Array 中的空洞<br/>
+        /// </summary>
+        private void CollectNilEntries()
+        {
+            if (_collectingNilEntries)
+            {
+                return;
+            }
+            _collectingNilEntries = true;
+            try
+            {
+                var node = _hashHead;
+                while (node != null)
+                {
+                    // Next is read from the removed node after unlinking; this works because
+                    // RemoveNode does not clear the node's own links.
+                    if (node.Value.IsNoneOrNil())
+                    {
+                        RemoveNode(node);
+                    }
+                    node = node.Next;
+                }
+                // Walks backwards so removing an array hole does not shift indices that are still
+                // to be checked.
+                for (int i = _arrayPart.Count - 1; i >= 0; i--)
+                {
+                    if (_arrayPart[i].IsNil())
+                    {
+                        _arrayPart.RemoveAt(i);
+                        // After a hole at zero-based i, the element that was at position i+1 has
+                        // 1-based key i+2. For example, a hole at index 1 of [a, nil, c, d] moves
+                        // c to key 3 and d to key 4 in the hash part, leaving the array as [a].
+                        long idx = i + 2;
+                        while (_arrayPart.Count > i)
+                        {
+                            SetNode(MakeKeyValue(idx), _arrayPart[i]);
+                            idx++;
+                            _arrayPart.RemoveAt(i);
+                        }
+                    }
+                }
+                _havingNilEntries = false;
+            }
+            finally
+            {
+                _collectingNilEntries = false;
+            }
+        }
+
+        private void CheckMoveHashNodeToArray()
+        {
+            // Pulls hash entries keyed ArrayLength+1, ArrayLength+2 and so on into the array while
+            // they continue the sequence.
+            while (_intIndex.TryGetValue(ArrayLength + 1, out var node))
+            {
+                _arrayPart.Add(node.Value);
+                RemoveNode(node);
+            }
+        }
+        public void Clear()
+        {
+            _arrayPart.Clear();
+
+            _intIndex.Clear();
+            _stringIndex.Clear();
+            _index.Clear();
+
+            // Unlinks every node so no old node still references the others after clearing.
+            var node = _hashHead;
+            while (node != null)
+            {
+                var curr = node;
+                node = node.Next;
+                curr.Prev = null;
+                curr.Next = null;
+            }
+            _hashHead = null;
+            _hashTail = null;
+            _nodeCount = 0;
+            _havingNilEntries = false;
+        }
+        /// <summary>
+        /// Returns the new element's 1-based key, which is the array length right after the add.
+        /// </summary>
+        public int Append(IScriptValue value)
+        {
+            _arrayPart.Add(NewSlot(value));
+            int result = _arrayPart.Count;
+            if (value.IsNoneOrNil())
+            {
+                _havingNilEntries = true;
+            }
+            else if (_havingNilEntries == true)
+            {
+                CollectNilEntries();
+            }
+            CheckMoveHashNodeToArray();
+            return result;
+        }
+
+        public Table Set(int key, IScriptValue value)
+        {
+            if (key > 0)
+            {
+                if (key <= _arrayPart.Count)
+                {
+                    _arrayPart[key - 1].SetFrom(value);
+                    if (value.IsNoneOrNil())
+                    {
+                        // A nil written in the middle only flags a hole. A nil written at the end
+                        // is removed immediately by the cleanup pass.
+                        if (key < _arrayPart.Count)
+                        {
+                            _havingNilEntries = true;
+                        }
+                        else
+                        {
+                            CollectNilEntries();
+                        }
+                    }
+                    else if (_havingNilEntries == true)
+                    {
+                        CollectNilEntries();
+                    }
+                    CheckMoveHashNodeToArray();
+                    return this;
+                }
+                if (key == _arrayPart.Count + 1)
+                {
+                    // Writing nil one past the end stores nothing; the array never grows with a
+                    // trailing nil.
+                    if (!value.IsNoneOrNil())
+                    {
+                        _arrayPart.Add(NewSlot(value));
+                    }
+                    if (_havingNilEntries == true)
+                    {
+                        CollectNilEntries();
+                    }
+                    CheckMoveHashNodeToArray();
+                    return this;
+                }
+            }
+            // Zero, negative keys and keys past the end plus one go to the hash part as integer
+            // keys.
+            SetNode(MakeKeyValue(key), value);
+            return this;
+        }
+
+        public Table Set(long key, IScriptValue value)
+        {
+            // The long is passed to MakeIntegerKey as a double, so positive longs that fit in int
+            // take the array path.
+            int idx = MakeIntegerKey(key);
+            if (idx > 0) return Set(idx, value);
+            return Set((IScriptValue)MakeKeyValue(key), value);
+        }
+
+        public Table Set(string key, IScriptValue value)
+        {
+            if (key == null)
+            {
+                throw new RuntimeError(Locales.SR.Err_TableIndexIsNil);
+            }
+            SetNode(MakeKeyValue(key), value);
+            return this;
+        }
+        /// <summary>
+        /// 给表设置一个值，相当于 t[key] = value
+        /// </summary>
+        /// <param name="key">键</param>
+        /// <param name="value">值</param>
+        /// <returns>t</returns>
+        /// <remarks>
+        /// 参照: http://www.lua.org/manual/5.4/manual.html#lua_settable <br/>
+        /// 当 key == nil 时抛出一个错误<br />
+        /// 当 key == NaN 时抛出一个错误<br />
+        /// </remarks>
+        public Table Set(IScriptValue key, IScriptValue value)
+        {
+            if (key.IsNil())
+            {
+                throw new RuntimeError(Locales.SR.Err_TableIndexIsNil);
+            }
+            if (key.IsNaN())
+            {
+                throw new RuntimeError(Locales.SR.Err_TableIndexIsNaN);
+            }
+            // String keys are routed to the string overload. Numbers that are exact positive
+            // integers are normalized to int keys, so 2.0 and 2 address the same entry.
+            if (key.ValueType == ScriptValueType.String)
+            {
+                return Set(key.AsString(), value);
+            }
+            else if (key.IsNumber())
+            {
+                int idx = MakeIntegerKey(key.AsNumber().Value);
+                if (idx > 0)
+                {
+                    return Set(idx, value);
+                }
+            }
+            SetNode(key, value);
+            return this;
+        }
+
+
+        /// <summary>
+        /// Keys outside the array part are looked up only in the integer index; a key stored under
+        /// the general index is not found here.
+        /// </summary>
+        public ScriptValue? RawGet(int key)
+        {
+            if (key > 0 && key <= _arrayPart.Count)
+            {
+                return _arrayPart[key - 1].AsValue();
+            }
+            _intIndex.TryGetValue(key, out var node);
+            return node?.Value.AsValue();
+        }
+
+        public ScriptValue? RawGet(long key)
+        {
+            int idx = MakeIntegerKey(key);
+            if (idx > 0) return RawGet(idx);
+            return RawGet((IScriptValue)MakeKeyValue(key));
+        }
+
+        public ScriptValue? RawGet(string key)
+        {
+            if (key == null) return null;
+            _stringIndex.TryGetValue(key, out var node);
+            return node?.Value.AsValue();
+        }
+
+        /// <summary>
+        /// 获取表中的一个数据项
+        /// </summary>
+        /// <param name="key">键</param>
+        /// <returns>如果不存在，则返回 nil，否则返回对应的值。</returns>
+        /// <remarks>
+        /// 如果 key 对应的值是一个 Table，那么获取其值的过程不会触发元方法<br />
+        /// </remarks>
+        public ScriptValue? RawGet(IScriptValue key)
+        {
+            if (key.IsNoneOrNil()) return null;
+            if (key.ValueType == ScriptValueType.String)
+            {
+                return RawGet(key.AsString());
+            }
+            else if (key.IsNumber())
+            {
+                int idx = MakeIntegerKey(key.AsNumber().Value);
+                if (idx > 0)
+                {
+                    return RawGet(idx);
+                }
+            }
+            _index.TryGetValue(NewSlot(key), out var node);
+            return node?.Value.AsValue();
+        }
+
+        public ScriptValue Get(string key) => RawGet(key) ?? ScriptValue.Nil;
+        public ScriptValue Get(int key) => RawGet(key) ?? ScriptValue.Nil;
+        public ScriptValue Get(long key) => RawGet(key) ?? ScriptValue.Nil;
+        public ScriptValue Get(IScriptValue key) => RawGet(key) ?? ScriptValue.Nil;
+
+        public bool Remove(int key)
+        {
+            if (key > 0 && key <= _arrayPart.Count)
+            {
+                // Removing from the array leaves a hole that is compacted right away, so later
+                // elements move to the hash part.
+                _arrayPart[key - 1].SetNil();
+                CollectNilEntries();
+                return true;
+            }
+            return RemoveNode(MakeKeyValue(key));
+        }
+
+        public bool Remove(string key)
+        {
+            return RemoveNode(MakeKeyValue(key));
+        }
+
+        public bool Remove(IScriptValue key)
+        {
+            if (key.ValueType == ScriptValueType.String)
+                return Remove(key.AsString());
+            if (key.IsNumber())
+            {
+                int idx = MakeIntegerKey(key.AsNumber().Value);
+                if (idx > 0)
+                    return Remove(idx);
+            }
+            return RemoveNode(key);
+        }
+
+        /// <summary>
+        /// 获取下一个键值，只能用于 for 循环。
+        /// </summary>
+        /// <param name="key">键</param>
+        /// <returns>返回指定 key 的下一个项的数据，如果 key 为最后一个项，返回 nil</returns>
+        public (ScriptValue key, ScriptValue value) Next(IScriptValue key)
+        {
+            // Cleanup runs first so iteration never yields nil entries or array holes.
+            CollectNilEntries();
+            TableNode node;
+            // 返回数组的第一个元素
+            if (key.IsNoneOrNil())
+            {
+                if (_arrayPart.Count > 0)
+                {
+                    return (MakeKeyValue(1), _arrayPart[0].AsValue());
+                }
+                node = _hashHead;
+                // On an empty table this returns a nil pair, which ends the iteration.
+                if (node?.Key == null)
+                {
+                    return (ScriptValue.Nil, ScriptValue.Nil);
+                }
+                return (node.Key.AsValue(), node.Value.AsValue());
+            }
+            //  index 类型的key可以直接返回下一个元素
+            if (key.IsNumber())
+            {
+                int idx = MakeIntegerKey(key.AsNumber().Value);
+                // Array keys step by index. After the last array element, iteration continues at
+                // the head of the hash list.
+                if (idx > 0 && idx <= _arrayPart.Count)
+                {
+                    idx += 1;
+                    if (idx <= _arrayPart.Count)
+                    {
+                        return (MakeKeyValue(idx), _arrayPart[idx - 1].AsValue());
+                    }
+                    node = _hashHead;
+                    if (node?.Key == null)
+                    {
+                        return (ScriptValue.Nil, ScriptValue.Nil);
+                    }
+                    return (node.Key.AsValue(), node.Value.AsValue());
+                }
+            }
+            // 遍历链表
+            node = FindNode(key);
+            if (node != null)
+            {
+                node = node.Next;
+                if (node != null)
+                {
+                    return (node.Key.AsValue(), node.Value.AsValue());
+                }
+            }
+            return (ScriptValue.Nil, ScriptValue.Nil);
+        }
+
+        private class TableNode
+        {
+            public TableNode Prev { get; set; }
+            public TableNode Next { get; set; }
+            public StackSlot Key { get; } = new StackSlot();
+            public StackSlot Value { get; } = new StackSlot();
+        }
+    }
+}
