@@ -86,7 +86,7 @@ namespace YScript
             // unconditionally.
             script.GetDotnetMetatable(tObj.FullName);
 
-            if (!script.IsTable())
+            if (!script.IsTable(-1))
             {
                 // The nil (or non-table) result is dropped before registering. RegisterType then
                 // fetches the fresh metatable itself, leaving it on top for SetMetatable.
@@ -266,13 +266,13 @@ namespace YScript
             while (true)
             {
                 var pair = table.Next(key);
-                if (pair.Key.IsNoneOrNil())
+                if (pair.key.IsNoneOrNil())
                 {
                     break;
                 }
 
-                entries.Add((pair.Key, pair.Value));
-                key = pair.Key;
+                entries.Add((pair.key, pair.value));
+                key = pair.key;
             }
 
             // An empty table cannot be told apart as array or map, so it becomes an empty list.
@@ -502,7 +502,7 @@ namespace YScript
             // Registration is idempotent by FullName. A second call for the same type keeps the
             // first metatable.
             script.GetDotnetMetatable(tObj.FullName); // search for metatable name
-            if (script.IsTable())
+            if (script.IsTable(-1))
             {
                 return script; // type already registered
             }
@@ -683,7 +683,7 @@ namespace YScript
                         script.PushDotnetValue(key, true, depth - 1);
                         // A key that converts to nil cannot index a table, so the pair is skipped
                         // and the key is popped.
-                        if (script.IsNoneOrNil())
+                        if (script.IsNoneOrNil(-1))
                         {
                             script.Pop(1);
                         }

@@ -976,7 +976,7 @@ namespace YScript
         /// <param name="source">Source code to load.</param>
         /// <param name="name">Identifier for chunk.</param>
         public static ScriptStatus DoString(this IScript script, string source, string name = null)
-            => script.Load(source, name).Then(_ => script.PCall(0, out _).ToScriptStatus());
+            => script.Load(source, name).Then(status => script.PCall(0, out _).ToScriptStatus());
 
         /// <summary>
         /// Loads a chunk, uses <see cref="PCall(IScript, int,int?,int?)"/> to call it with 0 results,
@@ -1133,6 +1133,6 @@ namespace YScript
         /// </param>
         /// <returns>Status of the loading.</returns>
         public static ScriptStatus DoFile(this IScript script, string fileName)
-            => script.LoadFile(fileName).Then(_ => script.PCall(0, out _).ToScriptStatus());
+            => script.LoadFile(fileName).Then(status => script.PCall(0, out _).ToScriptStatus());
     }
 }

@@ -1,6 +1,7 @@
 using YScript.Hosting;
 using YScript.IO;
 using YScript.Runtime;
+using YScript.Locales;
 
 namespace YScript
 {

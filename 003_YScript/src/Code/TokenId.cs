@@ -1,3 +1,5 @@
+using System.ComponentModel;
+
 namespace YScript.Code
 {
 	/// <summary>
@@ -6,138 +8,195 @@ namespace YScript.Code
 	public enum TokenId
 	{
 		/// <summary>
+		/// End of file
+		/// </summary>
+		[Description("<EOF>")]
+		EOF,
+		/// <summary>
+		/// An integer
+		/// </summary>
+		[Description("<integer>")]
+		Integer,
+		/// <summary>
+		/// A floating-point number
+		/// </summary>
+		[Description("<number>")]
+		Number,
+		/// <summary>
+		/// A string (in double quotes, single quotes, or equivalent to long strings)
+		/// </summary>
+		[Description("<string>")]
+		String,
+		/// <summary>
+		/// An identifier
+		/// </summary>
+		[Description("<ident>")]
+		Ident,
+		/// <summary>
 		/// The plus (+) sign
 		/// </summary>
+		[Description("+")]
 		Plus,
 		/// <summary>
 		/// The minus (-) sign
 		/// </summary>
+		[Description("-")]
 		Minus,
 		/// <summary>
 		/// The star (*) sign
 		/// </summary>
+		[Description("*")]
 		Star,
 		/// <summary>
 		/// The slash (/) sign
 		/// </summary>
+		[Description("/")]
 		Slash,
 		/// <summary>
 		/// The slash-slash (//) sign
 		/// </summary>
+		[Description("//")]
 		SlashSlash,
 		/// <summary>
 		/// The power (^) sign
 		/// </summary>
+		[Description("^")]
 		Pow,
 		/// <summary>
 		/// The modulo (%) sign
 		/// </summary>
+		[Description("%")]
 		Modulo,
 		/// <summary>
 		/// The amp (&amp;) sign
 		/// </summary>
+		[Description("&")]
 		And,
-		/// <summary>
-		/// The tilda (~) sign
-		/// </summary>
-		Tilde,
 		/// <summary>
 		/// The pipe (|) sign
 		/// </summary>
+		[Description("|")]
 		Or,
 		/// <summary>
-		/// The greater than (&gt;) sign
+		/// The tilda (~) sign
 		/// </summary>
-		Gt,
-		/// <summary>
-		/// The lesser than (&lt;) sign
-		/// </summary>
-		Lt,
-		/// <summary>
-		/// The greater than or equal to (&gt;=) sign
-		/// </summary>
-		Ge,
-		/// <summary>
-		/// The lesser than or equal to (&lt;=) sign
-		/// </summary>
-		Le,
+		[Description("~")]
+		Tilde,
 		/// <summary>
 		/// The equal (=) sign
 		/// </summary>
+		[Description("=")]
 		Assign,
 		/// <summary>
 		/// The double equal (==) sign
 		/// </summary>
+		[Description("==")]
 		Eq,
 		/// <summary>
 		/// The tilde equal (~=) sign
 		/// </summary>
+		[Description("~=")]
 		Ne,
+		/// <summary>
+		/// The lesser than (&lt;) sign
+		/// </summary>
+		[Description("<")]
+		Lt,
+		/// <summary>
+		/// The lesser than or equal to (&lt;=) sign
+		/// </summary>
+		[Description("<=")]
+		Le,
 		/// <summary>
 		/// The double less than (&lt;&lt;) sign
 		/// </summary>
+		[Description("<<")]
 		Shl,
+		/// <summary>
+		/// The greater than (&gt;) sign
+		/// </summary>
+		[Description(">")]
+		Gt,
+		/// <summary>
+		/// The greater than or equal to (&gt;=) sign
+		/// </summary>
+		[Description(">=")]
+		Ge,
 		/// <summary>
 		/// The double greater than (&gt;&gt;) sign
 		/// </summary>
+		[Description(">>")]
 		Shr,
-		/// <summary>
-		/// The semi-colon (;) sign
-		/// </summary>
-		SemiColon,
 		/// <summary>
 		/// The colon (:) sign
 		/// </summary>
+		[Description(":")]
 		Colon,
 		/// <summary>
-		/// The double colon (::) sign
+		/// The semi-colon (;) sign
 		/// </summary>
-		DoubleColon,
+		[Description(";")]
+		SemiColon,
 		/// <summary>
 		/// The comma (,) sign
 		/// </summary>
+		[Description(",")]
 		Comma,
 		/// <summary>
 		/// The dot (.) sign
 		/// </summary>
+		[Description(".")]
 		Dot,
 		/// <summary>
 		/// The dot dot (..) sign
 		/// </summary>
+		[Description("..")]
 		DotDot,
 		/// <summary>
 		/// The dot dot dot (...) sign
 		/// </summary>
+		[Description("...")]
 		DotDotDot,
 		/// <summary>
 		/// The hashtag (#) sign
 		/// </summary>
+		[Description("#")]
 		Sharp,
 		/// <summary>
 		/// The parenthesis opening (() sign
 		/// </summary>
+		[Description("(")]
 		OpenParent,
 		/// <summary>
 		/// The parenthesis closing ()) sign
 		/// </summary>
+		[Description(")")]
 		CloseParent,
 		/// <summary>
 		/// The bracket opening ([) sign
 		/// </summary>
+		[Description("[")]
 		OpenBracket,
 		/// <summary>
 		/// The bracket closing (]) sign
 		/// </summary>
+		[Description("]")]
 		CloseBracket,
 		/// <summary>
 		/// The brace opening ({) sign
 		/// </summary>
+		[Description("{")]
 		OpenRounded,
 		/// <summary>
 		/// The brace closing (}) sign
 		/// </summary>
+		[Description("}")]
 		CloseRounded,
-
+		/// <summary>
+		/// The double colon (::) sign
+		/// </summary>
+		[Description("::")]
+		DoubleColon,
 		/// <summary>
 		/// "and" keyword
 		/// </summary>
@@ -146,6 +205,10 @@ namespace YScript.Code
 		/// "break" keyword
 		/// </summary>
 		KwBreak,
+		/// <summary>
+		/// "continue" keyword
+		/// </summary>
+		KwContinue,
 		/// <summary>
 		/// "do" keyword
 		/// </summary>
@@ -225,31 +288,6 @@ namespace YScript.Code
 		/// <summary>
 		/// "while" keyword
 		/// </summary>
-		KwWhile,
-
-		/// <summary>
-		/// End of file
-		/// </summary>
-		EOF,
-
-		/// <summary>
-		/// A string (in double quotes, single quotes, or equivalent to long strings)
-		/// </summary>
-		String,
-
-		/// <summary>
-		/// An integer
-		/// </summary>
-		Integer,
-
-		/// <summary>
-		/// A floating-point number
-		/// </summary>
-		Number,
-
-		/// <summary>
-		/// An identifier
-		/// </summary>
-		Ident
+		KwWhile
 	}
 }

@@ -10,7 +10,7 @@ namespace YScript.IO
         public FileAccessMode Access { get; }
 
         public TextIOFileHandle(string fileName, FileAccessMode access, TextReader reader = null, TextWriter writer = null)
-            : base(reader ?? TextReader.Null, fileName, true)
+            : base(reader ?? System.IO.TextReader.Null, fileName, true)
         {
             Access = access;
             _writer = writer;

@@ -234,7 +234,7 @@ namespace YScript.Libraries
         [Function("cast")]
         public int Cast(IScript script)
         {
-            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.Object);
+            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.UserData);
             object value = script.ToUserData(1)!;
             string typeName = ScriptAuxiliary.CheckString(script, 2);
             Type? type = ResolveType(script, typeName);
@@ -254,7 +254,7 @@ namespace YScript.Libraries
         [Function("dispose")]
         public int Dispose(IScript script)
         {
-            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.Object);
+            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.UserData);
             object value = script.ToUserData(1)!;
             (value as IDisposable)?.Dispose();
 
@@ -264,7 +264,7 @@ namespace YScript.Libraries
         [Function("addevent")]
         public int AddEvent(IScript script)
         {
-            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.Object);
+            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.UserData);
             object value = script.ToUserData(1)!;
             string eventName = ScriptAuxiliary.CheckString(script, 2);
             ScriptAuxiliary.CheckAny(script, 3);
@@ -296,18 +296,18 @@ namespace YScript.Libraries
             // object is converted.
             long depth = ScriptAuxiliary.OptionalInteger(script, 2, 32);
             object? value = script.ToObject(1);
-            script.PushDotnetValue(value, wrapStructured: true, depth: (int)depth);
+            script.PushDotnetValue(value, objectAsTable: true, depth: (int)depth);
             return 1;
         }
 
         [Function("removeevent")]
         public int RemoveEvent(IScript script)
         {
-            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.Object);
+            ScriptAuxiliary.CheckType(script, 1, ScriptValueType.UserData);
             object value = script.ToUserData(1)!;
             string eventName = ScriptAuxiliary.CheckString(script, 2);
 
-            ScriptAuxiliary.CheckType(script, 3, ScriptValueType.Object);
+            ScriptAuxiliary.CheckType(script, 3, ScriptValueType.UserData);
             // Argument 3 must be the delegate object returned by "addevent", not the original
             // script function.
             Delegate? del = script.ToUserData(3) as Delegate;

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 
-using YScript.Extensions;
 using YScript.Locales;
 using YScript.Modules;
 

@@ -18,7 +18,7 @@ namespace YScript.Modules
         /// If a <see cref="ModuleAttribute"/> is applied to the type, and it has a <see cref="ModuleAttribute.Name"/> set,
         /// that will be used as module name. Otherwise we will use the type's name, trimmed off 'Library' and 'Module'.
         /// </remarks>
-        public static string ResolveModuleName(Type moduleType)
+        public static string ResolveModuleName(this Type moduleType)
         {
             if (moduleType == null)
             {

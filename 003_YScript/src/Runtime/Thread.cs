@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using YScript.Code.Visitor;
 using YScript.Runtime.Memory;
 using YScript.Runtime.Stack;
 using YScript.Runtime.Values;

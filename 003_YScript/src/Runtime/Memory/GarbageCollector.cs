@@ -347,7 +347,7 @@ namespace YScript.Runtime.Memory
         /// <returns>Returns a size that indicates how much work should be done in this GC step.</returns>
         protected int GetStepSize()
         {
-            if ((Status == GcStatus.FullCycle) || forceStep)
+            if ((Status == GcStatus.FullCollect) || forceStep)
             {
                 return int.MaxValue;    // should do everything
             }
@@ -664,7 +664,7 @@ namespace YScript.Runtime.Memory
                 if (!force)
                 {
                     if ((Status == GcStatus.Stopped) ||
-                        (Status == GcStatus.FullCycle))
+                        (Status == GcStatus.FullCollect))
                     {
                         return;
                     }
@@ -692,7 +692,7 @@ namespace YScript.Runtime.Memory
                     // Full mode runs all four phases in this one call; otherwise only the current
                     // phase runs, advancing through MarkStep, SweepStep, FinalizeStep and
                     // CleanStep across calls.
-                    Status = ((fullMode || GcMode == GcRunningMode.Full) ? GcStatus.FullCycle : GcStatus.MarkStep);
+                    Status = ((fullMode || GcMode == GcRunningMode.FullCollect) ? GcStatus.FullCollect : GcStatus.MarkStep);
                     CycleCount++;
 
                     if (Status == GcStatus.MarkStep)
@@ -710,7 +710,7 @@ namespace YScript.Runtime.Memory
                 }
 
                 // Mark phase
-                if ((Status == GcStatus.FullCycle) || (Status == GcStatus.MarkStep))
+                if ((Status == GcStatus.FullCollect) || (Status == GcStatus.MarkStep))
                 {
                     if (Mark(useRefs))
                     {
@@ -718,46 +718,46 @@ namespace YScript.Runtime.Memory
                     }
                     // A forced incremental call finishes exactly one phase and stops, even with an
                     // unlimited budget.
-                    if ((Status != GcStatus.FullCycle) && force)
+                    if ((Status != GcStatus.FullCollect) && force)
                     {
                         return;         // we're done for this step
                     }
                 }
 
                 // Sweep phase
-                if ((Status == GcStatus.FullCycle) || (Status == GcStatus.SweepStep))
+                if ((Status == GcStatus.FullCollect) || (Status == GcStatus.SweepStep))
                 {
                     if (Sweep())
                     {
                         return;
                     }
-                    if ((Status != GcStatus.FullCycle) && force)
+                    if ((Status != GcStatus.FullCollect) && force)
                     {
                         return;         // we're done for this step
                     }
                 }
 
                 // finalize phase
-                if ((Status == GcStatus.FullCycle) || (Status == GcStatus.FinalizeStep))
+                if ((Status == GcStatus.FullCollect) || (Status == GcStatus.FinalizeStep))
                 {
                     if (CallFinalizers())
                     {
                         return;
                     }
-                    if ((Status != GcStatus.FullCycle) && force)
+                    if ((Status != GcStatus.FullCollect) && force)
                     {
                         return;         // we're done for this step
                     }
                 }
 
                 // clean phase
-                if ((Status == GcStatus.FullCycle) || (Status == GcStatus.CleanStep))
+                if ((Status == GcStatus.FullCollect) || (Status == GcStatus.CleanStep))
                 {
                     if (Clean())
                     {
                         return;
                     }
-                    if ((Status != GcStatus.FullCycle) && force)
+                    if ((Status != GcStatus.FullCollect) && force)
                     {
                         return;         // we're done for this step
                     }

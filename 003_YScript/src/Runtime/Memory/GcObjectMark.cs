@@ -11,6 +11,7 @@ namespace YScript.Runtime.Memory
         Referenced,
         ToFinalize,
         Finalized,
+        Dead,
         WaitDeletion,
         ToDelete,
     }
