@@ -1,0 +1,1 @@
+namespace YScript.Libraries { internal static class StringFormat { public static string Format(IScript script, string fmt, int arg) => fmt; } }
