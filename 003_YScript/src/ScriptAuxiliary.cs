@@ -262,7 +262,7 @@ namespace YScript
         /// <returns></returns>
         public static ScriptValueType GetMetafield(this IScript script, int obj, string name)
         {
-            if (!script.GetMetatable(obj))
+            if (script.IsNone(obj) || !script.GetMetatable(obj))
                 return ScriptValueType.Nil;
             else
             {
