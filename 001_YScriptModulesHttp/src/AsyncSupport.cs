@@ -76,7 +76,7 @@ namespace YScript.Modules.Http
             {
                 Status = (int)response.StatusCode,
                 StatusText = response.ReasonPhrase,
-                Url = response.RequestMessage?.RequestUri?.ToString(),
+                Url = response.RequestMessage?.RequestUri?.AbsoluteUri,
                 Headers = headerList,
                 Body = bytes,
                 Charset = response.Content.Headers.ContentType?.CharSet ?? "utf-8",
@@ -111,10 +111,12 @@ namespace YScript.Modules.Http
             _jobs[thread] = task;
 
             // Build the resume closure on the child thread. It only closes
-            // over `task` (a thread-safe .NET object). If tofile was
-            // provided, move it onto the child's stack and install it
-            // as the closure's single upvalue so the closure can find it.
+            // over `task` (a thread-safe .NET object). Move the request, and
+            // tofile if it was provided, onto the child's stack and install
+            // them as the closure's upvalues so the closure can find them.
             bool hasToFile = tofileArg != null;
+            script.PushStack(reqIndex);
+            script.XMove(thread, 1);
             if (hasToFile)
             {
                 script.PushStack(tofileArg.Value);   // parent: tofile is now on top
@@ -122,15 +124,27 @@ namespace YScript.Modules.Http
                 // the parent stack.
                 script.XMove(thread, 1);             // move tofile onto the child stack
             }
-            // With an upvalue count of 1, the moved tofile value becomes upvalue 1 and is removed
-            // from the child stack.
+            // The moved request becomes upvalue 1 and the tofile value, when present, upvalue 2;
+            // both are removed from the child stack.
             thread.PushClosure(
                 s => JobBody(s, task, hasToFile),
                 false,
-                hasToFile ? 1 : 0
+                hasToFile ? 2 : 1
             );
 
             return 1; // `thread` remains on the parent's stack to be returned
+        }
+
+        /// <summary>
+        /// <c>http.ready(thread)</c>: whether the request behind an async thread has finished. A
+        /// thread that is no longer listed has already been resumed, so its request is over.
+        /// </summary>
+        internal static int Ready(IScript script)
+        {
+            var thread = script.ToThread(1);
+            script.ArgExpected(thread != null, 1, "thread");
+            script.PushBool(!_jobs.TryGetValue(thread, out var task) || task.IsCompleted);
+            return 1;
         }
 
         /// <summary>
@@ -166,8 +180,8 @@ namespace YScript.Modules.Http
             }
 
             //   [1] = Response
-            int? tofileIndex = hasToFile ? script.UpValIndex(1) : (int?)null;
-            PushResponseFromRaw(script, task.Result, tofileIndex);
+            int? tofileIndex = hasToFile ? script.UpValIndex(2) : (int?)null;
+            PushResponseFromRaw(script, task.Result, script.UpValIndex(1), tofileIndex);
             return 1;
         }
 
@@ -176,7 +190,7 @@ namespace YScript.Modules.Http
         /// captured raw bytes (body or file target, metatable, user
         /// values) inside the coroutine resumption.
         /// </summary>
-        private static void PushResponseFromRaw(IScript script, RawResponse raw, int? tofileArg)
+        private static void PushResponseFromRaw(IScript script, RawResponse raw, int reqIndex, int? tofileArg)
         {
             var resp = new Response
             {
@@ -216,7 +230,7 @@ namespace YScript.Modules.Http
             script.SetMetatable(-2);
 
             // Attach user values on the Response userdata
-            // (uv[1] headers, uv[2] customComponents, optional uv[3] tofile).
+            // (uv[1] headers, uv[2] request, optional uv[3] tofile).
             int respIdx = script.Top();
             script.PushNewTable();                                    // uv[1] headers
             foreach (var (k, v) in raw.Headers)
@@ -226,8 +240,7 @@ namespace YScript.Modules.Http
             }
             script.SetUserValue(respIdx, 1);
 
-            // uv[2] is explicitly nil here, unlike a client, which gets an empty table.
-            script.PushNil();                                         // uv[2] customComponents
+            script.PushStack(reqIndex);                               // uv[2] request
             script.SetUserValue(respIdx, 2);
 
             if (tofileArg != null)

@@ -63,9 +63,9 @@ internal static class HttpSupport {
     internal static void MergeInto(IScript script, int udIndex, int slot, int srcIndex) {
         // Both indices are made absolute first, because the pushes below shift any relative index.
         udIndex = script.AbsIndex(udIndex);
+        srcIndex = script.AbsIndex(srcIndex);
         script.GetUserValue(udIndex, slot);
         var dstIndex = script.Top();
-        srcIndex = script.AbsIndex(srcIndex);
         script.PushNil();
         while (script.Next(srcIndex)) {
             // Key and value are copied so SetTable can consume the copies while the original key
@@ -93,6 +93,35 @@ internal static class HttpSupport {
             script.RawGetI(listIndex, i);
             script.PushStack(reqIndex);
             script.Call(1, 0);
+        }
+        script.Pop(1);
+    }
+
+    /// <summary>
+    /// Applies the options table to the request: the fields with a request setter go through that
+    /// setter, and headers and query are merged into the request's own tables. An optionsIndex of
+    /// 0 means that no options argument was given. The stack is left as it was.
+    /// </summary>
+    internal static void ApplyOptions(IScript script, int reqIndex, int optionsIndex) {
+        if (optionsIndex == 0 || script.IsNoneOrNil(optionsIndex)) {
+            return;
+        }
+        reqIndex = script.AbsIndex(reqIndex);
+        optionsIndex = script.AbsIndex(optionsIndex);
+        foreach (var name in new[] { "method", "url", "contenttype", "timeout", "body", "fromfile" }) {
+            // SetField pops the value after passing it to the setter; a nil option is popped here.
+            if (script.GetField(optionsIndex, name) != ScriptValueType.Nil) {
+                script.SetField(reqIndex, name);
+            } else {
+                script.Pop(1);
+            }
+        }
+        if (script.GetField(optionsIndex, "headers") != ScriptValueType.Nil) {
+            MergeInto(script, reqIndex, ReqHeadersSlot, -1);
+        }
+        script.Pop(1);
+        if (script.GetField(optionsIndex, "query") != ScriptValueType.Nil) {
+            MergeInto(script, reqIndex, ReqQuerySlot, -1);
         }
         script.Pop(1);
     }
@@ -138,7 +167,7 @@ internal static class HttpSupport {
     /// Allows nil, a path string or an io file handle. Any other type raises an error.
     /// </summary>
     internal static void ValidateFileTargetShape(IScript script, int index) {
-        if (script.IsNoneOrNil(index) || script.IsString(index) || script.Type(index) == ScriptValueType.File) {
+        if (script.IsNoneOrNil(index) || script.IsString(index) || script.TestUserData(index, "FILE*") != null) {
             return;
         }
         script.Error(SR.Err_InvalidFileTarget);
@@ -410,7 +439,6 @@ internal static class HttpSupport {
             builder.Append(Uri.EscapeDataString(script.ToString(-2)!)).Append('=').Append(Uri.EscapeDataString(script.ToString(-1) ?? string.Empty));
             script.Pop(1);
         }
-        script.Pop(1);
         return builder.ToString();
     }
 
@@ -469,7 +497,7 @@ internal static class HttpSupport {
         var response = new Response {
             Status = (int)netResponse.StatusCode,
             StatusText = netResponse.ReasonPhrase,
-            Url = netResponse.RequestMessage?.RequestUri?.ToString(),
+            Url = netResponse.RequestMessage?.RequestUri?.AbsoluteUri,
         };
 
         if (tofileTarget != null) {
@@ -558,13 +586,13 @@ public sealed class Request {
 }
 
 public sealed class RequestMetatable : TypedMetatable<Request> {
-    [MetaProperty("method", MetaPropertyKind.Getter)]
+    [MetaProperty("method", MetaPropertyKind.Get)]
     public int GetMethod(IScript script) {
         script.PushString(Self(script).Method);
         return 1;
     }
 
-    [MetaProperty("method", MetaPropertyKind.Setter)]
+    [MetaProperty("method", MetaPropertyKind.Set)]
     public int SetMethod(IScript script) {
         var method = script.CheckString(3);
         script.ArgCheck(method.Length > 0, 3, SR.Err_InvalidMethod);
@@ -572,13 +600,13 @@ public sealed class RequestMetatable : TypedMetatable<Request> {
         return 0;
     }
 
-    [MetaProperty("url", MetaPropertyKind.Getter)]
+    [MetaProperty("url", MetaPropertyKind.Get)]
     public int GetUrl(IScript script) {
         script.PushString(Self(script).Url!);
         return 1;
     }
 
-    [MetaProperty("url", MetaPropertyKind.Setter)]
+    [MetaProperty("url", MetaPropertyKind.Set)]
     public int SetUrl(IScript script) {
         var url = script.CheckString(3);
         script.ArgCheck(url.Length > 0, 3, SR.Err_InvalidUrl);
@@ -586,52 +614,52 @@ public sealed class RequestMetatable : TypedMetatable<Request> {
         return 0;
     }
 
-    [MetaProperty("contenttype", MetaPropertyKind.Getter)]
+    [MetaProperty("contenttype", MetaPropertyKind.Get)]
     public int GetContentType(IScript script) {
         var contentType = Self(script).ContentType;
         if (contentType == null) script.PushNil(); else script.PushString(contentType);
         return 1;
     }
 
-    [MetaProperty("contenttype", MetaPropertyKind.Setter)]
+    [MetaProperty("contenttype", MetaPropertyKind.Set)]
     public int SetContentType(IScript script) {
         Self(script).ContentType = script.IsNoneOrNil(3) ? null : script.CheckString(3);
         return 0;
     }
 
-    [MetaProperty("timeout", MetaPropertyKind.Getter)]
+    [MetaProperty("timeout", MetaPropertyKind.Get)]
     public int GetTimeout(IScript script) {
         var timeout = Self(script).Timeout;
         if (timeout != null) script.PushInt(timeout.Value); else script.PushNil();
         return 1;
     }
 
-    [MetaProperty("timeout", MetaPropertyKind.Setter)]
+    [MetaProperty("timeout", MetaPropertyKind.Set)]
     public int SetTimeout(IScript script) {
         var request = Self(script);
         request.Timeout = script.IsNoneOrNil(3) ? (long?)null : script.CheckInteger(3);
         return 0;
     }
 
-    [MetaProperty("headers", MetaPropertyKind.Getter)]
+    [MetaProperty("headers", MetaPropertyKind.Get)]
     public int GetHeaders(IScript script) {
         script.GetUserValue(1, HttpSupport.ReqHeadersSlot);
         return 1;
     }
 
-    [MetaProperty("query", MetaPropertyKind.Getter)]
+    [MetaProperty("query", MetaPropertyKind.Get)]
     public int GetQuery(IScript script) {
         script.GetUserValue(1, HttpSupport.ReqQuerySlot);
         return 1;
     }
 
-    [MetaProperty("body", MetaPropertyKind.Getter)]
+    [MetaProperty("body", MetaPropertyKind.Get)]
     public int GetBody(IScript script) {
         script.GetUserValue(1, HttpSupport.ReqBodySlot);
         return 1;
     }
 
-    [MetaProperty("body", MetaPropertyKind.Setter)]
+    [MetaProperty("body", MetaPropertyKind.Set)]
     public int SetBody(IScript script) {
         if (!script.IsNoneOrNil(3) && !script.IsString(3) && !script.IsTable(3)) {
             return script.Error(SR.Err_InvalidBodyType);
@@ -647,13 +675,13 @@ public sealed class RequestMetatable : TypedMetatable<Request> {
         return 0;
     }
 
-    [MetaProperty("fromfile", MetaPropertyKind.Getter)]
+    [MetaProperty("fromfile", MetaPropertyKind.Get)]
     public int GetFromFile(IScript script) {
         script.GetUserValue(1, HttpSupport.ReqFromFileSlot);
         return 1;
     }
 
-    [MetaProperty("fromfile", MetaPropertyKind.Setter)]
+    [MetaProperty("fromfile", MetaPropertyKind.Set)]
     public int SetFromFile(IScript script) {
         HttpSupport.ValidateFileTargetShape(script, 3);
         script.GetUserValue(1, HttpSupport.ReqBodySlot);

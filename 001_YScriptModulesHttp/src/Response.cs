@@ -12,20 +12,20 @@ public sealed class Response {
 }
 
 public sealed class ResponseMetatable : TypedMetatable<Response> {
-    [MetaProperty("status", MetaPropertyKind.Getter)]
+    [MetaProperty("status", MetaPropertyKind.Get)]
     public int GetStatus(IScript script) {
         script.PushInt(Self(script).Status);
         return 1;
     }
 
-    [MetaProperty("statustext", MetaPropertyKind.Getter)]
+    [MetaProperty("statustext", MetaPropertyKind.Get)]
     public int GetStatusText(IScript script) {
         var text = Self(script).StatusText;
         if (text == null) script.PushNil(); else script.PushString(text);
         return 1;
     }
 
-    [MetaProperty("ok", MetaPropertyKind.Getter)]
+    [MetaProperty("ok", MetaPropertyKind.Get)]
     public int GetOk(IScript script) {
         // ok is true only for statuses 200 through 299.
         var status = Self(script).Status;
@@ -33,14 +33,14 @@ public sealed class ResponseMetatable : TypedMetatable<Response> {
         return 1;
     }
 
-    [MetaProperty("url", MetaPropertyKind.Getter)]
+    [MetaProperty("url", MetaPropertyKind.Get)]
     public int GetUrl(IScript script) {
         var url = Self(script).Url;
         if (url == null) script.PushNil(); else script.PushString(url);
         return 1;
     }
 
-    [MetaProperty("body", MetaPropertyKind.Getter)]
+    [MetaProperty("body", MetaPropertyKind.Get)]
     public int GetBody(IScript script) {
         // Body is nil when the response was saved to a file.
         var body = Self(script).Body;
@@ -48,13 +48,13 @@ public sealed class ResponseMetatable : TypedMetatable<Response> {
         return 1;
     }
 
-    [MetaProperty("headers", MetaPropertyKind.Getter)]
+    [MetaProperty("headers", MetaPropertyKind.Get)]
     public int GetHeaders(IScript script) {
         script.GetUserValue(1, HttpSupport.ResHeadersSlot);
         return 1;
     }
 
-    [MetaProperty("request", MetaPropertyKind.Getter)]
+    [MetaProperty("request", MetaPropertyKind.Get)]
     public int GetRequest(IScript script) {
         // Returns the request userdata that produced this response, stored when the response was
         // built.
@@ -62,7 +62,7 @@ public sealed class ResponseMetatable : TypedMetatable<Response> {
         return 1;
     }
 
-    [MetaProperty("file", MetaPropertyKind.Getter)]
+    [MetaProperty("file", MetaPropertyKind.Get)]
     public int GetFile(IScript script) {
         // This is nil unless the response was saved to a file. It returns the same path string or
         // handle that was passed as tofile.
