@@ -47,9 +47,10 @@ namespace YScript.Runtime
         /// <inheritdoc/>
         public IEnumerable<ICollectableObject> GetCollectableObjects()
         {
-            // The registry and threads still reachable from the host act as roots for the garbage
-            // collector.
+            // The registry, the metatables of value types and threads still reachable from the
+            // host act as roots for the garbage collector.
             if (Registry.RawValue is ICollectableObject cObj) yield return cObj;
+            foreach (Table mt in ValueTypeMetatables.Values) yield return mt;
             foreach (Thread thrd in Threads)
             {
                 if (thrd.HasLiveProxy) yield return thrd;

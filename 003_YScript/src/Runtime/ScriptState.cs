@@ -1972,7 +1972,12 @@ namespace YScript.Runtime
                     GC.Stop();
                     break;
                 case GcCommand.Collect:
-                    GC.Collect(true, false);
+                    // A dropped value keeps its reference until .NET collects it, and an unreachable
+                    // object is unlinked on the third sweep after it was condemned: so .NET collects
+                    // first, and three full cycles then free all garbage and clear its weak entries.
+                    System.GC.Collect();
+                    for (int i = 0; i < 3; i++)
+                        GC.Collect(true, true);
                     break;
                 case GcCommand.FullCollect:
                     GC.Collect(true, true);
@@ -2134,6 +2139,7 @@ namespace YScript.Runtime
         protected virtual void FinalizeStack()
         {
             MainStack.SetTop(0);
+            GC.RemoveRoot(MainStack);
         }
 
         public int RegistryIndex => PseudoIndexRegistry;
@@ -3968,7 +3974,7 @@ namespace YScript.Runtime
                             break;
                         }
                     case OpCode.NewTable:
-                        RA().SetFrom(CreateTable());
+                        RA().SetTable(CreateCollectableObject<Table>());
                         break;
                     case OpCode.Self:
                         {

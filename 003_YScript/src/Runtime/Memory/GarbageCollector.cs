@@ -301,6 +301,11 @@ namespace YScript.Runtime.Memory
                 // avoid null collectables or already-added
                 return;
             }
+            // An object made after the mark is kept from this cycle's sweep.
+            if (Status == GcStatus.SweepStep)
+            {
+                obj.Mark = GcObjectMark.Referenced;
+            }
             // add to GC object chain list
             obj.Next = _head;
             obj.GC = this;
@@ -416,7 +421,9 @@ namespace YScript.Runtime.Memory
         /// <returns>Returns true if the step was interrupted, false otherwise.</returns>
         protected bool Mark(bool markRefs)
         {
-            markStepSize = GetStepSize();
+            // The mark runs whole: with no write barrier, an object stored into an already marked
+            // table between two steps would never be marked.
+            markStepSize = int.MaxValue;
 
             try
             {
@@ -469,7 +476,7 @@ namespace YScript.Runtime.Memory
                     }
                 }
 
-                // Only the incremental mode moves the status on; in FullCycle the status stays so
+                // Only the incremental mode moves the status on; in FullCollect the status stays so
                 // that every later phase runs in the same call.
                 if (Status == GcStatus.MarkStep)
                 {
@@ -703,6 +710,17 @@ namespace YScript.Runtime.Memory
                     CollectedCount = 0;
                     FreeableCount = 0;
                     DeadCount = 0;
+
+                    // A new cycle drops what an unfinished one left: its marks are stale, its
+                    // condemned objects are judged again and its sweep restarts from the head.
+                    for (ICollectableObject x = _head; x != null; x = x.Next)
+                    {
+                        if (x.Mark == GcObjectMark.Referenced || x.Mark == GcObjectMark.ToFinalize)
+                        {
+                            x.Mark = GcObjectMark.Unmarked;
+                        }
+                    }
+                    SweepObj = null;
                 }
                 else
                 {
@@ -756,10 +774,6 @@ namespace YScript.Runtime.Memory
                     if (Clean())
                     {
                         return;
-                    }
-                    if ((Status != GcStatus.FullCollect) && force)
-                    {
-                        return;         // we're done for this step
                     }
                 }
 

@@ -1,0 +1,38 @@
+namespace YScript.Tests;
+
+public class GcTests
+{
+    [Fact]
+    public void CollectFinalizesFreesAndClearsWeakEntries()
+    {
+        Assert.Equal("1000\nnil\nnil\ntrue\n", Yes.Run("""
+            local n = 0
+            for i = 1, 1000 do setmetatable({}, {__gc = function() n = n + 1 end}) end
+            collectgarbage() collectgarbage() print(n)
+            local wk = setmetatable({}, {__mode = "k"}) wk[{}] = 1 collectgarbage() print(next(wk))
+            local wv = setmetatable({}, {__mode = "v"}) wv[1] = {} wv.x = {} collectgarbage() print(next(wv))
+            local big = {} for i = 1, 10000 do big[i] = {} end
+            local before = collectgarbage("count") big = nil collectgarbage()
+            print(collectgarbage("count") < before - 9000)
+            """));
+    }
+
+    [Fact]
+    public void ReachableObjectsSurviveAndStepsFinishCycles()
+    {
+        Assert.Equal("2\tx5\t3\t0\t200\ttrue\n", Yes.Run("""
+            debug.setmetatable(0, {__index = function(n, k) return k .. n end})
+            local function counter() local c = 0 return function() c = c + 1 return c end end
+            local f = counter() f()
+            local fin = 0
+            local keep = {}
+            local mt = {__gc = function() fin = fin + 1 end}
+            for i = 1, 200 do keep[i] = setmetatable({v = {i}}, mt) local junk = {{}, {}} end
+            local co = coroutine.wrap(function() local t = {1, 2} while true do coroutine.yield(#t) t[#t + 1] = {} end end)
+            co()
+            collectgarbage()
+            for s = 1, 8 do collectgarbage("nextstep") end
+            print(f(), (5).x, co(), fin, keep[200].v[1], collectgarbage("ispaused"))
+            """));
+    }
+}
