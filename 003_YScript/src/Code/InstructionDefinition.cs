@@ -264,7 +264,7 @@ namespace YScript.Code
             MakeDefA(OpCode.LFalseSkip, false, false, InstrOperandType.Register, "A: R[A] := false; pc++");
             MakeDefA(OpCode.LoadSelf, false, true, InstrOperandType.Register, "A: R[A] := 'self'");
             MakeDefAB(OpCode.GetUpVal, false, true, false, InstrOperandType.Register, InstrOperandType.UpValue, "A B: R[A] := UpValue[B]");
-            MakeDefAB(OpCode.SetUpVal, false, false, false, InstrOperandType.UpValue, InstrOperandType.Register, "A B: UpValue[B] := R[A]");
+            MakeDefAB(OpCode.SetUpVal, false, false, false, InstrOperandType.UpValue, InstrOperandType.Register, "A B: UpValue[A] := R[B]");
             MakeDefABC(OpCode.GetTabUp, false, true, false, InstrOperandType.Register, InstrOperandType.UpValue, InstrOperandType.Constant, "A B C: R[A] := UpValue[B][K[C]:shortstring]");
             MakeDefABC(OpCode.GetTable, false, true, false, InstrOperandType.Register, InstrOperandType.Register, InstrOperandType.Register, "A B C: R[A] := R[B][R[C]]");
             MakeDefABC(OpCode.GetI, false, true, false, InstrOperandType.Register, InstrOperandType.Register, InstrOperandType.Value, "A B C: R[A] := R[B][C]");

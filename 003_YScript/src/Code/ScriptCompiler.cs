@@ -375,13 +375,14 @@ public class ScriptCompiler : IAstVisitor
         }
 
         /// <summary>
-        /// Search order is: innermost local first (Reverse makes shadowing locals win), then this
-        /// function's upvalues, then outer blocks. Anything still unresolved becomes a global.
+        /// Search order is: innermost local first (Reverse makes shadowing locals win), then outer
+        /// blocks, then, from the function's own block, this function's upvalues and the enclosing
+        /// function. Anything still unresolved becomes a global.
         /// </summary>
         public VarInfos FindVariable(string name)
         {
             var var = Variables.Reverse<VarInfos>().FirstOrDefault(v => v.Name == name) ??
-                      Function.FindUpValue(name) ??
+                      (FunctionBlock ? Function.FindUpValue(name) : null) ??
                       Previous?.FindVariable(name) ??
                       new VarInfos {Kind = VarKind.Global, Name = name};
             // A match from an enclosing function must be captured. Locals become stack-captured
@@ -393,7 +394,7 @@ public class ScriptCompiler : IAstVisitor
                 switch (var.Kind)
                 {
                     case VarKind.Local:
-                        up = new UpValueDef {Name = name, InStack = true, Index = var.Id};
+                        up = new UpValueDef {Name = name, InStack = true, Index = var.Register};
                         // Marks the local as captured, so closing its block emits a close
                         // instruction for the captured slot.
                         var.UvCount++;
@@ -463,17 +464,13 @@ public class ScriptCompiler : IAstVisitor
             }
 
             // Emit 'OP_CLOSE'
-            var instruction = Function.CodeGenerator.GetInstruction(Function.Function.Code.Count - 1);
-            // A close is not needed when the block ends with a return, because returning already
-            // leaves the frame. The close starts at the lowest local id of this block.
-            if (instruction.OpCode != OpCode.Return &&
-                instruction.OpCode != OpCode.Return0 &&
-                instruction.OpCode != OpCode.Return1 &&
+            // A function's own block needs no close, because returning already leaves the frame.
+            // Other blocks close even after a trailing return, which may be conditional. The close
+            // starts at the lowest local register of this block.
+            if (!FunctionBlock &&
                 Variables.Where(v => v.UvCount > 0).ToArray().Length > 0)
             {
-                // This uses the smallest variable Id, which is an index into LocalVars, as the
-                // close level passed to EmitClose.
-                var slevel = Variables.Min(v => v.Id);
+                var slevel = Variables.Min(v => v.Register);
                 Function.CodeGenerator.EmitClose(slevel, closePosition);
             }
         }
@@ -490,6 +487,16 @@ public class ScriptCompiler : IAstVisitor
     /// <returns>New register index.</returns>
     protected int ReserveRegister()
     {
+        DischargePreviousStates();
+        return Current.Function.ReserveRegisters();
+    }
+
+    /// <summary>
+    /// Also called before an operand that branches (comparison, and/or), so the loads of pending
+    /// left operands never land on only one of its paths.
+    /// </summary>
+    protected void DischargePreviousStates()
+    {
         if (dischargePrevious && PreviousStates.Count > 0)
         {
             dischargePrevious = false;
@@ -503,8 +510,6 @@ public class ScriptCompiler : IAstVisitor
 
             dischargePrevious = true;
         }
-
-        return Current.Function.ReserveRegisters();
     }
 
     protected void FreeRegister(int reg)
@@ -1071,7 +1076,6 @@ public class ScriptCompiler : IAstVisitor
             case BinaryOperator.Mul:
                 return Operate((a, b) => a * b, (a, b) => a * b);
             case BinaryOperator.Div:
-            case BinaryOperator.IDiv:
                 // A literal zero divisor is never folded, so the division runs at runtime and its
                 // runtime behaviour applies.
                 if (other.Kind == ExprKind.Integer && other.IntValue == 0 || other.Kind == ExprKind.Number && other.NumValue == 0d)
@@ -1079,17 +1083,7 @@ public class ScriptCompiler : IAstVisitor
                     return false;
                 }
 
-                if (op == BinaryOperator.Div)
-                {
-                    return OperateNum((a, b) => a / b);
-                }
-                else
-                {
-                    return OperateInt((a, b) => a / b);
-                }
-
-            case BinaryOperator.Mod:
-                return Operate((a, b) => a % b, (a, b) => a % b);
+                return OperateNum((a, b) => a / b);
             case BinaryOperator.Pow:
                 return OperateNum((a, b) => (double)Math.Pow(a, b));
             case BinaryOperator.BinAnd:
@@ -1099,14 +1093,12 @@ public class ScriptCompiler : IAstVisitor
                 return OperateInt((a, b) => a ^ b) || OperateBool((a, b) => a ^ b);
             case BinaryOperator.BinOr:
                 return OperateInt((a, b) => a | b) || OperateBool((a, b) => a | b);
-            case BinaryOperator.Shl:
-                return OperateInt((a, b) => a << (int)b);
-            case BinaryOperator.Shr:
-                return OperateInt((a, b) => a >> (int)b);
             case BinaryOperator.Concat:
                 return OperateStr((a, b) => a + b);
         }
 
+        // Floor division, modulo and shifts are left to run time: C#'s operators round, sign and
+        // mask differently, and a zero divisor must fail where the VM fails, not at load.
         return false;
     }
 
@@ -1610,9 +1602,10 @@ public class ScriptCompiler : IAstVisitor
             tableState.IndIdx = CodeGenerator.RegisterConstant(Current.ScriptCode.CreateValue(indexState.NumValue));
             tableState.Kind = ExprKind.IndexedK;
         }
-        else if (indexState.Kind == ExprKind.Integer)
+        else if (indexState.Kind == ExprKind.Integer && Instruction.IsBValue(indexState.IntValue))
         {
-            // Integer keys are kept raw, to be encoded directly in the get or set instruction.
+            // Integer keys that fit the 8-bit operand are kept raw, to be encoded directly in the
+            // get or set instruction.
             tableState.IndIdx = (int)indexState.IntValue;
             tableState.Kind = ExprKind.IndexedI;
         }
@@ -1639,7 +1632,9 @@ public class ScriptCompiler : IAstVisitor
     protected ExprState CompileConcat(BinaryExprNode expr)
     {
         var state = CompileExpression(expr.OpeA);
+        MaterializeIfJumps(state);
         var state2 = CompileExpression(expr.OpeB, prev: state);
+        MaterializeIfJumps(state2);
         if (OptimizeExprStates(state, state2, BinaryOperator.Concat))
         {
             return state;
@@ -1656,6 +1651,7 @@ public class ScriptCompiler : IAstVisitor
 
     protected ExprState CompileRelational(BinaryExprNode expr)
     {
+        DischargePreviousStates();
         var exprA = CompileExpression(expr.OpeA);
         DischargeVariable(exprA);
         MaterializeIfJumps(exprA);
@@ -1734,11 +1730,12 @@ public class ScriptCompiler : IAstVisitor
             }
         }
 
-        // both operands must be on registers.
+        // both operands must be on registers. The right side is discharged first, so a table or
+        // key temporary it holds is released before a constant left side takes a register.
         if (!hasBeenOptimized)
         {
-            DischargeExprToAnyReg(exprA);
             DischargeVariable(exprB);
+            DischargeExprToAnyReg(exprA);
             if (exprB.Kind != ExprKind.Register)
             {
                 DischargeExprToAnyReg(exprB);
@@ -2019,6 +2016,7 @@ public class ScriptCompiler : IAstVisitor
 
     protected ExprState CompileLogical(BinaryExprNode expr)
     {
+        DischargePreviousStates();
         // discharge operand A
         var exprA = CompileExpression(expr.OpeA);
 
@@ -2065,6 +2063,7 @@ public class ScriptCompiler : IAstVisitor
 
         var exprA = CompileExpression(expr.OpeA);
         DischargeVariable(exprA);
+        MaterializeIfJumps(exprA);
 
         ExprState exprB = null;
         var op = expr.Operator;
@@ -2073,18 +2072,11 @@ public class ScriptCompiler : IAstVisitor
         exprB = IsBinaryOperand(exprA.Kind)
             ? CompileExpression(expr.OpeB) // Unable to chain with inline constants
             : CompileExpression(expr.OpeB, prev: exprA);
+        MaterializeIfJumps(exprB);
 
         if (OptimizeExprStates(exprA, exprB, op))
         {
             return exprA;
-        }
-
-        // Subtracting an integer literal becomes adding its negation, so the immediate-add form
-        // covers both. Example: x - 3 becomes AddI x, -3.
-        if (op == BinaryOperator.Sub && exprB.Kind == ExprKind.Integer)
-        {
-            op = BinaryOperator.Add;
-            exprB.IntValue = -exprB.IntValue;
         }
 
         bool lReverseKOrder;
@@ -2232,6 +2224,7 @@ public class ScriptCompiler : IAstVisitor
         var exprRight = CompileExpression(expr.Operand);
 
         DischargeVariable(exprRight);
+        MaterializeIfJumps(exprRight);
 
         var hasBeenOptimized = false;
 
@@ -2491,6 +2484,8 @@ public class ScriptCompiler : IAstVisitor
                     // names[i] lines up with Targets[i] because every target of a local statement
                     // produced one entry above.
                     tbcRegisters.Add(names[i].Register);
+                    // Counted like a capture, so leaving the block emits a close for it.
+                    names[i].UvCount++;
                 }
             }
         }
@@ -2514,9 +2509,10 @@ public class ScriptCompiler : IAstVisitor
                 lastTarget = target;
                 lastValue = value;
             }
-            else if (target.Kind == ExprKind.Local)
+            else if (target.Kind == ExprKind.Local && (stat.IsLocal || targetCount == 1))
             {
-                // Avoid useless temporary &  direcly assign to targets if possible.
+                // Avoid useless temporary &  direcly assign to targets if possible. With several
+                // targets every value must be evaluated before any local changes.
                 if (!stat.IsLocal && target.IsConst)
                 {
                     // Reassigning a const local outside its own declaration is rejected.
@@ -2529,7 +2525,15 @@ public class ScriptCompiler : IAstVisitor
             else
             {
                 AssignExprToNextRegister(value);
-                target.Register = value.Register;
+                if (target.Kind == ExprKind.Local)
+                {
+                    target.Info = value.Register;
+                }
+                else
+                {
+                    target.Register = value.Register;
+                }
+
                 stack.Push(target);
             }
         }
@@ -2733,11 +2737,7 @@ public class ScriptCompiler : IAstVisitor
 
         // `continue` in repeat jumps to the condition rather than the top, so the condition is
         // still evaluated.
-        CompileLoopBlock(stat, jCont, jEnd);
-
-        CodeGenerator.ResolveJumpRef(jCont);
-        var condState = CompileExpression(stat.Condition);
-        condState = GotoNextIfTrue(condState);
+        var condState = CompileLoopBlock(stat, jCont, jEnd, stat.Condition);
 
         CodeGenerator.ResolveJumpRef(jEnd);
 
@@ -2756,6 +2756,19 @@ public class ScriptCompiler : IAstVisitor
         }
 
         var jRef = loop;
+
+        // Jumping out of the body skips the close at its end, so captured and to-be-closed locals
+        // of the blocks being left are closed here.
+        var captured = new List<VarInfos>();
+        for (var c = Current; c != loop.Previous; c = c.Previous)
+        {
+            captured.AddRange(c.Variables.Where(v => v.UvCount > 0));
+        }
+
+        if (captured.Count > 0)
+        {
+            CodeGenerator.EmitClose(captured.Min(v => v.Register), stat.Position);
+        }
 
         if (stat.IsContinue)
         {
@@ -2812,22 +2825,26 @@ public class ScriptCompiler : IAstVisitor
         var cc = OpenBlockContext();
 
         // For counter uses 3 registers.
+        // The loop keeps start, limit and step in three hidden consecutive locals. ForPrep and
+        // ForLoop address them through the first register, so they are reserved before any
+        // expression takes a temporary.
+        var state = cc.NewLocalVar("(for state)");
+        var stop = cc.NewLocalVar("(for state)");
+        var loc = cc.NewLocalVar("(for state)");
+
         // Init expression
         var exStart = CompileExpression(stat.Init);
-        // The loop keeps start, limit and step in three hidden consecutive locals. ForPrep and
-        // ForLoop address them through the first register.
-        var state = cc.NewLocalVar("(for state)");
         AssignExprToRegister(exStart, state.Register);
 
         // Condition expression
         var exStop = CompileExpression(stat.Limit);
-        var stop = cc.NewLocalVar("(for state)");
         AssignExprToRegister(exStop, stop.Register);
 
         // Step expression
         var exStep = CompileExpression(stat.Increment);
-        var loc = cc.NewLocalVar("(for state)");
         AssignExprToRegister(exStep, loc.Register);
+        // A call result can leave its temporary behind; the counter must come right after.
+        Current.Function.Register = loc.Register + 1;
 
         // Define jump references.
         var jEnd = CodeGenerator.CreateJumpRef(false, "_endfor");
@@ -3035,8 +3052,9 @@ public class ScriptCompiler : IAstVisitor
         }
     }
 
-    protected void CompileLoopBlock(LoopStatement block, CodeGenerator.JumpReference begin, CodeGenerator.JumpReference end)
+    protected ExprState CompileLoopBlock(LoopStatement block, CodeGenerator.JumpReference begin, CodeGenerator.JumpReference end, ExpressionNode until = null)
     {
+        var baseReg = Current.Function.Register;
         var cc = OpenBlockContext();
         cc.IsLoop = true;
         cc.LoopBegin = begin;
@@ -3047,7 +3065,31 @@ public class ScriptCompiler : IAstVisitor
             stat.Accept(this);
         }
 
+        // The `until` condition is compiled in the body's scope, so it sees the body's locals.
+        ExprState condState = null;
+        if (until != null)
+        {
+            CodeGenerator.ResolveJumpRef(begin);
+            condState = GotoNextIfTrue(CompileExpression(until));
+            if (cc.Variables.Any(v => v.UvCount > 0))
+            {
+                // The close emitted by CloseContext is on the exit path only, so going round
+                // again closes the body's captured locals on its own.
+                var jExit = CodeGenerator.CreateJumpRef();
+                CodeGenerator.EmitJmp(jExit, block.EndPosition);
+                ResolveJump(condState.FJumps, null, NoRegister, null);
+                CodeGenerator.EmitClose(cc.Variables.Min(v => v.Register), block.EndPosition);
+                condState.FJumps = null;
+                condState.AddFalseJump(CodeGenerator.EmitJmp(0, block.EndPosition));
+                CodeGenerator.ResolveJumpRef(jExit);
+            }
+        }
+
         CloseContext(block.EndPosition);
+
+        // Unlock registers!
+        Current.Function.Register = baseReg;
+        return condState;
     }
 
     protected void CompileScript(ScriptNode script)

@@ -532,10 +532,12 @@ namespace YScript.Code
 				if (tok.Id == TokenId.Plus)
 					return ParseUnary(ctx);
 
+				// The operand takes only '^', the one operator that binds tighter than a unary
+				// one: -x^2 is -(x^2).
 				node = new UnaryExprNode()
 				{
 					Operator = op.Value,
-					Operand = ParseUnary(ctx),
+					Operand = ParseBinary(ctx, 12),
 					Position = tok.StartPos
 				};
 			}

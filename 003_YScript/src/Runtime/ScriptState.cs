@@ -3864,7 +3864,7 @@ namespace YScript.Runtime
                     case OpCode.SetUpVal:
                         {
                             UpValue upValue = UP(instr.A);
-                            StackSlot value = RA();
+                            StackSlot value = R(instr.B);
                             if (upValue != null)
                                 upValue.Value.SetFrom(value);
                             break;

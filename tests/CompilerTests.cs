@@ -1,0 +1,42 @@
+namespace YScript.Tests;
+
+public class CompilerTests
+{
+    [Fact]
+    public void RegistersAndScopes()
+    {
+        Assert.Equal("120\n", Yes.Run("for i=1,2 do end local function fact(n) if n<=1 then return 1 end return n*fact(n-1) end print(fact(5))"));
+        Assert.Equal("2\n", Yes.Run("do local a=1 end local b=2 local f=function() return b end print(f())"));
+        Assert.Equal("6\n", Yes.Run("while false do local k=1 end local n=0 if n<5 then n=6 end print(n)"));
+        Assert.Equal("1\n2\n3\n1\n2\n", Yes.Run("local t={a=3} for i=1,t.a do print(i) end local function f() return 2 end for i=1,f() do print(i) end"));
+        Assert.Equal("4\n", Yes.Run("local x=0 repeat local y=x; x=x+1 until y>=3 print(x)"));
+    }
+
+    [Fact]
+    public void AssignmentAndUpvalues()
+    {
+        Assert.Equal("7\n", Yes.Run("local c=0 local function set(a,v) c=v end set(1,7) print(c)"));
+        Assert.Equal("2\t1\n3\t1\t2\n2\t20\tnil\n", Yes.Run(
+            "local a,b=1,2 a,b=b,a print(a,b) local x,y,z=1,2,3 x,y,z=z,x,y print(x,y,z) local t={} local i=1 i, t[i] = i+1, 20 print(i, t[1], t[2])"));
+    }
+
+    [Fact]
+    public void Expressions()
+    {
+        Assert.Equal("15\n10\nx\nx\nx/\n", Yes.Run(
+            "y=5 x=10 print(x + (y or 0)) y=nil print(x + (y or 0)) local d=false print('x'..(d and '/' or '')) for i=1,2 do print('x'..(i>1 and '/' or '')) end"));
+        Assert.Equal("true\t2\n-4\n", Yes.Run("local t={a=1} print(2.5 > t.a, #{1000 < t.a, 3}) local x=2 print(-x^2)"));
+        // Folding leaves a division by zero to run time, which treats it as it treats variables.
+        Assert.Equal("true\ttrue\n", Yes.Run("local a,b,c=3,0,0.0 print(pcall(function() return 3 % 0 end) == pcall(function() return a % b end), " +
+            "tostring(select(2, pcall(function() return 3 // 0.0 end))) == tostring(select(2, pcall(function() return a // c end))))"));
+        Assert.Equal("sub1\n", Yes.Run("local a=setmetatable({}, {__sub=function(a,b) return 'sub'..b end, __add=function(a,b) return 'add'..b end}) print(a - 1)"));
+    }
+
+    [Fact]
+    public void CloseAtBlockEndAndBreak()
+    {
+        Assert.Equal("closed\nafter\nclosed\t1\nclosed\t2\nafter\n", Yes.Run(
+            "do local x <close> = setmetatable({}, {__close=function() print('closed') end}) end print('after') " +
+            "for i=1,3 do local x <close> = setmetatable({}, {__close=function() print('closed', i) end}) if i==2 then break end end print('after')"));
+    }
+}
