@@ -2655,7 +2655,7 @@ namespace YScript.Runtime
                 if (rawTable == null)
                 {
                     if (!DoGetMetaEvent(current, "__index", handler) || handler.IsNoneOrNil())
-                        throw MakeRuntimeError(SR.Err_AttemptIndex, TypeName(current.ValueType));
+                        throw MakeTypeError(i == 0 ? table : current, "index");
                 }
                 else
                 {
@@ -2723,7 +2723,7 @@ namespace YScript.Runtime
                     handler.SetFrom(newIndexMeta.Value);
                 }
                 else if (!DoGetMetaEvent(current, "__newindex", handler) || handler.IsNoneOrNil())
-                    throw MakeRuntimeError(SR.Err_AttemptNewIndex, TypeName(current.ValueType));
+                    throw MakeTypeError(i == 0 ? table : current, "index");
                 if (handler.IsFunction())
                 {
                     var valueSlot = new StackSlot();
