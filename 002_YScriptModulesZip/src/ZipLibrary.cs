@@ -587,8 +587,14 @@ namespace YScript.Modules.Zip
                 {
                     script.PushNewTable();
                     script.PushString(entry.FullName).SetField(-2, "name");
-                    script.PushInt(entry.Length).SetField(-2, "size");
-                    script.PushInt(entry.CompressedLength).SetField(-2, "compressedsize");
+                    // An entry written, or opened at all in Update mode, no longer knows its
+                    // lengths, so size and compressedsize are left out for it.
+                    try
+                    {
+                        script.PushInt(entry.Length).SetField(-2, "size");
+                        script.PushInt(entry.CompressedLength).SetField(-2, "compressedsize");
+                    }
+                    catch (InvalidOperationException) { }
                     // LastWriteTime is given as Unix seconds, which works with the script's
                     // os.time values.
                     script.PushInt(entry.LastWriteTime.ToUnixTimeSeconds()).SetField(-2, "lastmodified");
