@@ -2,17 +2,18 @@ namespace YScript.Tests;
 
 public class ZipTests
 {
-    static string Dir()
+    /// <summary>Runs the chunk with zip loaded and D a new temp directory, whose path is cut from the output.</summary>
+    static string Run(string code)
     {
-        string dir = Path.Combine(Path.GetTempPath(), "yszip-" + Guid.NewGuid().ToString("N")).Replace('\\', '/');
+        string dir = Path.Combine(Path.GetTempPath(), "yszip-" + Guid.NewGuid().ToString("N")).Replace('\\', '/') + "/";
         Directory.CreateDirectory(dir);
-        return $"local zip = require 'zip' local D = '{dir}/' ";
+        return Yes.Run($"local zip = require 'zip' local D = '{dir}' " + code).Replace(dir, "");
     }
 
     [Fact]
     public void WritesReopensAndReadsBack()
     {
-        Assert.Equal("1\tnil\narchive\tclosed archive\nx.txt 5 false d/ 0 true\nhello\ttrue\tfalse\n", Yes.Run(Dir() + @"
+        Assert.Equal("1\tnil\narchive\tclosed archive\nx.txt 5 false d/ 0 true\nhello\ttrue\tfalse\n", Run(@"
             local a = zip.open(D .. 't.zip', 'w')
             a:add('x.txt', 'hello') print(#a:entries(), a:entries()[1].size)
             a:add('d/', '') print(zip.type(a), (a:close() and zip.type(a)))
@@ -24,7 +25,7 @@ public class ZipTests
     [Fact]
     public void UpdatesAndLists()
     {
-        Assert.Equal("one\na.txt nil\nb.txt 3\nc.txt nil\nONE\tthree\tfalse\n", Yes.Run(Dir() + @"
+        Assert.Equal("one\na.txt nil\nb.txt 3\nc.txt nil\nONE\tthree\tfalse\n", Run(@"
             local f = io.open(D .. 'src.txt', 'w') f:write('three') f:close()
             local w = zip.open(D .. 'u.zip', 'a') w:add('a.txt', 'one') w:add('b.txt', 'two') w:add('x.txt', 'x') w:close()
             local u = zip.open(D .. 'u.zip', 'a') print(u:read('a.txt'))
@@ -37,7 +38,7 @@ public class ZipTests
     [Fact]
     public void ExtractsAndCompressesDirectory()
     {
-        Assert.Equal("deep\ttop\ttrue\nin/e/ in/s/f.txt in/top.txt\ntop\n", Yes.Run(Dir() + @"
+        Assert.Equal("deep\ttop\ttrue\nin/e/ in/s/f.txt in/top.txt\ntop\n", Run(@"
             io.mkdir(D .. 'in/s') io.mkdir(D .. 'in/e')
             local f = io.open(D .. 'in/s/f.txt', 'w') f:write('deep') f:close()
             f = io.open(D .. 'in/top.txt', 'w') f:write('top') f:close()
@@ -54,22 +55,16 @@ public class ZipTests
     [Fact]
     public void ReportsErrors()
     {
-        string output = Yes.Run(Dir() + @"
+        Assert.Equal("nil\tarchive 'none.zip' not found\n"
+            + "nil\t'bad.zip' is not a valid zip archive: Central Directory corrupt.\n"
+            + "false\tentry 'y' not found\nfalse\tentry 'd/' is a directory\nfalse\tentry 'x' already exists\n"
+            + "false\tbad argument #1 to '?' (attempt to use a closed archive)\nfalse\tarchive 'none.zip' not found\n", Run(@"
             local f = io.open(D .. 'bad.zip', 'w') f:write('not a zip') f:close()
             print(zip.open(D .. 'none.zip')) print(zip.open(D .. 'bad.zip'))
             local a = zip.open(D .. 'e.zip', 'w') a:add('d/', '') a:add('x', '1') a:close()
             local r = zip.open(D .. 'e.zip')
             print(pcall(r.read, r, 'y')) print(pcall(r.read, r, 'd/'))
             local w = zip.open(D .. 'e.zip', 'a') print(pcall(w.add, w, 'x', '2')) w:close()
-            r:close() print(pcall(r.read, r, 'x')) print(pcall(zip.extractall, D .. 'none.zip', D))");
-        var lines = output.TrimEnd('\n').Split('\n');
-        Assert.Equal(7, lines.Length);
-        Assert.All(lines, l => Assert.Matches("^(nil|false)\t.+", l));
-        Assert.Contains("none.zip", lines[0]);
-        Assert.Contains("bad.zip", lines[1]);
-        Assert.Contains("y", lines[2]);
-        Assert.Contains("d/", lines[3]);
-        Assert.Contains("x", lines[4]);
-        Assert.Contains("none.zip", lines[6]);
+            r:close() print(pcall(r.read, r, 'x')) print(pcall(zip.extractall, D .. 'none.zip', D))"));
     }
 }
