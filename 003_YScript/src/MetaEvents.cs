@@ -85,7 +85,7 @@ namespace YScript
         /// <summary>
         ///     Unary Minus operation
         /// </summary>
-        public const string Neg = "__neg";
+        public const string Neg = "__unm";
 
         /// <summary>
         ///     Bitwise Not operation

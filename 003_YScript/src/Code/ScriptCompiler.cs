@@ -1085,11 +1085,13 @@ public class ScriptCompiler : IAstVisitor
                 }
                 else
                 {
-                    return OperateInt((a, b) => a / b);
+                    return OperateInt((a, b) => b == -1 ? -a : a / b - (a % b != 0 && (a ^ b) < 0 ? 1 : 0));
                 }
 
             case BinaryOperator.Mod:
-                return Operate((a, b) => a % b, (a, b) => a % b);
+                // The remainder takes the sign of the divisor, as at run time.
+                return Operate((a, b) => b == -1 ? 0 : a % b != 0 && (a % b ^ b) < 0 ? a % b + b : a % b,
+                    (a, b) => a % b != 0 && (a % b < 0) != (b < 0) ? a % b + b : a % b);
             case BinaryOperator.Pow:
                 return OperateNum((a, b) => (double)Math.Pow(a, b));
             case BinaryOperator.BinAnd:
@@ -1100,9 +1102,9 @@ public class ScriptCompiler : IAstVisitor
             case BinaryOperator.BinOr:
                 return OperateInt((a, b) => a | b) || OperateBool((a, b) => a | b);
             case BinaryOperator.Shl:
-                return OperateInt((a, b) => a << (int)b);
+                return OperateInt((a, b) => b >= 64 ? 0 : a << (int)b);
             case BinaryOperator.Shr:
-                return OperateInt((a, b) => a >> (int)b);
+                return OperateInt((a, b) => b >= 64 ? 0 : a >> (int)b);
             case BinaryOperator.Concat:
                 return OperateStr((a, b) => a + b);
         }
@@ -1610,9 +1612,10 @@ public class ScriptCompiler : IAstVisitor
             tableState.IndIdx = CodeGenerator.RegisterConstant(Current.ScriptCode.CreateValue(indexState.NumValue));
             tableState.Kind = ExprKind.IndexedK;
         }
-        else if (indexState.Kind == ExprKind.Integer)
+        else if (indexState.Kind == ExprKind.Integer && Instruction.IsBValue(indexState.IntValue))
         {
-            // Integer keys are kept raw, to be encoded directly in the get or set instruction.
+            // Integer keys that fit the operand are kept raw, to be encoded directly in the get or
+            // set instruction. Other integer keys go through a register.
             tableState.IndIdx = (int)indexState.IntValue;
             tableState.Kind = ExprKind.IndexedI;
         }

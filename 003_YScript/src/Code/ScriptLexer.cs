@@ -573,8 +573,9 @@ namespace YScript.Code
 									}
 
 									// The limit was not lowered, so no digit was read. For example
-									// "\x" followed by a non-hex character is an error.
-									if (max == origMax)
+									// "\x" followed by a non-hex character is an error, while a
+									// lone octal mark "\0" is the character 0.
+									if (max == origMax && @base != 8)
 										throw MakeSyntaxError(SR.Err_Syntax_InvalidEscapeSequence,
 											null, this.Position);
 

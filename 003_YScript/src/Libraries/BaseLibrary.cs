@@ -178,7 +178,12 @@ namespace YScript.Libraries {
             ScriptStatus status;
             if (filename != null) { /* loading a string? */
                 string chunkname = ScriptAuxiliary.OptionalString(script, 2, filename);
-                status = script.Load(filename, chunkname);
+                // A binary chunk, one byte a character as string.dump gives it, or any chunk where
+                // the mode refuses text, goes through the loader that checks the mode.
+                if (filename.StartsWith(script.Signature[0]) || !m.HasFlag(FileMode.Text))
+                    status = script.Load(new System.IO.MemoryStream(System.Text.Encoding.Latin1.GetBytes(filename)), chunkname, m);
+                else
+                    status = script.Load(filename, chunkname);
             } else {  /* loading from the reader function */
                 string chunkname = ScriptAuxiliary.OptionalString(script, 2, "=(load)");
                 ScriptAuxiliary.CheckType(script, 1, "function", ScriptValueType.ExternalFunction, ScriptValueType.ScriptFunction);  /* must be a function */
@@ -230,11 +235,18 @@ namespace YScript.Libraries {
             }
 
             protected override IBinaryReader OpenBinaryReader() {
-                throw new NotImplementedException(); //no working implementation right now
+                // A binary chunk is read whole from the reader function, one byte a character,
+                // starting with any character the text reader has only peeked.
+                var bytes = new List<byte>();
+                for (int c; (c = OpenTextReader().Read()) >= 0; )
+                    bytes.Add((byte)c);
+                return new YScriptBinaryReader(bytes.ToArray());
             }
 
+            private GenericTextReader textReader;
+
             protected override ITextReader OpenTextReader() {
-                return new GenericTextReader(this.Script, this.FuncIdx);
+                return textReader ??= new GenericTextReader(this.Script, this.FuncIdx);
             }
 
             protected class GenericTextReader : ITextReader {

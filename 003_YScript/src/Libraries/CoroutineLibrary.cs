@@ -109,6 +109,7 @@ namespace YScript.Libraries
                 script.PushString(SRCoLib.Err_ToManyArgumentsToResume);
                 return -1;
             }
+            var before = co.Status;
             script.XMove(co, narg);
             var status = co.Resume(narg, out int nres);
             if (status == ScriptStatus.Ok || status == ScriptStatus.Yield)
@@ -126,9 +127,11 @@ namespace YScript.Libraries
             }
             else
             {
-                // Copies the error value so that a copy stays on the dead coroutine while the
-                // other copy moves to the caller.
-                co.PushStack(-1);
+                // An error of the coroutine's own is copied so that a copy stays on the dead
+                // coroutine while the other copy moves to the caller. A refused resume leaves the
+                // status as it was, and its message is moved, leaving the coroutine as it was.
+                if (co.Status != before)
+                    co.PushStack(-1);
                 co.XMove(script, 1);
                 return -1;
             }

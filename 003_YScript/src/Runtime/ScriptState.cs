@@ -629,12 +629,13 @@ namespace YScript.Runtime
             if (self != null && self.ValueType != ScriptValueType.None)
                 call.Self = self;
             // A continuation is only recorded when the thread can yield. For a non-yieldable
-            // caller the call runs as if no continuation had been given.
+            // caller the call runs as if no continuation had been given. It belongs to the caller's
+            // level, which it completes when a resume comes back to that level after a yield.
             if (kfnc != null && IsYieldable())
             {
-                call.Continuation = kfnc;
-                call.ContinuationContext = kctx;
-                call.Status |= CallStatus.CallK;
+                call.Previous.Continuation = kfnc;
+                call.Previous.ContinuationContext = kctx;
+                call.Previous.Status |= CallStatus.CallK;
             }
             try
             {
@@ -645,14 +646,6 @@ namespace YScript.Runtime
             }
             catch (YieldException)
             {
-                // With a continuation, a yield through this call is completed right here. The
-                // continuation produces the results as if the call had returned.
-                if (call.Continuation != null)
-                {
-                    Status = ScriptStatus.Ok;
-                    int returns = call.Continuation(this, ScriptStatus.Yield, call.ContinuationContext);
-                    return FinalizeCall(returns);
-                }
                 CallCount++;
                 NoYieldCallCount += noYieldCount;
                 // A call level already marked as yielded is simply re-thrown, so the results are
@@ -661,9 +654,9 @@ namespace YScript.Runtime
                     throw;
                 int results = call.YieldResults;
                 CallLevel scriptCall = CurrentCall;
-                // Walks back to the nearest script call, or the base level. This is the level
-                // Resume re-enters with RunCode.
-                while (scriptCall.Level > 0 && !scriptCall.Status.HasFlag(CallStatus.CallScript))
+                // Walks back to the nearest script call, external call waiting on a continuation,
+                // or the base level. This is the level Resume re-enters.
+                while (scriptCall.Level > 0 && !scriptCall.Status.HasFlag(CallStatus.CallScript) && !scriptCall.Status.HasFlag(CallStatus.CallK))
                     scriptCall = scriptCall.Previous;
                 // The yielded values are moved down by the gap between the function slot and the
                 // first argument. This overwrites the function slot the way a return would.
@@ -684,37 +677,16 @@ namespace YScript.Runtime
             }
             catch (Exception ex)
             {
-                // The CallK flag is set only when a continuation was accepted. The continuation
-                // then receives the error status, with the error value pushed on the stack.
-                if (call.Continuation != null && call.Status.HasFlag(CallStatus.CallK))
-                {
-                    try
-                    {
-                        SetErrorOnStack(ex);
-                        Status = ScriptStatus.Ok;
-                        int returns = call.Continuation(this, ex.ToScriptStatus(), call.ContinuationContext);
-                        return FinalizeCall(returns);
-                    }
-                    catch (Exception inner)
-                    {
-                        SetErrorOnStack(inner);
-                        // The error value's index is passed so each __close handler receives the
-                        // error as its second argument.
-                        CloseAllTBC(call, call.Stack.AbsoluteIndex(-1));
-                        CloseCallLevel();
-                        // The stack is cut back to the function slot so nothing the failed call
-                        // pushed survives on the caller's side.
-                        MainStack.SetTop(func);
-                        // Panic is raised only when no protected call is active and only once per
-                        // exception. The exception's Data dictionary carries that mark.
-                        NotifyPanicIfEscaping(inner);
-                        throw;
-                    }
-                }
                 SetErrorOnStack(ex);
+                // The error value's index is passed so each __close handler receives the
+                // error as its second argument.
                 CloseAllTBC(call, call.Stack.AbsoluteIndex(-1));
                 CloseCallLevel();
+                // The stack is cut back to the function slot so nothing the failed call
+                // pushed survives on the caller's side.
                 MainStack.SetTop(func);
+                // Panic is raised only when no protected call is active and only once per
+                // exception. The exception's Data dictionary carries that mark.
                 NotifyPanicIfEscaping(ex);
                 throw;
             }
@@ -761,6 +733,9 @@ namespace YScript.Runtime
             }
             // The handler saved on the caller's level is restored whether or not the call failed.
             ErrorHandler = call.SaveErrorHandler;
+            // A yield is no error: it goes on to suspend the coroutine.
+            if (error is YieldException)
+                throw error;
             if (error == null)
                 returns = ret;
             else
@@ -833,11 +808,11 @@ namespace YScript.Runtime
 
         #region Coroutine control
 
-        protected Exception MakeResumeError(string message, int args)
+        protected ScriptStatus MakeResumeError(string message, int args)
         {
             CurrentStack.IncTop(-args);
             PushString(message);
-            return new RuntimeError(message);
+            return ScriptStatus.ErrorRuntime;
         }
 
         protected void DoResume(int args)
@@ -860,32 +835,40 @@ namespace YScript.Runtime
                     args = CurrentCall.Continuation(this, ScriptStatus.Yield, CurrentCall.ContinuationContext);
                     RequireValues(args);
                 }
+                // Levels above the body were counted by DoCall, and are counted off as they finish.
+                if (CurrentCall.Level > 1)
+                    CallCount--;
                 FinalizeCall(args);
-                return;
             }
-            // Each suspended script level is re-entered in turn. Finishing one returns control to
-            // the script level below it, until none are left.
-            while (CurrentCall.Status.HasFlag(CallStatus.CallScript))
+            // Each suspended level below is re-entered in turn, a script level by RunCode and an
+            // external one by its continuation. Finishing one returns control to the level below
+            // it, down to the base level.
+            while (CurrentCall.Level > 0)
             {
                 CurrentCall.Status &= ~CallStatus.Yieled;
-                int returns = RunCode();
+                int returns = CurrentCall.Status.HasFlag(CallStatus.CallExternal)
+                    ? CurrentCall.Continuation(this, ScriptStatus.Yield, CurrentCall.ContinuationContext)
+                    : RunCode();
+                if (CurrentCall.Level > 1)
+                    CallCount--;
                 FinalizeCall(returns);
             }
         }
 
         public ScriptStatus Resume(int args, out int results)
         {
+            results = 1;
             if (Status == ScriptStatus.Ok)
             {
                 if (CurrentCall.Level != 0)
-                    throw MakeResumeError(SR.Err_CantResumeNonSuspendedCoroutine, args);
+                    return MakeResumeError(SR.Err_CantResumeNonSuspendedCoroutine, args);
                 // A thread at the base level whose only stack contents are the resume arguments
                 // has no function left to run and counts as dead.
                 if (CurrentStack.StackSize == args)
-                    throw MakeResumeError(SR.Err_CantResumeDeadCoroutine, args);
+                    return MakeResumeError(SR.Err_CantResumeDeadCoroutine, args);
             }
             else if (Status != ScriptStatus.Yield)
-                throw MakeResumeError(SR.Err_CantResumeDeadCoroutine, args);
+                return MakeResumeError(SR.Err_CantResumeDeadCoroutine, args);
             // A fresh start also needs the function below the arguments. A yielded thread only
             // needs the arguments.
             RequireValues(Status == ScriptStatus.Ok ? args + 1 : args);
@@ -1539,7 +1522,7 @@ namespace YScript.Runtime
                 case OpCode.SetField:
                     return ("__newindex", "metamethod");
                 case OpCode.Neg:
-                    return ("__neg", "metamethod");
+                    return ("__unm", "metamethod");
                 case OpCode.BNot:
                     return ("__bnot", "metamethod");
                 case OpCode.Len:
@@ -1794,15 +1777,19 @@ namespace YScript.Runtime
         {
             // With an error handler installed, the handler and the message are placed at the top
             // and the handler is called with one result. That result becomes the error value.
+            // The handler is taken off while it runs, so an error inside it is not handled again.
             if (ErrorHandler.HasValue)
             {
                 StackSlot handler = MainStack[ErrorHandler.Value];
+                int? errorHandler = ErrorHandler;
+                ErrorHandler = null;
                 MainStack.CheckStack(1, false);
                 IStackFrame stack = CurrentStack;
                 stack[stack.StackSize].SetFrom(stack[stack.StackSize - 1]);
                 stack[stack.StackSize - 1].SetFrom(handler);
                 stack.IncTop(1);
                 DoCall(1, 1, 1, null, null, null);
+                ErrorHandler = errorHandler;
             }
             return errBuilder(Get(-1));
         }
@@ -1876,6 +1863,9 @@ namespace YScript.Runtime
                     Push(value);
                 return;
             }
+            // A syntax error made by MakeSyntaxError already has its message on top.
+            if (error is SyntaxError syntaxError && !syntaxError.Error.IsNone() && syntaxError.Error == Get(-1))
+                return;
             if (error is ScriptError scriptError)
             {
                 PushString(scriptError.ErrorMessage);
@@ -3224,10 +3214,14 @@ namespace YScript.Runtime
                     result = opeA * opeB;
                     break;
                 case OpeArith.IDiv:
-                    result = opeA / opeB;
+                    result = opeB == -1 ? -opeA : opeA / opeB;
+                    if (opeB != -1 && opeA % opeB != 0 && (opeA ^ opeB) < 0)
+                        result--;
                     break;
                 case OpeArith.Mod:
-                    result = opeA % opeB;
+                    result = opeB == -1 ? 0 : opeA % opeB;
+                    if (result != 0 && (result ^ opeB) < 0)
+                        result += opeB;
                     break;
                 case OpeArith.BinAnd:
                     result = opeA & opeB;
@@ -3239,10 +3233,10 @@ namespace YScript.Runtime
                     result = opeA ^ opeB;
                     break;
                 case OpeArith.Shr:
-                    result = opeA >> (int)opeB;
+                    result = opeB >= 64 ? 0 : opeA >> (int)opeB;
                     break;
                 case OpeArith.Shl:
-                    result = opeA << (int)opeB;
+                    result = opeB >= 64 ? 0 : opeA << (int)opeB;
                     break;
                 case OpeArith.BinNot:
                     result = ~opeA;
@@ -3272,11 +3266,12 @@ namespace YScript.Runtime
                     result = opeA / opeB;
                     break;
                 case OpeArith.IDiv:
-                    // Float floor division floors both operands to integers before dividing.
-                    result = FloatToInt(opeA, FloatToIntRoundingMode.Floor).Value / FloatToInt(opeB, FloatToIntRoundingMode.Floor).Value;
+                    result = Math.Floor(opeA / opeB);
                     break;
                 case OpeArith.Mod:
                     result = opeA % opeB;
+                    if (result != 0 && (result < 0) != (opeB < 0))
+                        result += opeB;
                     break;
                 case OpeArith.Pow:
                     result = Math.Pow(opeA, opeB);
@@ -4221,13 +4216,12 @@ namespace YScript.Runtime
                             // loop.
                             if (limit.IsInt())
                             {
-                                // Integer stepping uses unchecked long addition. This is the
-                                // default C# context, so a counter near the long range wraps
-                                // instead of throwing.
-                                counter.SetInt((long)counter.RawValue + (long)step.RawValue);
+                                // The loop goes on while the distance left to the limit, taken
+                                // unsigned, still holds one step, so the counter never wraps.
                                 loop = (long)step.RawValue < 0
-                                    ? (long)counter.RawValue >= (long)limit.RawValue
-                                    : (long)counter.RawValue <= (long)limit.RawValue;
+                                    ? (ulong)((long)counter.RawValue - (long)limit.RawValue) >= 0UL - (ulong)(long)step.RawValue
+                                    : (ulong)((long)limit.RawValue - (long)counter.RawValue) >= (ulong)(long)step.RawValue;
+                                counter.SetInt((long)counter.RawValue + (long)step.RawValue);
                             }
                             else
                             {

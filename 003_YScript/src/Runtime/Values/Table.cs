@@ -492,6 +492,8 @@ namespace YScript.Runtime.Values
                 {
                     return Set(idx, value);
                 }
+                if (key.AsFloat() is double d && d == Math.Floor(d) && d >= long.MinValue && d < long.MaxValue)
+                    return Set((long)d, value);
             }
             SetNode(key, value);
             return this;
@@ -548,9 +550,10 @@ namespace YScript.Runtime.Values
                 {
                     return RawGet(idx);
                 }
+                if (key.AsFloat() is double d && d == Math.Floor(d) && d >= long.MinValue && d < long.MaxValue)
+                    return RawGet((long)d);
             }
-            _index.TryGetValue(NewSlot(key), out var node);
-            return node?.Value.AsValue();
+            return FindNode(key)?.Value.AsValue();
         }
 
         public ScriptValue Get(string key) => RawGet(key) ?? ScriptValue.Nil;
@@ -585,6 +588,8 @@ namespace YScript.Runtime.Values
                 int idx = MakeIntegerKey(key.AsNumber().Value);
                 if (idx > 0)
                     return Remove(idx);
+                if (key.AsFloat() is double d && d == Math.Floor(d) && d >= long.MinValue && d < long.MaxValue)
+                    return RemoveNode(MakeKeyValue((long)d));
             }
             return RemoveNode(key);
         }

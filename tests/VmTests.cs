@@ -1,0 +1,59 @@
+namespace YScript.Tests;
+
+public class VmTests
+{
+    [Fact]
+    public void ArithmeticAndShifts()
+    {
+        Assert.Equal("-4\t2\t-2\ttrue\t0\t0\n-4\t2\t-2\ttrue\ttrue\ttrue\ttrue\t0\t0\n", Yes.Run(@"
+            print(-7//2, -7%3, 7%-3, -5.5%2 == 0.5, 1<<64, 1>>65)
+            local a, b, c, h, s = -7, 2, 3, 0.5, 64
+            print(a//b, a%c, -a%-c, 5//h == 10 and math.type(5//h) == 'float', c//(h-h) == math.huge,
+                (a-h)%b == 0.5, math.mininteger // -1 == math.mininteger, 1<<s, 1<<(s+1))"));
+    }
+
+    [Fact]
+    public void LoopsAndTables()
+    {
+        Assert.Equal("6\ttrue\na\tm\tx\tx\tnil\tneg\n", Yes.Run(@"
+            local m, n, c, last = math.maxinteger, math.mininteger, 0
+            for i = m-2, m do c = c + 1 last = i end
+            for i = n+2, n, -1 do c = c + 1 end
+            print(c, last == m)
+            local t = {} t[2147483648] = 'a' t[m] = 'm' t[1e15] = 'x' t[-1.0] = 'neg'
+            print(t[2147483648], t[m], t[10^15], t[1000000000000000], t[0], t[-1])"));
+    }
+
+    [Fact]
+    public void MetamethodsAndErrorHandling()
+    {
+        Assert.Equal("neg\nfalse\th\non\n", Yes.Run(@"
+            print(-setmetatable({}, {__unm = function() return 'neg' end}))
+            print(xpcall(function() error('x') end, function(m) error('h', 0) end))
+            print('on')"));
+        var script = Yes.Engine();
+        Assert.Equal(ScriptStatus.ErrorSyntax, script.Load("x = = 1", "chunk"));
+        Assert.Equal(1, script.Top());
+    }
+
+    [Fact]
+    public void Coroutines()
+    {
+        Assert.Equal("y\ndone\nfalse\tx\nfalse\tfalse\ttrue\n", Yes.Run(@"
+            local co = coroutine.wrap(function() pcall(coroutine.yield, 'y') return 'done' end)
+            print(co()) print(co())
+            print(coroutine.wrap(function() return pcall(error, 'x') end)())
+            local d = coroutine.create(function() end) coroutine.resume(d)
+            local ok1, e1 = coroutine.resume(d) local ok2, e2 = coroutine.resume(d)
+            print(ok1, ok2, e1 == e2)"));
+    }
+
+    [Fact]
+    public void BinaryChunksAndLexer()
+    {
+        Assert.Equal("42\t42\t1\t0\n", Yes.Run(@"
+            local s, pos = string.dump(function(a) return a*2 end), 1
+            local function read() if pos <= #s then pos = pos + 5 return s:sub(pos - 5, pos - 1) end end
+            print(load(s)(21), load(read)(21), #'\0', ('a\0b'):byte(2))"));
+    }
+}
