@@ -2463,6 +2463,18 @@ public class ScriptCompiler : IAstVisitor
             }
         }
 
+        // The new locals stay hidden from the values, so `local x = x` reads the outer x; only a
+        // local function sees itself.
+        bool hide = stat.IsLocal && !(stat.Values.Count == 1 && stat.Values[0] is FunctionNode { Name: not null });
+        ExprState CompileTarget(int i)
+        {
+            if (hide) names[i].Name = ((VariableNode)stat.Targets[i]).Name;
+            var target = CompileExpression(stat.Targets[i]);
+            if (hide) names[i].Name = null;
+            return target;
+        }
+        if (hide) names.ForEach(n => n.Name = null);
+
         // Emit "ToBeClosed" for TBC variables
         HashSet<int> tbcRegisters = null;
         void EmitTBCIfNeeded(int register)
@@ -2499,7 +2511,7 @@ public class ScriptCompiler : IAstVisitor
         // Pairs targets and values up to the shorter list.
         for (int i = 0, c = targetCount < valueCount ? targetCount : valueCount; i < c; i++)
         {
-            var target = CompileExpression(stat.Targets[i]);
+            var target = CompileTarget(i);
             var value = CompileExpression(stat.Values[i]);
 
             // A trailing call or `...` matched to a target is held back so it can return as many
@@ -2547,7 +2559,7 @@ public class ScriptCompiler : IAstVisitor
                 // Remaining local variables are initialized to nil.
                 for (int i = valueCount; i < targetCount; i++)
                 {
-                    var variable = CompileExpression(stat.Targets[i]);
+                    var variable = CompileTarget(i);
                     CodeGenerator.EmitLoadNil(variable.Register, 1, stat.Position);
                     EmitTBCIfNeeded(variable.Register);
                 }
@@ -2594,7 +2606,7 @@ public class ScriptCompiler : IAstVisitor
 
                 for (int i = valueCount; i < targetCount; i++)
                 {
-                    var target = CompileExpression(stat.Targets[i]);
+                    var target = CompileTarget(i);
                     if (target.Kind == ExprKind.Local)
                     {
                         target.Info = targetReg++;
@@ -2650,6 +2662,7 @@ public class ScriptCompiler : IAstVisitor
         foreach (var vi in names)
         {
             Current.Function.Function.LocalVars[vi.Id].StartPC = pc;
+            vi.Name = Current.Function.Function.LocalVars[vi.Id].Name;
         }
 
         // We must unlock used registers faster otherwise we will be able to quickly reach the 255 registers limit.
