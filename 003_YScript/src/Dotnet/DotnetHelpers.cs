@@ -374,7 +374,7 @@ namespace YScript.Dotnet
 			if (target != null)
 			{
 				// The key is converted to the chosen indexer's parameter type before the read.
-				object index = key.ToObject(target.GetIndexParameters()[0].ParameterType, culture: culture);
+				object index = key.ToObject(target.GetIndexParameters()[0].ParameterType, null, culture: culture);
 
 				return target.GetValue(source, new object[] { index });
 			}
@@ -407,7 +407,7 @@ namespace YScript.Dotnet
 			// failing at once.
 			if (accessor.Kind == MemberKind.Property && accessor.Property.CanWrite)
 			{
-				object resultValue = value.ToObject(accessor.Property.PropertyType, culture: culture);
+				object resultValue = value.ToObject(accessor.Property.PropertyType, null, culture: culture);
 
 				if (accessor.Setter != null)
 					accessor.Setter(source, resultValue);
@@ -418,7 +418,7 @@ namespace YScript.Dotnet
 			}
 			else if (accessor.Kind == MemberKind.Field)
 			{
-				object resultValue = value.ToObject(accessor.Field.FieldType, culture: culture);
+				object resultValue = value.ToObject(accessor.Field.FieldType, null, culture: culture);
 
 				if (accessor.Setter != null)
 					accessor.Setter(source, resultValue);
@@ -448,7 +448,7 @@ namespace YScript.Dotnet
 					// property type.
 					if (indexer != null && indexer.CanWrite)
 					{
-						indexer.SetValue(source, value.ToObject(indexer.PropertyType, culture: culture), new object[] { name });
+						indexer.SetValue(source, value.ToObject(indexer.PropertyType, null, culture: culture), new object[] { name });
 						return true;
 					}
 				}
@@ -502,7 +502,7 @@ namespace YScript.Dotnet
 
 			if (target != null)
 			{
-				target.SetValue(source, value.ToObject(target.PropertyType, culture: culture), new object[] { key.ToObject(target.GetIndexParameters()[0].ParameterType, culture: culture) });
+				target.SetValue(source, value.ToObject(target.PropertyType, null, culture: culture), new object[] { key.ToObject(target.GetIndexParameters()[0].ParameterType, null, culture: culture) });
 				return true;
 			}
 
@@ -547,7 +547,7 @@ namespace YScript.Dotnet
 				return targetType.IsClass || targetType.IsInterface || Nullable.GetUnderlyingType(targetType) != null;
 			}
 
-			if (value.ValueType == ScriptValueType.Boolean && targetType == typeof(bool)) return true;
+			if (value.IsBool() && targetType == typeof(bool)) return true;
 
 			// Untyped script integer: allow implicit widening to any native integer type.
 			if (value.ValueType == ScriptValueType.Integer && IsIntegerLike(targetType)) return true;
@@ -596,7 +596,7 @@ namespace YScript.Dotnet
 
 			// Numbers and booleans coerce freely between bool, numeric and string targets; strings
 			// convert only to string.
-			if (value.ValueType == ScriptValueType.Boolean && (targetType == typeof(bool) || isFloatLike || isIntegerLike || targetType == typeof(string)))
+			if (value.IsBool() && (targetType == typeof(bool) || isFloatLike || isIntegerLike || targetType == typeof(string)))
 				return true;
 
 			if (value.ValueType == ScriptValueType.Integer && (targetType == typeof(bool) || isFloatLike || isIntegerLike || targetType == typeof(string)))
@@ -1112,7 +1112,7 @@ namespace YScript.Dotnet
 				return CreateScriptDelegate(script, arg, targetType, culture);
 			}
 
-			return arg.ToObject(targetType, culture: culture);
+			return arg.ToObject(targetType, null, culture: culture);
 		}
 
 		/// <summary>

@@ -43,10 +43,10 @@ namespace YScript.Libraries
                 pushed = 0;
                 for (int i = 1; i <= formatCount; i++)
                 {
+                    // Each format is read as f:read reads it, then removed from under its result.
                     script.RawGetI(tableIndex, i);
-                    string format = script.ToString(-1);
-                    script.Pop(1);
-                    pushed += PushReadResult(script, handle, format);
+                    pushed += DoRead(script, handle, script.Top());
+                    script.Remove(-2);
                 }
             }
 

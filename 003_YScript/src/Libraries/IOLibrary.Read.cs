@@ -143,14 +143,10 @@ namespace YScript.Libraries
                 case "n":
                 {
                     string token = ReadNumberToken(handle);
-                    // A token that fails to parse gives nil. The characters already read stay
-                    // consumed.
+                    // StringToNumber pushes the number it parses; a token that fails to parse gives
+                    // nil. The characters already read stay consumed.
                     double? number = token == null ? null : script.StringToNumber(token);
-                    if (number.HasValue)
-                    {
-                        script.PushFloat(number.Value);
-                    }
-                    else
+                    if (!number.HasValue)
                     {
                         script.PushNil();
                     }

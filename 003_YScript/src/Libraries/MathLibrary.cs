@@ -38,7 +38,7 @@ namespace YScript.Libraries
             if (script.IsInteger(1))
             {
                 var n = script.ToInteger(1)!.Value;
-                script.PushInt(Math.Abs(n));
+                script.PushInt(n < 0 ? -n : n);
             }
             else
             {
@@ -142,9 +142,9 @@ namespace YScript.Libraries
             {
                 double x = ScriptAuxiliary.CheckNumber(script, 1);
                 double y = ScriptAuxiliary.CheckNumber(script, 2);
-                // IEEERemainder rounds the quotient to nearest, so fmod(5.0, 3.0) gives -1.0 (5 -
-                // 2*3) where a truncating remainder would give 2.0.
-                script.PushFloat(Math.IEEERemainder(x, y));
+                // The remainder truncates the quotient like the integer path, so fmod(5.0, 3.0)
+                // gives 2.0 and fmod(-7.5, 2) gives -1.5.
+                script.PushFloat(x % y);
             }
             return 1;
         }
@@ -271,8 +271,8 @@ namespace YScript.Libraries
         public int RandomSeed(IScript script)
         {
             // The seed is truncated to int; seeds that agree in their low 32 bits give the same
-            // sequence.
-            int n = (int)ScriptAuxiliary.CheckInteger(script, 1);
+            // sequence. Without an argument a fresh seed is drawn.
+            int n = (int)ScriptAuxiliary.OptionalInteger(script, 1, System.Random.Shared.Next());
             _rnd = new Random(n);
             _rnd.Next();
             return 0;
@@ -325,7 +325,7 @@ namespace YScript.Libraries
                 script.PushString("integer");
                 return 1;
             }
-            else if (script.IsNumber(1))
+            else if (script.Type(1) == ScriptValueType.Float)
             {
                 script.PushString("float");
                 return 1;

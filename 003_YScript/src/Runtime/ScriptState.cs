@@ -2423,7 +2423,7 @@ namespace YScript.Runtime
             }
             // The floor is compared against the long range before the cast. Values outside the
             // range give null.
-            if (floor >= long.MinValue && floor <= long.MaxValue)
+            if (floor >= long.MinValue && floor < -(double)long.MinValue)
                 return (long)floor;
             return null;
         }
