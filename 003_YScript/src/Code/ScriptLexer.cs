@@ -383,7 +383,7 @@ namespace YScript.Code
 			while(true)
 			{
 				if (Current == '\0')
-					throw MakeSyntaxError(string.Format(forComments ? SR.Err_Syntax_UnfinishedComment : SR.Err_Syntax_UnfinishedString, startPos),
+					throw MakeSyntaxError(string.Format(forComments ? SR.Err_Syntax_UnfinishedComment : SR.Err_Syntax_UnfinishedString, startPos.Line),
 						null, this.Position);
 
 				if(Current == ']')
@@ -445,7 +445,7 @@ namespace YScript.Code
 				{
 					if (Current == '\0' || Current == '\n')
 						throw MakeSyntaxError(
-							string.Format(SR.Err_Syntax_UnfinishedString, startPos),
+							string.Format(SR.Err_Syntax_UnfinishedString, startPos.Line),
 							null, this.Position);
 
 					if (Current == '\\')
