@@ -197,7 +197,7 @@ namespace YScript.Hosting {
 			// Checked up front because File.Delete does not throw when the file is missing, yet
 			// callers expect a missing file to be reported.
 			if (!File.Exists(filename)) {
-				throw new FileNotFoundException(null, filename);
+				throw new FileNotFoundException($"Could not find file '{filename}'.", filename);
 			}
 			File.Delete(filename);
 		}
