@@ -10,6 +10,7 @@ public class CompilerTests
         Assert.Equal("6\n", Yes.Run("while false do local k=1 end local n=0 if n<5 then n=6 end print(n)"));
         Assert.Equal("1\n2\n3\n1\n2\n", Yes.Run("local t={a=3} for i=1,t.a do print(i) end local function f() return 2 end for i=1,f() do print(i) end"));
         Assert.Equal("4\n", Yes.Run("local x=0 repeat local y=x; x=x+1 until y>=3 print(x)"));
+        Assert.Equal("2\t1\n", Yes.Run("local print = print local x = 1 do local x, y = x + 1, x print(x, y) end"));
     }
 
     [Fact]
