@@ -638,6 +638,10 @@ namespace YScript.Libraries {
             // _G refers to the global table itself, pushed by BuildModuleTable.
             script.PushStack(-1).SetField(-2, "_G");
             script.PushString(script.Version.ToString()).SetField(-2, "_VERSION");
+            // Recorded among the loaded modules as "_G", where tracebacks find global functions.
+            script.GetSubTable(script.RegistryIndex, ScriptAuxiliary.LoadedTable);
+            script.PushStack(-2).SetField(-2, ScriptAuxiliary.GName);
+            script.Pop(1);
         }
     }
 }

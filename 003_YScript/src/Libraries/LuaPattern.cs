@@ -304,9 +304,9 @@ namespace YScript.Libraries
         {
             int l = CheckCapture(idx);
             int len = _capLen[l];
-            // A position capture has length CapPosition (negative). This is caught by CheckCapture
-            // only when it is the open marker, so its length check here depends on len.
-            if (_src.Length - s >= len && string.CompareOrdinal(_src, _capStart[l], _src, s, len) == 0)
+            // A position capture has length CapPosition (negative) and never matches as a
+            // back-reference.
+            if (len >= 0 && _src.Length - s >= len && string.CompareOrdinal(_src, _capStart[l], _src, s, len) == 0)
                 return s + len;
             return -1;
         }
@@ -463,6 +463,8 @@ namespace YScript.Libraries
             // substrings.
             for (int i = 0; i < _level; i++)
             {
+                if (_capLen[i] == CapUnfinished)
+                    throw Error(SRStringLib.Err_InvalidPatternCapture);
                 if (_capLen[i] == CapPosition)
                     yield return (long)(_capStart[i] + 1);
                 else
@@ -477,7 +479,7 @@ namespace YScript.Libraries
             {
                 // '[' and ']' alone do not make a pattern special. ']' is not in the list, and '['
                 // always is.
-                if ("^$*+?.([%-".IndexOf(c) >= 0)
+                if ("^$*+?.()[%-".IndexOf(c) >= 0)
                     return false;
             }
             return true;

@@ -21,6 +21,8 @@ namespace YScript.Libraries
             {
                 script.PushStack(-2);
                 script.SetField(-2, "__index");
+                // Messages name strings by their type, not by this registry name.
+                script.PushNil().SetField(-2, "__name");
             }
             script.Pop(1);
             ScriptAuxiliary.SetMetatable(script.PushString(string.Empty), StringMetaTableName);

@@ -111,6 +111,19 @@ namespace YScript.Libraries
                     Swap(low, i);
                 }
             }
+
+            // A comparator that puts every element before the pivot, and the pivot before itself,
+            // is no strict order (one that always returns true, for instance).
+            if (low == up - 1 && !script.IsNoneOrNil(2))
+            {
+                script.PushStack(2);
+                script.GetI(1, up);
+                script.PushStack(-1);
+                script.Call(2, 1);
+                if (script.ToBoolean(-1))
+                    script.Error("invalid order function for sorting");
+                script.Pop(1);
+            }
             
             // Everything at or below low compared at most equal to the pivot, so the pivot goes
             // into slot low + 1. For example, with lo=1, up=5 and two elements accepted, low is 2

@@ -1817,7 +1817,7 @@ namespace YScript.Runtime
             // Only errors raised while script code is running get a "chunk:line:" prefix.
             if (CurrentCall.Status.HasFlag(CallStatus.CallScript))
             {
-                int line = CurrentCall.ScriptFunction.FindLineOfAddress(CurrentCall.PC);
+                int line = CurrentCall.ScriptFunction.FindLineOfAddress(CurrentCall.PC - 1);
                 text = AddSourceInfo(text, CurrentCall.ScriptFunction.Source, line);
             }
             PushString(text);
@@ -1885,7 +1885,8 @@ namespace YScript.Runtime
             if (!string.IsNullOrEmpty(near))
                 message = string.Format(SR.Err_Syntax_MessageWithNear, message.Trim('.'), near);
             PushString(message);
-            return MakeMessageError(e => new SyntaxError(e, position));
+            // Loading is protected on its own, so no message handler of a running call applies.
+            return new SyntaxError(Get(-1), position);
         }
 
         public int Error()
@@ -4612,8 +4613,7 @@ namespace YScript.Runtime
 
             protected virtual void LoadInfosName()
             {
-                if (FunctionType == FunctionType.Script)
-                    Name = Function.AsScriptFunction()?.Name;
+                Name = FunctionType == FunctionType.Script ? Function.AsScriptFunction()?.Name : null;
                 if (Name != null)
                 {
                     NameWhat = "function";
@@ -4758,8 +4758,9 @@ namespace YScript.Runtime
             protected override void LoadInfosCurrentLine()
             {
                 base.LoadInfosCurrentLine();
+                // A running instruction is at PC - 1; a hook runs before the fetch, at PC itself.
                 if (_callLevel != null && FunctionType == FunctionType.Script)
-                    CurrentLine = Function.AsScriptFunction().FindLineOfAddress(CallLevel.PC);
+                    CurrentLine = Function.AsScriptFunction().FindLineOfAddress(CallLevel.Status.HasFlag(CallStatus.Hooked) ? CallLevel.PC : CallLevel.PC - 1);
             }
 
             protected override void LoadInfosName()

@@ -1,0 +1,103 @@
+using YScript.Hosting;
+
+namespace YScript.Tests;
+
+/// <summary>The base, string, table, regex and debug libraries, grouped as issue 10 asks.</summary>
+public class StandardLibraryTests
+{
+    [Fact]
+    public void Base()
+    {
+        var host = new DefaultHost();
+        Assert.Equal(ScriptStatus.Ok, Yes.Engine(host).DoString("""
+            local n = 0
+            for k, v in pairs({10, 20, x = 1}) do n = n + v end
+            for i, v in ipairs({10, 20}) do n = n + i end
+            print(n, next({}), select("#", 1, nil), select(-1, "a", "b"), tonumber("0x10"), tonumber("z", 36), tonumber("1x"), tostring(nil))
+            local env = {y = 5}
+            print(load("x = 1 return y", "c", "t", env)(), env.x, x, select(3, xpcall(load, debug.traceback, "return +", "=c")))
+            local name = os.tmpname()
+            local f = io.open(name, "w") f:write("return ... or 7") f:close()
+            print(dofile(name), loadfile(name)(8)) os.remove(name)
+            local ok, e = pcall(error, {code = 42}) print(ok, e.code, pcall(error, "m", 0))
+            warn("hidden") warn("@on") warn("a", "b")
+            """));
+        Assert.Equal("34\tnil\t2\tb\t16\t35\tnil\tnil\n5\t1\tnil\tc:1,9: unexpected symbol near \'<EOF>\'\n7\t8\nfalse\t42\tfalse\tm\n", host.Output.ToString().Replace("\r\n", "\n"));
+        Assert.Equal("YScript warning: ab\n", host.ErrorOutput.ToString().Replace("\r\n", "\n"));
+    }
+
+    [Fact]
+    public void String()
+    {
+        Assert.Equal("1\t9\tkey\tval\na1;b2;<hi> <yo>\t1 $b\t2 4\tW (W) W\t3\n4\t16\t258\thi\tzz\t9\n0042| ab\t4\t3\t128512\t3\t7\ttrue\n", Yes.Run("""
+            print(("key = val"):find("(%w+)%s*=%s*(%w+)"))
+            for k, v in ("a=1, b=2"):gmatch("(%w+)=(%w+)") do io.write(k, v, ";") end
+            print(("hi yo"):gsub("(%w+)", "<%1>"), ("$a $b"):gsub("%$(%w+)", {a = 1}), ("1 2"):gsub("%d", function(d) return d * 2 end), ("THE (quick) fox"):gsub("%f[%a]%a+", "W"))
+            print(#string.pack("<i4", 1), string.packsize("!8i1i8"), string.unpack(">I2 s1 z", string.pack(">I2 s1 z", 258, "hi", "zz")))
+            local u = "h\u{E9}\u{1F600}"
+            print(string.netformat("{0:D4}|{1,3}", 42, "ab"), #u, string.ulen(u), string.ucodepoint(u, 3), string.uoffset(u, -1), #string.toencoding(u, "utf-8"), string.fromencoding(string.toencoding(u, "utf-8"), "utf-8") == u)
+            """));
+    }
+
+    [Fact]
+    public void Table()
+    {
+        Assert.Equal("0,1,2,3,4\t4\t0\t2,3\n3 2 1\t1,1,2,3\t2\t3\n1\t2\t3\tnil\n", Yes.Run("""
+            local t = {1, 2, 3}
+            table.insert(t, 4) table.insert(t, 1, 0)
+            print(table.concat(t, ","), table.remove(t), table.remove(t, 1), table.concat(t, ",", 2))
+            table.sort(t, function(a, b) return a > b end)
+            print(table.concat(t, " "), table.concat(table.move({1, 2, 3}, 1, 3, 2), ","), table.unpack({1, 2, 3}, 2))
+            local m = table.merge(true, {y = {a = 1}}, {y = {b = 2}, z = 3})
+            print(m.y.a, m.y.b, m.z, table.merge({y = {a = 1}}, {y = {}}).y.a)
+            """));
+        Assert.Contains("invalid order function for sorting", Yes.Error("table.sort({3, 1, 2}, function() return true end)"));
+    }
+
+    [Fact]
+    public void Regex()
+    {
+        Assert.Equal("3\tc\ta\\.b\ttrue\t4\t5\t22\na1 b2 k\tSmith, Jo\t1 b\t2 3\t2\n(\\d+)-(\\d+)\t1\tfalse\t2-1\t4\t2\t3\t7\t10\t20\n", Yes.Run("""
+            local p = regex.split("a, b,c", ",\\s*")
+            print(#p, p[3], regex.escape("a.b"), regex.test("ABC", "^a", 1, "i"), regex.find("a1b22", "(\\d+)", 3))
+            for a, b in regex.gmatch("a=1;b=2", "(\\w)=(\\d)") do io.write(a, b, " ") end
+            print(regex.match("k=v", "(\\w)=(\\w)"), regex.gsub("Jo Smith", "(\\w+) (\\w+)", "$2, $1"), regex.gsub("a b", "\\w", {a = "1"}), regex.gsub("1 2", "\\d", function(d) return d + 1 end))
+            local re = regex.new("(\\d+)-(\\d+)")
+            print(re, re:match("1-2"), re:test("a"), re:gsub("1-2", "$2-$1"), #re:split("a1-2b"), #re:Matches("1-2 3-4"), re:find("x 10-20"))
+            """));
+    }
+
+    [Fact]
+    public void Debug()
+    {
+        Assert.Equal("a\t10\tf\tlocal\t1\t4\nup\tup\t5\n12 13\tl\tnil\t\t0\n[string \"local function f(a, b)...\"]:16: boom\nstack traceback:\n"
+            + "\t[DotNet]: in function 'error'\n\t[string \"local function f(a, b)...\"]:16: in function 'boom'\n\t[DotNet]: in function 'xpcall'\n\t[string \"local function f(a, b)...\"]:18: in main chunk\n", Yes.Run("""
+            local function f(a, b)
+              local c = a + b
+              debug.setlocal(1, 3, 10)
+              local i = debug.getinfo(1, "nSl")
+              print(debug.getlocal(1, 1), c, i.name, i.namewhat, i.linedefined, i.currentline)
+            end
+            f(1, 2)
+            local up = 1 local function g() return up end
+            print(debug.getupvalue(g, 1), debug.setupvalue(g, 1, 5), g())
+            local lines = {}
+            debug.sethook(function(ev, line) lines[#lines + 1] = line end, "l")
+            local mask = select(2, debug.gethook())
+            debug.sethook()
+            print(table.concat(lines, " "), mask, debug.gethook())
+            local function boom()
+              error("boom")
+            end
+            print(select(2, xpcall(boom, debug.traceback)))
+            """));
+    }
+
+    [Fact]
+    public void PatternAndArgumentErrors()
+    {
+        foreach (var (pattern, message) in new[] { ("(()", "invalid pattern capture"), ("a)", "invalid pattern capture"), ("[a", "malformed pattern (missing ']')") })
+            Assert.Contains(message, Yes.Error($"string.find('abc', '{pattern}')"));
+        Assert.Equal("nil\tbad argument #1 to 'next' (table expected, got string)\n", Yes.Run("print(string.find('abc', '()%1'), select(2, pcall(next, 'x')))"));
+    }
+}
