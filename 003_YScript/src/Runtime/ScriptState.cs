@@ -1585,7 +1585,7 @@ namespace YScript.Runtime
                 {
                     int reg = InStack(call, value);
                     if (reg >= 0)
-                        (name, kind) = GetObjectName(call.ScriptFunction, call.PC, reg);
+                        (name, kind) = GetObjectName(call.ScriptFunction, call.PC - 1, reg);
                 }
             }
             return FormatVarInfo(kind, name);

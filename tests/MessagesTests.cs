@@ -1,0 +1,21 @@
+namespace YScript.Tests;
+
+public class MessagesTests
+{
+    [Fact]
+    public void ScriptErrorNamesValueAndPosition()
+    {
+        Assert.EndsWith("]:2: attempt to index a nil value (local 't')", Yes.Error("local t = nil\nt.x = 1"));
+        Assert.EndsWith(":1: attempt to index a nil value (global 'y')", Yes.Error("x = y.z"));
+        Assert.EndsWith(":1: attempt to index a nil value (field 'a')", Yes.Error("local t = {} print(t.a.b)"));
+        Assert.EndsWith(":1: bad argument #1 to 'string.rep' (string expected, got no value)", Yes.Error("string.rep()"));
+    }
+
+    [Fact]
+    public void StringFormat()
+    {
+        Assert.Equal(" 3.14|+042|ff|0X1P+0| 'a\"b'|\"x\\\"y\"|1e+06|100%\n",
+            Yes.Run("print(string.format('%5.2f|%+04d|%x|%A|%6s|%q|%g|%d%%', 3.14159, 42, 255, 1, \"'a\\\"b'\", 'x\"y', 1e6, 100))"));
+        Assert.EndsWith("invalid option '%y' to 'format'", Yes.Error("string.format('%y', 1)"));
+    }
+}
