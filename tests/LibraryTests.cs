@@ -6,7 +6,7 @@ public class LibraryTests
     [Fact]
     public void Dotnet()
     {
-        Assert.Equal("ab\t5\ttrue\t1\t3\tfalse\n", Yes.Run("""
+        Assert.Equal("ab\t5\ttrue\t1\t3\tfalse\t2\n", Yes.Run("""
             local sb = dotnet.new("System.Text.StringBuilder", "ab") sb:Append("c") sb.Length = 2
             local d = dotnet.new("Dictionary`2[System.String,System.Int32]") d["k"] = 5
             local l = dotnet.new("List`1[System.Boolean]") l:Add(true)
@@ -17,7 +17,8 @@ public class LibraryTests
             local h = dotnet.addevent(oc, "CollectionChanged", function(s, e) n = n + e.NewItems[0] end)
             oc:Add(1) oc:Add(2) dotnet.removeevent(oc, "CollectionChanged", h) oc:Add(4)
             local ms = dotnet.new("System.IO.MemoryStream") dotnet.dispose(ms)
-            print(sb:ToString(), d["k"], l[0], c.Count, n, ms.CanRead)
+            local a = dotnet.new("System.Collections.ArrayList") a:Add(2)
+            print(sb:ToString(), d["k"], l[0], c.Count, n, ms.CanRead, a[0])
             """));
         foreach (var call in new[] { "cast(1, 'System.Object')", "dispose('x')", "addevent({}, 'E', print)", "removeevent(true, 'E', print)" })
             Assert.Contains("bad argument #1", Yes.Error("dotnet." + call));

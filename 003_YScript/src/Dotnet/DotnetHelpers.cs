@@ -549,6 +549,9 @@ namespace YScript.Dotnet
 
 			if (value.IsBool() && targetType == typeof(bool)) return true;
 
+			// Every script value converts to a .NET object as it is.
+			if (targetType == typeof(object)) return true;
+
 			// Untyped script integer: allow implicit widening to any native integer type.
 			if (value.ValueType == ScriptValueType.Integer && IsIntegerLike(targetType)) return true;
 
