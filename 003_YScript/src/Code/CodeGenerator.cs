@@ -645,12 +645,16 @@ namespace YScript.Code
         }
 
         /// <summary>
-        /// Count goes into B and start into C, in the reverse order of the parameters.
+        /// Count goes into B and start into C, in the reverse order of the parameters. A start past
+        /// C sets k, and an ExtraArg that follows carries the multiples of MaxC + 1.
         /// </summary>
         public int EmitSetList(int table, int start, int count, Position position)
         {
             ProcessPosition(position);
-            return AddCode(Instruction.Encode(OpCode.SetList, table, count, start));
+            int retv = AddCode(Instruction.Encode(OpCode.SetList, table, count, start, start > Instruction.MaxC));
+            if (start > Instruction.MaxC)
+                AddCode(Instruction.EncodeAx(OpCode.ExtraArg, start / (Instruction.MaxC + 1)));
+            return retv;
         }
 
         public int EmitCall(int call, int nArgs, int nRet, bool methodCall, Position position)

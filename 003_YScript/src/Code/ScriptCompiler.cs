@@ -1124,18 +1124,18 @@ public class ScriptCompiler : IAstVisitor
     }
 
     /// <summary>
-    /// Moves a numeric literal into the constant table and returns true. Integers are moved only
-    /// when includeInt is set.
+    /// Moves a numeric literal into the constant table and returns true, when its index fits a C
+    /// operand. Integers are moved only when includeInt is set.
     /// </summary>
     protected bool NumberToConstant(ExprState state, bool includeInt)
     {
-        if (includeInt && state.Kind == ExprKind.Integer)
+        if (includeInt && state.Kind == ExprKind.Integer && RegisterConstant(state.IntValue) <= Instruction.MaxC)
         {
             state.Info = RegisterConstant(state.IntValue);
             state.Kind = ExprKind.Const;
             return true;
         }
-        else if (state.Kind == ExprKind.Number)
+        else if (state.Kind == ExprKind.Number && RegisterConstant(state.NumValue) <= Instruction.MaxC)
         {
             state.Info = RegisterConstant(state.NumValue);
             state.Kind = ExprKind.Const;
@@ -1332,10 +1332,11 @@ public class ScriptCompiler : IAstVisitor
         var state = new ExprState
             {Position = expr.Position, Register = ReserveRegister(), Kind = ExprKind.Register};
         CodeGenerator.EmitNewTable(state.Register, expr.Position);
-        // Array-style items collect in consecutive registers starting here, and are flushed
-        // together by one SetList.
+        // Array-style items collect in consecutive registers starting here, and are flushed by
+        // one SetList for every 50 of them, so a long list never runs out of registers.
         var firstReg = Current.Function.Register;
         var elemCount = 0;
+        var stored = 0;
         var lastExpr = new ExprState{Kind = ExprKind.Void};
         foreach (var tableField in expr.Fields)
         {
@@ -1344,6 +1345,14 @@ public class ScriptCompiler : IAstVisitor
             if (lastExpr.Kind != ExprKind.Void)
             {
                 AssignExprToNextRegister(lastExpr);
+                lastExpr = new ExprState{Kind = ExprKind.Void};
+                if (Current.Function.Register - firstReg == 50)
+                {
+                    CodeGenerator.EmitSetList(state.Register, stored, 50, expr.Position);
+                    stored += 50;
+                    elemCount -= 50;
+                    Current.Function.Register = firstReg;
+                }
             }
 
             if (tableField.Index == null)
@@ -1380,6 +1389,9 @@ public class ScriptCompiler : IAstVisitor
                         DischargeExprToAnyReg(indexExpr);
                         break;
                 }
+                // Constants past the B and C operands go through registers.
+                if (indexExpr.Kind == ExprKind.Const && indexExpr.Info > Instruction.MaxB)
+                    DischargeExprToAnyReg(indexExpr);
 
                 var valueExpr = CompileExpression(tableField.Value);
                 // Comparisons and and/or values have to be materialized as booleans before they
@@ -1420,6 +1432,8 @@ public class ScriptCompiler : IAstVisitor
                     }
                 }
 
+                if (valueExpr.Kind == ExprKind.Const && valueExpr.Info > Instruction.MaxC)
+                    DischargeExprToAnyReg(valueExpr);
                 var kComp = valueExpr.Kind == ExprKind.Const;
                 var valIndex = kComp ? valueExpr.Info : valueExpr.Register;
 
@@ -1474,7 +1488,7 @@ public class ScriptCompiler : IAstVisitor
                 params_ = Current.Function.Register - firstReg;
             }
 
-            CodeGenerator.EmitSetList(state.Register, 0, params_, expr.Position);
+            CodeGenerator.EmitSetList(state.Register, stored, params_, expr.Position);
             // The array registers are released once SetList has consumed them.
             Current.Function.Register = firstReg;
         }
@@ -1564,6 +1578,17 @@ public class ScriptCompiler : IAstVisitor
                     state.Kind = ExprKind.IndexedUP;
                     state.IndTbl = envUv.Id;
                     state.IndIdx = CodeGenerator.RegisterConstant(Current.ScriptCode.CreateValue(v.Name));
+                    // A name past the C operand indexes _ENV from a register, by a key in a
+                    // register.
+                    if (state.IndIdx > Instruction.MaxC)
+                    {
+                        state.IndTbl = ReserveRegister();
+                        CodeGenerator.EmitGetUpVal(state.IndTbl, envUv.Id, variable.Position);
+                        int key = ReserveRegister();
+                        CodeGenerator.EmitLoadK(key, state.IndIdx, variable.Position);
+                        state.IndIdx = key;
+                        state.Kind = ExprKind.Indexed;
+                    }
                 }
 
                 state.Position = variable.Position;
@@ -1613,6 +1638,14 @@ public class ScriptCompiler : IAstVisitor
         {
             DischargeExprToAnyReg(indexState);
             tableState.IndIdx = indexState.Register;
+        }
+
+        // A constant key past the C operand goes through a register as well.
+        if ((tableState.Kind == ExprKind.IndexedStr || tableState.Kind == ExprKind.IndexedK) && tableState.IndIdx > Instruction.MaxC)
+        {
+            DischargeExprToAnyReg(indexState);
+            tableState.IndIdx = indexState.Register;
+            tableState.Kind = ExprKind.Indexed;
         }
 
         // Method access keeps the constant or register key but switches to the self-emitting
@@ -2025,6 +2058,8 @@ public class ScriptCompiler : IAstVisitor
         exprA = expr.Operator == BinaryOperator.And ? GotoNextIfTrue(exprA) : GotoNextIfFalse(exprA);
 
         var exprB = CompileExpression(expr.OpeB);
+        // A call or `...` gives one value here, as the jumps of the left side carry one.
+        DischargeVariable(exprB);
 
         if (expr.Operator == BinaryOperator.And)
         {
@@ -2085,12 +2120,17 @@ public class ScriptCompiler : IAstVisitor
         {
             case BinaryOperator.Add when IsOneOfKind(ExprKind.Integer, ref exprA, ref exprB, true, out lReverseKOrder):
             {
-                // The operand is freed only if it was just discharged into a temporary, so a
-                // local's register is never released.
-                if (DischargeExprToAnyReg(exprA))
+                // An integer whose constant would be past the C operand is added from a register.
+                if (!Instruction.IsSCValue(exprB.IntValue) && RegisterConstant(exprB.IntValue) > Instruction.MaxC)
                 {
-                    FreeRegister(exprA);
+                    if (lReverseKOrder)
+                        (exprA, exprB) = (exprB, exprA);
+                    goto default;
                 }
+                // The operand's register is freed when it is a temporary (also an and/or already
+                // placed in one); FreeRegister never releases a local's register.
+                DischargeExprToAnyReg(exprA);
+                FreeRegister(exprA);
 
                 // The integer literal is passed as the immediate. lReverseKOrder records that the
                 // literal was the left operand, which matters for shifts.
@@ -2100,20 +2140,16 @@ public class ScriptCompiler : IAstVisitor
             }
             case BinaryOperator.Shl when IsOneOfKind(ExprKind.Integer, ref exprA, ref exprB, true, out lReverseKOrder):
             {
-                if (DischargeExprToAnyReg(exprA))
-                {
-                    FreeRegister(exprA);
-                }
+                DischargeExprToAnyReg(exprA);
+                FreeRegister(exprA);
 
                 return RelocExpr(exprA,
                     CodeGenerator.EmitShlI(0, exprA.Register, (int)exprB.IntValue, lReverseKOrder, expr.Position));
             }
             case BinaryOperator.Shr when IsOneOfKind(ExprKind.Integer, ref exprA, ref exprB, true, out lReverseKOrder):
             {
-                if (DischargeExprToAnyReg(exprA))
-                {
-                    FreeRegister(exprA);
-                }
+                DischargeExprToAnyReg(exprA);
+                FreeRegister(exprA);
 
                 return RelocExpr(exprA,
                     CodeGenerator.EmitShrI(0, exprA.Register, (int)exprB.IntValue, lReverseKOrder, expr.Position));

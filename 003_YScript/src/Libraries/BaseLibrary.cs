@@ -268,16 +268,14 @@ namespace YScript.Libraries {
                 /// <summary>
                 /// Returns the current char and advances by move (0 for Peek, 1 for Read),
                 /// refilling from the reader function when the buffer is empty or exhausted.
-                /// Returns -1 once the function yields nil. An empty string from the function is
-                /// stored but leaves currentSize at 0, so the index read that follows is out of
-                /// range.
+                /// Returns -1 once the function returns nil or an empty string.
                 /// </summary>
                 private int CheckChar(int move) {
                     if (currentLine == null || currentPos >= currentSize) {  /* no buffer or all buffer read? */
                         Script.CheckStack(2);  /* space for string and message */
                         Script.PushStack(FuncIdx);  /* copy main function */
                         Script.Call(0, 1);  /* call it */
-                        if (Script.IsNil(-1)) {  /* function signaled end? */
+                        if (Script.IsNil(-1) || Script.IsString(-1) && Script.ToString(-1).Length == 0) {  /* function signaled end? */
                             Script.Pop(1);  /* pop result */
                             currentLine = null;  /* no buffer */
                             currentPos = 0;

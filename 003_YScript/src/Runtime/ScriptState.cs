@@ -731,11 +731,15 @@ namespace YScript.Runtime
             {
                 ProtectedCallDepth--;
             }
+            // A yield is no error: it goes on to suspend the coroutine. The handler stays set for
+            // the rest of the call, which a resume ends through the continuation.
+            if (error is YieldException)
+            {
+                call.Status |= CallStatus.YieldPCall;
+                throw error;
+            }
             // The handler saved on the caller's level is restored whether or not the call failed.
             ErrorHandler = call.SaveErrorHandler;
-            // A yield is no error: it goes on to suspend the coroutine.
-            if (error is YieldException)
-                throw error;
             if (error == null)
                 returns = ret;
             else
@@ -826,6 +830,8 @@ namespace YScript.Runtime
                 return;
             }
             Status = ScriptStatus.Ok;
+            if (CurrentCall.Status.HasFlag(CallStatus.YieldPCall))
+                ErrorHandler = CurrentCall.SaveErrorHandler;
             // A yielded external call is completed either by its continuation or directly with the
             // values passed to resume. Those values become its results.
             if (CurrentCall.Status.HasFlag(CallStatus.CallExternal))
@@ -846,9 +852,34 @@ namespace YScript.Runtime
             while (CurrentCall.Level > 0)
             {
                 CurrentCall.Status &= ~CallStatus.Yieled;
-                int returns = CurrentCall.Status.HasFlag(CallStatus.CallExternal)
-                    ? CurrentCall.Continuation(this, ScriptStatus.Yield, CurrentCall.ContinuationContext)
-                    : RunCode();
+                if (CurrentCall.Status.HasFlag(CallStatus.YieldPCall))
+                    ErrorHandler = CurrentCall.SaveErrorHandler;
+                int returns;
+                try
+                {
+                    returns = CurrentCall.Status.HasFlag(CallStatus.CallExternal)
+                        ? CurrentCall.Continuation(this, ScriptStatus.Yield, CurrentCall.ContinuationContext)
+                        : RunCode();
+                }
+                catch (Exception ex) when (!(ex is YieldException))
+                {
+                    // An error ends at the nearest protected call that a yield went through: the
+                    // levels above it are closed, and its continuation receives the error.
+                    CallLevel pcall = CurrentCall.Previous;
+                    while (pcall.Level > 0 && !pcall.Status.HasFlag(CallStatus.YieldPCall))
+                        pcall = pcall.Previous;
+                    if (pcall.Level == 0)
+                        throw;
+                    SetErrorOnStack(ex);
+                    while (CurrentCall != pcall)
+                    {
+                        CloseAllTBC(CurrentCall, CurrentCall.Stack.AbsoluteIndex(-1));
+                        CloseCallLevel();
+                        CallCount--;
+                    }
+                    ErrorHandler = pcall.SaveErrorHandler;
+                    returns = pcall.Continuation(this, ex.ToScriptStatus(), pcall.ContinuationContext);
+                }
                 if (CurrentCall.Level > 1)
                     CallCount--;
                 FinalizeCall(returns);
@@ -1584,8 +1615,10 @@ namespace YScript.Runtime
                 if (kind == null)
                 {
                     int reg = InStack(call, value);
+                    // PC is already past the failing instruction, which must not count as
+                    // setting the register.
                     if (reg >= 0)
-                        (name, kind) = GetObjectName(call.ScriptFunction, call.PC, reg);
+                        (name, kind) = GetObjectName(call.ScriptFunction, call.PC - 1, reg);
                 }
             }
             return FormatVarInfo(kind, name);
@@ -1885,7 +1918,9 @@ namespace YScript.Runtime
             if (!string.IsNullOrEmpty(near))
                 message = string.Format(SR.Err_Syntax_MessageWithNear, message.Trim('.'), near);
             PushString(message);
-            return MakeMessageError(e => new SyntaxError(e, position));
+            // A syntax error does not go through the message handler, which is for errors raised
+            // while running.
+            return new SyntaxError(Get(-1), position);
         }
 
         public int Error()
@@ -3646,7 +3681,7 @@ namespace YScript.Runtime
             if (cl.PC == 0)
                 cl.OldPC = 1;
             int paramsCount = func.ParamsCount;
-            int varArgs = func.IsVarArgs ? cl.ArgCount - paramsCount : 0;
+            int varArgs = func.IsVarArgs ? Math.Max(cl.ArgCount - paramsCount, 0) : 0;
             // On the first entry of a vararg function the stack holds the fixed parameters
             // followed by the extra arguments. The three reversals rotate that block right by the
             // vararg count, so the extra arguments end up first and the fixed parameters after
@@ -3778,10 +3813,13 @@ namespace YScript.Runtime
                 ra.SetClosure(closure);
             }
 
-            // Top is sampled once, before the loop. Concat and IForCall restore this value after
-            // temporarily raising the stack top, and fixed-result calls never lower the stack
-            // below it.
-            int top = stk.GetTop();
+            // Top is the frame's top, the one PrepareScriptFunctionCall set. Concat and IForCall
+            // restore this value after temporarily raising the stack top, and fixed-result calls
+            // never lower the stack below it. A level resumed after a yield comes back with the
+            // top where its pending call's results end; a call with fixed results raises it again.
+            int top = Math.Max(cl.ArgCount, paramsCount) - varArgs + func.Registers;
+            if (cl.PC > 0 && ((Instruction)func.Code[cl.PC - 1]).C > 0)
+                stk.SetTop(Math.Max(top, stk.GetTop()));
             while (true)
             {
                 if (trace)
@@ -3959,6 +3997,8 @@ namespace YScript.Runtime
                             int reg = instr.A;
                             int count = instr.B;
                             int offset = instr.C;
+                            if (instr.K)
+                                offset += ((Instruction)func.Code[cl.PC++]).Ax * (Instruction.MaxC + 1);
                             // B of zero means the list runs to the stack top. Values come from
                             // registers A+1 up to A+count and are stored at keys offset+1 up to
                             // offset+count.
@@ -3975,11 +4015,12 @@ namespace YScript.Runtime
                         {
                             StackSlot ra = RA();
                             StackSlot table = R(instr.B);
-                            IScriptValue key = RK(instr.C);
+                            // The key is taken first, as a key register may be A+1.
+                            tempSlot.SetFrom(RK(instr.C));
                             // The object is copied to A+1 before the lookup overwrites A. When A
                             // equals B, the table would otherwise be lost.
                             R(instr.A + 1).SetFrom(table);
-                            DoGetTable(table, key, ra);
+                            DoGetTable(table, tempSlot, ra);
                             break;
                         }
                     case OpCode.Add:
@@ -4861,6 +4902,7 @@ namespace YScript.Runtime
             CallExternal = 1,
             CallScript = 2,
             CallK = 4,
+            YieldPCall = 8,
             /// <summary>
             /// The flag values are spaced apart and combined as bits. Yieled marks a script level
             /// that holds results moved there by a yield.
