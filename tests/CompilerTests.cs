@@ -39,5 +39,8 @@ public class CompilerTests
         Assert.Equal("closed\nafter\nclosed\t1\nclosed\t2\nafter\n", Yes.Run(
             "do local x <close> = setmetatable({}, {__close=function() print('closed') end}) end print('after') " +
             "for i=1,3 do local x <close> = setmetatable({}, {__close=function() print('closed', i) end}) if i==2 then break end end print('after')"));
+        Assert.Equal("closed\n1\t2\n", Yes.Run(
+            "do local x <close> = setmetatable({}, {__close=function() print('closed') end}) goto out end ::out:: " +
+            "local fs = {} for i = 1, 3 do local j = i fs[i] = function() return j end if i == 2 then goto done end end ::done:: print(fs[1](), fs[2]())"));
     }
 }

@@ -2745,6 +2745,10 @@ public class ScriptCompiler : IAstVisitor
             var jRef = CodeGenerator.CreateJumpRef(true, stat.Name);
             Current.Function.NewLabel(jRef, stat.Position);
         }
+
+        // A goto that lands here may have left blocks without their close, so the label closes
+        // the captured and to-be-closed locals above its own.
+        CodeGenerator.EmitClose(Current.Function.Register, stat.Position);
     }
 
     protected void CompileGoto(GotoStatement stat)
