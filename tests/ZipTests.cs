@@ -53,6 +53,15 @@ public class ZipTests
     }
 
     [Fact]
+    public void WorksFromAnyCoroutine()
+    {
+        Assert.Equal("a\tb\n", Run(@"
+            local w = coroutine.wrap(function() local w = zip.open(D .. 'w.zip', 'w') w:add('x', 'a') return w end)()
+            w:add('y', 'b') w:close()
+            local r = zip.open(D .. 'w.zip') print(coroutine.wrap(function() return r:read('x'), r:read('y') end)())"));
+    }
+
+    [Fact]
     public void ReportsErrors()
     {
         Assert.Equal("nil\tarchive 'none.zip' not found\n"

@@ -27,9 +27,10 @@ namespace YScript.Modules.Zip
         /// <summary>
         /// Only the script is held, never the file handle; every call fetches the file afresh
         /// through _box.SelfIndex, so that index must point at the archive handle on the current
-        /// stack before any stream operation.
+        /// stack before any stream operation. ZipLibrary.CheckBox sets this to the calling thread
+        /// on every archive call, so a handle works from any coroutine, like an io file handle.
         /// </summary>
-        private readonly IScript _script;
+        internal IScript _script;
         private readonly ZipSupport.ArchiveBox _box;
         private readonly bool _canRead;
         private readonly bool _canWrite;

@@ -63,7 +63,9 @@ namespace YScript.Modules.Zip
 
         private static ZipSupport.ArchiveBox CheckBox(IScript script, int arg)
         {
-            return (ZipSupport.ArchiveBox)script.CheckUserData(arg, ArchiveMetatableName);
+            var box = (ZipSupport.ArchiveBox)script.CheckUserData(arg, ArchiveMetatableName);
+            box.Stream._script = script; // the calling thread's stack, as SelfIndex is set there
+            return box;
         }
 
         private static ZipSupport.ArchiveBox CheckOpenBox(IScript script, int arg)
