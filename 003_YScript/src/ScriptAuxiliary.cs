@@ -473,7 +473,7 @@ namespace YScript
         /// <param name="idx">Index of the object.</param>
         /// <returns></returns>
         public static string TypeName(this IScript script, int idx)
-            => script.TypeName(script.Type(idx));
+            => script.TypeName(script.Type(idx).MainType());
 
         /// <summary>
         /// Returns the result of the length operator over the value at the given index.
@@ -815,7 +815,7 @@ namespace YScript
             if (script.IsNumber(arg))
                 script.ArgError(arg, SR.Err_NumberIsNotInteger);
             else
-                script.TypeError(arg, ScriptValueType.Integer);
+                script.TypeError(arg, ScriptValueType.Number);
         }
 
         /// <summary>

@@ -1351,7 +1351,7 @@ namespace YScript.Runtime
                 if (name.IsString())
                     return name.AsString();
             }
-            return TypeName(value.ValueType);
+            return TypeName(value.ValueType.MainType());
         }
 
         protected string UpvalName(ScriptFunction function, int uv)
@@ -2910,7 +2910,7 @@ namespace YScript.Runtime
             if (slot.IsTable())
                 table = (Table)slot.RawValue;
             if (table == null)
-                throw MakeRuntimeError(SR.Err_AttemptIndex, TypeName(slot.ValueType));
+                throw MakeRuntimeError(SR.Err_AttemptIndex, TypeName(slot.ValueType.MainType()));
             int remaining = count;
             // The count values are appended in stack order, from the lowest to the topmost.
             while (remaining-- > 0)
@@ -3173,7 +3173,7 @@ namespace YScript.Runtime
             StackSlot result = MainStack[MainStack.StackSize];
             if (DoBinaryMetaEvent("__lt", val1, val2, result))
                 return !result.IsFalse();
-            throw MakeRuntimeError(SR.Err_Runtime_CantCompare, TypeName(val1.ValueType), TypeName(val2.ValueType));
+            throw MakeRuntimeError(SR.Err_Runtime_CantCompare, TypeName(val1.ValueType.MainType()), TypeName(val2.ValueType.MainType()));
         }
 
         protected bool DoCompareLe(StackSlot val1, StackSlot val2)
@@ -3185,7 +3185,7 @@ namespace YScript.Runtime
             StackSlot result = MainStack[MainStack.StackSize];
             if (DoBinaryMetaEvent("__le", val1, val2, result))
                 return !result.IsFalse();
-            throw MakeRuntimeError(SR.Err_Runtime_CantCompare, TypeName(val1.ValueType), TypeName(val2.ValueType));
+            throw MakeRuntimeError(SR.Err_Runtime_CantCompare, TypeName(val1.ValueType.MainType()), TypeName(val2.ValueType.MainType()));
         }
 
         public bool RawEqual(int index1, int index2)
@@ -3386,8 +3386,8 @@ namespace YScript.Runtime
             if (!DoBinaryMetaEvent(MetaEvents.GetMetaEvent(op), opeA, opeB, result))
             {
                 if (op.IsBinary())
-                    throw MakeRuntimeError(SR.Err_Runtime_CantPerformArithOpe, op, TypeName(opeA.ValueType), TypeName(opeB.ValueType));
-                throw MakeRuntimeError(SR.Err_Runtime_CantPerformArithUnaryOpe, op, TypeName(opeA.ValueType));
+                    throw MakeRuntimeError(SR.Err_Runtime_CantPerformArithOpe, op, TypeName(opeA.ValueType.MainType()), TypeName(opeB.ValueType.MainType()));
+                throw MakeRuntimeError(SR.Err_Runtime_CantPerformArithUnaryOpe, op, TypeName(opeA.ValueType.MainType()));
             }
         }
 
