@@ -196,7 +196,7 @@ namespace YScript.Libraries
         [Function("getuservalue")]
         public int GetUserValue(IScript script)
         {
-            script.CheckType(1, ScriptValueType.UserData | ScriptValueType.LightUserData);
+            script.CheckType(1, ScriptValueType.UserData);
             long n = script.OptionalInteger(2, 1);
             script.GetUserValue(1, (int)n);
             return 1;
@@ -205,7 +205,7 @@ namespace YScript.Libraries
         [Function("setuservalue")]
         public int SetUserValue(IScript script)
         {
-            script.CheckType(1, ScriptValueType.UserData | ScriptValueType.LightUserData);
+            script.CheckType(1, ScriptValueType.UserData);
             script.CheckAny(2);
             long n = script.OptionalInteger(3, 1);
             script.PushStack(2);

@@ -374,7 +374,7 @@ namespace YScript.Libraries
             int code;
             if (script.IsNoneOrNil(1))
                 code = 0;
-            else if (script.Type(1) == ScriptValueType.Boolean)
+            else if (script.IsBoolean(1))
                 code = !script.ToBoolean(1) ? 1 : 0;
             else
                 code = (int)ScriptAuxiliary.CheckInteger(script, 1);
