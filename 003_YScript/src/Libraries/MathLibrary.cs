@@ -125,7 +125,7 @@ namespace YScript.Libraries
                 long b = script.ToInteger(2)!.Value;
                 if (b == 0)
                 {
-                    ScriptAuxiliary.ArgError(script, 1, SRMathLib.Err_ArgDivideByZero);
+                    ScriptAuxiliary.ArgError(script, 2, SRMathLib.Err_ArgDivideByZero);
                 }
                 // Dividing by -1 always leaves remainder 0, and this branch keeps a % b from being
                 // evaluated with b == -1.
@@ -175,7 +175,7 @@ namespace YScript.Libraries
             // The arguments fill stack slots 1..n, so the loop compares by index and pushes the
             // winner's slot without converting it.
             int n = script.Top(); // number of arguments
-            if (n < 1) ScriptAuxiliary.ArgError(script, 0, SRMathLib.Err_ExpectedValue);
+            if (n < 1) ScriptAuxiliary.CheckNumber(script, 1);
 
             int imax = 1; // index of current maximum value
             for (int i = 2; i <= n; i++)
@@ -192,7 +192,7 @@ namespace YScript.Libraries
         public int Min(IScript script)
         {
             int n = script.Top(); // number of arguments
-            if (n < 1) ScriptAuxiliary.ArgError(script, 0, SRMathLib.Err_ExpectedValue);
+            if (n < 1) ScriptAuxiliary.CheckNumber(script, 1);
 
             int imax = 1; // index of current minimum value
             for (int i = 2; i <= n; i++)
@@ -220,9 +220,9 @@ namespace YScript.Libraries
             {
                 double n = ScriptAuxiliary.CheckNumber(script, 1);
                 // integer part (rounds toward zero)
-                var ip = n < 0 ? (long)Math.Ceiling(n) : (long)Math.Floor(n);
-                script.PushInt(ip);
-                // fractional part (test needed for inf/-inf)
+                var ip = n < 0 ? Math.Ceiling(n) : Math.Floor(n);
+                script.PushFloat(ip);
+                // fractional part (inf/-inf are their own integer part, where n - ip would be NaN)
                 script.PushFloat(n == ip ? 0.0 : (n - ip));
                 return 2;
             }
@@ -245,26 +245,37 @@ namespace YScript.Libraries
                 case 0:
                     script.PushFloat(_rnd.NextDouble());
                     return 1;
-                // random(m) draws from 1..m inclusive; Next takes an exclusive upper bound, hence
-                // the + 1.
+                // random(m) draws from 1..m inclusive; random(0) from all 64 bits.
                 case 1:
                     {
                         long up = ScriptAuxiliary.CheckInteger(script, 1);
-                        // The bound is cast to int, so values outside the int range wrap before
-                        // reaching Random.Next.
-                        script.PushInt(_rnd.Next(1, (int)up + 1));
+                        script.PushInt(up == 0 ? NextInclusive(long.MinValue, long.MaxValue) : NextInclusive(1, up));
                         return 1;
                     }
                 case 2:
                     {
                         long low = ScriptAuxiliary.CheckInteger(script, 1);
                         long up = ScriptAuxiliary.CheckInteger(script, 2);
-                        script.PushInt(_rnd.Next((int)low, (int)up + 1));
+                        script.PushInt(NextInclusive(low, up));
                         return 1;
                     }
                 default:
                     return ScriptAuxiliary.ArgError(script, 0, SRMathLib.Err_BadArgumentsNumber);
             }
+        }
+
+        /// <summary>
+        /// Draws an integer from <paramref name="low"/> to <paramref name="up"/> inclusive. NextInt64
+        /// takes an exclusive upper bound, so a bound of maxinteger shifts the draw down by one, and
+        /// the whole range takes 64 random bits.
+        /// </summary>
+        static long NextInclusive(long low, long up)
+        {
+            if (up < long.MaxValue) return _rnd.NextInt64(low, up + 1);
+            if (low > long.MinValue) return _rnd.NextInt64(low - 1, up) + 1;
+            Span<byte> bits = stackalloc byte[8];
+            _rnd.NextBytes(bits);
+            return BitConverter.ToInt64(bits);
         }
 
         [Function("randomseed")]
@@ -340,8 +351,8 @@ namespace YScript.Libraries
         {
             // Both values are reinterpreted as unsigned, so ult(-1, 0) is false because -1 becomes
             // the largest ulong.
-            long a = script.ToInteger(1)!.Value;
-            long b = script.ToInteger(2)!.Value;
+            long a = ScriptAuxiliary.CheckInteger(script, 1);
+            long b = ScriptAuxiliary.CheckInteger(script, 2);
             script.PushBool((ulong)a < (ulong)b);
             return 1;
         }
