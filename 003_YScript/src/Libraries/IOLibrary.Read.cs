@@ -101,7 +101,7 @@ namespace YScript.Libraries
             return hasDigit ? sb.ToString() : null;
         }
 
-        private static int PushReadResult(IScript script, IFileHandle handle, string format)
+        private static int PushReadResult(IScript script, IFileHandle handle, string format, int arg = 0)
         {
             switch (format)
             {
@@ -154,9 +154,7 @@ namespace YScript.Libraries
                     return 1;
                 }
                 default:
-                    // Argument index 0 is used here, so the error does not point at one particular
-                    // format argument.
-                    return script.ArgError(0, string.Format(Locales.SR.Err_InvalidOption, format));
+                    return script.ArgError(arg, string.Format(Locales.SR.Err_InvalidOption, format));
             }
         }
 
@@ -232,7 +230,7 @@ namespace YScript.Libraries
                         format = format.Substring(1);
                     }
 
-                    pushed += PushReadResult(script, handle, format);
+                    pushed += PushReadResult(script, handle, format, arg);
                 }
             }
 
