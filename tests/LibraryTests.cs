@@ -34,6 +34,31 @@ public class LibraryTests
     }
 
     [Fact]
+    public void MathUltRandomModf()
+    {
+        Assert.Equal("true\ttrue\ttrue\ttrue\nInfinity\t0\tNaN\tNaN\t1E+20\t0\tfloat\n", Yes.Run("""
+            print(math.ult(1, 2), math.random(2^40, 2^40 + 1) >= 2^40, math.random(math.maxinteger, math.maxinteger) == math.maxinteger, math.random(0) ~= math.random(0))
+            local a, b = math.modf(math.huge) local c, d = math.modf(0/0) local e, f = math.modf(1e20) print(a, b, c, d, e, f, math.type(math.modf(3.5)))
+            """));
+        Assert.EndsWith("bad argument #1 to 'math.ult' (number has no integer representation)", Yes.Error("math.ult(1.5, 2)"));
+        Assert.EndsWith("bad argument #2 to 'math.ult' (number expected, got no value)", Yes.Error("math.ult(1)"));
+    }
+
+    [Fact]
+    public void OsExitWithBoolean()
+    {
+        var host = new ExitHost();
+        Assert.Equal(ScriptStatus.Ok, Yes.Engine(host).DoString("os.exit(true) os.exit(false)"));
+        Assert.Equal(new[] { 0, 1 }, host.Codes);
+    }
+
+    class ExitHost : YScript.Hosting.DefaultHost
+    {
+        public List<int> Codes = new();
+        public override void Exit(int exitCode) => Codes.Add(exitCode);
+    }
+
+    [Fact]
     public void IO()
     {
         Assert.Equal("31\t2.5\n0\tx1F 2.5\na\tb\n31\n2.5\n0x1F 2.5\nab\ncd\n", Yes.Run("""

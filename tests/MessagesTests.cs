@@ -12,6 +12,22 @@ public class MessagesTests
     }
 
     [Fact]
+    public void ErrorsNameTypesNotVariants()
+    {
+        Assert.Equal("boolean\tnumber\tfunction\n", Yes.Run("local function got(v) return (select(2, pcall(next, v)):match('got (%a+)')) end print(got(true), got(1), got(got))"));
+        Assert.EndsWith(":1: attempt to get length of a number value (local 'n')", Yes.Error("local n = 5 print(#n)"));
+    }
+
+    [Fact]
+    public void ArgumentNumbers()
+    {
+        Assert.EndsWith("bad argument #2 to 'math.fmod' (zero)", Yes.Error("math.fmod(1, 0)"));
+        Assert.EndsWith("bad argument #1 to 'math.max' (number expected, got no value)", Yes.Error("math.max()"));
+        Assert.EndsWith("bad argument #1 to 'math.min' (number expected, got no value)", Yes.Error("math.min()"));
+        Assert.Contains("bad argument #1 to 'read'", Yes.Error("io.stdin:read('x')"));
+    }
+
+    [Fact]
     public void StringFormat()
     {
         Assert.Equal(" 3.14|+042|ff|0X1P+0| 'a\"b'|\"x\\\"y\"|1e+06|100%\n",

@@ -94,6 +94,13 @@ public class StandardLibraryTests
     }
 
     [Fact]
+    public void DebugUserValuesOfFullUserdata()
+    {
+        Assert.Equal("nil\n", Yes.Run("print(debug.getuservalue(io.stdout))"));
+        Assert.Contains("user value index 1 out of range", Yes.Error("debug.setuservalue(io.stdout, 1)"));
+    }
+
+    [Fact]
     public void PatternAndArgumentErrors()
     {
         foreach (var (pattern, message) in new[] { ("(()", "invalid pattern capture"), ("a)", "invalid pattern capture"), ("[a", "malformed pattern (missing ']')") })
