@@ -64,5 +64,14 @@ namespace YScript.Locales {
                 return ResourceManager.GetString("Err_BadArgumentsNumber", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to number expected.
+        /// </summary>
+        internal static string Err_ExpectedValue {
+            get {
+                return ResourceManager.GetString("Err_ExpectedValue", resourceCulture);
+            }
+        }
     }
 }
