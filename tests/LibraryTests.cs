@@ -46,4 +46,20 @@ public class LibraryTests
             os.remove(name)
             """));
     }
+
+    [Fact]
+    public void IOModesAndLineEnds()
+    {
+        Assert.Equal("new\tnil\tcannot open\na\tb\t5\t3\n", Yes.Run("""
+            local p = os.tmpname()
+            local f = io.open(p, "w") f:write("HELLO 42\n") f:close()
+            f = io.open(p, "w+") f:write("new") f:seek("set") local s = f:read("a") f:close() os.remove(p)
+            local h, e = io.open(p, "r+") print(s, h, e:sub(1, 11))
+            f = io.open(p, "w") f:write("a\nb\n") f:close()
+            local t = {} for l in io.open(p, "rb"):lines() do t[#t + 1] = l if #t > 5 then break end end
+            f = io.open(p, "w") f:write("one\r\ntwo\rthree\nfour") f:close()
+            local n, nb = 0, 0 for l in io.lines(p, "l") do n = n + 1 end for l in io.open(p, "rb"):lines("l") do nb = nb + 1 if nb > 5 then break end end
+            print(t[1], t[2], #t + n, nb) os.remove(p)
+            """));
+    }
 }

@@ -11,5 +11,6 @@ namespace YScript
         Read = 1,
         Write = 2,
         Append = 4,
+        Truncate = 8,
     }
 }

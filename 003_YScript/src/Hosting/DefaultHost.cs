@@ -162,10 +162,11 @@ namespace YScript.Hosting {
 				: access.HasFlag(FileAccessMode.Read) ? FileAccess.ReadWrite : FileAccess.Write;
 			// Append wins over the other modes; with Read it opens through OpenOrCreate, since .NET
 			// refuses Append with ReadWrite, and the handle moves each write to the end. Write with
-			// Read keeps existing content through OpenOrCreate, and Write alone truncates through
-			// Create. Read alone requires the file to exist.
+			// Read keeps existing content through Open, which requires the file to exist; with
+			// Truncate, or alone, Write empties the file through Create. Read alone requires the
+			// file to exist.
 			System.IO.FileMode modeFlag = access.HasFlag(FileAccessMode.Append) ? access.HasFlag(FileAccessMode.Read) ? System.IO.FileMode.OpenOrCreate : System.IO.FileMode.Append
-				: access.HasFlag(FileAccessMode.Write) ? access.HasFlag(FileAccessMode.Read) ? System.IO.FileMode.OpenOrCreate : System.IO.FileMode.Create
+				: access.HasFlag(FileAccessMode.Write) ? access.HasFlag(FileAccessMode.Read) && !access.HasFlag(FileAccessMode.Truncate) ? System.IO.FileMode.Open : System.IO.FileMode.Create
 				: System.IO.FileMode.Open;
 			// With DeleteOnClose the OS removes the file once the last handle closes.
 			FileOptions options = deleteOnClose ? FileOptions.DeleteOnClose : FileOptions.None;

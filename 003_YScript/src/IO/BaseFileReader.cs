@@ -72,18 +72,17 @@ namespace YScript.IO
         }
 
         /// <summary>
-        /// Reading stops at the first '\n' or '\r'. In "\r\n" only the '\r' is used up, so the '\n'
-        /// starts an empty next line. At end of input an empty string comes back.
+        /// Reading stops at the first '\n'. At end of input with nothing read, null comes back.
         /// </summary>
         public virtual string ReadLine()
         {
             var sb = new StringBuilder();
             int chr;
-            while ((chr = Read()) >= 0 && (chr != '\n' && chr != '\r'))
+            while ((chr = Read()) >= 0 && chr != '\n')
             {
                 sb.Append((char)chr);
             }
-            return sb.ToString();
+            return chr < 0 && sb.Length == 0 ? null : sb.ToString();
         }
     }
 }

@@ -76,12 +76,12 @@ namespace YScript.IO
         {
             var sb = new StringBuilder();
             int chr;
-            while ((chr = Read()) >= 0 && chr != '\n' && chr != '\r')
+            while ((chr = Read()) >= 0 && chr != '\n')
             {
                 sb.Append((char)chr);
             }
-            // Unlike the base ReadLine, this returns null only at end of stream with no characters
-            // read. A final line without a terminator is still returned.
+            // This returns null only at end of stream with no characters read. A final line
+            // without a terminator is still returned.
             if (chr < 0 && sb.Length == 0)
             {
                 return null;

@@ -336,9 +336,8 @@ namespace YScript.Libraries
                 case "r+":
                     access = FileAccessMode.Read | FileAccessMode.Write;
                     break;
-                // "w+" is given the same access as "r+"; the two modes are not told apart here.
                 case "w+":
-                    access = FileAccessMode.Read | FileAccessMode.Write;
+                    access = FileAccessMode.Read | FileAccessMode.Write | FileAccessMode.Truncate;
                     break;
                 case "a+":
                     access = FileAccessMode.Read | FileAccessMode.Append;
