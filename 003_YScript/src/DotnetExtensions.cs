@@ -91,8 +91,10 @@ namespace YScript
                 // The nil (or non-table) result is dropped before registering. RegisterType then
                 // fetches the fresh metatable itself, leaving it on top for SetMetatable.
                 script.Pop(1);
-                // Task types get the task metatable; all other types get the dynamic one.
-                var metatable = typeof(Task).IsAssignableFrom(tObj) ? typeof(TaskMetatable) : typeof(DynamicMetatable);
+                // Task types get the task metatable, arrays the 1-based array one; all other types
+                // get the dynamic one.
+                var metatable = typeof(Task).IsAssignableFrom(tObj) ? typeof(TaskMetatable)
+                    : tObj.IsArray ? typeof(DotnetArrayMetatable) : typeof(DynamicMetatable);
                 script.RegisterType(tObj, metatable);
             }
 
