@@ -67,8 +67,8 @@ namespace YScript
                 return script.PushString(v);
             }
 
-            // Enums cross as their name string, not their numeric value. Converting back therefore
-            // needs the string form.
+            // Enums cross as their name string, not their numeric value; ToObject parses the name
+            // back.
             if (obj is Enum)
             {
                 return script.PushString(obj.ToString());
@@ -332,7 +332,10 @@ namespace YScript
             try
             {
                 // A null obj converts to null for reference types and throws for value types. That
-                // throw is caught below, and defaultValue is returned.
+                // throw is caught below, and defaultValue is returned. An enum name parses back to
+                // the enum.
+                if (asType.IsEnum && obj is string name)
+                    return Enum.Parse(asType, name);
                 return Convert.ChangeType(obj, asType, culture ?? CultureInfo.InvariantCulture);
             }
             catch

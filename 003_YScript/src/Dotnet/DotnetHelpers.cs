@@ -608,7 +608,8 @@ namespace YScript.Dotnet
 			if (value.ValueType == ScriptValueType.Float && (targetType == typeof(bool) || isFloatLike || isIntegerLike || targetType == typeof(string)))
 				return true;
 
-			if (value.ValueType == ScriptValueType.String && targetType == typeof(string))
+			// Strings also convert to enums, which cross to scripts as their names.
+			if (value.ValueType == ScriptValueType.String && (targetType == typeof(string) || targetType.IsEnum))
 				return true;
 
 			if (value.IsUserData() && targetType.IsAssignableFrom(value.AsUserData().GetType()))
