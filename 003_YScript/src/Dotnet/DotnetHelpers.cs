@@ -552,8 +552,9 @@ namespace YScript.Dotnet
 			// Every script value converts to a .NET object as it is.
 			if (targetType == typeof(object)) return true;
 
-			// Untyped script integer: allow implicit widening to any native integer type.
-			if (value.ValueType == ScriptValueType.Integer && IsIntegerLike(targetType)) return true;
+			// Script integer: int and long match exactly; narrower integer types are only
+			// coercions (IsConvertibleTo), so they never win over these.
+			if (value.ValueType == ScriptValueType.Integer && (targetType == typeof(int) || targetType == typeof(long))) return true;
 
 			// Untyped script float: allow implicit widening to any native numeric type.
 			if (value.ValueType == ScriptValueType.Float && IsFloatLike(targetType)) return true;
@@ -859,6 +860,9 @@ namespace YScript.Dotnet
 					}
 
 					parms[p] = ConvertArgument(script, arg, param.ParameterType, culture);
+					// A value that does not convert (e.g. 300 for a byte) rules the overload out.
+					if (parms[p] == null && !arg.IsNoneOrNil())
+						return OverloadCandidate.Failed;
 					paramsUsed++;
 				}
 				else if (param.HasDefaultValue)
@@ -944,8 +948,8 @@ namespace YScript.Dotnet
 		/// <summary>
 		/// Invokes a .NET method group or delegate with the given script arguments.
 		/// For method groups with several overloads, a candidate replaces the
-		/// current choice when it consumes more script arguments or needs fewer
-		/// coerced arguments than the best seen so far.
+		/// current choice when it consumes more script arguments, or as many with
+		/// fewer coerced arguments, than the best seen so far.
 		/// </summary>
 		/// <returns><c>true</c> if an invocable overload was found and invoked; otherwise, <c>false</c>.</returns>
 		public static bool InvokeObject(IScript script, object obj, ScriptValue[] args, out bool hasResult, out object result, CultureInfo culture)
@@ -1015,19 +1019,14 @@ namespace YScript.Dotnet
 						if (!built.Success)
 							continue;
 
-						// A candidate replaces the current best when it consumes more script args
-						// or needs fewer coercions; the two running bests are tracked separately,
-						// so the final choice can depend on the order of the overloads.
-						if (built.ParamsUsed > bestParams || built.ConvertibleCount < bestConvertible)
+						// A candidate replaces the current best when it consumes more script args,
+						// or as many with fewer coercions.
+						if (built.ParamsUsed > bestParams || (built.ParamsUsed == bestParams && built.ConvertibleCount < bestConvertible))
 						{
 							method = candidate;
 							callParams = built.Params;
-							// Keep the running minimum and maximum independently: for example, a
-							// first match with 2 args used and 1 coercion, then a second with 1
-							// arg used and 0 coercions, still replaces the first, and the bests
-							// become 0 coercions and 2 args.
-							bestConvertible = System.Math.Min(built.ConvertibleCount, bestConvertible);
-							bestParams = System.Math.Max(built.ParamsUsed, bestParams);
+							bestConvertible = built.ConvertibleCount;
+							bestParams = built.ParamsUsed;
 						}
 					}
 
@@ -1085,14 +1084,14 @@ namespace YScript.Dotnet
 				if (!built.Success)
 					continue;
 
-				// Same replacement rule as method overloads: more consumed args or fewer coercions
-				// wins, with each best tracked on its own.
-				if (built.ParamsUsed > bestParams2 || built.ConvertibleCount < bestConvertible)
+				// Same replacement rule as method overloads: more consumed args, or as many with
+				// fewer coercions, wins.
+				if (built.ParamsUsed > bestParams2 || (built.ParamsUsed == bestParams2 && built.ConvertibleCount < bestConvertible))
 				{
 					bestCtor = candidate;
 					bestParams = built.Params;
-					bestConvertible = System.Math.Min(built.ConvertibleCount, bestConvertible);
-					bestParams2 = System.Math.Max(built.ParamsUsed, bestParams2);
+					bestConvertible = built.ConvertibleCount;
+					bestParams2 = built.ParamsUsed;
 				}
 			}
 
