@@ -25,6 +25,21 @@ public class LibraryTests
     }
 
     [Fact]
+    public void DotnetConversions()
+    {
+        Assert.Equal("1099511627776\tffffffff\n", Yes.Run("""
+            print(dotnet.type("System.Math").Abs(-(1 << 40)), dotnet.type("System.Convert").ToString(-1, 16))
+            """));
+        Assert.Equal("97\t2\t7\n", Yes.Run("""
+            local b = dotnet.type("System.Text.Encoding").UTF8:GetBytes("ab") local a = dotnet.array("System.Byte", 1) a[1] = 7 print(b[1], #b, a[1])
+            """));
+        Assert.Equal("true\tUtc\tCreate\n", Yes.Run("""
+            local D, o = dotnet.type("System.DateTime"), dotnet.new("System.IO.FileStreamOptions") o.Mode = "Create"
+            print(dotnet.type("System.String").Equals("abc", "ABC", "OrdinalIgnoreCase"), D.SpecifyKind(D.Now, "Utc").Kind, o.Mode)
+            """));
+    }
+
+    [Fact]
     public void Math()
     {
         Assert.Equal("1.5\t-1.5\tnil\tnil\ttrue\ninteger\n", Yes.Run("""
