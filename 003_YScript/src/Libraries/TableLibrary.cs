@@ -40,7 +40,7 @@ namespace YScript.Libraries
                     return script.RawGetTable(-n) != ScriptValueType.Nil;
                 }
 
-                if (script.GetMetatable(arg))
+                if (t != ScriptValueType.None && script.GetMetatable(arg))
                 {
                     if (!operation.HasFlag(TableOperation.Read) || CheckField("__index", ++count))
                     {
@@ -67,7 +67,7 @@ namespace YScript.Libraries
 
         /// <summary>
         /// Lomuto partition over the array at stack slot 1, taking the middle element as pivot.
-        /// Slot 2 holds the comparator, or nil to use the plain less-or-equal comparison.
+        /// Slot 2 holds the comparator, or nil to use the plain less-than comparison.
         /// </summary>
         protected int Partition(IScript script, int lo, int up)
         {
@@ -92,7 +92,7 @@ namespace YScript.Libraries
                 {
                     script.GetI(1, i);
                     script.GetI(1, up);
-                    b = script.Compare(-2, -1, OpeRel.Le);
+                    b = script.Compare(-2, -1, OpeRel.Lt);
                     script.Pop(2);
                 }
                 else
@@ -125,7 +125,7 @@ namespace YScript.Libraries
                 script.Pop(1);
             }
             
-            // Everything at or below low compared at most equal to the pivot, so the pivot goes
+            // Everything at or below low compared less than the pivot, so the pivot goes
             // into slot low + 1. For example, with lo=1, up=5 and two elements accepted, low is 2
             // and the pivot ends at 3.
             Swap(low + 1, up);
@@ -375,17 +375,17 @@ namespace YScript.Libraries
         public int Unpack(IScript script)
         {
             long i = script.OptionalInteger(2, 1);
-            long e = script.OptionalInteger(3, script.GetLen(1));
+            long e = script.OptionalInteger(3, AuxGetLen(script, 1, TableOperation.Read));
 
             // An empty range returns no values.
             if (i > e) return 0;
             {
                 // This is the element count minus one. It is incremented before the stack check.
                 // For example, i=1 and e=3 need 3 slots.
-                int n = (int)e - (int)i;
+                ulong n = (ulong)e - (ulong)i;
                 if (n < int.MaxValue)
                 {
-                    if (script.CheckStack(++n))
+                    if (script.CheckStack((int)++n))
                     {
                         while (i < e)
                         {
@@ -393,7 +393,7 @@ namespace YScript.Libraries
                             i++;
                         }
                         script.GetI(1, e);
-                        return n;
+                        return (int)n;
                     }
                 }
 
