@@ -537,6 +537,9 @@ namespace YScript.Libraries
                 // calls, kept in the box upvalue.
                 LuaPattern lp = new LuaPattern(s, p);
                 var match = lp.FindFrom(box.Pos);
+                // An empty match right at the end of the previous match is skipped, as gsub does.
+                if (match != null && match.Value.Item2 == box.LastMatch)
+                    match = box.Pos < s.Length ? lp.FindFrom(box.Pos + 1) : null;
                 if (match == null)
                 {
                     box.Pos = s.Length + 1;
@@ -546,6 +549,7 @@ namespace YScript.Libraries
                 // An empty match (end == start) advances one past it, so the next search cannot
                 // match the same empty spot again and loop forever.
                 box.Pos = match.Value.Item2 > match.Value.Item1 ? match.Value.Item2 : match.Value.Item2 + 1;
+                box.LastMatch = match.Value.Item2;
                 return PushCaptures(script, lp, match.Value.Item1, match.Value.Item2, true);
             }
             catch (LuaPatternException ex)
@@ -557,6 +561,7 @@ namespace YScript.Libraries
         private sealed class GMatchBox
         {
             public int Pos;
+            public int LastMatch = -1;
         }
 
         [Function("gmatch")]
@@ -721,23 +726,20 @@ namespace YScript.Libraries
             {
                 LuaPattern lp = new LuaPattern(s, p);
                 StringBuilder sb = new StringBuilder();
-                int src = 0;
+                int src = 0, lastMatch = -1;
                 long n = 0;
 
                 while (n < maxN)
                 {
                     int e = lp.MatchAt(src);
-                    if (e >= 0)
+                    // A match ending where the previous one ended (an empty match right after it)
+                    // is not taken; then, as after no match, one source char is copied verbatim
+                    // and the scan moves by one, which is what keeps the loop finite.
+                    if (e >= 0 && e != lastMatch)
                     {
                         n++;
                         AppendReplacement(script, sb, lp, s, src, e, 3);
-                    }
-                    // Only a non-empty match lets src jump to its end; after an empty match or no
-                    // match, one source char is copied verbatim and the scan moves by one, which
-                    // is what keeps the loop finite.
-                    if (e >= 0 && e > src)
-                    {
-                        src = e;
+                        src = lastMatch = e;
                     }
                     else if (src < s.Length)
                     {
