@@ -312,7 +312,8 @@ namespace YScript.Libraries
 
         /// <summary>
         /// %q: the argument as a literal the language reads back. Strings are quoted with
-        /// escapes, integers written in decimal (the minimum in hex), floats in hexadecimal.
+        /// escapes, integers written in decimal (the minimum in hex), floats in decimal with the
+        /// digits that read back the same value and always a '.' or an exponent.
         /// </summary>
         private static void AddLiteral(IScript script, StringBuilder sb, int arg)
         {
@@ -326,9 +327,10 @@ namespace YScript.Libraries
                         {
                             char c = s[k];
                             if (c == '"' || c == '\\' || c == '\n') sb.Append('\\').Append(c);
-                            // Control chars become decimal escapes, three digits wide before a digit.
+                            // Control chars become decimal escapes; before a digit, four hex digits, as a
+                            // decimal escape takes up to five digits and one with a leading 0 is octal.
                             else if (c < 32 || c == 127)
-                                sb.Append('\\').Append(((int)c).ToString(k + 1 < s.Length && char.IsDigit(s[k + 1]) ? "000" : "0", CultureInfo.InvariantCulture));
+                                sb.Append('\\').Append(k + 1 < s.Length && char.IsDigit(s[k + 1]) ? "x" + ((int)c).ToString("X4") : ((int)c).ToString(CultureInfo.InvariantCulture));
                             else sb.Append(c);
                         }
                         sb.Append('"');
@@ -345,7 +347,11 @@ namespace YScript.Libraries
                         double x = script.ToNumber(arg).Value;
                         if (double.IsNaN(x)) sb.Append("(0/0)");
                         else if (double.IsInfinity(x)) sb.Append(x > 0 ? "1e9999" : "-1e9999");
-                        else sb.Append(double.IsNegative(x) ? "-0x" : "0x").Append(HexFloat(Math.Abs(x), -1, false, "."));
+                        else
+                        {
+                            string r = x.ToString("R", CultureInfo.InvariantCulture);
+                            sb.Append(r).Append(r.IndexOfAny(new[] { '.', 'E' }) < 0 ? ".0" : string.Empty);
+                        }
                         break;
                     }
                 case ScriptValueType.Nil:
