@@ -17,5 +17,11 @@ public class MessagesTests
         Assert.Equal(" 3.14|+042|ff|0X1P+0| 'a\"b'|\"x\\\"y\"|1e+06|100%\n",
             Yes.Run("print(string.format('%5.2f|%+04d|%x|%A|%6s|%q|%g|%d%%', 3.14159, 42, 255, 1, \"'a\\\"b'\", 'x\"y', 1e6, 100))"));
         Assert.EndsWith("invalid option '%y' to 'format'", Yes.Error("string.format('%y', 1)"));
+        Assert.Equal("", Yes.Run("""
+            for _, x in ipairs{1.5, 0.1, 1e100, math.huge, -math.huge, math.mininteger, 2.0, "\1" .. "2", "\0" .. "1", "\r" .. "5", "a\nb\\"} do
+              local y = load("return " .. string.format("%q", x))()
+              if y ~= x or math.type(y) ~= math.type(x) then print(x) end
+            end
+            """));
     }
 }

@@ -37,6 +37,10 @@ public class StandardLibraryTests
             local u = "h\u{E9}\u{1F600}"
             print(string.netformat("{0:D4}|{1,3}", 42, "ab"), #u, string.ulen(u), string.ucodepoint(u, 3), string.uoffset(u, -1), #string.toencoding(u, "utf-8"), string.fromencoding(string.toencoding(u, "utf-8"), "utf-8") == u)
             """));
+        Assert.Equal("abc;X X\t-\t1\n", Yes.Run("""
+            for w in ("abc"):gmatch("%a*") do io.write(w, ";") end
+            print(("hello world"):gsub("%w*", "X"), ("abc"):gsub("%a*", "-"))
+            """));
     }
 
     [Fact]
@@ -52,6 +56,12 @@ public class StandardLibraryTests
             print(m.y.a, m.y.b, m.z, table.merge({y = {a = 1}}, {y = {}}).y.a)
             """));
         Assert.Contains("invalid order function for sorting", Yes.Error("table.sort({3, 1, 2}, function() return true end)"));
+        Assert.Equal("1\t2\t3\ttoo many results to unpack\tbad argument #1 to 'table.concat' (table expected, got no value)\n", Yes.Run("""
+            local V = {__lt = function(a, b) return a.k < b.k end}
+            local t = {setmetatable({k = 3}, V), setmetatable({k = 1}, V), setmetatable({k = 2}, V)}
+            table.sort(t)
+            print(t[1].k, t[2].k, t[3].k, select(2, pcall(table.unpack, {}, 1, 2^32 + 1)), select(2, pcall(table.concat)))
+            """));
     }
 
     [Fact]
