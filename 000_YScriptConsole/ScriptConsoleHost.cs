@@ -47,12 +47,14 @@ namespace YScript.Hosting
 
         public static int Main(string[] args)
         {
-            IScript script = new ScriptEngine(new ScriptConsoleHost(), null);
+            // Disposing the engine at the end runs the finalizers still pending.
+            using IScript script = new ScriptEngine(new ScriptConsoleHost(), null);
             script.OpenLibs().OpenIOLib().OpenOSLib().OpenDotnetLib();
             if (args.Length > 0)
             {
-                // The message handler adds the traceback where the error was raised.
-                script.PushFunction(s => { s.TraceBack(s, s.ToString(1), 1); return 1; });
+                // The message handler adds the traceback where the error was raised, after the
+                // error value as tostring shows it.
+                script.PushFunction(s => { s.TraceBack(s, s.ToString(1, false), 1); return 1; });
                 if (script.LoadFile(args[0]) == ScriptStatus.Ok && script.PCall(0, out _, 0, 1) == null)
                 {
                     return 0;

@@ -29,6 +29,10 @@ public class ProgramTests
         Assert.Equal(1, code);
         Assert.Contains(":2: boom", stderr);
         Assert.Contains("traceback", stderr);
+        File.WriteAllText(file, "setmetatable({}, {__gc = function() print('bye') end}) print('end') error(setmetatable({}, {__tostring = function() return 'custom' end}))");
+        (code, stdout, stderr) = Start("", file);
+        Assert.Equal("end\nbye\n", stdout);
+        Assert.StartsWith("custom\n", stderr);
     }
 
     [Fact]
@@ -41,5 +45,12 @@ public class ProgramTests
         Assert.Contains("on\n", stdout);
         Assert.DoesNotContain("never", stdout);
         Assert.Contains("near", stderr);
+        (_, stdout, stderr) = Start("x = 6\nx\nreturn 1 2\nprint('after')\ns = [[first\nsecond]]\n=s\n--[[ a\nb ]] y = 1\nfunction returnx() return 9 end\nreturnx()\nerror('oops')\n:exit\n");
+        Assert.Contains("=> 6\n> \n> \nafter\n> \n>> \n> \n=> first\nsecond\n", stdout);
+        Assert.Contains(">> \n> \n> \n=> 9\n", stdout);
+        Assert.Contains("eval:1: oops\nstack traceback:\n\t[DotNet]: in function 'error'\n\teval:1:", stderr);
+        var repl = new Repl.ScriptReplEngine(Yes.Engine()) { CurrentLine = "error('x')" };
+        Assert.Equal(Repl.ReplStatus.Error, repl.RunCurrentLine());
+        Assert.Equal(0, repl.Script.Top());
     }
 }

@@ -121,13 +121,10 @@ namespace YScript.Repl
             {
                 return;
             }
-            if (error is ScriptError serror)
+            if (error is ScriptError)
             {
-                // Traceback pushes a message on the script stack, which is printed and then
-                // popped.
-                ScriptAuxiliary.TraceBack(Script, Script, serror.GetBaseException().Message, 1);
+                // The message handler left the message with its traceback on the script stack.
                 WriteLineError(Script.ToString(-1));
-                Script.Pop(1);
             }
             else
             {
@@ -377,13 +374,22 @@ namespace YScript.Repl
                 line = "return " + line.TrimStart('=');
             }
 
-            // The syntax check treats an error mentioning <EOF> as input that needs more lines.
-            // Load always leaves one value on the stack, a chunk or an error, hence the Pop on
-            // both paths.
-            if (Script.Load(line, "?") == ScriptStatus.ErrorSyntax && Script.ToString(-1).Contains("<EOF>"))
+            // Input that loads as an expression is complete, as DoEval runs it so first. A syntax
+            // error at the end of the input (its message moves when a newline is appended, as for
+            // a missing 'end' or an unfinished long string) means the input needs more lines.
+            // Load always leaves one value on the stack, a chunk or an error, hence the Pops.
+            if (Script.Load("return " + line, "?") == ScriptStatus.Ok)
             {
                 Script.Pop(1);
-                return true;
+                return false;
+            }
+            Script.Pop(1);
+            if (Script.Load(line, "?") == ScriptStatus.ErrorSyntax)
+            {
+                string error = Script.ToString(-1);
+                Script.Pop(1);
+                Script.Load(line + "\n", "?");
+                return Script.PopValue().AsString() != error;
             }
 
             Script.Pop(1);
@@ -481,15 +487,12 @@ namespace YScript.Repl
             ScriptStatus status = ScriptStatus.Error;
             // Input is first tried as an expression so bare values are printed; if that fails to
             // load, it is loaded again as a statement.
-            if (!line.StartsWith("return"))
+            // first try to return as expression
+            string retLine = "return " + line;
+            status = Script.Load(retLine, ReplScriptName);
+            if (status != ScriptStatus.Ok)
             {
-                // first try to return as expression
-                string retLine = "return " + line;
-                status = Script.Load(retLine, ReplScriptName);
-                if (status != ScriptStatus.Ok)
-                {
-                    Script.Pop(1);
-                }
+                Script.Pop(1);
             }
             // if it's not an REPL command evaluate the script line
             if (status != ScriptStatus.Ok)
@@ -503,11 +506,17 @@ namespace YScript.Repl
                 return null;
             }
 
-            // something to be executed! let's do it
-            Exception error = Script.PCall(0, out int returns);
+            // something to be executed! let's do it, under a message handler that takes the
+            // traceback before the stack unwinds
+            int handler = Script.Top();
+            Script.PushFunction(s => { s.TraceBack(s, s.ToString(1, false), 1); return 1; });
+            Script.Insert(handler);
+            Exception error = Script.PCall(0, out int returns, null, handler);
+            Script.Remove(handler);
             if (error != null)
             {
                 DisplayError(error);
+                Script.Pop(returns);
                 return null;
             }
 
@@ -577,9 +586,10 @@ namespace YScript.Repl
             Stopwatch sw = new Stopwatch();
             sw.Restart();
 
+            int? returns;
             try
             {
-                DoEval(line);
+                returns = DoEval(line);
             }
             finally
             {
@@ -594,7 +604,7 @@ namespace YScript.Repl
 
             ResetInput();
             DisplayPrompt();
-            return ReplStatus.Success;
+            return returns == null ? ReplStatus.Error : ReplStatus.Success;
         }
     }
 }
