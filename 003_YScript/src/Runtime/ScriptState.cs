@@ -3115,6 +3115,19 @@ namespace YScript.Runtime
             return 0;
         }
 
+        protected int? CompareNumbers(StackSlot val1, StackSlot val2)
+        {
+            // Two integers compare as integers. An integer and a float that are equal as doubles
+            // compare exactly: the float is then integral, and only 2^63 lies beyond the integers.
+            if (val1.ValueType == ScriptValueType.Integer && val2.ValueType == ScriptValueType.Integer)
+                return ((long)val1.RawValue).CompareTo((long)val2.RawValue);
+            int? result = CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value);
+            if (result != 0 || val1.ValueType == val2.ValueType)
+                return result;
+            long? int1 = ConvertToInteger(val1, FloatToIntRoundingMode.Equal), int2 = ConvertToInteger(val2, FloatToIntRoundingMode.Equal);
+            return int1.HasValue && int2.HasValue ? int1.Value.CompareTo(int2.Value) : int1.HasValue ? -1 : 1;
+        }
+
         protected bool DoCompareEq(StackSlot val1, StackSlot val2, bool useMeta)
         {
             if (ReferenceEquals(val1, val2))
@@ -3167,7 +3180,7 @@ namespace YScript.Runtime
         protected bool DoCompareLt(StackSlot val1, StackSlot val2)
         {
             if (val1.IsNumber() && val2.IsNumber())
-                return CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value) < 0;
+                return CompareNumbers(val1, val2) < 0;
             if (val1.ValueType == ScriptValueType.String && val2.ValueType == ScriptValueType.String)
                 return string.Compare(val1.AsString(), val2.AsString()) < 0;
             StackSlot result = MainStack[MainStack.StackSize];
@@ -3179,7 +3192,7 @@ namespace YScript.Runtime
         protected bool DoCompareLe(StackSlot val1, StackSlot val2)
         {
             if (val1.IsNumber() && val2.IsNumber())
-                return CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value) <= 0;
+                return CompareNumbers(val1, val2) <= 0;
             if (val1.ValueType == ScriptValueType.String && val2.ValueType == ScriptValueType.String)
                 return string.Compare(val1.AsString(), val2.AsString()) <= 0;
             StackSlot result = MainStack[MainStack.StackSize];
@@ -3273,10 +3286,11 @@ namespace YScript.Runtime
                     result = opeA ^ opeB;
                     break;
                 case OpeArith.Shr:
-                    result = opeB >= 64 ? 0 : opeA >> (int)opeB;
-                    break;
+                    opeB = -opeB;
+                    goto case OpeArith.Shl;
                 case OpeArith.Shl:
-                    result = opeB >= 64 ? 0 : opeA << (int)opeB;
+                    // Shifts are logical; a negative count shifts the other way.
+                    result = opeB >= 64 || opeB <= -64 ? 0 : opeB < 0 ? opeA >>> (int)-opeB : opeA << (int)opeB;
                     break;
                 case OpeArith.BinNot:
                     result = ~opeA;
