@@ -225,7 +225,12 @@ namespace YScript.Runtime
             // On error the top value is the error object. Its absolute index is handed to the
             // __close handlers that run while the call levels are finalized.
             int level = status.IsError() ? MainStack.AbsoluteIndex(-1) : -1;
-            FinalizeCalls(level);
+            // An error in a __close becomes the status and error, and the values left close with it.
+            for (Exception closeError; (closeError = RawRunProtectedCall<int>(FinalizeCalls, level)) != null; level = MainStack.AbsoluteIndex(-1))
+            {
+                SetErrorOnStack(closeError);
+                status = closeError.ToScriptStatus();
+            }
             InitializeCalls();
             // A yield status counts as a normal finish. For an error status, only the error value
             // is kept, at slot 0.
@@ -344,10 +349,10 @@ namespace YScript.Runtime
         protected virtual void FinalizeCalls(int error = -1)
         {
             // The deepest levels are closed first. Each level's to-be-closed values run before the
-            // level is removed, and the base level is closed last.
+            // level is removed, and the base level is closed last. The error is a MainStack index.
             while (CurrentCall.Previous != null)
             {
-                CloseAllTBC(CurrentCall, error);
+                CloseAllTBC(CurrentCall, error < 0 ? error : error - CurrentStack.BaseStack);
                 CloseCallLevel();
             }
             CurrentCall.DebugInfos?.Close();
@@ -448,8 +453,14 @@ namespace YScript.Runtime
                 {
                     bool allowHook = AllowHook;
                     AllowHook = false;
-                    PushValues(closeMeta, slot, errorSlot).PCall(2, out _, null, null);
-                    AllowHook = allowHook;
+                    try
+                    {
+                        PushValues(closeMeta, slot, errorSlot).Call(2, 0);
+                    }
+                    finally
+                    {
+                        AllowHook = allowHook;
+                    }
                 }
             }
         }
@@ -679,15 +690,20 @@ namespace YScript.Runtime
             {
                 SetErrorOnStack(ex);
                 // The error value's index is passed so each __close handler receives the
-                // error as its second argument.
-                CloseAllTBC(call, call.Stack.AbsoluteIndex(-1));
+                // error as its second argument. An error in a __close replaces it, and the
+                // values left are closed with the new error.
+                Exception error = ex, closeError;
+                while ((closeError = RawRunProtectedCall(c => CloseAllTBC(c, c.Stack.AbsoluteIndex(-1)), call)) != null)
+                    SetErrorOnStack(error = closeError);
                 CloseCallLevel();
                 // The stack is cut back to the function slot so nothing the failed call
                 // pushed survives on the caller's side.
                 MainStack.SetTop(func);
                 // Panic is raised only when no protected call is active and only once per
                 // exception. The exception's Data dictionary carries that mark.
-                NotifyPanicIfEscaping(ex);
+                NotifyPanicIfEscaping(error);
+                if (error != ex)
+                    throw error;
                 throw;
             }
             finally
