@@ -28,16 +28,16 @@ namespace YScript.Libraries
         /// </summary>
         private static CoStatus GetCoStatus(IScript script, IScript co)
         {
-            if (script == co) return CoStatus.Running;
+            if (script == co || (co as ThreadProxy)?.Target == script) return CoStatus.Running;
 
             switch (co.Status)
             {
                 case ScriptStatus.Ok:
                     // A thread with Ok status but an active call frame is one that has resumed
-                    // another coroutine, so it is reported as running here.
+                    // another coroutine, so it is reported as normal here.
                     if (co.GetDebugCall(0, DebugInfosKind.None) != null)
                     {
-                        return CoStatus.Running;
+                        return CoStatus.Normal;
                     }
 
                     // With no frame and an empty stack the body has returned or never got values;
