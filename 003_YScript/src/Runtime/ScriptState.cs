@@ -689,10 +689,11 @@ namespace YScript.Runtime
             catch (Exception ex)
             {
                 SetErrorOnStack(ex);
-                // The error value's index is passed so each __close handler receives the
-                // error as its second argument. An error in a __close replaces it, and the
-                // values left are closed with the new error.
-                Exception error = ex, closeError;
+                // A .NET exception goes through the message handler as a script error does. The
+                // error value's index is passed so each __close handler receives the error as its
+                // second argument. An error in a __close replaces it, and the values left are
+                // closed with the new error.
+                Exception error = ex is ScriptError || !ErrorHandler.HasValue ? ex : MakeRuntimeError(), closeError;
                 while ((closeError = RawRunProtectedCall(c => CloseAllTBC(c, c.Stack.AbsoluteIndex(-1)), call)) != null)
                     SetErrorOnStack(error = closeError);
                 CloseCallLevel();
