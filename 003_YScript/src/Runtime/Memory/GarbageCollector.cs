@@ -67,6 +67,10 @@ namespace YScript.Runtime.Memory
         /// </summary>
         private ICollectableObject SweepObj;
         private ICollectableObject SweepPrev;
+        /// <summary>
+        /// Objects whose finalizer has run; one it resurrected is not finalized again.
+        /// </summary>
+        private readonly HashSet<ICollectableObject> _finalized = new HashSet<ICollectableObject>();
 
         /// <summary>
         /// Gets the number of objects.
@@ -522,6 +526,8 @@ namespace YScript.Runtime.Memory
                 switch (mark)
                 {
                     case GcObjectMark.Unmarked:
+                        if (_finalized.Contains(SweepObj))
+                            goto case GcObjectMark.Finalized;
                         SweepObj.Mark = GcObjectMark.ToFinalize;
                         SweepPrev = SweepObj;
                         SweepObj = SweepObj.Next;
@@ -531,6 +537,7 @@ namespace YScript.Runtime.Memory
                     case GcObjectMark.Finalized:
                         // Objects that reach here were not re-marked since the last sweep; they
                         // are queued for unlinking on the next sweep.
+                        _finalized.Remove(SweepObj);
                         SweepObj.Mark = GcObjectMark.WaitDeletion;
                         SweepPrev = SweepObj;
                         SweepObj = SweepObj.Next;
@@ -597,7 +604,8 @@ namespace YScript.Runtime.Memory
 
                     // The finalizer runs before the mark changes, so a finalizer that throws
                     // leaves the object ToFinalize to be retried later.
-                    _host.CallFinalizer(x);
+                    if (_host.CallFinalizer(x))
+                        _finalized.Add(x);
                     x.Mark = GcObjectMark.Finalized;
                 }
             }
