@@ -354,12 +354,11 @@ namespace YScript.Code
 
 			int sline = function.StartLine;
 			int eline = function.EndLine;
-			// Chunks report start line 0; start at 1 when there is an end line so the count stays
-			// positive.
+			// Chunks report start line 0; they start at 1 when there is an end line.
 			if (sline == 0) sline = eline > 0 ? 1 : 0;
 
 			ctx.Output.WriteLine(String.Format(" -- line {0} through {1} @ {2}",
-				sline, eline - sline + 1, BuildFunctionId(ctx, function)));
+				sline, eline, BuildFunctionId(ctx, function)));
 
 
 			var arg_buffer = new StringBuilder();
