@@ -43,4 +43,13 @@ public class CompilerTests
             "do local x <close> = setmetatable({}, {__close=function() print('closed') end}) goto out end ::out:: " +
             "local fs = {} for i = 1, 3 do local j = i fs[i] = function() return j end if i == 2 then goto done end end ::done:: print(fs[1](), fs[2]())"));
     }
+
+    [Fact]
+    public void ErrorInCloseIsRaised()
+    {
+        Assert.Equal("false\tclose failed\nin close\nfalse\tin close\n", Yes.Run(
+            "print(pcall(function() local a <close> = setmetatable({}, {__close = function() error('close failed', 0) end}) end)) " +
+            "print(pcall(function() local a <close> = setmetatable({}, {__close = function(_, e) print(e) end}) " +
+            "local b <close> = setmetatable({}, {__close = function() error('in close', 0) end}) error('orig', 0) end))"));
+    }
 }

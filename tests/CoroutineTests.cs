@@ -31,4 +31,15 @@ public class CoroutineTests
             local ok, f, m = xpcall(load, function() return 'handled' end, 'x x')
             print(select(2, pcall(function() local t = nil return t.x end)):match('%(.*%)'), m ~= 'handled')"));
     }
+
+    [Fact]
+    public void StatusNormal()
+    {
+        Assert.Equal("normal\tnormal\trunning\tcannot close a normal coroutine\n", Yes.Run(@"
+            local main, outer = coroutine.running()
+            outer = coroutine.create(function() coroutine.resume(coroutine.create(function()
+                print(coroutine.status(outer), coroutine.status(main), coroutine.status(coroutine.running()), select(2, pcall(coroutine.close, outer)))
+            end)) end)
+            coroutine.resume(outer)"));
+    }
 }

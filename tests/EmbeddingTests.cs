@@ -81,4 +81,18 @@ public class EmbeddingTests
         foreach (var op in new[] { "NEWTABLE", "LEN", "ADDI", "RETURN" })
             Assert.Contains(op, listing);
     }
+
+    [Fact]
+    public void DotnetErrorRunsMessageHandler()
+    {
+        Assert.Equal("false\thandled\n", Yes.Run("print(xpcall(function() return dotnet.type('System.Int32').Parse('zz') end, function(m) return 'handled' end))"));
+    }
+
+    [Fact]
+    public void ListingHeaderGivesLastLine()
+    {
+        var lexer = Yes.Engine().CreateScriptLexer(new YScriptTextReader("local x = 1\n\nlocal function f()\n  return x\n\nend"), "chunk");
+        var listing = new CodeDecompiler().Decompile(new ScriptCompiler().Compile(new ScriptParser().Parse("chunk", lexer), lexer.ScriptCode));
+        Assert.Contains("-- line 3 through 6 @", listing);
+    }
 }

@@ -35,4 +35,14 @@ public class GcTests
             print(f(), (5).x, co(), fin, keep[200].v[1], collectgarbage("ispaused"))
             """));
     }
+
+    [Fact]
+    public void FinalizerRunsOnceOnResurrectedObject()
+    {
+        Assert.Equal("1\n", Yes.Run("""
+            local count, keep = 0
+            setmetatable({}, {__gc = function(o) count = count + 1 keep = o end})
+            collectgarbage() collectgarbage() keep = nil collectgarbage() collectgarbage() print(count)
+            """));
+    }
 }

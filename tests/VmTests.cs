@@ -56,4 +56,13 @@ public class VmTests
             local function read() if pos <= #s then pos = pos + 5 return s:sub(pos - 5, pos - 1) end end
             print(load(s)(21), load(read)(21), #'\0', ('a\0b'):byte(2))"));
     }
+
+    [Fact]
+    public void IntegerComparisonsAndLogicalShifts()
+    {
+        Assert.Equal("true\ttrue\t9007199254740993\t9007199254740992\ttrue\tfalse\n", Yes.Run(@"
+            print(math.maxinteger - 1 < math.maxinteger, 9007199254740992 < 9007199254740993, math.max(9007199254740992, 9007199254740993),
+                math.min(9007199254740993, 9007199254740992), math.maxinteger < 2^63, math.maxinteger + 0.0 <= math.maxinteger)"));
+        Assert.Equal("9223372036854775807\t6\t0\t1\t0\n", Yes.Run("local n = -1 print(-1 >> 1, 3 >> -1, 1 << n, -1 >> 63, 1 << -64)"));
+    }
 }
