@@ -225,7 +225,12 @@ namespace YScript.Runtime
             // On error the top value is the error object. Its absolute index is handed to the
             // __close handlers that run while the call levels are finalized.
             int level = status.IsError() ? MainStack.AbsoluteIndex(-1) : -1;
-            FinalizeCalls(level);
+            // An error in a __close becomes the status and error, and the values left close with it.
+            for (Exception closeError; (closeError = RawRunProtectedCall<int>(FinalizeCalls, level)) != null; level = MainStack.AbsoluteIndex(-1))
+            {
+                SetErrorOnStack(closeError);
+                status = closeError.ToScriptStatus();
+            }
             InitializeCalls();
             // A yield status counts as a normal finish. For an error status, only the error value
             // is kept, at slot 0.
@@ -344,10 +349,10 @@ namespace YScript.Runtime
         protected virtual void FinalizeCalls(int error = -1)
         {
             // The deepest levels are closed first. Each level's to-be-closed values run before the
-            // level is removed, and the base level is closed last.
+            // level is removed, and the base level is closed last. The error is a MainStack index.
             while (CurrentCall.Previous != null)
             {
-                CloseAllTBC(CurrentCall, error);
+                CloseAllTBC(CurrentCall, error < 0 ? error : error - CurrentStack.BaseStack);
                 CloseCallLevel();
             }
             CurrentCall.DebugInfos?.Close();
@@ -448,8 +453,14 @@ namespace YScript.Runtime
                 {
                     bool allowHook = AllowHook;
                     AllowHook = false;
-                    PushValues(closeMeta, slot, errorSlot).PCall(2, out _, null, null);
-                    AllowHook = allowHook;
+                    try
+                    {
+                        PushValues(closeMeta, slot, errorSlot).Call(2, 0);
+                    }
+                    finally
+                    {
+                        AllowHook = allowHook;
+                    }
                 }
             }
         }
@@ -678,16 +689,22 @@ namespace YScript.Runtime
             catch (Exception ex)
             {
                 SetErrorOnStack(ex);
-                // The error value's index is passed so each __close handler receives the
-                // error as its second argument.
-                CloseAllTBC(call, call.Stack.AbsoluteIndex(-1));
+                // A .NET exception goes through the message handler as a script error does. The
+                // error value's index is passed so each __close handler receives the error as its
+                // second argument. An error in a __close replaces it, and the values left are
+                // closed with the new error.
+                Exception error = ex is ScriptError || !ErrorHandler.HasValue ? ex : MakeRuntimeError(), closeError;
+                while ((closeError = RawRunProtectedCall(c => CloseAllTBC(c, c.Stack.AbsoluteIndex(-1)), call)) != null)
+                    SetErrorOnStack(error = closeError);
                 CloseCallLevel();
                 // The stack is cut back to the function slot so nothing the failed call
                 // pushed survives on the caller's side.
                 MainStack.SetTop(func);
                 // Panic is raised only when no protected call is active and only once per
                 // exception. The exception's Data dictionary carries that mark.
-                NotifyPanicIfEscaping(ex);
+                NotifyPanicIfEscaping(error);
+                if (error != ex)
+                    throw error;
                 throw;
             }
             finally
@@ -3115,6 +3132,19 @@ namespace YScript.Runtime
             return 0;
         }
 
+        protected int? CompareNumbers(StackSlot val1, StackSlot val2)
+        {
+            // Two integers compare as integers. An integer and a float that are equal as doubles
+            // compare exactly: the float is then integral, and only 2^63 lies beyond the integers.
+            if (val1.ValueType == ScriptValueType.Integer && val2.ValueType == ScriptValueType.Integer)
+                return ((long)val1.RawValue).CompareTo((long)val2.RawValue);
+            int? result = CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value);
+            if (result != 0 || val1.ValueType == val2.ValueType)
+                return result;
+            long? int1 = ConvertToInteger(val1, FloatToIntRoundingMode.Equal), int2 = ConvertToInteger(val2, FloatToIntRoundingMode.Equal);
+            return int1.HasValue && int2.HasValue ? int1.Value.CompareTo(int2.Value) : int1.HasValue ? -1 : 1;
+        }
+
         protected bool DoCompareEq(StackSlot val1, StackSlot val2, bool useMeta)
         {
             if (ReferenceEquals(val1, val2))
@@ -3167,7 +3197,7 @@ namespace YScript.Runtime
         protected bool DoCompareLt(StackSlot val1, StackSlot val2)
         {
             if (val1.IsNumber() && val2.IsNumber())
-                return CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value) < 0;
+                return CompareNumbers(val1, val2) < 0;
             if (val1.ValueType == ScriptValueType.String && val2.ValueType == ScriptValueType.String)
                 return string.Compare(val1.AsString(), val2.AsString()) < 0;
             StackSlot result = MainStack[MainStack.StackSize];
@@ -3179,7 +3209,7 @@ namespace YScript.Runtime
         protected bool DoCompareLe(StackSlot val1, StackSlot val2)
         {
             if (val1.IsNumber() && val2.IsNumber())
-                return CompareNumbers(val1.AsNumber().Value, val2.AsNumber().Value) <= 0;
+                return CompareNumbers(val1, val2) <= 0;
             if (val1.ValueType == ScriptValueType.String && val2.ValueType == ScriptValueType.String)
                 return string.Compare(val1.AsString(), val2.AsString()) <= 0;
             StackSlot result = MainStack[MainStack.StackSize];
@@ -3273,10 +3303,11 @@ namespace YScript.Runtime
                     result = opeA ^ opeB;
                     break;
                 case OpeArith.Shr:
-                    result = opeB >= 64 ? 0 : opeA >> (int)opeB;
-                    break;
+                    opeB = -opeB;
+                    goto case OpeArith.Shl;
                 case OpeArith.Shl:
-                    result = opeB >= 64 ? 0 : opeA << (int)opeB;
+                    // Shifts are logical; a negative count shifts the other way.
+                    result = opeB >= 64 || opeB <= -64 ? 0 : opeB < 0 ? opeA >>> (int)-opeB : opeA << (int)opeB;
                     break;
                 case OpeArith.BinNot:
                     result = ~opeA;
