@@ -52,4 +52,21 @@ public class CompilerTests
             "print(pcall(function() local a <close> = setmetatable({}, {__close = function(_, e) print(e) end}) " +
             "local b <close> = setmetatable({}, {__close = function() error('in close', 0) end}) error('orig', 0) end))"));
     }
+
+    [Fact]
+    public void JumpingExpressionsAsTableKeys()
+    {
+        Assert.Equal("b\tz\t5\tz\nT\tF\tnew\n", Yes.Run(
+            "local t, x = {'a', 'b'}, 2 local u = t[x or 1] t[x or 1] = 'z' local k = {[x or 1] = 5} print(u, t[2], k[2], t[x == 2 and 2 or 1]) " +
+            "local c = {[true] = 'T', [x < 1] = 'F'} print(c[x > 1], c[x == 3], (function() c[x > 1] = 'new' return c[true] end)())"));
+    }
+
+    [Fact]
+    public void ZeroIsTrue()
+    {
+        Assert.Equal("true\tyes\tfalse\t0\nif0\t0\tfalse\tfalse\t1\n", Yes.Run(
+            "local n = 0 print(n and true or false, n and 'yes', not n, n or 'default') " +
+            "local c = 0 while 0.0 do c = c + 1 break end if 0 then print('if0', 0 or 5, not 0, not 0.0, c) end"));
+        Assert.Contains("non-closable", Yes.Error("local x <close> = 0"));
+    }
 }

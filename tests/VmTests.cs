@@ -65,4 +65,18 @@ public class VmTests
                 math.min(9007199254740993, 9007199254740992), math.maxinteger < 2^63, math.maxinteger + 0.0 <= math.maxinteger)"));
         Assert.Equal("9223372036854775807\t6\t0\t1\t0\n", Yes.Run("local n = -1 print(-1 >> 1, 3 >> -1, 1 << n, -1 >> 63, 1 << -64)"));
     }
+
+    [Fact]
+    public void NaNInALocalDiffersFromItself()
+    {
+        Assert.Equal("true\tfalse\n", Yes.Run("local v = 0/0 print(v ~= v, v == v)"));
+    }
+
+    [Fact]
+    public void ChainedIndexHandlersGetTheirOwnTable()
+    {
+        Assert.Equal("P\nnil\t1\n", Yes.Run(
+            "local P = setmetatable({name = 'P'}, {__index = function(t, k) return rawget(t, 'name') end}) print(setmetatable({name = 'c'}, {__index = P}).x) " +
+            "local N = setmetatable({}, {__newindex = function(t, k, v) rawset(t, k, v) end}) local c = setmetatable({}, {__newindex = N}) c.y = 1 print(rawget(c, 'y'), rawget(N, 'y'))"));
+    }
 }

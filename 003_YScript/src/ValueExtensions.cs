@@ -248,12 +248,6 @@ namespace YScript
                 case ScriptValueType.Nil:
                 case ScriptValueType.False:
                     return true;
-                case ScriptValueType.Integer:
-                    // Zero counts as false here, which differs from AsBool and from the bool
-                    // conversion.
-                    return (long) raw.RawValue == 0;
-                case ScriptValueType.Float:
-                    return (double) raw.RawValue == 0;
                 default:
                     return false;
             }

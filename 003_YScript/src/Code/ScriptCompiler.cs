@@ -1363,6 +1363,7 @@ public class ScriptCompiler : IAstVisitor
             else
             {
                 var indexExpr = CompileExpression(tableField.Index);
+                MaterializeIfJumps(indexExpr);
                 switch (indexExpr.Kind)
                 {
                     case ExprKind.Number:
@@ -1611,6 +1612,7 @@ public class ScriptCompiler : IAstVisitor
         tableState.Kind = ExprKind.Indexed;
 
         var indexState = CompileExpression(expr.Index);
+        MaterializeIfJumps(indexState);
 
         if (indexState.Kind == ExprKind.String)
         {
@@ -1904,36 +1906,14 @@ public class ScriptCompiler : IAstVisitor
                 break;
             case ExprKind.True:
             case ExprKind.String:
+            case ExprKind.Integer:
+            case ExprKind.Number:
                 // NoRegister (-1) means the value is always true, so no jump is emitted and the
                 // condition is dropped.
                 addr = NoRegister;
                 break;
             case ExprKind.Const:
                 if (!Current.Function.Function.Constants[state.Info].IsFalse())
-                {
-                    addr = NoRegister;
-                }
-                else
-                {
-                    addr = JumpCondition(state, false);
-                }
-
-                break;
-            case ExprKind.Integer:
-                // Integer and float literals count as true exactly when they are non-zero here. A
-                // zero literal still gets a runtime test.
-                if (state.IntValue != 0)
-                {
-                    addr = NoRegister;
-                }
-                else
-                {
-                    addr = JumpCondition(state, false);
-                }
-
-                break;
-            case ExprKind.Number:
-                if (state.NumValue != 0)
                 {
                     addr = NoRegister;
                 }
@@ -1980,28 +1960,6 @@ public class ScriptCompiler : IAstVisitor
                 break;
             case ExprKind.Const:
                 if (Current.Function.Function.Constants[state.Info].IsFalse())
-                {
-                    addr = NoRegister;
-                }
-                else
-                {
-                    addr = JumpCondition(state, true);
-                }
-
-                break;
-            case ExprKind.Integer:
-                if (state.IntValue == 0)
-                {
-                    addr = NoRegister;
-                }
-                else
-                {
-                    addr = JumpCondition(state, true);
-                }
-
-                break;
-            case ExprKind.Number:
-                if (state.NumValue == 0)
                 {
                     addr = NoRegister;
                 }
@@ -2294,9 +2252,8 @@ public class ScriptCompiler : IAstVisitor
                         hasBeenOptimized = true;
                         break;
                     case UnaryOperator.Not:
-                        // Integer and float literals fold for `not` as: zero gives true, anything
-                        // else gives false.
-                        exprRight.Kind = exprRight.IntValue == 0 ? ExprKind.True : ExprKind.False;
+                        // Every number is true, so `not` of a number literal is false.
+                        exprRight.Kind = ExprKind.False;
                         hasBeenOptimized = true;
                         break;
                 }
@@ -2311,7 +2268,7 @@ public class ScriptCompiler : IAstVisitor
                         break;
                     case UnaryOperator.Not:
                     {
-                        exprRight.Kind = exprRight.NumValue == 0d ? ExprKind.True : ExprKind.False;
+                        exprRight.Kind = ExprKind.False;
                         hasBeenOptimized = true;
                         break;
                     }

@@ -2710,11 +2710,11 @@ namespace YScript.Runtime
                     }
                     handler.SetFrom(indexMeta.Value);
                 }
-                // A function handler is called with the original table as self and as its first
-                // argument, even when it was reached through a chain.
+                // A function handler is called with the original table as self and, as its first
+                // argument, the table whose metatable holds it.
                 if (handler.IsFunction())
                 {
-                    DoCallMetaEvent(handler, self, table, index, result, true);
+                    DoCallMetaEvent(handler, self, current, index, result, true);
                     return true;
                 }
                 if (DoGetTableFast(handler, index, result, out rawTable))
@@ -2769,7 +2769,7 @@ namespace YScript.Runtime
                 {
                     var valueSlot = new StackSlot();
                     valueSlot.SetFrom(value);
-                    DoCallMetaEvent(handler, self, table, index, valueSlot, false);
+                    DoCallMetaEvent(handler, self, current, index, valueSlot, false);
                     return true;
                 }
                 if (DoSetTableFast(handler, index, value, out rawTable))
@@ -3147,7 +3147,7 @@ namespace YScript.Runtime
 
         protected bool DoCompareEq(StackSlot val1, StackSlot val2, bool useMeta)
         {
-            if (ReferenceEquals(val1, val2))
+            if (ReferenceEquals(val1, val2) && !val1.IsNaN())
                 return true;
             if (val1.ValueType != val2.ValueType)
             {
