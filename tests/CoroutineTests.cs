@@ -42,4 +42,13 @@ public class CoroutineTests
             end)) end)
             coroutine.resume(outer)"));
     }
+
+    [Fact]
+    public void ResumeWithFewerValuesGivesNil()
+    {
+        Assert.Equal("10\tnil\np\tnil\tnil\n", Yes.Run(
+            "local co = coroutine.wrap(function() local x, y = coroutine.yield('a', 'b') print(x, y) end) co() co(10) " +
+            "co = coroutine.create(function() local obj = {y = function(self, ...) return coroutine.yield(...) end} local x, y, z = obj:y(1, 2, 3) print(x, y, z) end) " +
+            "coroutine.resume(co) coroutine.resume(co, 'p')"));
+    }
 }

@@ -102,4 +102,15 @@ public class LibraryTests
             print(t[1], t[2], #t + n, nb) os.remove(p)
             """));
     }
+
+    [Fact]
+    public void ReadNumberWithExponent()
+    {
+        Assert.Equal("1000\t-1200\t0.25\tfloat\n", Yes.Run("""
+            local p = os.tmpname()
+            local f = io.open(p, "w") f:write("1e3 -12E2 2.5e-1") f:close()
+            f = io.open(p) local a, b, c = f:read("n", "n", "n") f:close() os.remove(p)
+            print(a, b, c, math.type(a))
+            """));
+    }
 }

@@ -117,4 +117,35 @@ public class StandardLibraryTests
             Assert.Contains(message, Yes.Error($"string.find('abc', '{pattern}')"));
         Assert.Equal("nil\tbad argument #1 to 'next' (table expected, got string)\n", Yes.Run("print(string.find('abc', '()%1'), select(2, pcall(next, 'x')))"));
     }
+
+    [Fact]
+    public void PairsWhileClearingFields()
+    {
+        Assert.Equal("10\tnil\n6\n1 2 3 4 x y\ty\t2\n", Yes.Run("""
+            local t = {} for i = 1, 10 do t["k" .. i] = i end local seen = 0 for k in pairs(t) do seen = seen + 1 t[k] = nil end print(seen, next(t))
+            local a = {1, 2, 3, 4, 5, 6} local n = 0 for k, v in pairs(a) do n = n + 1 if v % 2 == 0 then a[k] = nil end end print(n)
+            local m, keys = {1, 2, 3, 4, x = 1, y = 2}, {} for k in pairs(m) do keys[#keys + 1] = k if k ~= "y" then m[k] = nil end end print(table.concat(keys, " "), next(m))
+            """));
+    }
+
+    [Fact]
+    public void PairsTimeGrowsWithSize()
+    {
+        static double Walk(int n)
+        {
+            var script = Yes.Engine();
+            Assert.Equal(ScriptStatus.Ok, script.DoString($"t = {{}} for i = 1, {n} do t['k' .. i] = i end"));
+            double best = double.MaxValue;
+            for (int r = 0; r < 5; r++)
+            {
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.Equal(ScriptStatus.Ok, script.DoString("for k in pairs(t) do end"));
+                best = Math.Min(best, watch.Elapsed.TotalSeconds);
+            }
+            return best;
+        }
+        // Eight times the keys take about eight times as long; a walk that grows with the square would take 64.
+        Walk(2500);
+        Assert.InRange(Walk(20000) / Walk(2500), 0, 30);
+    }
 }

@@ -79,4 +79,13 @@ public class VmTests
             "local P = setmetatable({name = 'P'}, {__index = function(t, k) return rawget(t, 'name') end}) print(setmetatable({name = 'c'}, {__index = P}).x) " +
             "local N = setmetatable({}, {__newindex = function(t, k, v) rawset(t, k, v) end}) local c = setmetatable({}, {__newindex = N}) c.y = 1 print(rawget(c, 'y'), rawget(N, 'y'))"));
     }
+
+    [Fact]
+    public void SharedMetatablesCoverTheWholeType()
+    {
+        Assert.Equal("8\ttrue\t9\nB\tB\nfn\tfn\n", Yes.Run(
+            "debug.setmetatable(1, {__index = {twice = function(n) return n * 2 end}}) local a, b = 4, 4.5 print(a:twice(), pcall(function() return b:twice() end)) " +
+            "debug.setmetatable(true, {__tostring = function() return 'B' end}) print(tostring(true), tostring(false)) " +
+            "debug.setmetatable(print, {__index = {k = 'fn'}}) print(print.k, (function() end).k)"));
+    }
 }

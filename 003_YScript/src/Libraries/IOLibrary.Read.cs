@@ -32,7 +32,7 @@ namespace YScript.Libraries
 
         /// <summary>
         /// Reads the longest numeral prefix, for example "  -0x1F" gives "-0x1F". A fraction and
-        /// exponent are read only for decimal numbers, and only after a '.', so "1e5" stops at "1".
+        /// exponent are read only for decimal numbers, so "1e5" and "1.5e5" are read whole.
         /// Returns null if no digit was read.
         /// </summary>
         private static string ReadNumberToken(IFileHandle handle)
@@ -81,20 +81,20 @@ namespace YScript.Libraries
                     sb.Append((char)handle.Read());
                     hasDigit = true;
                 }
+            }
 
-                if (handle.Peek() == 'e' || handle.Peek() == 'E')
+            if (!hex && (handle.Peek() == 'e' || handle.Peek() == 'E'))
+            {
+                sb.Append((char)handle.Read());
+                if (handle.Peek() == '+' || handle.Peek() == '-')
                 {
                     sb.Append((char)handle.Read());
-                    if (handle.Peek() == '+' || handle.Peek() == '-')
-                    {
-                        sb.Append((char)handle.Read());
-                    }
+                }
 
-                    // Exponent digits do not set hasDigit, so ".e5" is still rejected.
-                    while (handle.Peek() >= 0 && char.IsDigit((char)handle.Peek()))
-                    {
-                        sb.Append((char)handle.Read());
-                    }
+                // Exponent digits do not set hasDigit, so ".e5" is still rejected.
+                while (handle.Peek() >= 0 && char.IsDigit((char)handle.Peek()))
+                {
+                    sb.Append((char)handle.Read());
                 }
             }
 

@@ -2073,9 +2073,16 @@ namespace YScript.Runtime
             if (slot.RawValue is IMetaValue metaValue)
                 metatable = metaValue.Metatable;
             else
-                Context.ValueTypeMetatables.TryGetValue(slot.ValueType, out metatable);
+                Context.ValueTypeMetatables.TryGetValue(MetatableType(slot), out metatable);
             return metatable;
         }
+
+        /// <summary>
+        /// The key of a value's shared metatable: its main type, so that integers and floats, true and
+        /// false share one, and one for every function, script or .NET.
+        /// </summary>
+        private static ScriptValueType MetatableType(StackSlot slot)
+            => slot.ValueType.IsFunction() ? ScriptValueType.ScriptFunction : slot.ValueType.MainType();
 
         protected void DoSetMetatable(StackSlot slot, Table mt)
         {
@@ -2085,7 +2092,7 @@ namespace YScript.Runtime
                 return;
             }
             // Setting the metatable of such a value changes it for every value of that type.
-            Context.ValueTypeMetatables[slot.ValueType] = mt;
+            Context.ValueTypeMetatables[MetatableType(slot)] = mt;
         }
 
         public bool GetMetatable(int index)
@@ -3848,6 +3855,10 @@ namespace YScript.Runtime
             // never lower the stack below it. A level resumed after a yield comes back with the
             // top where its pending call's results end; a call with fixed results raises it again.
             int top = Math.Max(cl.ArgCount, paramsCount) - varArgs + func.Registers;
+            // The pending call's results that the resume did not pass are nil.
+            if (cl.PC > 0 && (Instruction)func.Code[cl.PC - 1] is { OpCode: OpCode.Call or OpCode.CallM, C: > 0 } call)
+                for (int i = stk.GetTop(); i < call.A + call.C - 1; i++)
+                    stk[i].SetNil();
             if (cl.PC > 0 && ((Instruction)func.Code[cl.PC - 1]).C > 0)
                 stk.SetTop(Math.Max(top, stk.GetTop()));
             while (true)

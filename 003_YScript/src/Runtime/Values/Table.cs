@@ -401,14 +401,18 @@ namespace YScript.Runtime.Values
                     if (value.IsNoneOrNil())
                     {
                         // A nil written in the middle only flags a hole. A nil written at the end
-                        // is removed immediately by the cleanup pass.
+                        // is trimmed off with the holes before it, so the length stays a border
+                        // and no entry moves under a walk that clears fields.
                         if (key < _arrayPart.Count)
                         {
                             _havingNilEntries = true;
                         }
                         else
                         {
-                            CollectNilEntries();
+                            while (_arrayPart.Count > 0 && _arrayPart[_arrayPart.Count - 1].IsNoneOrNil())
+                            {
+                                _arrayPart.RemoveAt(_arrayPart.Count - 1);
+                            }
                         }
                     }
                     else if (_havingNilEntries == true)
@@ -601,56 +605,36 @@ namespace YScript.Runtime.Values
         /// <returns>返回指定 key 的下一个项的数据，如果 key 为最后一个项，返回 nil</returns>
         public (ScriptValue key, ScriptValue value) Next(IScriptValue key)
         {
-            // Cleanup runs first so iteration never yields nil entries or array holes.
-            CollectNilEntries();
+            // Entries that hold nil (cleared fields, array holes) are skipped and nothing is
+            // removed, so fields may be cleared while a walk goes on.
+            int idx = key.IsNoneOrNil() ? 0 : key.IsNumber() ? MakeIntegerKey(key.AsNumber().Value) : -1;
             TableNode node;
-            // 返回数组的第一个元素
-            if (key.IsNoneOrNil())
+            // Array keys step by index. After the last array element, iteration continues at
+            // the head of the hash list.
+            if (idx >= 0 && idx <= _arrayPart.Count)
             {
-                if (_arrayPart.Count > 0)
+                for (; idx < _arrayPart.Count; idx++)
                 {
-                    return (MakeKeyValue(1), _arrayPart[0].AsValue());
+                    if (!_arrayPart[idx].IsNoneOrNil())
+                    {
+                        return (MakeKeyValue(idx + 1), _arrayPart[idx].AsValue());
+                    }
                 }
                 node = _hashHead;
-                // On an empty table this returns a nil pair, which ends the iteration.
-                if (node?.Key == null)
-                {
-                    return (ScriptValue.Nil, ScriptValue.Nil);
-                }
-                return (node.Key.AsValue(), node.Value.AsValue());
             }
-            //  index 类型的key可以直接返回下一个元素
-            if (key.IsNumber())
+            else
             {
-                int idx = MakeIntegerKey(key.AsNumber().Value);
-                // Array keys step by index. After the last array element, iteration continues at
-                // the head of the hash list.
-                if (idx > 0 && idx <= _arrayPart.Count)
-                {
-                    idx += 1;
-                    if (idx <= _arrayPart.Count)
-                    {
-                        return (MakeKeyValue(idx), _arrayPart[idx - 1].AsValue());
-                    }
-                    node = _hashHead;
-                    if (node?.Key == null)
-                    {
-                        return (ScriptValue.Nil, ScriptValue.Nil);
-                    }
-                    return (node.Key.AsValue(), node.Value.AsValue());
-                }
+                // 遍历链表. A positive integer key found in neither part was trimmed off the
+                // array's end during the walk, which goes on at the head of the hash list.
+                node = FindNode(key);
+                node = node != null ? node.Next : idx > 0 ? _hashHead : null;
             }
-            // 遍历链表
-            node = FindNode(key);
-            if (node != null)
+            while (node != null && node.Value.IsNoneOrNil())
             {
                 node = node.Next;
-                if (node != null)
-                {
-                    return (node.Key.AsValue(), node.Value.AsValue());
-                }
             }
-            return (ScriptValue.Nil, ScriptValue.Nil);
+            // At the end this returns a nil pair, which ends the iteration.
+            return node == null ? (ScriptValue.Nil, ScriptValue.Nil) : (node.Key.AsValue(), node.Value.AsValue());
         }
 
         private class TableNode
