@@ -129,23 +129,64 @@ public class StandardLibraryTests
     }
 
     [Fact]
+    public void PairsWhileUpdatingFields()
+    {
+        Assert.Equal("6\t2\t3\n3\n", Yes.Run("""
+            local u = {10, 20, 30, 40, 50, x = 1, y = 2} u[1] = nil local n = 0 for k, v in pairs(u) do n = n + 1 u[k] = v + 1 end print(n, u.x, u.y)
+            local t = {} t.a = 1 t.b = 2 t.c = 3 local n = 0 for k in pairs(t) do if k == "a" then t.a = nil t.c = 30 end n = n + 1 end print(n)
+            """));
+    }
+
+    [Fact]
+    public void PairsOverAWeakTableGoesOnAfterACollection()
+    {
+        Assert.Equal("10\n", Yes.Run("""
+            local keep, cache = {}, setmetatable({}, {__mode = "k"})
+            for i = 1, 20 do local o = {} cache[o] = i if i <= 10 then keep[o] = true end end
+            local visited = 0
+            for obj, n in pairs(cache) do if keep[obj] then visited = visited + 1 end if n == 3 then cache[obj] = nil collectgarbage() end end
+            print(visited)
+            """));
+    }
+
+    /// <summary>Best of five runs of the code, after the setup has run with n set to the size.</summary>
+    static double BestTime(int n, string setup, string code)
+    {
+        var script = Yes.Engine();
+        Assert.Equal(ScriptStatus.Ok, script.DoString($"n = {n} " + setup));
+        double best = double.MaxValue;
+        for (int r = 0; r < 5; r++)
+        {
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            Assert.Equal(ScriptStatus.Ok, script.DoString(code));
+            best = Math.Min(best, watch.Elapsed.TotalSeconds);
+        }
+        return best;
+    }
+
+    // Eight times the work takes about eight times as long; work that grows with the square would take 64.
+    static void AssertLinear(string setup, string code)
+    {
+        BestTime(2500, setup, code);
+        Assert.InRange(BestTime(20000, setup, code) / BestTime(2500, setup, code), 0, 30);
+    }
+
+    [Fact]
     public void PairsTimeGrowsWithSize()
     {
-        static double Walk(int n)
-        {
-            var script = Yes.Engine();
-            Assert.Equal(ScriptStatus.Ok, script.DoString($"t = {{}} for i = 1, {n} do t['k' .. i] = i end"));
-            double best = double.MaxValue;
-            for (int r = 0; r < 5; r++)
-            {
-                var watch = System.Diagnostics.Stopwatch.StartNew();
-                Assert.Equal(ScriptStatus.Ok, script.DoString("for k in pairs(t) do end"));
-                best = Math.Min(best, watch.Elapsed.TotalSeconds);
-            }
-            return best;
-        }
-        // Eight times the keys take about eight times as long; a walk that grows with the square would take 64.
-        Walk(2500);
-        Assert.InRange(Walk(20000) / Walk(2500), 0, 30);
+        AssertLinear("t = {} for i = 1, n do t['k' .. i] = i end", "for k in pairs(t) do end");
+    }
+
+    [Fact]
+    public void QueueTimeGrowsWithSize()
+    {
+        AssertLinear("q, head, tail = {}, 1, 0 for i = 1, n do tail = tail + 1 q[tail] = i end",
+            "for i = 1, n do q[head] = nil head = head + 1 tail = tail + 1 q[tail] = i end");
+    }
+
+    [Fact]
+    public void NilWrittenToAMissingKeyStoresNothing()
+    {
+        AssertLinear("t = {}", "for i = 1, n do t['job' .. i] = nil assert(next(t) == nil) end");
     }
 }

@@ -27,10 +27,12 @@ namespace YScript.Runtime.Values
         public int TableLength => _arrayPart.Count + _nodeCount;
 
         /// <summary>
-        /// Starts true so the first non-nil write triggers a cleanup pass; any nil stored later
-        /// sets it again.
+        /// Counts the nils stored since the last cleanup pass. The pass runs when an entry is added
+        /// and they are half the table, so its cost is spread over the writes that made them, and
+        /// writes to existing entries never move entries under a walk.
         /// </summary>
-        private bool _havingNilEntries = true;     //  Table 中是否存在 nil 值数据
+        private int _nilEntries;
+        private bool ManyNilEntries => _nilEntries * 2 >= TableLength && _nilEntries > 0;
         /// <summary>
         /// Reentrancy guard: CollectNilEntries calls SetNode, which can call CollectNilEntries
         /// again.
@@ -113,11 +115,12 @@ namespace YScript.Runtime.Values
             // 标记 Metatable
             if (Metatable != null)
                 mark(Metatable);
-            // Compacting is deferred to after marking so the array is not reshaped while it is
-            // still being walked.
+            // Nothing is compacted here, so a walk over a weak table goes on after a collection;
+            // the holes are counted for a later cleanup pass.
             if (gcCount > 0)
             {
-                CollectNilEntries();
+                _nilEntries += gcCount;
+                TrimArrayEnd();
             }
         }
 
@@ -187,8 +190,13 @@ namespace YScript.Runtime.Values
         private void SetNode(IScriptValue key, IScriptValue value)
         {
             var node = FindNode(key);
-            if (node == null)
+            bool added = node == null;
+            if (added)
             {
+                if (value.IsNoneOrNil())
+                {
+                    return;
+                }
                 // New nodes are appended at the tail, so the hash list keeps insertion order for
                 // Next.
                 node = new TableNode()
@@ -233,15 +241,15 @@ namespace YScript.Runtime.Values
             {
                 _index[NewSlot(key)] = node;
             }
-            // Cleanup runs only when a non-nil value lands on the tail node. A nil value is left
-            // in place and only flags the table for a later pass.
-            if (_havingNilEntries && value.IsNil() == false && node.Next == null)
+            // A nil value is left in place and only counted for a later pass, which runs when a
+            // new node is added.
+            if (value.IsNil())
+            {
+                _nilEntries++;
+            }
+            else if (added && ManyNilEntries)
             {
                 CollectNilEntries();
-            }
-            else if (value.IsNil())
-            {
-                _havingNilEntries = true;
             }
         }
 
@@ -324,19 +332,26 @@ namespace YScript.Runtime.Values
                         // 1-based key i+2. For example, a hole at index 1 of [a, nil, c, d] moves
                         // c to key 3 and d to key 4 in the hash part, leaving the array as [a].
                         long idx = i + 2;
-                        while (_arrayPart.Count > i)
+                        for (int j = i; j < _arrayPart.Count; j++, idx++)
                         {
-                            SetNode(MakeKeyValue(idx), _arrayPart[i]);
-                            idx++;
-                            _arrayPart.RemoveAt(i);
+                            SetNode(MakeKeyValue(idx), _arrayPart[j]);
                         }
+                        _arrayPart.RemoveRange(i, _arrayPart.Count - i);
                     }
                 }
-                _havingNilEntries = false;
+                _nilEntries = 0;
             }
             finally
             {
                 _collectingNilEntries = false;
+            }
+        }
+
+        private void TrimArrayEnd()
+        {
+            while (_arrayPart.Count > 0 && _arrayPart[_arrayPart.Count - 1].IsNoneOrNil())
+            {
+                _arrayPart.RemoveAt(_arrayPart.Count - 1);
             }
         }
 
@@ -370,7 +385,7 @@ namespace YScript.Runtime.Values
             _hashHead = null;
             _hashTail = null;
             _nodeCount = 0;
-            _havingNilEntries = false;
+            _nilEntries = 0;
         }
         /// <summary>
         /// Returns the new element's 1-based key, which is the array length right after the add.
@@ -381,9 +396,9 @@ namespace YScript.Runtime.Values
             int result = _arrayPart.Count;
             if (value.IsNoneOrNil())
             {
-                _havingNilEntries = true;
+                _nilEntries++;
             }
-            else if (_havingNilEntries == true)
+            else if (ManyNilEntries)
             {
                 CollectNilEntries();
             }
@@ -400,24 +415,17 @@ namespace YScript.Runtime.Values
                     _arrayPart[key - 1].SetFrom(value);
                     if (value.IsNoneOrNil())
                     {
-                        // A nil written in the middle only flags a hole. A nil written at the end
+                        // A nil written in the middle only counts a hole. A nil written at the end
                         // is trimmed off with the holes before it, so the length stays a border
                         // and no entry moves under a walk that clears fields.
                         if (key < _arrayPart.Count)
                         {
-                            _havingNilEntries = true;
+                            _nilEntries++;
                         }
                         else
                         {
-                            while (_arrayPart.Count > 0 && _arrayPart[_arrayPart.Count - 1].IsNoneOrNil())
-                            {
-                                _arrayPart.RemoveAt(_arrayPart.Count - 1);
-                            }
+                            TrimArrayEnd();
                         }
-                    }
-                    else if (_havingNilEntries == true)
-                    {
-                        CollectNilEntries();
                     }
                     CheckMoveHashNodeToArray();
                     return this;
@@ -430,7 +438,7 @@ namespace YScript.Runtime.Values
                     {
                         _arrayPart.Add(NewSlot(value));
                     }
-                    if (_havingNilEntries == true)
+                    if (ManyNilEntries)
                     {
                         CollectNilEntries();
                     }
