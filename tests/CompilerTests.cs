@@ -69,4 +69,45 @@ public class CompilerTests
             "local c = 0 while 0.0 do c = c + 1 break end if 0 then print('if0', 0 or 5, not 0, not 0.0, c) end"));
         Assert.Contains("non-closable", Yes.Error("local x <close> = 0"));
     }
+
+    [Fact]
+    public void AndOrExpressionsAsTables()
+    {
+        Assert.Equal("true\ttrue\nABC\n", Yes.Run("""
+            local opts, s = {verbose = true}, "abc"
+            print((opts or {}).verbose, (opts or {})["verbose"])
+            print((s or ""):upper())
+            """));
+    }
+
+    [Fact]
+    public void AndOrOperandsLeaveNoStrayValue()
+    {
+        Assert.Equal("11\n2\tx5\tz\n-10\tz\n", Yes.Run("""
+            local a = 5 local function f(x) return x * 2 end
+            print(1 + (a and f(a)))
+            local t = {"x" .. (a and tostring(a)), "z"} print(#t, t[1], t[2])
+            print(-(a and f(a)), "z")
+            """));
+    }
+
+    [Fact]
+    public void LabelsBelongToTheirBlock()
+    {
+        Assert.Equal("a\t2\nb\t1\n", Yes.Run("""
+            for i = 1, 2 do if i == 1 then goto skip end print("a", i) ::skip:: end
+            for i = 1, 2 do if i == 2 then goto skip end print("b", i) ::skip:: end
+            do goto x ::x:: end ::x::
+            """));
+        Assert.Contains("no visible label 'y'", Yes.Error("do ::y:: end goto y"));
+    }
+
+    [Fact]
+    public void EscapedQuotesInEitherString()
+    {
+        Assert.Equal("it's\t1\nsay \"hi\"\t1\n", Yes.Run("""
+            print("it\'s", #"\'")
+            print('say \"hi\"', #'\"')
+            """));
+    }
 }

@@ -212,7 +212,7 @@ public class ScriptCompiler : IAstVisitor
         public int LocalRegs { get; set; }
 
         /// <summary>
-        ///     Gets the labels defined in this function.
+        ///     Gets the labels visible in the current block of this function, and the gotos that wait for theirs.
         /// </summary>
         public Dictionary<string, LabelInfos> Labels { get; } = new();
 
@@ -274,9 +274,9 @@ public class ScriptCompiler : IAstVisitor
         /// A label entry is created either by its definition or by a forward goto. Re-adding the
         /// same name overwrites the previous entry.
         /// </summary>
-        public LabelInfos NewLabel(CodeGenerator.JumpReference jRef, Position position)
+        public LabelInfos NewLabel(string name, CodeGenerator.JumpReference jRef, Position position)
         {
-            var i = new LabelInfos {Name = jRef.Label, Jump = jRef, Position = position};
+            var i = new LabelInfos {Name = name, Jump = jRef, Position = position};
             Labels[i.Name] = i;
             return i;
         }
@@ -292,6 +292,10 @@ public class ScriptCompiler : IAstVisitor
         public int Level { get; set; }
         public IScriptCode ScriptCode { get; set; }
         public List<VarInfos> Variables { get; } = new();
+        /// <summary>
+        ///     Names of the labels defined in this block; they stop being visible when it closes.
+        /// </summary>
+        public List<string> Labels { get; } = new();
         public bool FunctionBlock { get; set; }
         public bool IsLoop { get; set; }
         public CodeGenerator.JumpReference LoopBegin { get; set; }
@@ -439,6 +443,7 @@ public class ScriptCompiler : IAstVisitor
             // Gives back the local slots of this block, so FreeRegister can release registers at
             // or above the remaining locals again.
             Function.LocalRegs -= LocalRegs;
+            Labels.ForEach(name => Function.Labels.Remove(name));
 
             if (FunctionBlock)
             {
@@ -792,8 +797,7 @@ public class ScriptCompiler : IAstVisitor
             return;
         }
 
-        int reg = ReserveRegister();
-        AssignExprToRegister(state, reg);
+        AssignExprToNextRegister(state);
     }
 
     /// <summary>
@@ -1607,7 +1611,7 @@ public class ScriptCompiler : IAstVisitor
         DischargeVariable(tableState);
         FreeRegister(tableState);
         var tableReg = ReserveRegister();
-        DischargeExprToReg(tableState, tableReg);
+        AssignExprToRegister(tableState, tableReg);
         tableState.IndTbl = tableReg;
         tableState.Kind = ExprKind.Indexed;
 
@@ -2700,8 +2704,9 @@ public class ScriptCompiler : IAstVisitor
         {
             // A backward label: its reference is created as already bound to the current address.
             var jRef = CodeGenerator.CreateJumpRef(true, stat.Name);
-            Current.Function.NewLabel(jRef, stat.Position);
+            Current.Function.NewLabel(stat.Name, jRef, stat.Position);
         }
+        Current.Labels.Add(stat.Name);
 
         // A goto that lands here may have left blocks without their close, so the label closes
         // the captured and to-be-closed locals above its own.
@@ -2714,7 +2719,7 @@ public class ScriptCompiler : IAstVisitor
         if (li == null)
         {
             var jRef = CodeGenerator.CreateJumpRef(false, stat.Label);
-            li = Current.Function.NewLabel(jRef, stat.Position);
+            li = Current.Function.NewLabel(stat.Label, jRef, stat.Position);
         }
 
         CodeGenerator.EmitJmp(li.Jump, stat.Position);

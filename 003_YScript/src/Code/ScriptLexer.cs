@@ -498,9 +498,9 @@ namespace YScript.Code
 								SkipWhiteSpaces(true);
 								break;
 							default:
-								if (Current == qt)
+								if (Current == '\'' || Current == '"')
 								{
-									output.Append(qt);
+									output.Append(Current);
 									ReadNext();
 									break;
 								}
