@@ -121,10 +121,11 @@ public class StandardLibraryTests
     [Fact]
     public void PairsWhileClearingFields()
     {
-        Assert.Equal("10\tnil\n6\n1 2 3 4 x y\ty\t2\n", Yes.Run("""
+        Assert.Equal("10\tnil\n6\n1 2 3 4 x y\ty\t2\nnil\n", Yes.Run("""
             local t = {} for i = 1, 10 do t["k" .. i] = i end local seen = 0 for k in pairs(t) do seen = seen + 1 t[k] = nil end print(seen, next(t))
             local a = {1, 2, 3, 4, 5, 6} local n = 0 for k, v in pairs(a) do n = n + 1 if v % 2 == 0 then a[k] = nil end end print(n)
             local m, keys = {1, 2, 3, 4, x = 1, y = 2}, {} for k in pairs(m) do keys[#keys + 1] = k if k ~= "y" then m[k] = nil end end print(table.concat(keys, " "), next(m))
+            local c = {a = 1, b = 2, c = 3, d = 4} for k in pairs(c) do c[k] = nil c[1] = nil end print(next(c))
             """));
     }
 
@@ -140,12 +141,17 @@ public class StandardLibraryTests
     [Fact]
     public void PairsOverAWeakTableGoesOnAfterACollection()
     {
-        Assert.Equal("10\n", Yes.Run("""
+        Assert.Equal("10\n4\n5\n", Yes.Run("""
             local keep, cache = {}, setmetatable({}, {__mode = "k"})
             for i = 1, 20 do local o = {} cache[o] = i if i <= 10 then keep[o] = true end end
             local visited = 0
             for obj, n in pairs(cache) do if keep[obj] then visited = visited + 1 end if n == 3 then cache[obj] = nil collectgarbage() end end
             print(visited)
+            local w, v = setmetatable({}, {__mode = "v"}), setmetatable({}, {__mode = "v"})
+            for i = 1, 5 do local o = {} if i ~= 1 then keep["k" .. i] = o end w["k" .. i] = o end
+            local n = 0 for k in pairs(w) do if keep[k] then n = n + 1 end collectgarbage() end print(n)
+            for i = 1, 5 do local o = {} if i ~= 2 then keep[i] = o end v[i * 10] = o end
+            n = 0 for k in pairs(v) do n = n + 1 if k == 20 then collectgarbage() end end print(n)
             """));
     }
 
@@ -169,6 +175,15 @@ public class StandardLibraryTests
     {
         BestTime(2500, setup, code);
         Assert.InRange(BestTime(20000, setup, code) / BestTime(2500, setup, code), 0, 30);
+    }
+
+    [Fact]
+    public void ClearedEntryPastTheEndStaysOutOfTheArray()
+    {
+        Assert.Equal("3\tb\ta,b,x\n2\tb\t1\tnil\n", Yes.Run("""
+            local t = {"a"} t[3] = "c" t[3] = nil t[2] = "b" table.insert(t, "x") print(#t, t[#t - 1], table.concat(t, ","))
+            local u = {} u[2] = "b" u[3] = "c" u[3] = nil u[1] = "a" print(#u, table.remove(u), #u, u[2])
+            """));
     }
 
     [Fact]

@@ -102,13 +102,10 @@ namespace YScript.Runtime.Values
                 }
                 if (needClearNode)
                 {
-                    // Next is read before unlinking because RemoveNode leaves this node's links
-                    // intact but the loop must not depend on them.
-                    var next = node.Next;
-                    RemoveNode(node);
-                    node = next;
+                    // The node stays for the later cleanup pass, so a walk standing on its key
+                    // still finds it.
+                    node.Value.SetNil();
                     gcCount++;
-                    continue;
                 }
                 node = node.Next;
             }
@@ -358,8 +355,8 @@ namespace YScript.Runtime.Values
         private void CheckMoveHashNodeToArray()
         {
             // Pulls hash entries keyed ArrayLength+1, ArrayLength+2 and so on into the array while
-            // they continue the sequence.
-            while (_intIndex.TryGetValue(ArrayLength + 1, out var node))
+            // they continue the sequence; a cleared entry ends it.
+            while (_intIndex.TryGetValue(ArrayLength + 1, out var node) && !node.Value.IsNoneOrNil())
             {
                 _arrayPart.Add(node.Value);
                 RemoveNode(node);
@@ -437,12 +434,12 @@ namespace YScript.Runtime.Values
                     if (!value.IsNoneOrNil())
                     {
                         _arrayPart.Add(NewSlot(value));
+                        if (ManyNilEntries)
+                        {
+                            CollectNilEntries();
+                        }
+                        CheckMoveHashNodeToArray();
                     }
-                    if (ManyNilEntries)
-                    {
-                        CollectNilEntries();
-                    }
-                    CheckMoveHashNodeToArray();
                     return this;
                 }
             }
