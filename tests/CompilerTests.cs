@@ -94,10 +94,12 @@ public class CompilerTests
     [Fact]
     public void LabelsBelongToTheirBlock()
     {
-        Assert.Equal("a\t2\nb\t1\n", Yes.Run("""
+        Assert.Equal("a\t2\nb\t1\nc\t1\nc\t3\nd\t2\n", Yes.Run("""
             for i = 1, 2 do if i == 1 then goto skip end print("a", i) ::skip:: end
             for i = 1, 2 do if i == 2 then goto skip end print("b", i) ::skip:: end
             do goto x ::x:: end ::x::
+            for i = 1, 3 do if i == 2 then goto nxt end do ::nxt:: end print("c", i) ::nxt:: end
+            for i = 1, 2 do if i == 1 then goto skip end for j = 1, 1 do ::skip:: end print("d", i) ::skip:: end
             """));
         Assert.Contains("no visible label 'y'", Yes.Error("do ::y:: end goto y"));
     }
@@ -109,5 +111,35 @@ public class CompilerTests
             print("it\'s", #"\'")
             print('say \"hi\"', #'\"')
             """));
+    }
+
+    [Fact]
+    public void NilLoadAfterAnOrEndingInNil()
+    {
+        Assert.Equal("5\tnil\n", Yes.Run("local t = {x = 5} local v = t.x or nil local count print(v, count)"));
+    }
+
+    [Fact]
+    public void ShiftsByWideLiterals()
+    {
+        Assert.Equal("65280\t255\t3\t0\t0\n", Yes.Run("local n, m, one = 8, -1, 1 print(255 << n, 0xFF00 >> n, 1000 >> n, m >> 200, one << 300)"));
+    }
+
+    [Fact]
+    public void CalledFunctionLiteralAsRightOperand()
+    {
+        Assert.Equal("a1\t5\n", Yes.Run("""print("a" .. (function() return 1 end)(), #"ab" + (function() return 3 end)())"""));
+    }
+
+    [Fact]
+    public void VarargFunctionInsideAFunctionExpression()
+    {
+        Assert.Equal("1\t2\n", Yes.Run("local f = function() local function g(...) return ... end return g(1, 2) end print(f())"));
+    }
+
+    [Fact]
+    public void FoldedAndOrAsConcatOperand()
+    {
+        Assert.Equal("ax\tab\taa\n", Yes.Run("""local v = "a" print((nil or v) .. "x", (true and v) .. "b", (false or v) .. v)"""));
     }
 }

@@ -204,4 +204,13 @@ public class StandardLibraryTests
     {
         AssertLinear("t = {}", "for i = 1, n do t['job' .. i] = nil assert(next(t) == nil) end");
     }
+
+    [Fact]
+    public void EmptyFileRunsAndLoads()
+    {
+        Assert.Equal("0\tfunction\n", Yes.Run("""
+            local name = os.tmpname() io.open(name, "w"):close()
+            print(select("#", dofile(name)), type(loadfile(name))) os.remove(name)
+            """));
+    }
 }

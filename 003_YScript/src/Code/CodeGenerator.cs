@@ -21,6 +21,12 @@ namespace YScript.Code
         public ScriptFunction Function { get; }
 
         /// <summary>
+        /// The latest address a jump was resolved to; code at that address must not be merged
+        /// with the instruction before it.
+        /// </summary>
+        private int _lastTarget = -1;
+
+        /// <summary>
         /// Maps the address the next instruction will take to a source line, so it must run before
         /// AddCode. Lines of zero or below are not recorded.
         /// </summary>
@@ -112,6 +118,7 @@ namespace YScript.Code
                 return;
 
             int adr = defaultAddress ?? Function.Code.Count;
+            _lastTarget = Math.Max(_lastTarget, adr);
             jRef.Address = adr;
             jRef.Resolved = true;
             // Only named references are published in Function.Labels.
@@ -208,8 +215,8 @@ namespace YScript.Code
             // line entry at an address that is never filled.
             ProcessPosition(position);
 
-            // If last instruction is nil, reuse it.
-            if (Function.Code.Count > 0)
+            // If last instruction is nil and no jump lands here, reuse it.
+            if (Function.Code.Count > 0 && _lastTarget < Function.Code.Count)
             {
                 int lastAdr = Function.Code.Count - 1;
                 Instruction last = Function.Code[lastAdr];

@@ -169,6 +169,16 @@ public class ScriptCompiler : IAstVisitor
         ///     Gets or sets the label position.
         /// </summary>
         public Position Position { get; set; }
+
+        /// <summary>
+        ///     Gets or sets the block that holds the label, or the pending gotos.
+        /// </summary>
+        public CompileContext Block { get; set; }
+
+        /// <summary>
+        ///     Gets or sets the entry of the same name that this one hides until its block closes.
+        /// </summary>
+        public LabelInfos Outer { get; set; }
     }
 
     /// <summary>
@@ -272,12 +282,13 @@ public class ScriptCompiler : IAstVisitor
 
         /// <summary>
         /// A label entry is created either by its definition or by a forward goto. Re-adding the
-        /// same name overwrites the previous entry.
+        /// same name hides the previous entry until the block closes.
         /// </summary>
-        public LabelInfos NewLabel(string name, CodeGenerator.JumpReference jRef, Position position)
+        public LabelInfos NewLabel(string name, CodeGenerator.JumpReference jRef, Position position, CompileContext block)
         {
-            var i = new LabelInfos {Name = name, Jump = jRef, Position = position};
+            var i = new LabelInfos {Name = name, Jump = jRef, Position = position, Block = block, Outer = FindLabel(name)};
             Labels[i.Name] = i;
+            block.Labels.Add(name);
             return i;
         }
     }
@@ -293,7 +304,8 @@ public class ScriptCompiler : IAstVisitor
         public IScriptCode ScriptCode { get; set; }
         public List<VarInfos> Variables { get; } = new();
         /// <summary>
-        ///     Names of the labels defined in this block; they stop being visible when it closes.
+        ///     Names of the labels defined in this block, and of the gotos that wait in it; labels
+        ///     stop being visible when it closes, and waiting gotos move to the enclosing block.
         /// </summary>
         public List<string> Labels { get; } = new();
         public bool FunctionBlock { get; set; }
@@ -443,7 +455,28 @@ public class ScriptCompiler : IAstVisitor
             // Gives back the local slots of this block, so FreeRegister can release registers at
             // or above the remaining locals again.
             Function.LocalRegs -= LocalRegs;
-            Labels.ForEach(name => Function.Labels.Remove(name));
+            // Gotos still waiting move to the enclosing block, joining those that wait there; a
+            // label of this block gives back the entry it hid.
+            foreach (var label in Labels.Select(name => Function.Labels[name]))
+            {
+                if (label.Jump.Resolved || FunctionBlock)
+                {
+                    if (label.Outer != null)
+                        Function.Labels[label.Name] = label.Outer;
+                    else if (label.Jump.Resolved)
+                        Function.Labels.Remove(label.Name);
+                }
+                else if (label.Outer?.Block == Previous)
+                {
+                    label.Outer.Jump.Instructions.AddRange(label.Jump.Instructions);
+                    Function.Labels[label.Name] = label.Outer;
+                }
+                else
+                {
+                    label.Block = Previous;
+                    Previous.Labels.Add(label.Name);
+                }
+            }
 
             if (FunctionBlock)
             {
@@ -2020,8 +2053,10 @@ public class ScriptCompiler : IAstVisitor
         exprA = expr.Operator == BinaryOperator.And ? GotoNextIfTrue(exprA) : GotoNextIfFalse(exprA);
 
         var exprB = CompileExpression(expr.OpeB);
-        // A call or `...` gives one value here, as the jumps of the left side carry one.
-        DischargeVariable(exprB);
+        // A call or `...` gives one value here, as the jumps of the left side carry one. A local
+        // stays one, so that a folded `(nil or v) .. x` still copies it next to its right operand.
+        if (exprB.Kind != ExprKind.Local)
+            DischargeVariable(exprB);
 
         if (expr.Operator == BinaryOperator.And)
         {
@@ -2102,6 +2137,13 @@ public class ScriptCompiler : IAstVisitor
             }
             case BinaryOperator.Shl when IsOneOfKind(ExprKind.Integer, ref exprA, ref exprB, true, out lReverseKOrder):
             {
+                // An integer past the sC operand is shifted from a register.
+                if (!Instruction.IsSCValue(exprB.IntValue))
+                {
+                    if (lReverseKOrder)
+                        (exprA, exprB) = (exprB, exprA);
+                    goto default;
+                }
                 DischargeExprToAnyReg(exprA);
                 FreeRegister(exprA);
 
@@ -2110,6 +2152,13 @@ public class ScriptCompiler : IAstVisitor
             }
             case BinaryOperator.Shr when IsOneOfKind(ExprKind.Integer, ref exprA, ref exprB, true, out lReverseKOrder):
             {
+                // An integer past the sC operand is shifted from a register.
+                if (!Instruction.IsSCValue(exprB.IntValue))
+                {
+                    if (lReverseKOrder)
+                        (exprA, exprB) = (exprB, exprA);
+                    goto default;
+                }
                 DischargeExprToAnyReg(exprA);
                 FreeRegister(exprA);
 
@@ -2412,6 +2461,8 @@ public class ScriptCompiler : IAstVisitor
         // Add function into parent function
         Current.Function.Function.Functions.Add(script);
 
+        // Pending left operands are loaded here, not in the nested function's code.
+        DischargePreviousStates();
         OpenFunctionContext(script);
 
         //Add self into params if function is a method.
@@ -2686,10 +2737,10 @@ public class ScriptCompiler : IAstVisitor
     protected void CompileLabel(LabelStatement stat)
     {
         var li = Current.Function.FindLabel(stat.Name);
-        if (li != null)
+        if (li != null && (li.Jump.Resolved || li.Block == Current))
         {
             // A label that is already resolved was defined before, so defining it again is an
-            // error. An unresolved entry came from a forward goto and is resolved here.
+            // error. An unresolved entry came from a forward goto of this block and is resolved here.
             if (li.Jump.Resolved)
             {
                 throw Current.MakeSyntaxError(string.Format(SR.Err_SyntaxtLabelAlreadyDefine, stat.Name, li.Position.Line), stat.Position);
@@ -2703,10 +2754,10 @@ public class ScriptCompiler : IAstVisitor
         else
         {
             // A backward label: its reference is created as already bound to the current address.
+            // Gotos of an enclosing block cannot see it and keep waiting.
             var jRef = CodeGenerator.CreateJumpRef(true, stat.Name);
-            Current.Function.NewLabel(stat.Name, jRef, stat.Position);
+            Current.Function.NewLabel(stat.Name, jRef, stat.Position, Current);
         }
-        Current.Labels.Add(stat.Name);
 
         // A goto that lands here may have left blocks without their close, so the label closes
         // the captured and to-be-closed locals above its own.
@@ -2716,10 +2767,10 @@ public class ScriptCompiler : IAstVisitor
     protected void CompileGoto(GotoStatement stat)
     {
         var li = Current.Function.FindLabel(stat.Label);
-        if (li == null)
+        if (li == null || !li.Jump.Resolved && li.Block != Current)
         {
             var jRef = CodeGenerator.CreateJumpRef(false, stat.Label);
-            li = Current.Function.NewLabel(stat.Label, jRef, stat.Position);
+            li = Current.Function.NewLabel(stat.Label, jRef, stat.Position, Current);
         }
 
         CodeGenerator.EmitJmp(li.Jump, stat.Position);

@@ -103,7 +103,12 @@ namespace YScript.Code
 
 			Require(ctx, TokenId.CloseParent);
 
+			// CurrentFunction is swapped for the duration of the body so the '...' check in
+			// ParsePrimary looks at the innermost function, then restored for the enclosing one.
+			FunctionNode parent = ctx.CurrentFunction;
+			ctx.CurrentFunction = func;
 			ParseBlock(ctx, func.Body);
+			ctx.CurrentFunction = parent;
 			func.Body.EndPosition = ctx.Token.StartPos;
 			Require(ctx, TokenId.KwEnd);
 
@@ -118,14 +123,7 @@ namespace YScript.Code
 				Position = tok.StartPos,
 			};
 
-			// CurrentFunction is swapped for the duration of the body so the '...' check in
-			// ParsePrimary looks at the innermost function, then restored for the enclosing one.
-			FunctionNode parent = ctx.CurrentFunction;
-			ctx.CurrentFunction = node;
-
 			ParseFunctionBody(ctx, node);
-
-			ctx.CurrentFunction = parent;
 
 			return node;
 		}

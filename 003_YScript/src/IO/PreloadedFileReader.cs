@@ -28,9 +28,11 @@ namespace YScript.IO
         {
             FileReader = fileReader ?? throw new ArgumentNullException(nameof(fileReader));
             LeaveOpen = leaveOpen;
-            // An empty array leaves a non-null empty queue. Peek and ReadPreloaded would then
-            // throw on Dequeue or Peek.
             Preloaded = new Queue<char>(preloaded ?? throw new ArgumentNullException(nameof(preloaded)));
+            if (Preloaded.Count == 0)
+            {
+                Preloaded = null;
+            }
         }
 
         protected override void InternalDispose()
