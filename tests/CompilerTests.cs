@@ -142,4 +142,13 @@ public class CompilerTests
     {
         Assert.Equal("ax\tab\taa\n", Yes.Run("""local v = "a" print((nil or v) .. "x", (true and v) .. "b", (false or v) .. v)"""));
     }
+
+    [Fact]
+    public void AndOrEndingInConcatAsConcatOperand()
+    {
+        Assert.Equal("azb\tazbz\t[q]\ta75\n", Yes.Run("""
+            local k, w, n = "zb", 7, nil
+            print("a" .. (k or w .. 5), ("a" .. (k or w .. 5)) .. "z", "[" .. ("" .. (k and "q" or k .. "")) .. "]", "a" .. (n or w .. 5))
+            """));
+    }
 }

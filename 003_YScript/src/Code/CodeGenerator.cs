@@ -483,7 +483,8 @@ namespace YScript.Code
 
         public int EmitConcat(int register, int count, Position position)
         {
-            if (Function.Code.Count > 0)
+            // Merges only when no jump lands here, like EmitLoadNil.
+            if (Function.Code.Count > 0 && _lastTarget < Function.Code.Count)
             {
                 int lastAdr = Function.Code.Count - 1;
                 Instruction last = Function.Code[lastAdr];
