@@ -187,6 +187,14 @@ public class StandardLibraryTests
     }
 
     [Fact]
+    public void ArrayGrowingOntoAClearedEntryTakesItsKey()
+    {
+        Assert.Equal("5\t3\n", Yes.Run("""
+            local t = {1, 2, x = "a"} t[4] = 4 t[4] = nil t[3] = 3 t[4] = 4 local n = 0 for k in pairs(t) do n = n + 1 if k == 4 then t[k] = nil end end print(n, #t)
+            """));
+    }
+
+    [Fact]
     public void PairsTimeGrowsWithSize()
     {
         AssertLinear("t = {} for i = 1, n do t['k' .. i] = i end", "for k in pairs(t) do end");

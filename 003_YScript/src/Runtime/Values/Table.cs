@@ -391,6 +391,8 @@ namespace YScript.Runtime.Values
         {
             _arrayPart.Add(NewSlot(value));
             int result = _arrayPart.Count;
+            // A cleared entry of the same key left in the hash part goes, so the key lives in one place.
+            RemoveNode(_intIndex.GetValueOrDefault(result));
             if (value.IsNoneOrNil())
             {
                 _nilEntries++;
@@ -434,6 +436,7 @@ namespace YScript.Runtime.Values
                     if (!value.IsNoneOrNil())
                     {
                         _arrayPart.Add(NewSlot(value));
+                        RemoveNode(_intIndex.GetValueOrDefault(key));
                         if (ManyNilEntries)
                         {
                             CollectNilEntries();
