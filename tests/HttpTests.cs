@@ -100,6 +100,7 @@ public class HttpTests(EchoServer server) : IClassFixture<EchoServer>
             GET /api/items?n=1 c |
             POST /api/items d text/plain; charset=utf-8|x
             {server.Url}/abs
+            POST /api/items b text/plain; charset=utf-8|b
 
             """, Run("""
             local c = http.client(U .. '/api')
@@ -107,6 +108,8 @@ public class HttpTests(EchoServer server) : IClassFixture<EchoServer>
             print(c:get('items', {query = {n = '1'}}).body)
             print(c:post('/items', 'x', {headers = {['X-A'] = 'd'}}).body)
             print(c:get(U .. '/abs').url)
+            table.insert(debug.getuservalue(c, 2), function(req) req.headers['X-A'] = req.body end)
+            print(c:post('items', 'b').body)
             """));
     }
 

@@ -91,7 +91,7 @@ namespace YScript.Modules.Http
             return client.BaseUrl + path;
         }
 
-        private int PushClientRequest(IScript script, string method, int pathArg, int options)
+        private int PushClientRequest(IScript script, string method, int pathArg, int options, int bodyArg = 0)
         {
             var client = Self(script);
             string path = script.CheckString(pathArg);
@@ -115,8 +115,13 @@ namespace YScript.Modules.Http
             }
 
             HttpSupport.ApplyOptions(script, reqIdx, options);
-            // Plugin handlers run last, after base URL, headers, timeout and options are all in
-            // place.
+            if (bodyArg != 0)
+            {
+                script.PushStack(bodyArg);        // copy body
+                script.SetField(reqIdx, "body");
+            }
+            // Plugin handlers run last, after base URL, headers, timeout, options and body are all
+            // in place.
             HttpSupport.RunHandlers(script, 1, reqIdx);
 
             return reqIdx;
@@ -165,12 +170,7 @@ namespace YScript.Modules.Http
             // passed after an explicit nil.
             bool hasBody = t >= 3 && !script.IsNoneOrNil(3);
             int options = t >= 4 ? 4 : 0;
-            int reqIdx = PushClientRequest(script, method, 2, options);
-            if (hasBody)
-            {
-                script.PushStack(3);              // copy body
-                script.SetField(reqIdx, "body");
-            }
+            int reqIdx = PushClientRequest(script, method, 2, options, hasBody ? 3 : 0);
             return HttpSupport.SendWithOptions(script, reqIdx, options);
         }
 
