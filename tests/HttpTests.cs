@@ -50,6 +50,7 @@ public class HttpTests(EchoServer server) : IClassFixture<EchoServer>
             200 OK true {server.Url}/g?q=a%20b yes GET
             GET /g?q=a%20b 1 |
             POST /p  text/x; charset=utf-8|hi
+            POST /p  text/x; charset=utf-8|hi POST /p  application/x-www-form-urlencoded; charset=utf-8|a=1
             POST /f  application/x-www-form-urlencoded; charset=utf-8|a=1&b=x%20y
             PUT /u  text/plain; charset=utf-8|1 PATCH /u  text/plain; charset=utf-8|2 DELETE /d  |
             200  404 false
@@ -60,6 +61,8 @@ public class HttpTests(EchoServer server) : IClassFixture<EchoServer>
             print(r.status, r.statustext, r.ok, r.url, r.headers['X-Echo'], r.request.method)
             print(r.body)
             print(http.post(U .. '/p', 'hi', {contenttype = 'text/x'}).body)
+            print(http.post(U .. '/p', 'hi', {contenttype = 'text/x; charset=utf-8'}).body,
+                http.post(U .. '/p', {a = '1'}, {contenttype = 'application/x-www-form-urlencoded; charset=utf-8'}).body)
             local f = http.post(U .. '/f', {a = '1', b = 'x y'}, {contenttype = 'application/x-www-form-urlencoded'}).body
             print((f:gsub('b=x%%20y&a=1', 'a=1&b=x%%20y')))
             print(http.put(U .. '/u', '1').body, http.patch(U .. '/u', '2').body, http.delete(U .. '/d').body)

@@ -386,7 +386,7 @@ internal static class HttpSupport {
             try {
                 var bytes = BinaryStringToBytes(ReadFully(script, fileIndex));
                 var content = new ByteArrayContent(bytes);
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(req.ContentType ?? "application/octet-stream");
+                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(req.ContentType ?? "application/octet-stream");
                 return content;
             } finally {
                 if (owns) CloseFile(script, fileIndex);
@@ -404,24 +404,27 @@ internal static class HttpSupport {
             if (script.IsNoneOrNil(bodyIndex)) return null;
             if (script.IsString(bodyIndex)) {
                 var content = new StringContent(script.ToString(bodyIndex)!, Encoding.UTF8);
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(req.ContentType ?? "text/plain") { CharSet = "utf-8" };
+                content.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(req.ContentType ?? "text/plain");
+                content.Headers.ContentType.CharSet = "utf-8";
                 return content;
             }
             if (script.IsTable(bodyIndex)) {
                 // A table body without a content type is encoded as JSON. Only JSON and form
                 // encoding are supported for tables.
                 var type = req.ContentType ?? "application/json";
+                System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(type, out var mediaType);
                 string text;
-                if (string.Equals(type, "application/json", StringComparison.OrdinalIgnoreCase)) {
+                if (string.Equals(mediaType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase)) {
                     text = JsonEncode(script, bodyIndex);
-                } else if (string.Equals(type, "application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase)) {
+                } else if (string.Equals(mediaType?.MediaType, "application/x-www-form-urlencoded", StringComparison.OrdinalIgnoreCase)) {
                     text = FormUrlEncode(script, bodyIndex);
                 } else {
                     script.Error(SR.Err_CannotEncodeBodyAsContentType, type);
                     return null;
                 }
                 var content = new StringContent(text, Encoding.UTF8);
-                content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue(type) { CharSet = "utf-8" };
+                mediaType!.CharSet = "utf-8";
+                content.Headers.ContentType = mediaType;
                 return content;
             }
             return null;
