@@ -82,8 +82,9 @@ namespace YScript.Modules.Http
             // An unset base passes the path through unchanged, so a client without a base behaves
             // like the plain module functions.
             if (string.IsNullOrEmpty(client.BaseUrl)) return path;
-            // Treat absolute URLs (contains "://") as bypassing the base.
-            if (path.Contains("://")) return path;
+            // Treat absolute URLs ("://" before any other '/', '?' or '#') as bypassing the base.
+            int scheme = path.IndexOf("://", System.StringComparison.Ordinal);
+            if (scheme > 0 && path.IndexOfAny(new[] { '/', '?', '#' }) == scheme + 1) return path;
             if (client.BaseUrl.EndsWith("/") && path.StartsWith("/"))
                 return client.BaseUrl + path.Substring(1);
             if (!client.BaseUrl.EndsWith("/") && !path.StartsWith("/"))
