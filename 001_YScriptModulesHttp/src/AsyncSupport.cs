@@ -155,7 +155,11 @@ namespace YScript.Modules.Http
         private static int JobBody(IScript script, Task<RawResponse> task, bool hasToFile)
         {
             // Removed first, so a faulted job still drops its entry before the error is raised.
-            _jobs.TryRemove(script, out _);
+            // The body runs on the thread itself, while the entry is keyed by the thread handle
+            // given to the script, which ToThread hands back.
+            script.PushThread();
+            _jobs.TryRemove(script.ToThread(-1), out _);
+            script.Pop(1);
 
             try
             {
