@@ -137,10 +137,9 @@ namespace YScript.Modules.Zip
             if (err != null || returnCount == 0 || _script.IsNil(-returnCount))
             {
                 string msg = err != null ? _script.ToString(-1) : "seek";
-                // Pops at least 1 value: an error leaves one message, while a failure without an
-                // error leaves returnCount values (zero results means nothing was pushed, but Max
-                // still pops 1).
-                _script.Pop(Math.Max(returnCount, 1));
+                // An error leaves one message, while a failure without an error leaves returnCount
+                // values (zero results means nothing was pushed, so nothing is popped).
+                _script.Pop(err != null ? 1 : returnCount);
                 throw new IOException(msg);
             }
             long position = _script.CheckInteger(-returnCount);
@@ -199,13 +198,13 @@ namespace YScript.Modules.Zip
             _script.PushInt(value);
             Exception err = _script.PCallMethod(fileIndex, "truncate", 1, out int returnCount);
             // When truncate returns nil followed by a message, the message is used; a single nil
-            // gives the fixed text "truncate".
+            // or no result gives the fixed text "truncate".
             if (err != null || returnCount == 0 || _script.IsNil(-returnCount))
             {
                 string msg = err != null ? _script.ToString(-1)
-                    : returnCount > 1 ? _script.ToString(-1)
+                    : returnCount > 1 ? _script.ToString(-returnCount + 1)
                     : "truncate";
-                _script.Pop(Math.Max(returnCount, 1));
+                _script.Pop(err != null ? 1 : returnCount);
                 throw new IOException(msg);
             }
             _script.Pop(returnCount);
