@@ -151,4 +151,12 @@ public class CompilerTests
             print("a" .. (k or w .. 5), ("a" .. (k or w .. 5)) .. "z", "[" .. ("" .. (k and "q" or k .. "")) .. "]", "a" .. (n or w .. 5))
             """));
     }
+
+    [Fact]
+    public void SemicolonBeforeBlockEndAndFractionBeforeE()
+    {
+        Assert.Equal("2\n", Yes.Run("local x = 1; do local y = x; end if x then x = 2; end print(x);"));
+        Assert.Contains("')' expected", Yes.Error("local e = 1 print(1.5e)"));
+    }
+
 }

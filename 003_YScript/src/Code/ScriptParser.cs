@@ -1058,12 +1058,16 @@ namespace YScript.Code
 
 		/// <summary>
 		/// Leading ';' tokens are empty statements and are skipped. 'return' yields null so
-		/// ParseBlock can handle it as the block's final statement.
+		/// ParseBlock can handle it as the block's final statement, and so does a closing token
+		/// met after skipped ';' tokens.
 		/// </summary>
 		protected Statement ParseStatement(ParseContext ctx)
 		{
 			while (Accept(ctx, TokenId.SemiColon))
 			{ }
+
+			if (IsCloseBlockToken(ctx.Token.Id))
+				return null;
 
 			ExpressionNode exp;
 
