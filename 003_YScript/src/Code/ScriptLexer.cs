@@ -296,8 +296,8 @@ namespace YScript.Code
 				ReadNext();
 			}
 
-			// 'e' starts an exponent only when followed by a digit or sign, so "3else" lexes as 3
-			// followed by an identifier.
+			// 'e' starts an exponent only when followed by a digit or sign, so "3else" and
+			// "1.5else" lex as a number followed by an identifier.
 			bool ExponentFollows()
 			{
 				if (Current != 'e' && Current != 'E')
@@ -321,7 +321,7 @@ namespace YScript.Code
 						ReadNext(sb);
 				}
 
-				if (Current == 'e' || Current == 'E')
+				if (ExponentFollows())
 				{
 					ReadNext(sb);
 
