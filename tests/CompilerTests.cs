@@ -159,4 +159,15 @@ public class CompilerTests
         Assert.Contains("')' expected", Yes.Error("local e = 1 print(1.5e)"));
     }
 
+    [Fact]
+    public void ExtraArgFormatAndLinesInDecreasingOrder()
+    {
+        var extra = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAx(Code.OpCode.ExtraArg, 1));
+        var loadI = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAsBx(Code.OpCode.LoadI, 0, 1));
+        Assert.True(extra.Use(Code.InstructionFormat.Ax) && !extra.Use(Code.InstructionFormat.sBx) && !loadI.Use(Code.InstructionFormat.Ax));
+        var f = new Code.ScriptFunction();
+        f.RegisterLineOfAddress(10, 5);
+        f.RegisterLineOfAddress(4, 3);
+        Assert.Equal(3, f.FindLineOfAddress(6));
+    }
 }

@@ -360,9 +360,7 @@ namespace YScript.Code
                     d.A = InstrOperandType.Register;
                     d.C = InstrOperandType.Value;
                 }, "A C: R[A], R[A+1], ..., R[A+C-2] = vararg");
-            // Registered with format sBx but fills only Ax, so Use(InstructionFormat.sBx) is true
-            // while the SBx property keeps its default.
-            MakeDef(OpCode.ExtraArg, InstructionFormat.sBx, false, 
+            MakeDef(OpCode.ExtraArg, InstructionFormat.Ax, false, 
                 (InstructionDefinition d) => {
                     d.Ax = InstrOperandType.Value;
                 }, "Ax: extra (larger) argument for previous opcode");

@@ -15,7 +15,7 @@ namespace YScript.Code
         K = 8,
         Bx = 16,
         sBx = 32,
-        Ax = 32,
+        Ax = 512,
         sC = 64,
         sJ = 128,
         sB = 256,

@@ -146,10 +146,12 @@ namespace YScript.Code
                        Lines[pc] = line;
 
                     // The method stops at the first entry found, mapped or not; if nothing lies at
-                    // or below pc, nothing is stored.
+                    // or below pc, the line is stored.
                     return;
                 }
             }
+
+            Lines[pc] = line;
         }
 
         /// <summary>
