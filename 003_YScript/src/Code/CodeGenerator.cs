@@ -211,10 +211,6 @@ namespace YScript.Code
 
         public int EmitLoadNil(int register, int count, Position position)
         {
-            // The position is recorded before a possible merge, so a merged LoadNil may also get a
-            // line entry at an address that is never filled.
-            ProcessPosition(position);
-
             // If last instruction is nil and no jump lands here, reuse it.
             if (Function.Code.Count > 0 && _lastTarget < Function.Code.Count)
             {
@@ -230,6 +226,9 @@ namespace YScript.Code
                 }
             }
 
+            // The position is recorded only when no merge happened, so no line entry is left at
+            // an address that is never filled.
+            ProcessPosition(position);
             return AddCode(Instruction.Encode(OpCode.LoadNil, register, count, 0));
         }
 
