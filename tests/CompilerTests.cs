@@ -151,4 +151,23 @@ public class CompilerTests
             print("a" .. (k or w .. 5), ("a" .. (k or w .. 5)) .. "z", "[" .. ("" .. (k and "q" or k .. "")) .. "]", "a" .. (n or w .. 5))
             """));
     }
+
+    [Fact]
+    public void SemicolonBeforeBlockEndAndFractionBeforeE()
+    {
+        Assert.Equal("2\n", Yes.Run("local x = 1; do local y = x; end if x then x = 2; end print(x);"));
+        Assert.Contains("')' expected", Yes.Error("local e = 1 print(1.5e)"));
+    }
+
+    [Fact]
+    public void ExtraArgFormatAndLinesInDecreasingOrder()
+    {
+        var extra = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAx(Code.OpCode.ExtraArg, 1));
+        var loadI = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAsBx(Code.OpCode.LoadI, 0, 1));
+        Assert.True(extra.Use(Code.InstructionFormat.Ax) && !extra.Use(Code.InstructionFormat.sBx) && !loadI.Use(Code.InstructionFormat.Ax));
+        var f = new Code.ScriptFunction();
+        f.RegisterLineOfAddress(10, 5);
+        f.RegisterLineOfAddress(4, 3);
+        Assert.Equal(3, f.FindLineOfAddress(6));
+    }
 }
