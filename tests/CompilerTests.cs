@@ -162,9 +162,10 @@ public class CompilerTests
     [Fact]
     public void ExtraArgFormatAndLinesInDecreasingOrder()
     {
-        var extra = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAx(Code.OpCode.ExtraArg, 1));
-        var loadI = Code.InstructionDefinition.GetDefinition(Code.Instruction.EncodeAsBx(Code.OpCode.LoadI, 0, 1));
-        Assert.True(extra.Use(Code.InstructionFormat.Ax) && !extra.Use(Code.InstructionFormat.sBx) && !loadI.Use(Code.InstructionFormat.Ax));
+        var code = "return {" + string.Join(",", Enumerable.Repeat("0", 600)) + "}";
+        var lexer = Yes.Engine().CreateScriptLexer(new IO.YScriptTextReader(code), "chunk");
+        var listing = new Code.CodeDecompiler().Decompile(new Code.ScriptCompiler().Compile(new Code.ScriptParser().Parse("chunk", lexer), lexer.ScriptCode));
+        Assert.Matches(@"EXTRAARG\s+1\s", listing);
         var f = new Code.ScriptFunction();
         f.RegisterLineOfAddress(10, 5);
         f.RegisterLineOfAddress(4, 3);

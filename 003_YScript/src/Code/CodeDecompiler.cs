@@ -188,7 +188,7 @@ namespace YScript.Code
 			// one remark per column.
 			var remA =
 				BuildRemark(InstructionFormat.A, idef.A, instr.A) ??
-				BuildRemark(InstructionFormat.sBx, idef.Ax, instr.Ax);
+				BuildRemark(InstructionFormat.Ax, idef.Ax, instr.Ax);
 
 			var remB =
 				BuildRemark(InstructionFormat.B, idef.B, instr.B) ??
@@ -286,6 +286,12 @@ namespace YScript.Code
 			if (idef.Use(InstructionFormat.sBx))
 			{
 				buffer.Append(string.Format("{0,-5}", instr.SBx));
+				numArgs++;
+			}
+
+			if (idef.Use(InstructionFormat.Ax))
+			{
+				buffer.Append(string.Format("{0,-5}", instr.Ax));
 				numArgs++;
 			}
 
