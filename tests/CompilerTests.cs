@@ -151,4 +151,23 @@ public class CompilerTests
             print("a" .. (k or w .. 5), ("a" .. (k or w .. 5)) .. "z", "[" .. ("" .. (k and "q" or k .. "")) .. "]", "a" .. (n or w .. 5))
             """));
     }
+
+    [Fact]
+    public void CapturedLocalsCloseAtTheirRegister()
+    {
+        Assert.Equal("10\n1\t2\t3\n", Yes.Run("""
+            local fs = {}
+            do local a, b, c = 1, 2, 3 end
+            do local x = 10 fs[1] = function() return x end end
+            local y = 20
+            print(fs[1]())
+            local function f()
+              local gs = {}
+              do local a, b, c = 1, 2, 3 end
+              for i = 1, 3 do local j = i gs[i] = function() return j end end
+              return gs[1](), gs[2](), gs[3]()
+            end
+            print(f())
+            """));
+    }
 }
