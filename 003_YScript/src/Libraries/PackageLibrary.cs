@@ -360,7 +360,7 @@ namespace YScript.Libraries
 			// "!" in the final path is replaced by the executable directory without its trailing
 			// slash.
 			script.GSub(path, YScriptPathExeDir, execuableRoot);  /* configure path for script files */
-			script.SetField(-3, fieldName);  /* package.path */
+			script.SetField(-2, fieldName);  /* package.path */
 		}
 
 		protected string GetPathDefault(IScript script)
