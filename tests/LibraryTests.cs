@@ -113,4 +113,26 @@ public class LibraryTests
             print(a, b, c, math.type(a))
             """));
     }
+
+    [Fact]
+    public void ReopenPipeBeforeReading()
+    {
+        using var server = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
+        using var client = new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.In, server.ClientSafePipeHandle);
+        server.Write(new byte[] { 65, 66 });
+        using var reader = new YScript.IO.StreamFileReader(client, "pipe", YScript.FileMode.Text);
+        reader.Reopen(YScript.FileMode.Binary);
+        Assert.Equal(65, reader.ReadByte());
+    }
+
+    [Fact]
+    public void PackagePathsWithValueOnStack()
+    {
+        var host = new YScript.Hosting.DefaultHost();
+        var script = new ScriptEngine(host, null);
+        script.PushNewTable();
+        YScript.Libraries.LibrariesExtensions.OpenLibs(script);
+        Assert.Equal(ScriptStatus.Ok, script.DoString("print(type(package.path), type(package.dotnetpath))"));
+        Assert.Equal("string\tstring", host.Output.ToString().Trim());
+    }
 }

@@ -69,15 +69,18 @@ namespace YScript.IO
             }
 
             // A stream that cannot seek can switch modes only before any reader has been opened,
-            // because the switch rewinds to the start.
+            // because it cannot be rewound to the start.
             if (!Source.CanSeek && HasReaderOpen())
             {
                 throw new FileError(string.Format(SR.Err_FileCantReopenToMode, mode), FileName);
             }
 
             CloseReaders();
-            // Changing mode always restarts at the beginning of the stream.
-            Source.Seek(0, SeekOrigin.Begin);
+            // Changing mode restarts at the beginning of a stream that can seek.
+            if (Source.CanSeek)
+            {
+                Source.Seek(0, SeekOrigin.Begin);
+            }
             CurrentMode = mode;
         }
     }
