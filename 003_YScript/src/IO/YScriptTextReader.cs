@@ -56,10 +56,14 @@ namespace YScript.IO {
 			if (_firstChar is null) {
 				// Returns null at end of input, as TextReader.ReadLine does.
 				return Source.ReadLine();
+			} else if (_firstChar is '\n' or '\r') {
+				// A pending line break ends an empty line; a "\r" takes a "\n" after it along, as
+				// TextReader.ReadLine does.
+				if (_firstChar == '\r' && Source.Peek() == '\n') Source.Read();
+				_firstChar = null;
+				return string.Empty;
 			} else {
 				var sb = new StringBuilder();
-				// If the pending character is itself a line break, it ends up at the start of the
-				// returned text instead of ending the line.
 				sb.Append(_firstChar.Value);
 				_firstChar = null;
 				// A null from the source at end of input appends nothing, so the result is the
