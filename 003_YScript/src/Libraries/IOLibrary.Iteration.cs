@@ -130,7 +130,7 @@ namespace YScript.Libraries
                 // The default input handle is iterated but never closed when the loop ends.
                 PushDefaultHandle(script, "input");
                 closeOnEnd = false;
-                firstFormatArg = 1;
+                firstFormatArg = 2;
             }
 
             return BuildLinesIterator(script, originalTop, firstFormatArg, closeOnEnd);
