@@ -135,4 +135,16 @@ public class LibraryTests
         Assert.Equal(ScriptStatus.Ok, script.DoString("print(type(package.path), type(package.dotnetpath))"));
         Assert.Equal("string\tstring", host.Output.ToString().Trim());
     }
+
+    [Fact]
+    public void ReadsThatLookAheadKeepThePosition()
+    {
+        Assert.Equal("0\té\t12\t2\t 34\n", Yes.Run("""
+            local p = os.tmpname()
+            local f = io.open(p, "w") f:write("é") f:close()
+            f = io.open(p) f:read(0) local a, b = f:seek("cur"), f:read(1) f:close()
+            f = io.open(p, "w") f:write("12 34") f:close()
+            f = io.open(p) local n = f:read("n") print(a, b, n, f:seek("cur"), f:read("a")) f:close() os.remove(p)
+            """));
+    }
 }

@@ -68,7 +68,23 @@ namespace YScript.IO
             }
         }
 
-        public int Peek() => FillNext() ? _pending.Peek() : -1;
+        public int Peek()
+        {
+            // A stream that can seek is rewound to before the peeked character, so the position
+            // still matches the text consumed; the character is decoded again when read.
+            long start = _source.CanSeek ? _source.Position : -1;
+            if (!FillNext())
+            {
+                return -1;
+            }
+            int c = _pending.Peek();
+            if (start >= 0 && _source.Position != start)
+            {
+                _source.Position = start;
+                _pending.Clear();
+            }
+            return c;
+        }
 
         public int Read() => FillNext() ? _pending.Dequeue() : -1;
 
