@@ -113,4 +113,38 @@ public class LibraryTests
             print(a, b, c, math.type(a))
             """));
     }
+
+    [Fact]
+    public void ReopenPipeBeforeReading()
+    {
+        using var server = new System.IO.Pipes.AnonymousPipeServerStream(System.IO.Pipes.PipeDirection.Out);
+        using var client = new System.IO.Pipes.AnonymousPipeClientStream(System.IO.Pipes.PipeDirection.In, server.ClientSafePipeHandle);
+        server.Write(new byte[] { 65, 66 });
+        using var reader = new YScript.IO.StreamFileReader(client, "pipe", YScript.FileMode.Text);
+        reader.Reopen(YScript.FileMode.Binary);
+        Assert.Equal(65, reader.ReadByte());
+    }
+
+    [Fact]
+    public void PackagePathsWithValueOnStack()
+    {
+        var host = new YScript.Hosting.DefaultHost();
+        var script = new ScriptEngine(host, null);
+        script.PushNewTable();
+        YScript.Libraries.LibrariesExtensions.OpenLibs(script);
+        Assert.Equal(ScriptStatus.Ok, script.DoString("print(type(package.path), type(package.dotnetpath))"));
+        Assert.Equal("string\tstring", host.Output.ToString().Trim());
+    }
+
+    [Fact]
+    public void ReadsThatLookAheadKeepThePosition()
+    {
+        Assert.Equal("0\té\t12\t2\t 34\n", Yes.Run("""
+            local p = os.tmpname()
+            local f = io.open(p, "w") f:write("é") f:close()
+            f = io.open(p) f:read(0) local a, b = f:seek("cur"), f:read(1) f:close()
+            f = io.open(p, "w") f:write("12 34") f:close()
+            f = io.open(p) local n = f:read("n") print(a, b, n, f:seek("cur"), f:read("a")) f:close() os.remove(p)
+            """));
+    }
 }
