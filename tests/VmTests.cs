@@ -88,4 +88,12 @@ public class VmTests
             "debug.setmetatable(true, {__tostring = function() return 'B' end}) print(tostring(true), tostring(false)) " +
             "debug.setmetatable(print, {__index = {k = 'fn'}}) print(print.k, (function() end).k)"));
     }
+
+    [Fact]
+    public void TableConstructorsEndingInResumedYield()
+    {
+        Assert.Equal("1\ta\tnil\n", Yes.Run(@"
+            local co = coroutine.wrap(function() local t = {coroutine.yield(1, 2, 3)} print(#t, t[1], t[2]) end)
+            co() co('a')"));
+    }
 }

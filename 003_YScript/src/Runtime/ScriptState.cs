@@ -4044,7 +4044,7 @@ namespace YScript.Runtime
                             // registers A+1 up to A+count and are stored at keys offset+1 up to
                             // offset+count.
                             if (count == 0)
-                                count = stk.GetTop() - reg;
+                                count = stk.GetTop() - reg - 1;
                             for (int i = 1; i <= count; i++)
                                 table.Set(offset + i, R(reg + i));
                             break;
