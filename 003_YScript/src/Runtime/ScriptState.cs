@@ -1459,9 +1459,9 @@ namespace YScript.Runtime
                 switch (instr.OpCode)
                 {
                     case OpCode.LoadNil:
-                        // LoadNil sets registers A through A+B. IForCall overwrites A+2 and
+                        // LoadNil sets registers A through A+B-1. IForCall overwrites A+2 and
                         // everything above it, and Call overwrites A and everything above it.
-                        change = a <= reg && reg <= a + instr.B;
+                        change = a <= reg && reg < a + instr.B;
                         break;
                     case OpCode.IForCall:
                         change = reg >= a + 2;
