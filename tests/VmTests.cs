@@ -96,4 +96,15 @@ public class VmTests
             local co = coroutine.wrap(function() local t = {coroutine.yield(1, 2, 3)} print(#t, t[1], t[2]) end)
             co() co('a')"));
     }
+
+    [Fact]
+    public void ToBeClosedValues()
+    {
+        Assert.Equal("1\nclosed\t2\n", Yes.Run(@"
+            local mt = {__close = function(v) print('closed', v.n) end}
+            local function f() local x = setmetatable({n = 1}, mt) return function() return x end end
+            print(f()().n)
+            local function g() local y <close> = setmetatable({n = 2}, mt) return function() return y end end
+            g()"));
+    }
 }

@@ -387,6 +387,12 @@ namespace YScript.Runtime
             call.ToBeCloseds.Clear();
         }
 
+        /// <summary>
+        /// The entry of a captured variable that was not declared to-be-closed; closing it only
+        /// detaches its upvalue.
+        /// </summary>
+        protected class CapturedVariable : ToBeClosed { }
+
         protected ToBeClosed FindToBeClose(CallLevel call, int index, StackSlot value)
         {
             return call.ToBeCloseds.FirstOrDefault(c => c.Id == index && ReferenceEquals(c.Value.Value, value));
@@ -444,9 +450,10 @@ namespace YScript.Runtime
             IStackFrame stack = call.Stack;
             StackSlot slot = stack[tbc.Id];
             StackSlot errorSlot = error >= 0 ? stack[error] : null;
-            // A false or nil value needs no closing. Otherwise __close is called with the value
-            // and the error value, or nil when there is no error.
-            if (!slot.IsFalse())
+            // A captured variable that was not declared to-be-closed, and a false or nil value,
+            // need no closing. Otherwise __close is called with the value and the error value, or
+            // nil when there is no error.
+            if (tbc is not CapturedVariable && !slot.IsFalse())
             {
                 var closeMeta = new StackSlot();
                 if (DoGetMetaEvent(slot, "__close", closeMeta))
@@ -3836,7 +3843,7 @@ namespace YScript.Runtime
                         if (tbc == null)
                         {
                             upValue = new UpValue(slot, false);
-                            SetToBeClosed(cl, def.Index, upValue);
+                            cl.ToBeCloseds.Add(new CapturedVariable { Id = def.Index, Value = upValue });
                         }
                         else
                             upValue = tbc.Value;
