@@ -106,5 +106,10 @@ public class VmTests
             print(f()().n)
             local function g() local y <close> = setmetatable({n = 2}, mt) return function() return y end end
             g()"));
+        Assert.Equal("closed\tfor\nclosed\t2\n", Yes.Run(@"
+            local mt = {__close = function(v) print('closed', v.n) end}
+            local function f(...) local x <close> = setmetatable({n = select('#', ...)}, mt)
+                for k in next, {1}, nil, setmetatable({n = 'for'}, mt) do end end
+            f(1, 2)"));
     }
 }

@@ -448,7 +448,9 @@ namespace YScript.Runtime
             tbc.Value?.Close();
             call.ToBeCloseds.Remove(tbc);
             IStackFrame stack = call.Stack;
-            StackSlot slot = stack[tbc.Id];
+            // The value is read through the entry's upvalue, since the ids of a vararg function
+            // count from its register frame and not from the call's stack.
+            StackSlot slot = tbc.Value.Value;
             StackSlot errorSlot = error >= 0 ? stack[error] : null;
             // A captured variable that was not declared to-be-closed, and a false or nil value,
             // need no closing. Otherwise __close is called with the value and the error value, or
