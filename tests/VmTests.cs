@@ -112,4 +112,19 @@ public class VmTests
                 for k in next, {1}, nil, setmetatable({n = 'for'}, mt) do end end
             f(1, 2)"));
     }
+
+    [Fact]
+    public void StackSlotsAndFrames()
+    {
+        var none = new YScript.Runtime.Stack.StackSlot();
+        none.SetNone();
+        var nil = new YScript.Runtime.Stack.StackSlot();
+        nil.SetNil();
+        Assert.Single(new HashSet<YScript.Runtime.Stack.StackSlot> { none, nil });
+        var stack = new YScript.Runtime.Stack.Stack(10, 100);
+        stack.SetTop(5);
+        var frame = stack.OpenFrame(3);
+        Assert.Equal(3, frame.IncTop());
+        Assert.Equal(3, frame.StackSize);
+    }
 }

@@ -145,8 +145,8 @@ namespace YScript.Runtime.Stack
 
         public override int GetHashCode()
         {
-            // Nil and none hash differently even though they compare equal.
-            return ValueType.GetHashCode() ^ (RawValue?.GetHashCode() ?? 0);
+            // Nil and none hash alike, as they compare equal.
+            return this.IsNoneOrNil() ? 0 : ValueType.GetHashCode() ^ (RawValue?.GetHashCode() ?? 0);
         }
 
         public override string ToString()
