@@ -35,7 +35,7 @@ namespace YScript.Runtime.Stack
                 Stack.SetTop(index, BaseStack);
             }
 
-            public int IncTop(int count = 1) => Stack.IncTop(count);
+            public int IncTop(int count = 1) => Stack.IncTop(count) - BaseStack;
 
             public IStackFrame OpenFrame(int index)
             {
