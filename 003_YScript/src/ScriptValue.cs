@@ -102,9 +102,8 @@ namespace YScript
         /// </summary>
         public override int GetHashCode()
         {
-            // Uses the same fields as Equals, but None and Nil hash differently though they
-            // compare equal.
-            return this.ValueType.GetHashCode() ^ (this._rawValue?.GetHashCode() ?? 0);
+            // Uses the same fields as Equals, and None and Nil hash alike as they compare equal.
+            return this.IsNoneOrNil() ? 0 : this.ValueType.GetHashCode() ^ (this._rawValue?.GetHashCode() ?? 0);
         }
 
         /// <summary>
