@@ -88,4 +88,43 @@ public class VmTests
             "debug.setmetatable(true, {__tostring = function() return 'B' end}) print(tostring(true), tostring(false)) " +
             "debug.setmetatable(print, {__index = {k = 'fn'}}) print(print.k, (function() end).k)"));
     }
+
+    [Fact]
+    public void TableConstructorsEndingInResumedYield()
+    {
+        Assert.Equal("1\ta\tnil\n", Yes.Run(@"
+            local co = coroutine.wrap(function() local t = {coroutine.yield(1, 2, 3)} print(#t, t[1], t[2]) end)
+            co() co('a')"));
+    }
+
+    [Fact]
+    public void ToBeClosedValues()
+    {
+        Assert.Equal("1\nclosed\t2\n", Yes.Run(@"
+            local mt = {__close = function(v) print('closed', v.n) end}
+            local function f() local x = setmetatable({n = 1}, mt) return function() return x end end
+            print(f()().n)
+            local function g() local y <close> = setmetatable({n = 2}, mt) return function() return y end end
+            g()"));
+        Assert.Equal("closed\tfor\nclosed\t2\n", Yes.Run(@"
+            local mt = {__close = function(v) print('closed', v.n) end}
+            local function f(...) local x <close> = setmetatable({n = select('#', ...)}, mt)
+                for k in next, {1}, nil, setmetatable({n = 'for'}, mt) do end end
+            f(1, 2)"));
+    }
+
+    [Fact]
+    public void StackSlotsAndFrames()
+    {
+        var none = new YScript.Runtime.Stack.StackSlot();
+        none.SetNone();
+        var nil = new YScript.Runtime.Stack.StackSlot();
+        nil.SetNil();
+        Assert.Single(new HashSet<YScript.Runtime.Stack.StackSlot> { none, nil });
+        var stack = new YScript.Runtime.Stack.Stack(10, 100);
+        stack.SetTop(5);
+        var frame = stack.OpenFrame(3);
+        Assert.Equal(3, frame.IncTop());
+        Assert.Equal(3, frame.StackSize);
+    }
 }

@@ -387,6 +387,12 @@ namespace YScript.Runtime
             call.ToBeCloseds.Clear();
         }
 
+        /// <summary>
+        /// The entry of a captured variable that was not declared to-be-closed; closing it only
+        /// detaches its upvalue.
+        /// </summary>
+        protected class CapturedVariable : ToBeClosed { }
+
         protected ToBeClosed FindToBeClose(CallLevel call, int index, StackSlot value)
         {
             return call.ToBeCloseds.FirstOrDefault(c => c.Id == index && ReferenceEquals(c.Value.Value, value));
@@ -442,11 +448,14 @@ namespace YScript.Runtime
             tbc.Value?.Close();
             call.ToBeCloseds.Remove(tbc);
             IStackFrame stack = call.Stack;
-            StackSlot slot = stack[tbc.Id];
+            // The value is read through the entry's upvalue, since the ids of a vararg function
+            // count from its register frame and not from the call's stack.
+            StackSlot slot = tbc.Value.Value;
             StackSlot errorSlot = error >= 0 ? stack[error] : null;
-            // A false or nil value needs no closing. Otherwise __close is called with the value
-            // and the error value, or nil when there is no error.
-            if (!slot.IsFalse())
+            // A captured variable that was not declared to-be-closed, and a false or nil value,
+            // need no closing. Otherwise __close is called with the value and the error value, or
+            // nil when there is no error.
+            if (tbc is not CapturedVariable && !slot.IsFalse())
             {
                 var closeMeta = new StackSlot();
                 if (DoGetMetaEvent(slot, "__close", closeMeta))
@@ -1459,9 +1468,9 @@ namespace YScript.Runtime
                 switch (instr.OpCode)
                 {
                     case OpCode.LoadNil:
-                        // LoadNil sets registers A through A+B. IForCall overwrites A+2 and
+                        // LoadNil sets registers A through A+B-1. IForCall overwrites A+2 and
                         // everything above it, and Call overwrites A and everything above it.
-                        change = a <= reg && reg <= a + instr.B;
+                        change = a <= reg && reg < a + instr.B;
                         break;
                     case OpCode.IForCall:
                         change = reg >= a + 2;
@@ -3836,7 +3845,7 @@ namespace YScript.Runtime
                         if (tbc == null)
                         {
                             upValue = new UpValue(slot, false);
-                            SetToBeClosed(cl, def.Index, upValue);
+                            cl.ToBeCloseds.Add(new CapturedVariable { Id = def.Index, Value = upValue });
                         }
                         else
                             upValue = tbc.Value;
@@ -4044,7 +4053,7 @@ namespace YScript.Runtime
                             // registers A+1 up to A+count and are stored at keys offset+1 up to
                             // offset+count.
                             if (count == 0)
-                                count = stk.GetTop() - reg;
+                                count = stk.GetTop() - reg - 1;
                             for (int i = 1; i <= count; i++)
                                 table.Set(offset + i, R(reg + i));
                             break;
