@@ -73,6 +73,18 @@ public class EmbeddingTests
     }
 
     [Fact]
+    public void DotnetValues()
+    {
+        var script = Yes.Engine();
+        Assert.Equal(ScriptStatus.Ok, script.DoString("t, sb = dotnet.type('System.Int32'), dotnet.new('System.Text.StringBuilder')"));
+        script.GetGlobal("t").GetGlobal("sb");
+        Assert.IsType<Dotnet.DotnetTypeRef>(script.TestObject(1, typeof(Dotnet.DotnetTypeRef).FullName));
+        Assert.Null(script.TestObject(2, typeof(Dotnet.DotnetTypeRef).FullName));
+        Assert.IsType<System.Text.StringBuilder>(script.CheckObject(2, typeof(System.Text.StringBuilder).FullName));
+        Assert.Equal(2, script.Top());
+    }
+
+    [Fact]
     public void BytecodeListing()
     {
         var lexer = Yes.Engine().CreateScriptLexer(new YScriptTextReader("local t = {} return #t + 2"), "chunk");

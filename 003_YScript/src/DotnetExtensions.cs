@@ -131,9 +131,9 @@ namespace YScript
             {
                 // Inside this branch two values are on the stack: the object's own metatable and
                 // the named one. Both are popped before returning.
-                if (script.GetDotnetMetatable(ud))
+                if (script.GetMetatable(ud))
                 {
-                    script.GetMetatable(name);
+                    script.GetDotnetMetatable(name);
 
                     // The match uses raw identity of the two metatables, so a type sharing a name
                     // but not the table instance is rejected.
