@@ -82,6 +82,11 @@ public class EmbeddingTests
         Assert.Null(script.TestObject(2, typeof(Dotnet.DotnetTypeRef).FullName));
         Assert.IsType<System.Text.StringBuilder>(script.CheckObject(2, typeof(System.Text.StringBuilder).FullName));
         Assert.Equal(2, script.Top());
+        Assert.Equal("3\ty\ttrue\ttable\n", Yes.Run("""
+            local t = {1, 2, {x = "y"}} t[3].back = t
+            local l = dotnet.new("System.Collections.ArrayList") l:Add(t)
+            print(l[0].Count, l[0][2]["x"], dotnet.type("System.Object").ReferenceEquals(l[0][2]["back"], l[0]), type(dotnet.totable(t)[3].back))
+            """));
     }
 
     [Fact]

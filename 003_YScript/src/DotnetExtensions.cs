@@ -254,11 +254,15 @@ namespace YScript
         }
 
         /// <summary>
-        /// Table conversion is recursive, and there is no depth or cycle guard. A table that
-        /// contains itself will recurse without end.
+        /// Table conversion is recursive. A table met before in the same conversion (for example
+        /// one that contains itself) gives the object it was already converted to.
         /// </summary>
-        private static object TableToObject(Table table)
+        private static object TableToObject(Table table, Dictionary<Table, object> seen = null)
         {
+            seen ??= new Dictionary<Table, object>();
+            if (seen.TryGetValue(table, out object converted))
+                return converted;
+            object ItemToObject(ScriptValue item) => item.ValueType == ScriptValueType.Table ? TableToObject(item.AsTable(), seen) : item.ToObject();
             // Collect every key/value pair of the table.
             List<(ScriptValue Key, ScriptValue Value)> entries = new List<(ScriptValue, ScriptValue)>();
             // Starting from nil asks Next for the first pair. Iteration ends when Next returns a
@@ -294,18 +298,21 @@ namespace YScript
 
             if (isSequence)
             {
-                return entries.OrderBy(e => e.Key.AsInt().Value)
-                              .Select(e => (object) e.Value.ToObject())
-                              .ToList();
+                var list = new List<object>();
+                seen[table] = list;
+                list.AddRange(entries.OrderBy(e => e.Key.AsInt().Value)
+                              .Select(e => ItemToObject(e.Value)));
+                return list;
             }
 
             // Otherwise it is a dictionary.
             var dict = new Dictionary<object, object>();
+            seen[table] = dict;
             foreach ((ScriptValue k, ScriptValue v) in entries)
             {
                 // Keys that convert to null fall back to their string form so the dictionary never
                 // gets a null key. A later duplicate key overwrites an earlier one.
-                dict[k.ToObject() ?? (object) k.ToString()] = v.ToObject();
+                dict[ItemToObject(k) ?? (object) k.ToString()] = ItemToObject(v);
             }
 
             return dict;
