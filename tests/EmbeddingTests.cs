@@ -87,6 +87,7 @@ public class EmbeddingTests
             local l = dotnet.new("System.Collections.ArrayList") l:Add(t)
             print(l[0].Count, l[0][2]["x"], dotnet.type("System.Object").ReferenceEquals(l[0][2]["back"], l[0]), type(dotnet.totable(t)[3].back))
             """));
+        Assert.Equal("/a\tnil\tnil\n", Yes.Run("local u = dotnet.totable(dotnet.new('System.Uri', 'http://x/a')) print(u.AbsolutePath, u.PrivateAbsolutePath, u.Syntax)"));
     }
 
     [Fact]

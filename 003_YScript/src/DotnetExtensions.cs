@@ -733,10 +733,10 @@ namespace YScript
                 script.SetField(tableIndex, fi.Name);
             }
 
-            // Indexers, static getters and explicit interface implementations (names containing
-            // '.') are skipped.
+            // Indexers, non-public and static getters, and explicit interface implementations
+            // (names containing '.') are skipped.
             foreach (PropertyInfo pi in tp.GetRuntimeProperties().Where(p =>
-                p.CanRead && !p.GetMethod.IsStatic && p.GetIndexParameters().Length == 0 && !p.Name.Contains('.')))
+                p.CanRead && p.GetMethod.IsPublic && !p.GetMethod.IsStatic && p.GetIndexParameters().Length == 0 && !p.Name.Contains('.')))
             {
                 object pValue = null;
 
