@@ -11,7 +11,7 @@ namespace YScript.Dotnet
 		public MetaAsTypeAttribute(Type asType)
 		{
 			if (asType == null)
-				throw new ArgumentNullException("Type is required.");
+				throw new ArgumentNullException(nameof(asType), "Type is required.");
 
 			this.AsType = asType;
 		}
