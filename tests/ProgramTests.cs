@@ -49,6 +49,9 @@ public class ProgramTests
         Assert.Contains("=> 6\n> \n> \nafter\n> \n>> \n> \n=> first\nsecond\n", stdout);
         Assert.Contains(">> \n> \n> \n=> 9\n", stdout);
         Assert.Contains("eval:1: oops\nstack traceback:\n\t[DotNet]: in function 'error'\n\teval:1:", stderr);
+        (_, stdout, stderr) = Start("=1, setmetatable({}, {__tostring = function() error('bad') end})\n=2\n:exit\n");
+        Assert.Contains("=> 2\n", stdout);
+        Assert.Contains("eval:1: bad", stderr);
         var repl = new Repl.ScriptReplEngine(Yes.Engine()) { CurrentLine = "error('x')" };
         Assert.Equal(Repl.ReplStatus.Error, repl.RunCurrentLine());
         Assert.Equal(0, repl.Script.Top());

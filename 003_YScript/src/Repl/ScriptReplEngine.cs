@@ -526,7 +526,15 @@ namespace YScript.Repl
             // show returns
             if (returns > 0)
             {
-                DisplayResult(returns);
+                // A __tostring that raises an error is shown like any other error; the REPL goes on.
+                try
+                {
+                    DisplayResult(returns);
+                }
+                catch (ScriptError e)
+                {
+                    WriteLineError(e.Message);
+                }
                 Script.Pop(returns);
             }
 
