@@ -73,6 +73,24 @@ public class EmbeddingTests
     }
 
     [Fact]
+    public void DotnetValues()
+    {
+        var script = Yes.Engine();
+        Assert.Equal(ScriptStatus.Ok, script.DoString("t, sb = dotnet.type('System.Int32'), dotnet.new('System.Text.StringBuilder')"));
+        script.GetGlobal("t").GetGlobal("sb");
+        Assert.IsType<Dotnet.DotnetTypeRef>(script.TestObject(1, typeof(Dotnet.DotnetTypeRef).FullName));
+        Assert.Null(script.TestObject(2, typeof(Dotnet.DotnetTypeRef).FullName));
+        Assert.IsType<System.Text.StringBuilder>(script.CheckObject(2, typeof(System.Text.StringBuilder).FullName));
+        Assert.Equal(2, script.Top());
+        Assert.Equal("3\ty\ttrue\ttable\n", Yes.Run("""
+            local t = {1, 2, {x = "y"}} t[3].back = t
+            local l = dotnet.new("System.Collections.ArrayList") l:Add(t)
+            print(l[0].Count, l[0][2]["x"], dotnet.type("System.Object").ReferenceEquals(l[0][2]["back"], l[0]), type(dotnet.totable(t)[3].back))
+            """));
+        Assert.Equal("/a\tnil\tnil\n", Yes.Run("local u = dotnet.totable(dotnet.new('System.Uri', 'http://x/a')) print(u.AbsolutePath, u.PrivateAbsolutePath, u.Syntax)"));
+    }
+
+    [Fact]
     public void BytecodeListing()
     {
         var lexer = Yes.Engine().CreateScriptLexer(new YScriptTextReader("local t = {} return #t + 2"), "chunk");
