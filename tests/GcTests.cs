@@ -45,4 +45,15 @@ public class GcTests
             collectgarbage() collectgarbage() keep = nil collectgarbage() collectgarbage() print(count)
             """));
     }
+
+    [Fact]
+    public void InterruptedCyclesGoOnAndKeepTheObjectChain()
+    {
+        Assert.Equal("true\n", Yes.Run("""
+            collectgarbage("setpause", 1000) collectgarbage()
+            repeat local t = {} until not collectgarbage("ispaused")
+            for i = 1, 100 do local t = {} end
+            print(collectgarbage("ispaused"))
+            """));
+    }
 }

@@ -685,11 +685,12 @@ namespace YScript.Runtime.Memory
                     }
 
                     // Trigger ratio, compared in either direction: with LastCount 100 and GcPause
-                    // 200 a cycle starts only once the count reaches 200 or falls to 50.
+                    // 200 a cycle starts only once the count reaches 200 or falls to 50. A cycle
+                    // already started goes on with every step.
                     int secCount = Count + RootCount;
-                    if ((secCount == 0 && LastCount == 0) ||
+                    if (Status == GcStatus.Paused && ((secCount == 0 && LastCount == 0) ||
                         (LastCount > 0 && LastCount <= secCount && (secCount * 100 / LastCount) < GcPause) ||
-                        (secCount > 0 && secCount <= LastCount && (LastCount * 100 / secCount) < GcPause))
+                        (secCount > 0 && secCount <= LastCount && (LastCount * 100 / secCount) < GcPause)))
                     {
                         // unable objects increased lower than trigger ratio
                         return;
