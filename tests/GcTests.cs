@@ -49,11 +49,18 @@ public class GcTests
     [Fact]
     public void InterruptedCyclesGoOnAndKeepTheObjectChain()
     {
-        Assert.Equal("true\n", Yes.Run("""
+        Assert.Equal("true\n1\n", Yes.Run("""
             collectgarbage("setpause", 1000) collectgarbage()
             repeat local t = {} until not collectgarbage("ispaused")
             for i = 1, 100 do local t = {} end
             print(collectgarbage("ispaused"))
+            collectgarbage("setpause", 200) collectgarbage()
+            local fin = 0
+            local old = setmetatable({}, {__gc = function() fin = fin + 1 end})
+            collectgarbage("stop") for i = 1, 1000 do local t = {} end collectgarbage("start")
+            for i = 1, 8 do collectgarbage("nextstep") end
+            collectgarbage("setpause", 10) local a, b = {}, {} collectgarbage("setpause", 200)
+            old = nil collectgarbage() print(fin)
             """));
     }
 }

@@ -305,10 +305,16 @@ namespace YScript.Runtime.Memory
                 // avoid null collectables or already-added
                 return;
             }
-            // An object made after the mark is kept from this cycle's sweep.
+            // An object made after the mark is kept from this cycle's sweep. One put before a
+            // sweep cursor that has kept nothing yet becomes the cursor's previous object, so an
+            // object unlinked there is unlinked from it.
             if (Status == GcStatus.SweepStep)
             {
                 obj.Mark = GcObjectMark.Referenced;
+                if (SweepPrev == null && SweepObj == _head)
+                {
+                    SweepPrev = obj;
+                }
             }
             // add to GC object chain list
             obj.Next = _head;
