@@ -1,3 +1,5 @@
+using YScript.Runtime.Memory;
+
 namespace YScript.Tests;
 
 public class GcTests
@@ -62,5 +64,31 @@ public class GcTests
             collectgarbage("setpause", 10) local a, b = {}, {} collectgarbage("setpause", 200)
             old = nil collectgarbage() print(fin)
             """));
+    }
+
+    class Obj : ICollectableObject
+    {
+        public ICollectableObject Next { get; set; }
+        public GarbageCollector GC { get; set; }
+        public GcObjectMark Mark { get; set; }
+        public int Freed;
+        public void TraverseForMark(Action<ICollectableObject> mark, Func<ICollectableObject, bool> isAlive) { }
+        public void Free() => Freed++;
+    }
+
+    class Host : IGarbageCollectorHost
+    {
+        public bool CallFinalizer(ICollectableObject obj) => false;
+    }
+
+    [Fact]
+    public void InterruptedCleanFreesEachObjectOnce()
+    {
+        var gc = new GarbageCollector(new Host()) { GcPause = 10 };
+        var objs = Enumerable.Range(0, 100).Select(_ => new Obj()).ToList();
+        objs.ForEach(gc.AddObject);
+        for (int i = 0; i < 100 && objs.Any(o => o.Freed == 0); i++)
+            gc.Collect();
+        Assert.All(objs, o => Assert.Equal(1, o.Freed));
     }
 }

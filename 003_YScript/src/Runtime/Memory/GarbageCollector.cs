@@ -635,6 +635,7 @@ namespace YScript.Runtime.Memory
             {
                 if (step-- <= 0)
                 {
+                    _free = gco;
                     return true;
                 }
 
@@ -648,8 +649,8 @@ namespace YScript.Runtime.Memory
                 tmp.Next = null;
             }
 
-            // Only reached after the whole list is walked; an interrupted clean resumes at the old
-            // head of the free list and frees those objects again.
+            // Only reached after the whole list is walked; an interrupted clean keeps the rest of
+            // the free list and resumes there.
             _free = null;
 
             return false;
