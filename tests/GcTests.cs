@@ -66,6 +66,15 @@ public class GcTests
             """));
     }
 
+    [Fact]
+    public void GarbageMadeInALoopIsFreedAsItGoes()
+    {
+        Assert.Equal("true\n", Yes.Run("""
+            for i = 1, 100000 do local t = {i} end
+            print(collectgarbage("count") < 1000)
+            """));
+    }
+
     class Obj : ICollectableObject
     {
         public ICollectableObject Next { get; set; }

@@ -704,9 +704,10 @@ namespace YScript.Runtime.Memory
                     }
                 }
 
-                // The baseline excludes RootCount, while the trigger compares against Count plus
-                // RootCount.
-                LastCount = Count;
+                // The baseline is the number of objects the last mark reached, not the count that
+                // still holds garbage waiting for its third sweep. It excludes RootCount, while the
+                // trigger compares against Count plus RootCount.
+                LastCount = CollectedCount;
 
                 forceStep = force;
 
