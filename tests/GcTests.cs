@@ -1,3 +1,5 @@
+using YScript.Runtime.Memory;
+
 namespace YScript.Tests;
 
 public class GcTests
@@ -44,5 +46,58 @@ public class GcTests
             setmetatable({}, {__gc = function(o) count = count + 1 keep = o end})
             collectgarbage() collectgarbage() keep = nil collectgarbage() collectgarbage() print(count)
             """));
+    }
+
+    [Fact]
+    public void InterruptedCyclesGoOnAndKeepTheObjectChain()
+    {
+        Assert.Equal("true\n1\n", Yes.Run("""
+            collectgarbage("setpause", 1000) collectgarbage()
+            repeat local t = {} until not collectgarbage("ispaused")
+            for i = 1, 100 do local t = {} end
+            print(collectgarbage("ispaused"))
+            collectgarbage("setpause", 200) collectgarbage()
+            local fin = 0
+            local old = setmetatable({}, {__gc = function() fin = fin + 1 end})
+            collectgarbage("stop") for i = 1, 1000 do local t = {} end collectgarbage("start")
+            for i = 1, 8 do collectgarbage("nextstep") end
+            collectgarbage("setpause", 10) local a, b = {}, {} collectgarbage("setpause", 200)
+            old = nil collectgarbage() print(fin)
+            """));
+    }
+
+    [Fact]
+    public void GarbageMadeInALoopIsFreedAsItGoes()
+    {
+        Assert.Equal("true\n", Yes.Run("""
+            for i = 1, 100000 do local t = {i} end
+            print(collectgarbage("count") < 1000)
+            """));
+    }
+
+    class Obj : ICollectableObject
+    {
+        public ICollectableObject Next { get; set; }
+        public GarbageCollector GC { get; set; }
+        public GcObjectMark Mark { get; set; }
+        public int Freed;
+        public void TraverseForMark(Action<ICollectableObject> mark, Func<ICollectableObject, bool> isAlive) { }
+        public void Free() => Freed++;
+    }
+
+    class Host : IGarbageCollectorHost
+    {
+        public bool CallFinalizer(ICollectableObject obj) => false;
+    }
+
+    [Fact]
+    public void InterruptedCleanFreesEachObjectOnce()
+    {
+        var gc = new GarbageCollector(new Host()) { GcPause = 10 };
+        var objs = Enumerable.Range(0, 100).Select(_ => new Obj()).ToList();
+        objs.ForEach(gc.AddObject);
+        for (int i = 0; i < 100 && objs.Any(o => o.Freed == 0); i++)
+            gc.Collect();
+        Assert.All(objs, o => Assert.Equal(1, o.Freed));
     }
 }

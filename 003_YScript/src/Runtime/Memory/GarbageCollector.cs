@@ -305,10 +305,16 @@ namespace YScript.Runtime.Memory
                 // avoid null collectables or already-added
                 return;
             }
-            // An object made after the mark is kept from this cycle's sweep.
+            // An object made after the mark is kept from this cycle's sweep. One put before a
+            // sweep cursor that has kept nothing yet becomes the cursor's previous object, so an
+            // object unlinked there is unlinked from it.
             if (Status == GcStatus.SweepStep)
             {
                 obj.Mark = GcObjectMark.Referenced;
+                if (SweepPrev == null && SweepObj == _head)
+                {
+                    SweepPrev = obj;
+                }
             }
             // add to GC object chain list
             obj.Next = _head;
@@ -629,6 +635,7 @@ namespace YScript.Runtime.Memory
             {
                 if (step-- <= 0)
                 {
+                    _free = gco;
                     return true;
                 }
 
@@ -642,8 +649,8 @@ namespace YScript.Runtime.Memory
                 tmp.Next = null;
             }
 
-            // Only reached after the whole list is walked; an interrupted clean resumes at the old
-            // head of the free list and frees those objects again.
+            // Only reached after the whole list is walked; an interrupted clean keeps the rest of
+            // the free list and resumes there.
             _free = null;
 
             return false;
@@ -685,20 +692,22 @@ namespace YScript.Runtime.Memory
                     }
 
                     // Trigger ratio, compared in either direction: with LastCount 100 and GcPause
-                    // 200 a cycle starts only once the count reaches 200 or falls to 50.
+                    // 200 a cycle starts only once the count reaches 200 or falls to 50. A cycle
+                    // already started goes on with every step.
                     int secCount = Count + RootCount;
-                    if ((secCount == 0 && LastCount == 0) ||
+                    if (Status == GcStatus.Paused && ((secCount == 0 && LastCount == 0) ||
                         (LastCount > 0 && LastCount <= secCount && (secCount * 100 / LastCount) < GcPause) ||
-                        (secCount > 0 && secCount <= LastCount && (LastCount * 100 / secCount) < GcPause))
+                        (secCount > 0 && secCount <= LastCount && (LastCount * 100 / secCount) < GcPause)))
                     {
                         // unable objects increased lower than trigger ratio
                         return;
                     }
                 }
 
-                // The baseline excludes RootCount, while the trigger compares against Count plus
-                // RootCount.
-                LastCount = Count;
+                // The baseline is the number of objects the last mark reached, not the count that
+                // still holds garbage waiting for its third sweep. It excludes RootCount, while the
+                // trigger compares against Count plus RootCount.
+                LastCount = CollectedCount;
 
                 forceStep = force;
 
