@@ -118,7 +118,7 @@ namespace YScript.Libraries
                 // room, the results are popped off the coroutine's stack.
                 if (!script.CheckStack(nres + 1))
                 {
-                    script.Pop(nres);
+                    co.Pop(nres);
                     script.PushString(SRCoLib.Err_ToManyResultsToResume);
                     return -1;
                 }
