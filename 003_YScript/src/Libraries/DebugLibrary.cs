@@ -143,7 +143,8 @@ namespace YScript.Libraries
 
         private static int ToEngineLocalIndex(long n)
         {
-            if (n <= 0) return (int)n;
+            // Index 0 names no local, so it maps past every local; negative ones are varargs.
+            if (n <= 0) return n == 0 ? int.MaxValue : (int)n;
             return (int)(n - 1);
         }
 
