@@ -377,8 +377,9 @@ namespace YScript.Libraries
                 {
                     CheckPowerOfTwo(script, align);
                     // Alignment counts from the start of data, not from initPos, which matches how
-                    // Pack aligns its buffer.
+                    // Pack aligns its buffer. The padding must lie inside the data.
                     pos += (align - (pos % align)) % align;
+                    CheckDataSize(script, data, pos, 0);
                 }
                 switch (opt)
                 {
