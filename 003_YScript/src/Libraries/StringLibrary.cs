@@ -82,15 +82,16 @@ namespace YScript.Libraries
             string s = ScriptAuxiliary.CheckString(script, 1);
             long n = ScriptAuxiliary.CheckInteger(script, 2);
             string sep = ScriptAuxiliary.OptionalString(script, 3, string.Empty);
-            if (n <= 0)
+            // Copies of nothing give nothing, however many there are.
+            if (n <= 0 || s.Length + sep.Length == 0)
             {
                 script.PushString(string.Empty);
                 return 1;
             }
-            // Length is computed in long before the check so a large n cannot overflow int; e.g.
-            // "ab" repeated 3 times with "," gives 2*3 + 1*2 = 8.
+            // Length is computed in long, and checked by dividing so a large n cannot overflow
+            // either; e.g. "ab" repeated 3 times with "," gives 2*3 + 1*2 = 8.
             long total = (long)s.Length * n + (long)sep.Length * (n - 1);
-            ScriptAuxiliary.ArgCheck(script, total <= int.MaxValue, 2, SRStringLib.Err_ResultingStringTooLarge);
+            ScriptAuxiliary.ArgCheck(script, (long)s.Length + sep.Length <= int.MaxValue / n, 2, SRStringLib.Err_ResultingStringTooLarge);
             StringBuilder sb = new StringBuilder((int)total);
             // The separator goes only between copies, never before the first or after the last.
             for (long k = 0; k < n; k++)
