@@ -151,7 +151,7 @@ namespace YScript.Libraries {
             string filename = ScriptAuxiliary.OptionalString(script, 1, null);
             string mode = ScriptAuxiliary.OptionalString(script, 2, "bt");  /* defaut is "bt" */
             // Index 0 marks "no environment"; LoadFinalize checks for it.
-            int env = (script.IsNoneOrNil(3)) ? 0 : 3;  /* 'env' index or 0 if no 'env' */
+            int env = (script.IsNone(3)) ? 0 : 3;  /* 'env' index or 0 if no 'env' */
             
             FileMode m = FileMode.BinaryOrText;
             if (string.Equals("t", mode))
@@ -167,7 +167,7 @@ namespace YScript.Libraries {
         public int Load(IScript script) {
             string filename = script.ToString(1);
             string mode = ScriptAuxiliary.OptionalString(script, 3, "bt");  /* defaut is "bt" */
-            int env = (script.IsNoneOrNil(4)) ? 0 : 4;  /* 'env' index or 0 if no 'env' */
+            int env = (script.IsNone(4)) ? 0 : 4;  /* 'env' index or 0 if no 'env' */
 
             FileMode m = FileMode.BinaryOrText;
             if (string.Equals("t", mode))
