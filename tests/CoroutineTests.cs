@@ -51,4 +51,17 @@ public class CoroutineTests
             "co = coroutine.create(function() local obj = {y = function(self, ...) return coroutine.yield(...) end} local x, y, z = obj:y(1, 2, 3) print(x, y, z) end) " +
             "coroutine.resume(co) coroutine.resume(co, 'p')"));
     }
+
+    [Fact]
+    public void TooManyResultsStayOffTheCallersStack()
+    {
+        Assert.Equal("false\ttoo many results to resume\t450000\t450000\tdead\tcannot resume dead coroutine\n", Yes.Run(@"
+            local co = coroutine.create(function() return table.unpack({}, 1, 600000) end)
+            local function g(...)
+                local ok, m = coroutine.resume(co)
+                print(ok, m, select('#', ...), (select(-1, ...)), coroutine.status(co), select(2, coroutine.resume(co)))
+            end
+            local t = {} for i = 1, 450000 do t[i] = i end
+            g(table.unpack(t))"));
+    }
 }
