@@ -133,16 +133,24 @@ namespace YScript.Libraries
         }
 
         /// <summary>
-        /// The recursion depth follows how balanced the partitions are, so a comparator that always
-        /// returns true can give depth close to n.
+        /// Only the smaller part is sorted by recursion and the larger one by the loop, so the depth
+        /// stays below log2 n however unbalanced the partitions are (many equal values, say).
         /// </summary>
         protected void QuickSort(IScript script, int lo, int up)
         {
-            if (lo < up)
+            while (lo < up)
             {
                 int mid = Partition(script, lo, up);
-                QuickSort(script, lo, mid - 1);
-                QuickSort(script, mid + 1, up);
+                if (mid - lo < up - mid)
+                {
+                    QuickSort(script, lo, mid - 1);
+                    lo = mid + 1;
+                }
+                else
+                {
+                    QuickSort(script, mid + 1, up);
+                    up = mid - 1;
+                }
             }
         }
 
