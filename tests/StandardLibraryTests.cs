@@ -221,4 +221,14 @@ public class StandardLibraryTests
             print(select("#", dofile(name)), type(loadfile(name))) os.remove(name)
             """));
     }
+
+    [Fact]
+    public void SortOfEqualValuesOnASmallStack()
+    {
+        string output = null;
+        var thread = new Thread(() => output = Yes.Run("local t = {} for i = 1, 3000 do t[i] = i % 500 == 0 and i or 1 end table.sort(t) print(t[1], t[2994], t[3000])"), 128 * 1024);
+        thread.Start();
+        thread.Join();
+        Assert.Equal("1\t1\t3000\n", output);
+    }
 }
