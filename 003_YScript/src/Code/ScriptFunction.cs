@@ -145,12 +145,12 @@ namespace YScript.Code
                     if(line > existingLine)
                        Lines[pc] = line;
 
-                    // The method stops at the first entry found, mapped or not; if nothing lies at
-                    // or below pc, the line is stored.
+                    // The method stops at the first entry found, mapped or not.
                     return;
                 }
             }
 
+            // Nothing lies at or below pc, so the line is stored.
             Lines[pc] = line;
         }
 
