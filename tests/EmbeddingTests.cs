@@ -88,6 +88,7 @@ public class EmbeddingTests
             print(l[0].Count, l[0][2]["x"], dotnet.type("System.Object").ReferenceEquals(l[0][2]["back"], l[0]), type(dotnet.totable(t)[3].back))
             """));
         Assert.Equal("/a\tnil\tnil\n", Yes.Run("local u = dotnet.totable(dotnet.new('System.Uri', 'http://x/a')) print(u.AbsolutePath, u.PrivateAbsolutePath, u.Syntax)"));
+        Assert.Equal("2\tMonday\tFriday\n", Yes.Run("local l = dotnet.new('System.Collections.Generic.List`1[System.DayOfWeek]') l:Add(dotnet.type('System.DateTime')(2026, 12, 14).DayOfWeek) l:Add('Friday') print(l.Count, l[0], l[1])"));
     }
 
     [Fact]
