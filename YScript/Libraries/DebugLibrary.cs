@@ -289,26 +289,25 @@ namespace YScript.Libraries
         public int GetLocal(IScript script)
         {
             var (thread, argBase) = GetThreadArg(script);
-            IScript srcThread = thread;
 
-            // Despite its name, this flag is true when the argument is not a number. In that case
-            // it must be a function, and only parameter names can be reported, with no values.
-            bool isNumber = !script.IsNumber(argBase);
+            // When the argument is not a number it must be a function, and only parameter names
+            // can be reported, with no values.
+            bool isFunction = !script.IsNumber(argBase);
             IDebugInfos debug;
-            if (isNumber)
+            if (isFunction)
             {
                 CheckIsFunction(script, argBase);
                 script.PushStack(argBase);
                 // The function has to be on top of the thread being inspected, so it is moved
                 // there when that thread is not the caller.
-                if (srcThread != script)
-                    script.XMove(srcThread, 1);
-                debug = srcThread.GetDebugFunc(DebugInfosKind.None);
+                if (thread != script)
+                    script.XMove(thread, 1);
+                debug = thread.GetDebugFunc(DebugInfosKind.None);
             }
             else
             {
                 long level = script.CheckInteger(argBase);
-                debug = srcThread.GetDebugCall((int)level, DebugInfosKind.None);
+                debug = thread.GetDebugCall((int)level, DebugInfosKind.None);
                 if (debug == null)
                     return script.ArgError(argBase, SR.Err_LevelOutOfRange);
             }
@@ -322,7 +321,7 @@ namespace YScript.Libraries
             }
 
             script.PushString(name);
-            if (isNumber) return 1;                               // getlocal(f): only name
+            if (isFunction) return 1;                             // getlocal(f): only name
             script.Push(value);
             return 2;                                             // name, value
         }
