@@ -194,15 +194,15 @@ namespace YScript.Libraries
             int n = script.Top(); // number of arguments
             if (n < 1) ScriptAuxiliary.CheckNumber(script, 1);
 
-            int imax = 1; // index of current minimum value
+            int imin = 1; // index of current minimum value
             for (int i = 2; i <= n; i++)
             {
                 // Operands are swapped relative to max so that only a strictly smaller value
                 // replaces the current minimum.
-                if (script.Compare(i, imax, OpeRel.Lt))
-                    imax = i;
+                if (script.Compare(i, imin, OpeRel.Lt))
+                    imin = i;
             }
-            script.PushStack(imax); // final minimum value
+            script.PushStack(imin); // final minimum value
             return 1;
         }
 
