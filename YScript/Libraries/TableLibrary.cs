@@ -432,8 +432,8 @@ namespace YScript.Libraries
             int target = deep ? 2 : 1;
             // The top is read once before merging, so values pushed during the loop are not
             // treated as sources. Arguments that are not tables are skipped.
-            int firstDest = script.Top();
-            for (int i = start; i <= firstDest; i++)
+            int lastSource = script.Top();
+            for (int i = start; i <= lastSource; i++)
             {
                 if (script.IsTable(i))
                 {
