@@ -30,7 +30,7 @@ namespace YScript.Libraries
 			// later SetField calls address directly.
 			string name = script.CheckString(1);
 			script.Top(1);
-			script.GetField(script.RegistryIndex, "_LOADED");
+			script.GetField(script.RegistryIndex, ScriptAuxiliary.LoadedTable);
 			int _LOADED = 2;
 			// A cached entry that is false or nil does not count as loaded, so such a module is
 			// searched and loaded again.
@@ -67,7 +67,7 @@ namespace YScript.Libraries
 			{
 				script.PushBool(true);
 				script.Copy(-1, -2);
-				script.SetField(2, name);
+				script.SetField(_LOADED, name);
 			}
 			// Puts the module value above the extra value, so require returns (module, extra).
 			script.Rotate(-2, 1);
@@ -155,7 +155,7 @@ namespace YScript.Libraries
 		protected int SearcherPreload(IScript script)
 		{
 			string name = script.CheckString(1);
-			script.GetField(script.RegistryIndex, "_PRELOAD");
+			script.GetField(script.RegistryIndex, ScriptAuxiliary.PreloadTable);
 			// Leaves the preload table and its entry on the stack; the entry is returned as the
 			// loader with ":preload:" as its extra value.
 			if (script.GetField(-1, name) == ScriptValueType.Nil)
@@ -335,7 +335,7 @@ namespace YScript.Libraries
 		/// </summary>
 		protected void SetPath(IScript script, string fieldName, string envName, string defaultPath)
 		{
-			string execuableRoot = script.Host.ExecutablePath.TrimEnd('/', '\\');
+			string executableRoot = script.Host.ExecutablePath.TrimEnd('/', '\\');
 			// A version-specific variable, for example YSCRIPT_PATH5.4, takes priority over the
 			// plain one.
 			string path = script.Host.GetEnv(envName + script.Version.ToString(2)) ?? script.Host.GetEnv(envName);
@@ -359,7 +359,7 @@ namespace YScript.Libraries
 			}
 			// "!" in the final path is replaced by the executable directory without its trailing
 			// slash.
-			script.GSub(path, YScriptPathExeDir, execuableRoot);  /* configure path for script files */
+			script.GSub(path, YScriptPathExeDir, executableRoot);  /* configure path for script files */
 			script.SetField(-2, fieldName);  /* package.path */
 		}
 
@@ -442,9 +442,9 @@ namespace YScript.Libraries
 			script.PushString(script.Host.UserPath+$"{YScriptDirSep}lorlarel{YScriptDirSep}yscript{YScriptDirSep}" + vs).SetField(-2, "userroot");
 			/* set field 'globalroot' */
 			script.PushString(script.Host.SharePath+$"{YScriptDirSep}lorlarel{YScriptDirSep}yscript{YScriptDirSep}" + vs).SetField(-2, "globalroot");
-			script.GetSubTable(script.RegistryIndex, "_LOADED");
+			script.GetSubTable(script.RegistryIndex, ScriptAuxiliary.LoadedTable);
 			script.SetField(-2, "loaded");
-			script.GetSubTable(script.RegistryIndex, "_PRELOAD");
+			script.GetSubTable(script.RegistryIndex, ScriptAuxiliary.PreloadTable);
 			script.SetField(-2, "preload");
 			script.PushGlobalTable();
 			script.PushStack(-2);
