@@ -6,7 +6,7 @@ namespace YScript.Libraries
 {
     public partial class IOLibrary
     {
-        #region Numeral parsing helpers
+        #region Read helpers
 
         /// <summary>
         /// Returns null only when no character at all is left. A last line without a newline is

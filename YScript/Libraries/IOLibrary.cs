@@ -361,13 +361,12 @@ namespace YScript.Libraries
         {
             string filename = script.CheckString(1);
             string modeStr = script.OptionalString(2, "r");
-            var access = ParseOpenMode(script, 2, modeStr);
-            var mode = access.Item2;
+            var (access, mode) = ParseOpenMode(script, 2, modeStr);
             // Binary mode always uses BinaryEncoding, and any third argument is ignored.
             Encoding encoding = mode == FileMode.Binary ? BinaryEncoding : ResolveEncoding(script, 3);
             try
             {
-                IFileHandle handle = script.Host.OpenFile(filename, access.Item1, mode, encoding, false);
+                IFileHandle handle = script.Host.OpenFile(filename, access, mode, encoding, false);
                 PushHandle(script, handle);
                 return 1;
             }
