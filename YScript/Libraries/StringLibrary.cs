@@ -90,7 +90,7 @@ namespace YScript.Libraries
             }
             // Length is computed in long, and checked by dividing so a large n cannot overflow
             // either; e.g. "ab" repeated 3 times with "," gives 2*3 + 1*2 = 8.
-            long total = (long)s.Length * n + (long)sep.Length * (n - 1);
+            long total = s.Length * n + sep.Length * (n - 1);
             ScriptAuxiliary.ArgCheck(script, (long)s.Length + sep.Length <= int.MaxValue / n, 2, SRStringLib.Err_ResultingStringTooLarge);
             StringBuilder sb = new StringBuilder((int)total);
             // The separator goes only between copies, never before the first or after the last.
@@ -175,7 +175,7 @@ namespace YScript.Libraries
             {
                 ScriptAuxiliary.Error(script, SRStringLib.Err_InvalidUnicodePosition);
             }
-            return ((int)c, 1);
+            return (c, 1);
         }
 
         [Function("ucodepoint")]
@@ -427,7 +427,7 @@ namespace YScript.Libraries
             int ls = s.Length;
             long init = PosRelat(ScriptAuxiliary.OptionalInteger(script, 3, 1), ls);
             if (init < 1) init = 1;
-            else if (init > (long)ls + 1)
+            else if (init > ls + 1)
             {
                 script.PushNil();
                 return 1;
@@ -493,7 +493,7 @@ namespace YScript.Libraries
             int ls = s.Length;
             long init = PosRelat(ScriptAuxiliary.OptionalInteger(script, 3, 1), ls);
             if (init < 1) init = 1;
-            else if (init > (long)ls + 1)
+            else if (init > ls + 1)
             {
                 script.PushNil();
                 return 1;
