@@ -299,18 +299,18 @@ namespace YScript.Libraries
             ulong u = (ulong)n;
             // Only the low 8 bytes come from the value. Any higher bytes (sizes 9..16) are filled
             // with the sign, 0xFF or 0x00.
-            int nativeStart = Math.Min(size, 8);
-            for (int k = 0; k < nativeStart; k++)
+            int nativeSize = Math.Min(size, NativeIntegerSize);
+            for (int k = 0; k < nativeSize; k++)
             {
                 // In little-endian order the least significant byte goes first. In big-endian
                 // order it is placed from the end.
                 b[little ? k : size - 1 - k] = (byte)(u & 0xFF);
                 u >>= 8;
             }
-            if (size > 8)
+            if (size > NativeIntegerSize)
             {
                 byte ext = n < 0 ? (byte)0xFF : (byte)0x00;
-                for (int k = 8; k < size; k++)
+                for (int k = NativeIntegerSize; k < size; k++)
                     b[little ? k : size - 1 - k] = ext;
             }
             buf.AddRange(b);
@@ -455,7 +455,7 @@ namespace YScript.Libraries
         private static long UnpackInt(IScript script, string data, int pos, bool little, int size, bool signed)
         {
             ulong res = 0;
-            int nativeSize = Math.Min(size, 8);
+            int nativeSize = Math.Min(size, NativeIntegerSize);
             // Reads the low 8 bytes from the most significant end downwards, and res is shifted
             // left on each step.
             for (int k = nativeSize - 1; k >= 0; k--)
@@ -463,7 +463,7 @@ namespace YScript.Libraries
                 res <<= 8;
                 res |= data[little ? pos + k : pos + size - 1 - k];
             }
-            if (size < 8)
+            if (size < NativeIntegerSize)
             {
                 if (signed)
                 {
@@ -473,7 +473,7 @@ namespace YScript.Libraries
                     res = (res ^ mask) - mask;
                 }
             }
-            else if (size > 8)
+            else if (size > NativeIntegerSize)
             {
                 // For sizes 9..16 the higher bytes must all be 0x00, or 0xFF when the value is
                 // signed and negative. Otherwise the value does not fit in a long.
