@@ -452,7 +452,6 @@ namespace YScript.Libraries
         private static (string output, int count) DoGSub(IScript script, Regex re, string s, int replArg, long maxN)
         {
             int count = 0;
-            Func<string, string> core;
             ScriptValueType rt = script.Type(replArg);
             MatchEvaluator evaluator;
 
@@ -487,11 +486,11 @@ namespace YScript.Libraries
             }
 
             // maxN is cast to int; 0 leaves the string unchanged and reports a count of zero.
-            core = maxN < 0
-                ? str => re.Replace(str, evaluator)
-                : str => re.Replace(str, evaluator, (int)maxN);
+            string output = maxN < 0
+                ? re.Replace(s, evaluator)
+                : re.Replace(s, evaluator, (int)maxN);
 
-            return (core(s), count);
+            return (output, count);
         }
 
         private sealed class RegexMethods
