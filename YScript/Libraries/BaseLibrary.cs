@@ -355,7 +355,7 @@ namespace YScript.Libraries {
             ScriptAuxiliary.CheckAny(script, 1);
             script.PushBool(true);  /* first result if no errors */
             script.Insert(1);  /* put it in place */
-            Exception ex = script.PCallK(script.Top() - 2, out int nresults, null, null, 0, FinishPCall);
+            Exception ex = script.PCallK(script.Top() - 2, out _, null, null, 0, FinishPCall);
             // The direct call covers the case where no yield happened; after a yield the runtime
             // resumes through FinishPCall with the same status handling. Here extra is 0, so all
             // values above the stack bottom are returned, including the leading true.
@@ -610,7 +610,7 @@ namespace YScript.Libraries {
             
             // n - 2 arguments excludes the function and handler; the handler sits at stack index
             // 2.
-            Exception ex = script.PCallK(n - 2, out int nresults, null, 2, 2, FinishPCall);
+            Exception ex = script.PCallK(n - 2, out _, null, 2, 2, FinishPCall);
             // extra is 2 because xpcall's own function and handler occupy slots 1 and 2 below the
             // true result; results are counted from above them.
             return FinishPCall(script, ex.ToScriptStatus(), 2);
