@@ -31,10 +31,10 @@ namespace YScript.Libraries
 			string name = script.CheckString(1);
 			script.Top(1);
 			script.GetField(script.RegistryIndex, ScriptAuxiliary.LoadedTable);
-			int _LOADED = 2;
+			int loadedIndex = 2;
 			// A cached entry that is false or nil does not count as loaded, so such a module is
 			// searched and loaded again.
-			script.GetField(_LOADED, name);
+			script.GetField(loadedIndex, name);
 			if (script.ToBoolean(-1))
 			{
 				return 1;
@@ -55,7 +55,7 @@ namespace YScript.Libraries
 			// table.
 			if (!script.IsNil(-1))
 			{
-				script.SetField(_LOADED, name);
+				script.SetField(loadedIndex, name);
 			}
 			else
 			{
@@ -63,11 +63,11 @@ namespace YScript.Libraries
 			}
 			// When neither the loader result nor the loader set a value, true is stored, so a
 			// later require returns at once.
-			if (script.GetField(_LOADED, name) == ScriptValueType.Nil)
+			if (script.GetField(loadedIndex, name) == ScriptValueType.Nil)
 			{
 				script.PushBool(true);
 				script.Copy(-1, -2);
-				script.SetField(_LOADED, name);
+				script.SetField(loadedIndex, name);
 			}
 			// Puts the module value above the extra value, so require returns (module, extra).
 			script.Rotate(-2, 1);
