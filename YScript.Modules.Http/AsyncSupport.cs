@@ -229,7 +229,7 @@ namespace YScript.Modules.Http
             }
 
             // Three user-value slots are reserved to match the uv[1..3] layout set below.
-            script.PushUserData(resp, 3);
+            script.PushUserData(resp, HttpSupport.ResUserValues);
             script.GetDotnetMetatable(typeof(Response).FullName);
             script.SetMetatable(-2);
 
@@ -242,15 +242,15 @@ namespace YScript.Modules.Http
                 script.PushString(v);
                 script.SetField(-2, k);
             }
-            script.SetUserValue(respIdx, 1);
+            script.SetUserValue(respIdx, HttpSupport.ResHeadersSlot);
 
             script.PushStack(reqIndex);                               // uv[2] request
-            script.SetUserValue(respIdx, 2);
+            script.SetUserValue(respIdx, HttpSupport.ResRequestSlot);
 
             if (tofileArg != null)
             {
                 script.PushStack(tofileArg.Value);                    // uv[3] = tofile
-                script.SetUserValue(respIdx, 3);
+                script.SetUserValue(respIdx, HttpSupport.ResFileSlot);
             }
         }
 

@@ -73,7 +73,7 @@ namespace YScript.Modules.Http
         public int GetHeaders(IScript script)
         {
             // headers lives at uv[1]; return the same table on every access.
-            script.GetUserValue(1, 1);
+            script.GetUserValue(1, HttpSupport.ClientHeadersSlot);
             return 1;
         }
 
@@ -103,10 +103,10 @@ namespace YScript.Modules.Http
 
             // Merge client headers (client uv[1]) into request headers
             // (request uv[1]).
-            script.GetUserValue(1, 1);
+            script.GetUserValue(1, HttpSupport.ClientHeadersSlot);
             // Client headers are merged into the request before the options are applied, so
             // per-call headers in options take precedence.
-            HttpSupport.MergeInto(script, reqIdx, 1, script.Top());
+            HttpSupport.MergeInto(script, reqIdx, HttpSupport.ReqHeadersSlot, script.Top());
             script.Pop(1);
 
             // Apply client timeout as baseline, then options override.
@@ -203,7 +203,7 @@ namespace YScript.Modules.Http
                     return getter(script);
                 }
                 // Field access hits the client's plugin fields table; absent keys return nil.
-                script.GetUserValue(1, 3);
+                script.GetUserValue(1, HttpSupport.ClientExtensionSlot);
                 int t = script.Top();
                 script.GetField(t, name);
                 script.Remove(t);
@@ -228,7 +228,7 @@ namespace YScript.Modules.Http
                     // plugin fields table.
                     return setter(script);
                 }
-                script.GetUserValue(1, 3);
+                script.GetUserValue(1, HttpSupport.ClientExtensionSlot);
                 int t = script.Top();
                 script.PushStack(2);               // key
                 script.PushStack(3);               // value

@@ -168,7 +168,7 @@ namespace YScript.Modules.Http
 
             // Three user-value slots are reserved for headers, custom components and plugin
             // fields.
-            script.PushUserData(client, 3);
+            script.PushUserData(client, HttpSupport.ClientUserValues);
             script.GetDotnetMetatable(typeof(Client).FullName);
             script.SetMetatable(-2);
 
@@ -176,13 +176,13 @@ namespace YScript.Modules.Http
             int clientIdx = script.Top();
             // Starts empty; every request from this client merges it into its own headers.
             script.PushNewTable();               // uv[1] headers
-            script.SetUserValue(clientIdx, 1);
+            script.SetUserValue(clientIdx, HttpSupport.ClientHeadersSlot);
 
             script.PushNewTable();               // uv[2] customComponents
-            script.SetUserValue(clientIdx, 2);
+            script.SetUserValue(clientIdx, HttpSupport.ClientHandlersSlot);
 
             script.PushNewTable();               // uv[3] plugin fields
-            script.SetUserValue(clientIdx, 3);
+            script.SetUserValue(clientIdx, HttpSupport.ClientExtensionSlot);
 
             return 1;
         }
