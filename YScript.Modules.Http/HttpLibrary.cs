@@ -166,19 +166,19 @@ namespace YScript.Modules.Http
                 BaseUrl = string.IsNullOrEmpty(baseUrl) ? null : baseUrl,
             };
 
-            // Three user-value slots are reserved for headers, custom components and plugin
+            // Three user-value slots are reserved for headers, handlers and plugin
             // fields.
             script.PushUserData(client, HttpSupport.ClientUserValues);
             script.GetDotnetMetatable(typeof(Client).FullName);
             script.SetMetatable(-2);
 
-            // Attach user values: headers table, custom components, plugin fields.
+            // Attach user values: headers table, handlers, plugin fields.
             int clientIdx = script.Top();
             // Starts empty; every request from this client merges it into its own headers.
             script.PushNewTable();               // uv[1] headers
             script.SetUserValue(clientIdx, HttpSupport.ClientHeadersSlot);
 
-            script.PushNewTable();               // uv[2] customComponents
+            script.PushNewTable();               // uv[2] handlers
             script.SetUserValue(clientIdx, HttpSupport.ClientHandlersSlot);
 
             script.PushNewTable();               // uv[3] plugin fields
