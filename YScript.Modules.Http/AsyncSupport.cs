@@ -184,7 +184,7 @@ namespace YScript.Modules.Http
             }
 
             //   [1] = Response
-            int? tofileIndex = hasToFile ? script.UpValIndex(2) : (int?)null;
+            int? tofileIndex = hasToFile ? script.UpValIndex(2) : null;
             PushResponseFromRaw(script, task.Result, script.UpValIndex(1), tofileIndex);
             return 1;
         }

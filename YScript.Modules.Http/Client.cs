@@ -65,7 +65,7 @@ namespace YScript.Modules.Http
             var c = Self(script);
             // Nil removes the client timeout, so requests fall back to whatever the request itself
             // carries.
-            c.Timeout = script.IsNoneOrNil(3) ? (long?)null : script.CheckInteger(3);
+            c.Timeout = script.IsNoneOrNil(3) ? null : script.CheckInteger(3);
             return 0;
         }
 

@@ -640,7 +640,7 @@ public sealed class RequestMetatable : TypedMetatable<Request> {
     [MetaProperty("timeout", MetaPropertyKind.Set)]
     public int SetTimeout(IScript script) {
         var request = Self(script);
-        request.Timeout = script.IsNoneOrNil(3) ? (long?)null : script.CheckInteger(3);
+        request.Timeout = script.IsNoneOrNil(3) ? null : script.CheckInteger(3);
         return 0;
     }
 
