@@ -126,8 +126,8 @@ namespace YScript.Hosting {
 				false);
 		}
 		/// <inheritdoc/>
-		public virtual bool FileExists(string filenmame) {
-			return File.Exists(filenmame);
+		public virtual bool FileExists(string filename) {
+			return File.Exists(filename);
 		}
 		/// <inheritdoc/>
 		public virtual bool DirectoryExists(string path) {

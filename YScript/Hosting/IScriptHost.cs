@@ -28,7 +28,7 @@ namespace YScript.Hosting
         /// A null encoding leaves the choice to the host.
         /// </summary>
         IFileReader OpenReadFile(string filename, FileMode mode, Encoding encoding = null);
-        bool FileExists(string filenmame);
+        bool FileExists(string filename);
         bool DirectoryExists(string path);
         void CreateDirectory(string path);
         void RemoveDirectory(string path, bool recursive);
