@@ -523,7 +523,7 @@ namespace YScript
             MetaTableAttribute attrib = tObj.GetCustomAttribute<MetaTableAttribute>(true);
             // A MetaTable attribute on the object type overrides tMeta. If it names no type, the
             // object type itself acts as the metatable.
-            var tMetaObject = attrib == null ? tMeta : (attrib.MetataTableType ?? tObj);
+            var tMetaObject = attrib == null ? tMeta : (attrib.MetaTableType ?? tObj);
 
             // A typed metatable may be registered ONLY against the object it declares to manage.
             // This blocks the "last write wins" alias hijack and violations of the per-type

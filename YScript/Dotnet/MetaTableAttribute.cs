@@ -8,12 +8,12 @@ namespace YScript.Dotnet
 		/// <summary>
 		/// Null means no explicit metatable type is given for the marked class or struct.
 		/// </summary>
-		public MetaTableAttribute(Type metataTableType = null)
+		public MetaTableAttribute(Type metaTableType = null)
 		{
-			MetataTableType = metataTableType;
+			MetaTableType = metaTableType;
 		}
 
-		public Type MetataTableType { get; private set; }
+		public Type MetaTableType { get; private set; }
 
 	}
 }
