@@ -230,17 +230,17 @@ namespace YScript.Dotnet
 
 			foreach (PropertyInfo propInfo in properties)
 			{
-				ParameterInfo[] indexes2 = propInfo.GetIndexParameters();
+				ParameterInfo[] indexParams = propInfo.GetIndexParameters();
 
-				if (indexes2.Length != indexes.Length)
+				if (indexParams.Length != indexes.Length)
 					continue;
 
 				bool allMatch = true;
-				for (int i = 0; i < indexes2.Length; i++)
+				for (int i = 0; i < indexParams.Length; i++)
 				{
 					// Each declared index type must accept the requested type; for example, an
 					// indexer on object matches a request for string.
-					if (!indexes2[i].ParameterType.IsAssignableFrom(indexes[i]))
+					if (!indexParams[i].ParameterType.IsAssignableFrom(indexes[i]))
 					{
 						allMatch = false;
 						break;
@@ -305,11 +305,11 @@ namespace YScript.Dotnet
 						Type[] bases = type.GetInterfaces();
 						for (int i = 0; i < bases.Length; i++)
 						{
-							object resultInt = GetMember(bases[i], source, name);
+							object inherited = GetMember(bases[i], source, name);
 							// A member whose value is null cannot be told apart from a miss, so
 							// the search moves on to the next parent.
-							if (resultInt != null)
-								return resultInt;
+							if (inherited != null)
+								return inherited;
 						}
 					}
 
@@ -1074,7 +1074,7 @@ namespace YScript.Dotnet
 			ConstructorInfo bestCtor = null;
 			object[] bestParams = null;
 			int bestConvertible = int.MaxValue;
-			int bestParams2 = 0;
+			int bestParamsUsed = 0;
 
 			for (int i = 0; i < ctors.Length; i++)
 			{
@@ -1086,12 +1086,12 @@ namespace YScript.Dotnet
 
 				// Same replacement rule as method overloads: more consumed args, or as many with
 				// fewer coercions, wins.
-				if (built.ParamsUsed > bestParams2 || (built.ParamsUsed == bestParams2 && built.ConvertibleCount < bestConvertible))
+				if (built.ParamsUsed > bestParamsUsed || (built.ParamsUsed == bestParamsUsed && built.ConvertibleCount < bestConvertible))
 				{
 					bestCtor = candidate;
 					bestParams = built.Params;
 					bestConvertible = built.ConvertibleCount;
-					bestParams2 = built.ParamsUsed;
+					bestParamsUsed = built.ParamsUsed;
 				}
 			}
 
