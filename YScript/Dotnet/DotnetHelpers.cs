@@ -1330,10 +1330,9 @@ namespace YScript.Dotnet
 
 			while (current != null)
 			{
-				Type t = typeof(TypedMetatable<>);
 				// The base chain is walked so that subclasses of a typed metatable still report
 				// its type argument.
-				if (current.IsGenericType && current.GetGenericTypeDefinition() == t)
+				if (current.IsGenericType && current.GetGenericTypeDefinition() == typeof(TypedMetatable<>))
 					return current.GetGenericArguments()[0];
 
 				current = current.BaseType;
