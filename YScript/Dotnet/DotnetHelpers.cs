@@ -1223,7 +1223,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta events from a type implementing IMetatable.
+		/// Extracts meta events from a metatable type.
 		/// </summary>
 		/// <param name="type"></param>
 		/// <param name="source"></param>
@@ -1255,7 +1255,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta functions from a type implementing IMetatable.
+		/// Extracts meta functions from a metatable type.
 		/// </summary>
 		public static Dictionary<string, ExternalFunction> ExtractMetaFunctions(Type type, object source)
 		{
@@ -1283,7 +1283,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta properties from a type implementing IMetatable.
+		/// Extracts meta properties from a metatable type.
 		/// </summary>
 		public static void ExtractMetaProperties(Type type, object source,
 			out Dictionary<string, ExternalFunction> getters,
@@ -1342,7 +1342,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Finds all MetaTableInit methods on a type implementing IMetatable.
+		/// Finds all MetaTableInit methods on a metatable type.
 		/// </summary>
 		public static IEnumerable<ExternalFunction> GetMetatableInitializers(Type type, object source)
 		{
