@@ -14,7 +14,7 @@ namespace YScript.Dotnet
 		[MetaEvent("__index")]
 		public int Index(IScript script)
 		{
-			var dm = (DotnetTypeRef)script.CheckObject(1, GetType().FullName);
+			var dt = (DotnetTypeRef)script.CheckObject(1, GetType().FullName);
 			var index = script.CheckAny(2).Get(2);
 
 			// Non-string keys yield nil instead of an error, so numeric indexing of a type
@@ -26,7 +26,7 @@ namespace YScript.Dotnet
 			}
 
 			// A null instance means only static members of the type are looked up.
-			var value = DotnetHelpers.GetMember(dm.Type, null, index.AsString());
+			var value = DotnetHelpers.GetMember(dt.Type, null, index.AsString());
 			script.PushObject(value);
 
 			return 1;
@@ -35,11 +35,11 @@ namespace YScript.Dotnet
 		[MetaEvent("__newindex")]
 		public int NewIndex(IScript script)
 		{
-			var dm = (DotnetTypeRef)script.CheckObject(1, GetType().FullName);
+			var dt = (DotnetTypeRef)script.CheckObject(1, GetType().FullName);
 			var index = script.CheckString(2);
 			var value = script.CheckAny(3).Get(3);
 
-			DotnetHelpers.SetMember(dm.Type, null, index, value, script.Culture);
+			DotnetHelpers.SetMember(dt.Type, null, index, value, script.Culture);
 			return 0;
 		}
 
