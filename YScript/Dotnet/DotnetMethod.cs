@@ -12,9 +12,9 @@ namespace YScript.Dotnet
 		[MetaEvent("__call")]
 		public int Call(IScript script)
 		{
-			// The cast value is unused; the check only rejects calls whose first argument is not
-			// this userdata type before dispatching.
-			var dm = (DotnetMethod)script.CheckObject(1, GetType().FullName);
+			// The check only rejects calls whose first argument is not this userdata type before
+			// dispatching.
+			script.CheckObject(1, GetType().FullName);
 			return DynamicMetatable.DefaultMetaCall(script);
 		}
 	}
