@@ -34,9 +34,8 @@ namespace YScript.IO {
 
 		#region IReader methods
 		public int Peek() {
-			char? first = _firstChar;
 			// The pending character is reported, but it is consumed only by a read.
-			return first is null ? Source.Peek() : first.GetValueOrDefault();
+			return _firstChar is null ? Source.Peek() : _firstChar.GetValueOrDefault();
 		}
 
 		public int Read() {
