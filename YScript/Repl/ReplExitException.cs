@@ -9,7 +9,7 @@ namespace YScript.Repl
         : Exception
     {
         /// <summary>
-        /// Initializes this instance wit ha specified exit reason.
+        /// Initializes this instance with a specified exit reason.
         /// </summary>
         /// <param name="message">The message for this exception.</param>
         public ReplExitException(string message)

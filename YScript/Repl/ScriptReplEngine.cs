@@ -163,7 +163,7 @@ namespace YScript.Repl
         /// <summary>
         /// Displays a script status exception error message.
         /// </summary>
-        /// <param name="status">The status_error_type error to display.</param>
+        /// <param name="status">The script status error to display.</param>
         protected virtual void DisplayError(ScriptStatus status)
         {
             if (status == ScriptStatus.Ok)
