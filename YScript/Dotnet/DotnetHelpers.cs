@@ -230,17 +230,17 @@ namespace YScript.Dotnet
 
 			foreach (PropertyInfo propInfo in properties)
 			{
-				ParameterInfo[] indexes2 = propInfo.GetIndexParameters();
+				ParameterInfo[] indexParams = propInfo.GetIndexParameters();
 
-				if (indexes2.Length != indexes.Length)
+				if (indexParams.Length != indexes.Length)
 					continue;
 
 				bool allMatch = true;
-				for (int i = 0; i < indexes2.Length; i++)
+				for (int i = 0; i < indexParams.Length; i++)
 				{
 					// Each declared index type must accept the requested type; for example, an
 					// indexer on object matches a request for string.
-					if (!indexes2[i].ParameterType.IsAssignableFrom(indexes[i]))
+					if (!indexParams[i].ParameterType.IsAssignableFrom(indexes[i]))
 					{
 						allMatch = false;
 						break;
@@ -305,11 +305,11 @@ namespace YScript.Dotnet
 						Type[] bases = type.GetInterfaces();
 						for (int i = 0; i < bases.Length; i++)
 						{
-							object resultInt = GetMember(bases[i], source, name);
+							object inherited = GetMember(bases[i], source, name);
 							// A member whose value is null cannot be told apart from a miss, so
 							// the search moves on to the next parent.
-							if (resultInt != null)
-								return resultInt;
+							if (inherited != null)
+								return inherited;
 						}
 					}
 
@@ -1074,7 +1074,7 @@ namespace YScript.Dotnet
 			ConstructorInfo bestCtor = null;
 			object[] bestParams = null;
 			int bestConvertible = int.MaxValue;
-			int bestParams2 = 0;
+			int bestParamsUsed = 0;
 
 			for (int i = 0; i < ctors.Length; i++)
 			{
@@ -1086,12 +1086,12 @@ namespace YScript.Dotnet
 
 				// Same replacement rule as method overloads: more consumed args, or as many with
 				// fewer coercions, wins.
-				if (built.ParamsUsed > bestParams2 || (built.ParamsUsed == bestParams2 && built.ConvertibleCount < bestConvertible))
+				if (built.ParamsUsed > bestParamsUsed || (built.ParamsUsed == bestParamsUsed && built.ConvertibleCount < bestConvertible))
 				{
 					bestCtor = candidate;
 					bestParams = built.Params;
 					bestConvertible = built.ConvertibleCount;
-					bestParams2 = built.ParamsUsed;
+					bestParamsUsed = built.ParamsUsed;
 				}
 			}
 
@@ -1223,7 +1223,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta events from a type implementing IMetatable.
+		/// Extracts meta events from a metatable type.
 		/// </summary>
 		/// <param name="type"></param>
 		/// <param name="source"></param>
@@ -1255,7 +1255,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta functions from a type implementing IMetatable.
+		/// Extracts meta functions from a metatable type.
 		/// </summary>
 		public static Dictionary<string, ExternalFunction> ExtractMetaFunctions(Type type, object source)
 		{
@@ -1283,7 +1283,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Extracts meta properties from a type implementing IMetatable.
+		/// Extracts meta properties from a metatable type.
 		/// </summary>
 		public static void ExtractMetaProperties(Type type, object source,
 			out Dictionary<string, ExternalFunction> getters,
@@ -1330,10 +1330,9 @@ namespace YScript.Dotnet
 
 			while (current != null)
 			{
-				Type t = typeof(TypedMetatable<>);
 				// The base chain is walked so that subclasses of a typed metatable still report
 				// its type argument.
-				if (current.IsGenericType && current.GetGenericTypeDefinition() == t)
+				if (current.IsGenericType && current.GetGenericTypeDefinition() == typeof(TypedMetatable<>))
 					return current.GetGenericArguments()[0];
 
 				current = current.BaseType;
@@ -1343,7 +1342,7 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Finds all MetaTableInit methods on a type implementing IMetatable.
+		/// Finds all MetaTableInit methods on a metatable type.
 		/// </summary>
 		public static IEnumerable<ExternalFunction> GetMetatableInitializers(Type type, object source)
 		{
