@@ -295,7 +295,7 @@ namespace YScript
         public static IScript PushGlobalTable(this IScript script)
         {
             // Reads slot 2 of the registry table, which by this convention holds the global table.
-            script.RawGetI(script.RegistryIndex, 2L);
+            script.RawGetI(script.RegistryIndex, RegistryIndexes.Globals);
             return script;
         }
 
@@ -401,7 +401,7 @@ namespace YScript
         /// <param name="script"></param>
         /// <param name="index"></param>
         /// <returns></returns>
-        public static bool IsNoneOrNil(this IScript script, int index) => (byte)script.Type(index) <= 0x10;
+        public static bool IsNoneOrNil(this IScript script, int index) => script.Type(index) <= ScriptValueType.Nil;
 
         /// <summary>
         /// Moves the top of stack element to the index from the top of the stack, then removes it.
