@@ -39,10 +39,9 @@ namespace YScript
                 return script.PushNil();
             }
 
-            if (obj is bool)
+            if (obj is bool b)
             {
-                bool v = (bool) obj;
-                return script.PushBool(v);
+                return script.PushBool(b);
             }
 
             // Integral types up to long fit in a signed 64-bit script integer. ulong is left out
@@ -61,10 +60,9 @@ namespace YScript
                 return script.PushFloat(Convert.ToDouble(obj));
             }
 
-            if (obj is string)
+            if (obj is string str)
             {
-                string v = (string) obj;
-                return script.PushString(v);
+                return script.PushString(str);
             }
 
             // Enums cross as their name string, not their numeric value; ToObject parses the name
@@ -312,7 +310,7 @@ namespace YScript
             {
                 // Keys that convert to null fall back to their string form so the dictionary never
                 // gets a null key. A later duplicate key overwrites an earlier one.
-                dict[ItemToObject(k) ?? (object) k.ToString()] = ItemToObject(v);
+                dict[ItemToObject(k) ?? k.ToString()] = ItemToObject(v);
             }
 
             return dict;
@@ -431,9 +429,7 @@ namespace YScript
                 return false;
             }
 
-            string keyName = tObj.FullName;
-
-            return script.GetDotnetMetatable(keyName);
+            return script.GetDotnetMetatable(tObj.FullName);
         }
 
         /// <summary>

@@ -564,7 +564,7 @@ namespace YScript
                 name = source;
             // The reader is disposed once loading has finished.
             using (var reader = new IO.YScriptTextReader(source))
-                return script.Load((IO.ITextReader)reader, name);
+                return script.Load(reader, name);
         }
 
         /// <summary>
@@ -579,7 +579,7 @@ namespace YScript
             // The false flag is passed so that disposing this wrapper does not close the caller's
             // TextReader.
             using (var reader = new IO.YScriptTextReader(source, false))
-                return script.Load((IO.ITextReader)reader, name);
+                return script.Load(reader, name);
         }
     }
 }

@@ -234,12 +234,12 @@ namespace YScript
         /// <summary>
         /// Returns true if the value is considered false.
         /// </summary>
-        /// <param name="raw"></param>
+        /// <param name="value"></param>
         /// <returns></returns>
         public static bool IsFalse(this IScriptValue value)
         {
             // A value that does not expose a raw value is treated as false.
-            if (value is not IRawScriptValue raw)
+            if (value is not IRawScriptValue)
                 return true;
 
             switch (value.ValueType)
