@@ -183,22 +183,22 @@ namespace YScript
         /// Push the stack traceback on to the top of the stack.
         /// </summary>
         /// <param name="script">Script that make tracebace.</param>
-        /// <param name="script1">
+        /// <param name="tracedScript">
         ///     Script/coroutine that is tracing. If the script that makes traceback
         ///     is the same as the script that is tracing, specify <paramref name="script"/>.
         /// </param>
         /// <param name="message">Message for traceback.</param>
         /// <param name="level">Level to start tracing.</param>
-        public static IScript TraceBack(this IScript script, IScript script1, string message, int level)
+        public static IScript TraceBack(this IScript script, IScript tracedScript, string message, int level)
         {
             StringBuilder sb = new StringBuilder();
             IDebugInfos info;
-            int lastlevel = LastLevel(script1);
+            int lastlevel = LastLevel(tracedScript);
             // -1 never reaches zero in the countdown, so no levels are skipped for short stacks.
             int levels = lastlevel - level > LEVELS1 + LEVELS2 ? LEVELS1 : -1;
             if (!string.IsNullOrEmpty(message)) sb.AppendLine(message);
             sb.Append(SR.StackTracebackPrompt);
-            while ((info = script1.GetDebugCall(level++, DebugInfosKind.CurrentLine | DebugInfosKind.Source)) != null)
+            while ((info = tracedScript.GetDebugCall(level++, DebugInfosKind.CurrentLine | DebugInfosKind.Source)) != null)
             {
                 // After LEVELS1 printed frames, jumps ahead so that exactly LEVELS2 frames remain.
                 // For example, with lastlevel 40 and level now 12, n = 40 - 12 - 11 + 1 = 18
@@ -454,13 +454,13 @@ namespace YScript
                         string name;
                         // A string __name from the metatable replaces the plain type name in the
                         // result.
-                        ScriptValueType metaTypo = script.GetMetafield(idx, "__name");
-                        if (metaTypo == ScriptValueType.String) name = script.ToString(-1);
+                        ScriptValueType nameType = script.GetMetafield(idx, "__name");
+                        if (nameType == ScriptValueType.String) name = script.ToString(-1);
                         else name = script.TypeName(idx);
                         script.PushStringFormat("{0} : {1}", name, script.Get(idx).ToString());
                         // GetMetafield leaves the field pushed whenever it is not nil, so that
                         // field is removed under the result.
-                        if (metaTypo != ScriptValueType.Nil) script.Remove(-2);
+                        if (nameType != ScriptValueType.Nil) script.Remove(-2);
                         return script.ToString(-1);
                     }
             }

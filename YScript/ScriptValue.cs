@@ -91,10 +91,10 @@ namespace YScript
 
             // For a value that is not a script value, booleans are compared as host bools, so True
             // equals true.
-            var obj2 = (this.ValueType == ScriptValueType.False) ? (object) false :
+            var hostValue = (this.ValueType == ScriptValueType.False) ? (object) false :
                        (this.ValueType == ScriptValueType.True) ? (object) true : 
                        this._rawValue;
-            return Equals(obj, obj2);
+            return Equals(obj, hostValue);
         }
 
         /// <summary>

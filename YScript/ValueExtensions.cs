@@ -391,7 +391,7 @@ namespace YScript
         {
             var userData = value.AsUserData();
             // A payload of another type gives default(T) rather than throwing.
-            return userData is T userData2 ? userData2 : default;
+            return userData is T typedData ? typedData : default;
         }
 
         /// <summary>
