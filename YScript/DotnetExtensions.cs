@@ -675,8 +675,8 @@ namespace YScript
             script.PushNewTable(); // Result
             int tableIndex = script.Top();
 
-            // Element/entry conversion is RECURSIVE (the spec: nested CLI object -> nested YScript
-            // table). The anchor is the ORIGINAL caller's depth (required >= 1 by the guard above);
+            // Element/entry conversion is recursive: a nested CLI object becomes a nested YScript
+            // table. The anchor is the ORIGINAL caller's depth (required >= 1 by the guard above);
             // the result object itself already consumed one level by entering here, so its items are
             // pushed with (depth - 1). This bounds recursion and degrades SAFELY on a cycle (a graph
             // nested deeper than `depth` bottoms out at Nil; a primitive cycle is impossible).

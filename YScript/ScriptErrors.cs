@@ -5,7 +5,7 @@ namespace YScript
 {
     /// <summary>
     /// Base class for exceptions returned by execution and file processing in host.
-    /// DVTypes of errors are: <see cref="RuntimeError"/>,  <see cref="FileError"/> and <see cref="SyntaxError"/>.
+    /// Types of errors are: <see cref="RuntimeError"/>,  <see cref="FileError"/> and <see cref="SyntaxError"/>.
     /// </summary>
     public abstract class ScriptError : Exception
     {
