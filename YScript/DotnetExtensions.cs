@@ -647,7 +647,7 @@ namespace YScript
         }
 
         /// <summary>
-        ///     Copy the structural content of a CLI object to dotnet.  This will set:<br />
+        ///     Copy the structural content of a CLI object to a script table.  This will set:<br />
         ///       - dictionary entries or list items <br />
         ///       - public fields value <br />
         ///       - public properties value <br />
@@ -657,7 +657,7 @@ namespace YScript
         /// <param name="value">The value.</param>
         /// <param name="depth">The maximum depth of copy in tables.</param>
         /// <param name="typeRef">The reference type for value.</param>
-        /// <returns>A new CLI table with the value content.  This also pushes the new table into the stack</returns>
+        /// <returns>A new script table with the value content.  This also pushes the new table into the stack</returns>
         public static IScript PushTableFromDotnet(this IScript script, object value, int depth = 32,
             Type typeRef = null)
         {
