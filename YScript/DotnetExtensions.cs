@@ -39,10 +39,9 @@ namespace YScript
                 return script.PushNil();
             }
 
-            if (obj is bool)
+            if (obj is bool b)
             {
-                bool v = (bool) obj;
-                return script.PushBool(v);
+                return script.PushBool(b);
             }
 
             // Integral types up to long fit in a signed 64-bit script integer. ulong is left out
@@ -61,10 +60,9 @@ namespace YScript
                 return script.PushFloat(Convert.ToDouble(obj));
             }
 
-            if (obj is string)
+            if (obj is string str)
             {
-                string v = (string) obj;
-                return script.PushString(v);
+                return script.PushString(str);
             }
 
             // Enums cross as their name string, not their numeric value; ToObject parses the name
@@ -312,7 +310,7 @@ namespace YScript
             {
                 // Keys that convert to null fall back to their string form so the dictionary never
                 // gets a null key. A later duplicate key overwrites an earlier one.
-                dict[ItemToObject(k) ?? (object) k.ToString()] = ItemToObject(v);
+                dict[ItemToObject(k) ?? k.ToString()] = ItemToObject(v);
             }
 
             return dict;
@@ -431,9 +429,7 @@ namespace YScript
                 return false;
             }
 
-            string keyName = tObj.FullName;
-
-            return script.GetDotnetMetatable(keyName);
+            return script.GetDotnetMetatable(tObj.FullName);
         }
 
         /// <summary>
@@ -651,7 +647,7 @@ namespace YScript
         }
 
         /// <summary>
-        ///     Copy the structural content of a CLI object to dotnet.  This will set:<br />
+        ///     Copy the structural content of a CLI object to a script table.  This will set:<br />
         ///       - dictionary entries or list items <br />
         ///       - public fields value <br />
         ///       - public properties value <br />
@@ -661,7 +657,7 @@ namespace YScript
         /// <param name="value">The value.</param>
         /// <param name="depth">The maximum depth of copy in tables.</param>
         /// <param name="typeRef">The reference type for value.</param>
-        /// <returns>A new CLI table with the value content.  This also pushes the new table into the stack</returns>
+        /// <returns>A new script table with the value content.  This also pushes the new table into the stack</returns>
         public static IScript PushTableFromDotnet(this IScript script, object value, int depth = 32,
             Type typeRef = null)
         {
@@ -679,8 +675,8 @@ namespace YScript
             script.PushNewTable(); // Result
             int tableIndex = script.Top();
 
-            // Element/entry conversion is RECURSIVE (the spec: nested CLI object -> nested YScript
-            // table). The anchor is the ORIGINAL caller's depth (required >= 1 by the guard above);
+            // Element/entry conversion is recursive: a nested CLI object becomes a nested YScript
+            // table. The anchor is the ORIGINAL caller's depth (required >= 1 by the guard above);
             // the result object itself already consumed one level by entering here, so its items are
             // pushed with (depth - 1). This bounds recursion and degrades SAFELY on a cycle (a graph
             // nested deeper than `depth` bottoms out at Nil; a primitive cycle is impossible).

@@ -295,7 +295,7 @@ namespace YScript
         public static IScript PushGlobalTable(this IScript script)
         {
             // Reads slot 2 of the registry table, which by this convention holds the global table.
-            script.RawGetI(script.RegistryIndex, 2L);
+            script.RawGetI(script.RegistryIndex, RegistryIndexes.Globals);
             return script;
         }
 
@@ -401,7 +401,7 @@ namespace YScript
         /// <param name="script"></param>
         /// <param name="index"></param>
         /// <returns></returns>
-        public static bool IsNoneOrNil(this IScript script, int index) => (byte)script.Type(index) <= 0x10;
+        public static bool IsNoneOrNil(this IScript script, int index) => script.Type(index) <= ScriptValueType.Nil;
 
         /// <summary>
         /// Moves the top of stack element to the index from the top of the stack, then removes it.
@@ -564,7 +564,7 @@ namespace YScript
                 name = source;
             // The reader is disposed once loading has finished.
             using (var reader = new IO.YScriptTextReader(source))
-                return script.Load((IO.ITextReader)reader, name);
+                return script.Load(reader, name);
         }
 
         /// <summary>
@@ -579,7 +579,7 @@ namespace YScript
             // The false flag is passed so that disposing this wrapper does not close the caller's
             // TextReader.
             using (var reader = new IO.YScriptTextReader(source, false))
-                return script.Load((IO.ITextReader)reader, name);
+                return script.Load(reader, name);
         }
     }
 }

@@ -234,12 +234,12 @@ namespace YScript
         /// <summary>
         /// Returns true if the value is considered false.
         /// </summary>
-        /// <param name="raw"></param>
+        /// <param name="value"></param>
         /// <returns></returns>
         public static bool IsFalse(this IScriptValue value)
         {
             // A value that does not expose a raw value is treated as false.
-            if (value is not IRawScriptValue raw)
+            if (value is not IRawScriptValue)
                 return true;
 
             switch (value.ValueType)
@@ -391,7 +391,7 @@ namespace YScript
         {
             var userData = value.AsUserData();
             // A payload of another type gives default(T) rather than throwing.
-            return userData is T userData2 ? userData2 : default;
+            return userData is T typedData ? typedData : default;
         }
 
         /// <summary>
