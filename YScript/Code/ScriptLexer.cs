@@ -943,13 +943,13 @@ namespace YScript.Code
 			{ '(', new LexNode()
 			{
 				Char = '(',
-				Id = TokenId.OpenParent,
+				Id = TokenId.OpenParen,
 			} },
 
 			{ ')', new LexNode()
 			{
 				Char = ')',
-				Id = TokenId.CloseParent,
+				Id = TokenId.CloseParen,
 			} },
 
 			{ '[', new LexNode()
@@ -973,13 +973,13 @@ namespace YScript.Code
 			{ '{', new LexNode()
 			{
 				Char = '{',
-				Id = TokenId.OpenRounded,
+				Id = TokenId.OpenBrace,
 			} },
 
 			{ '}', new LexNode()
 			{
 				Char = '}',
-				Id = TokenId.CloseRounded,
+				Id = TokenId.CloseBrace,
 			} },
 		};
 

@@ -85,7 +85,7 @@ namespace YScript.Code
 
 		protected FunctionNode ParseFunctionBody(ParseContext ctx, FunctionNode func)
 		{
-			Require(ctx, TokenId.OpenParent);
+			Require(ctx, TokenId.OpenParen);
 
 			// The parameter list is either names optionally followed by ", ...", or "..." alone.
 			// The comma is still pending here only because ParseNameList would not eat it before a
@@ -101,7 +101,7 @@ namespace YScript.Code
 			else if (Accept(ctx, TokenId.DotDotDot))
 				func.IsVarArgs = true;
 
-			Require(ctx, TokenId.CloseParent);
+			Require(ctx, TokenId.CloseParen);
 
 			// CurrentFunction is swapped for the duration of the body so the '...' check in
 			// ParsePrimary looks at the innermost function, then restored for the enclosing one.
@@ -134,14 +134,14 @@ namespace YScript.Code
 		/// </summary>
 		protected ExpressionNode ParseTableConstructor(ParseContext ctx)
 		{
-			Token tok = Require(ctx, TokenId.OpenRounded);
+			Token tok = Require(ctx, TokenId.OpenBrace);
 
 			TableConstructNode node = new TableConstructNode()
 			{
 				Position = tok.StartPos,
 			};
 
-			while (ctx.Token.Id != TokenId.CloseRounded && ctx.Token.Id != TokenId.EOF)
+			while (ctx.Token.Id != TokenId.CloseBrace && ctx.Token.Id != TokenId.EOF)
 			{
 				if (Accept(ctx, out tok, TokenId.OpenBracket))
 				{
@@ -194,7 +194,7 @@ namespace YScript.Code
 					break;
 			}
 
-			Require(ctx, TokenId.CloseRounded);
+			Require(ctx, TokenId.CloseBrace);
 
 			return node;
 		}
@@ -208,14 +208,14 @@ namespace YScript.Code
 			CallExprNode node = null;
 
 			var tok = ctx.Token;
-			if (tok.Id == TokenId.OpenParent)
+			if (tok.Id == TokenId.OpenParen)
 			{
 				ctx.NextToken();
 
 				List<ExpressionNode> argsList = new List<ExpressionNode>();
 				ParseExpressionList(ctx, argsList);
 
-				Require(ctx, TokenId.CloseParent);
+				Require(ctx, TokenId.CloseParen);
 
 				node = new CallExprNode(call, argsList)
 				{
@@ -223,7 +223,7 @@ namespace YScript.Code
 					IsMethodCall = methodCall
 				};
 			}
-			else if (tok.Id == TokenId.OpenRounded)
+			else if (tok.Id == TokenId.OpenBrace)
 			{
 				ExpressionNode tableExp = ParseTableConstructor(ctx);
 
@@ -285,14 +285,14 @@ namespace YScript.Code
 					Name = tok.StringValue,
 					Position = tok.StartPos,
 				};
-			else if (ctx.Token.Id == TokenId.OpenParent)
+			else if (ctx.Token.Id == TokenId.OpenParen)
 			{
 				var openPar = ctx.Token;
 				ctx.NextToken();
 
 				ExpressionNode innerExpr = ParseExpression(ctx);
 
-				Require(ctx, TokenId.CloseParent);
+				Require(ctx, TokenId.CloseParen);
 
 				// The ParenExprNode is kept rather than unwrapped, so (f()) stays distinct from
 				// f() in the tree.
@@ -454,7 +454,7 @@ namespace YScript.Code
 					ctx.NextToken();
 					return exp;
 
-				case TokenId.OpenRounded:
+				case TokenId.OpenBrace:
 					return ParseTableConstructor(ctx);
 
 				case TokenId.KwFunction:
@@ -617,7 +617,7 @@ namespace YScript.Code
 		/// </summary>
 		protected int ParseExpressionList(ParseContext ctx, IList<ExpressionNode> target)
 		{
-			if (ctx.Token.Id == TokenId.SemiColon || ctx.Token.Id == TokenId.CloseParent || IsCloseBlockToken(ctx.Token.Id))
+			if (ctx.Token.Id == TokenId.SemiColon || ctx.Token.Id == TokenId.CloseParen || IsCloseBlockToken(ctx.Token.Id))
 				return 0;
 
 			int count = 0;
@@ -1108,7 +1108,7 @@ namespace YScript.Code
 					return ParseForLoop(ctx);
 
 				case TokenId.Ident:
-				case TokenId.OpenParent:
+				case TokenId.OpenParen:
 					exp = ParsePrefixExp(ctx, true);
 
 					// A prefix expression used as a statement must either end in a call or be an

@@ -166,12 +166,12 @@ namespace YScript.Code
 		/// The parenthesis opening (() sign
 		/// </summary>
 		[Description("(")]
-		OpenParent,
+		OpenParen,
 		/// <summary>
 		/// The parenthesis closing ()) sign
 		/// </summary>
 		[Description(")")]
-		CloseParent,
+		CloseParen,
 		/// <summary>
 		/// The bracket opening ([) sign
 		/// </summary>
@@ -186,12 +186,12 @@ namespace YScript.Code
 		/// The brace opening ({) sign
 		/// </summary>
 		[Description("{")]
-		OpenRounded,
+		OpenBrace,
 		/// <summary>
 		/// The brace closing (}) sign
 		/// </summary>
 		[Description("}")]
-		CloseRounded,
+		CloseBrace,
 		/// <summary>
 		/// The double colon (::) sign
 		/// </summary>
