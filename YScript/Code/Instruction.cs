@@ -63,7 +63,7 @@ namespace YScript.Code
         public static Instruction Encode(OpCode oc, int a, int b, int c, bool k = false)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)((b & MaxB) << OffsetB) |
                 (uint)(c & MaxC) |
@@ -77,7 +77,7 @@ namespace YScript.Code
         public static Instruction EncodeABsC(OpCode oc, int a, int b, int sc, bool k = false)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)((b & MaxB) << OffsetB) |
                 (uint)((sc + MaxsC) & MaxC) |
@@ -88,14 +88,14 @@ namespace YScript.Code
         public static Instruction EncodeAsB(OpCode oc, int a, int sb)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)((sb + MaxsB) & MaxB) << OffsetB);
         }
         public static Instruction EncodeAsBk(OpCode oc, int a, int sb, bool k)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)((sb + MaxsB) & MaxB) << OffsetB |
                 (k ? 1u : 0u) << OffsetK);
@@ -104,14 +104,14 @@ namespace YScript.Code
         public static Instruction EncodeABx(OpCode oc, int a, int bx)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)(bx & MaxBx));
         }
         public static Instruction EncodeAsBx(OpCode oc, int a, int sbx)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((a & MaxB) << OffsetA) |
                 (uint)((sbx + MaxsBx) & MaxBx));
         }
@@ -119,7 +119,7 @@ namespace YScript.Code
         public static Instruction EncodeAx(OpCode oc, int ax)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)(ax & MaxJ));
         }
         /// <summary>
@@ -128,7 +128,7 @@ namespace YScript.Code
         public static Instruction EncodesJ(OpCode oc, int sj)
         {
             return new Instruction(
-                (((uint)(int)oc & MaskOc) << OffsetOc) |
+                (((uint)oc & MaskOc) << OffsetOc) |
                 (uint)((sj + MaxsJ) & MaxJ));
         }
 
@@ -168,7 +168,7 @@ namespace YScript.Code
 
         public uint Code { get; }
 
-        public OpCode OpCode => (OpCode)(int)((Code >> OffsetOc) & MaskOc);
+        public OpCode OpCode => (OpCode)((Code >> OffsetOc) & MaskOc);
         public int A => (int)((Code >> OffsetA) & MaskA);
         public int B => (int)((Code >> OffsetB) & MaskB);
         /// <summary>

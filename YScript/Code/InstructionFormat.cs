@@ -30,7 +30,7 @@ namespace YScript.Code
         AB = A | B,
         Ak = A | K,
         ABk = AB | K,
-        AsBk = A | (1 << 8) | K,
+        AsBk = A | sB | K,
 
         /// <summary>
         /// ABx is 17, the A field plus a wide B field.

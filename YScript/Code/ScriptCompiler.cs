@@ -1122,7 +1122,7 @@ public class ScriptCompiler : IAstVisitor
 
                 return OperateNum((a, b) => a / b);
             case BinaryOperator.Pow:
-                return OperateNum((a, b) => (double)Math.Pow(a, b));
+                return OperateNum((a, b) => Math.Pow(a, b));
             case BinaryOperator.BinAnd:
                 // &, ~ and | also fold two boolean literals.
                 return OperateInt((a, b) => a & b) || OperateBool((a, b) => a & b);

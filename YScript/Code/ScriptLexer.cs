@@ -216,10 +216,10 @@ namespace YScript.Code
 		protected static int HexaCharToNumber(char c)
 		{
 			if (char.IsDigit(c))
-				return ((int)c) - (int)'0';
+				return c - '0';
 
 			// Assumes c has passed IsHexaChar. 'b' maps to 11, and digits map by offset from '0'.
-			return 10 + (int)(char.ToLower(c) - 'a');
+			return 10 + (char.ToLower(c) - 'a');
 		}
 
 		/// <summary>
@@ -281,7 +281,7 @@ namespace YScript.Code
 
 					while (Current == '0' || Current == '1')
 					{
-						val = val * 2 + (((int)Current) - (int)'0');
+						val = val * 2 + (Current - '0');
 						ReadNext();
 					}
 
@@ -292,7 +292,7 @@ namespace YScript.Code
 
 			while (char.IsDigit(Current))
 			{
-				val = val * 10 + (((int)Current) - (int)'0');
+				val = val * 10 + (Current - '0');
 				ReadNext();
 			}
 
@@ -545,7 +545,7 @@ namespace YScript.Code
 									// literal text.
 									int @base = 10, max = 5;
 									Func<char, bool> isValid = (c) => char.IsDigit(c);
-									Func<char, long> conv = (c) => (long)c - (int)'0';
+									Func<char, long> conv = (c) => c - '0';
 
 									if (Current == 'u' || Current == 'U' || Current == 'x' || Current == 'X')
 									{
@@ -553,7 +553,7 @@ namespace YScript.Code
 										@base = 16;
 										max = 4;
 										isValid = (c) => IsHexaChar(c);
-										conv = (c) => (int)HexaCharToNumber(c);
+										conv = (c) => HexaCharToNumber(c);
 									}
 									else if (Current == '0')
 									{
