@@ -89,7 +89,7 @@ namespace YScript.Code
 
             var jRef = new JumpReference()
             {
-                Address = 00,
+                Address = 0,
                 Resolved = false,
                 Label = label,
             };
@@ -726,8 +726,7 @@ namespace YScript.Code
             ProcessPosition(position);
             // Bx = current address - start + 1, which is unsigned: with the loop start at 5 and
             // this instruction at 12 it stores 8. startLoop must already be resolved.
-            int adr = AddCode(Instruction.EncodeABx(OpCode.ForLoop, reg, Function.Code.Count - (startLoop.Address - 1)));
-            return adr;
+            return AddCode(Instruction.EncodeABx(OpCode.ForLoop, reg, Function.Code.Count - (startLoop.Address - 1)));
         }
 
         public int EmitIForPrep(int reg, JumpReference endLoop, Position position)
@@ -740,15 +739,13 @@ namespace YScript.Code
         public int EmitIForCall(int reg, int count, Position position)
         {
             ProcessPosition(position);
-            int adr = AddCode(Instruction.Encode(OpCode.IForCall, reg, 0, count));
-            return adr;
+            return AddCode(Instruction.Encode(OpCode.IForCall, reg, 0, count));
         }
 
         public int EmitIForLoop(int reg, JumpReference startLoop, Position position)
         {
             ProcessPosition(position);
-            int adr = AddCode(Instruction.EncodeABx(OpCode.IForLoop, reg, Function.Code.Count - (startLoop.Address - 1)));
-            return adr;
+            return AddCode(Instruction.EncodeABx(OpCode.IForLoop, reg, Function.Code.Count - (startLoop.Address - 1)));
         }
     }
 }

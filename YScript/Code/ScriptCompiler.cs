@@ -2821,8 +2821,6 @@ public class ScriptCompiler : IAstVisitor
                 stat.Position.Line), stat.Position);
         }
 
-        var jRef = loop;
-
         // Jumping out of the body skips the close at its end, so captured and to-be-closed locals
         // of the blocks being left are closed here.
         var captured = new List<VarInfos>();
@@ -2838,11 +2836,11 @@ public class ScriptCompiler : IAstVisitor
 
         if (stat.IsContinue)
         {
-            CodeGenerator.EmitJmp(jRef.LoopBegin, stat.Position);
+            CodeGenerator.EmitJmp(loop.LoopBegin, stat.Position);
         }
         else
         {
-            CodeGenerator.EmitJmp(jRef.LoopEnd, stat.Position);
+            CodeGenerator.EmitJmp(loop.LoopEnd, stat.Position);
         }
     }
 
@@ -3025,8 +3023,6 @@ public class ScriptCompiler : IAstVisitor
             cb.LoopEnd = jEnd;
             names = stat.Variables.Select(v =>
                     cb.NewLocalVar(v.Name)).ToList(); // Add all variables into block context.
-            var first = names[0];
-
             foreach (var vi in names)
             {
                 // Loop variables become visible only after the iterator call has filled them, one
