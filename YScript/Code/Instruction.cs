@@ -195,7 +195,7 @@ namespace YScript.Code
         /// <summary>
         /// Flips only the K bit and leaves the rest of the instruction unchanged.
         /// </summary>
-        public Instruction RevertK()
+        public Instruction FlipK()
         {
             return Code ^ (1u << OffsetK);
         }

@@ -42,7 +42,7 @@ namespace YScript.Code
             return Format.HasFlag(format);
         }
 
-        #region Staitc Stuff
+        #region Static Stuff
 
         /// <summary>
         /// Keyed by opcode and filled only by the static constructor. A second MakeDef call for the

@@ -286,10 +286,10 @@ public class ScriptCompiler : IAstVisitor
         /// </summary>
         public LabelInfos NewLabel(string name, CodeGenerator.JumpReference jRef, Position position, CompileContext block)
         {
-            var i = new LabelInfos {Name = name, Jump = jRef, Position = position, Block = block, Outer = FindLabel(name)};
-            Labels[i.Name] = i;
+            var label = new LabelInfos {Name = name, Jump = jRef, Position = position, Block = block, Outer = FindLabel(name)};
+            Labels[label.Name] = label;
             block.Labels.Add(name);
-            return i;
+            return label;
         }
     }
 
@@ -330,7 +330,7 @@ public class ScriptCompiler : IAstVisitor
             // has actually been stored.
             var locVar = new LocalVar {Name = name, StartPC = Function.Function.Code.Count};
 
-            var code = new VarInfos
+            var varInfo = new VarInfos
             {
                 Kind = VarKind.Local, Id = Function.Function.LocalVars.Count, Register = r, Name = name, Level = Function.Level, IsConst = isConst
             };
@@ -341,9 +341,9 @@ public class ScriptCompiler : IAstVisitor
             }
 
             Function.Function.LocalVars.Add(locVar);
-            Variables.Add(code);
+            Variables.Add(varInfo);
 
-            return code;
+            return varInfo;
         }
 
         /// <summary>
@@ -1344,7 +1344,7 @@ public class ScriptCompiler : IAstVisitor
         // Method-style indexed calls that are not marked SelfMethod use the CallM form.
         bool selfAccess = expr.Call is IndexedExprNode indexed && indexed.SelfAccess && !indexed.SelfMethod;
 
-        bool regProtect = expr.Call is IndexedExprNode indexed2 ? indexed2.SelfMethod : false;
+        bool methodCall = expr.Call is IndexedExprNode indexed2 ? indexed2.SelfMethod : false;
 
         var state = new ExprState
         {
@@ -1352,7 +1352,7 @@ public class ScriptCompiler : IAstVisitor
             Register = funcState.Register,
             Info = selfAccess
                 ? CodeGenerator.EmitCallM(funcState.Register, params_, 0, expr.Position)
-                : CodeGenerator.EmitCall(funcState.Register, params_, 0, regProtect, expr.Position),
+                : CodeGenerator.EmitCall(funcState.Register, params_, 0, methodCall, expr.Position),
         };
 
         // After the call only the callee slot stays reserved, where the first result will appear.
@@ -1879,7 +1879,7 @@ public class ScriptCompiler : IAstVisitor
     {
         var (_, address) = GetJumpControl(state.Info);
         // Flipping the k flag of the test reverses when the following jump is taken.
-        CodeGenerator.SetInstruction(address, i => i.RevertK());
+        CodeGenerator.SetInstruction(address, i => i.FlipK());
     }
 
     /// <summary>
@@ -2894,7 +2894,7 @@ public class ScriptCompiler : IAstVisitor
         // expression takes a temporary.
         var state = cc.NewLocalVar("(for state)");
         var stop = cc.NewLocalVar("(for state)");
-        var loc = cc.NewLocalVar("(for state)");
+        var step = cc.NewLocalVar("(for state)");
 
         // Init expression
         var exStart = CompileExpression(stat.Init);
@@ -2906,9 +2906,9 @@ public class ScriptCompiler : IAstVisitor
 
         // Step expression
         var exStep = CompileExpression(stat.Increment);
-        AssignExprToRegister(exStep, loc.Register);
+        AssignExprToRegister(exStep, step.Register);
         // A call result can leave its temporary behind; the counter must come right after.
-        Current.Function.Register = loc.Register + 1;
+        Current.Function.Register = step.Register + 1;
 
         // Define jump references.
         var jEnd = CodeGenerator.CreateJumpRef(false, "_endfor");
@@ -2923,7 +2923,7 @@ public class ScriptCompiler : IAstVisitor
         // Defined here to prevent the stack unbalancing.
         Current.Function.Function.LocalVars[state.Id].StartPC = addr;
         Current.Function.Function.LocalVars[stop.Id].StartPC = addr;
-        Current.Function.Function.LocalVars[loc.Id].StartPC = addr;
+        Current.Function.Function.LocalVars[step.Id].StartPC = addr;
 
         {
             // Create a new block context

@@ -277,10 +277,10 @@ namespace YScript.Code
 		/// </summary>
 		protected ExpressionNode ParsePrefixExp(ParseContext ctx, bool acceptCall)
 		{
-			ExpressionNode condExp;
+			ExpressionNode prefix;
 
 			if (Accept(ctx, out var tok, TokenId.Ident))
-				condExp = new VariableNode()
+				prefix = new VariableNode()
 				{
 					Name = tok.StringValue,
 					Position = tok.StartPos,
@@ -296,7 +296,7 @@ namespace YScript.Code
 
 				// The ParenExprNode is kept rather than unwrapped, so (f()) stays distinct from
 				// f() in the tree.
-				condExp = new ParenExprNode()
+				prefix = new ParenExprNode()
 				{
 					Position = openPar.StartPos,
 					Inner = innerExpr
@@ -314,10 +314,10 @@ namespace YScript.Code
 					ctx.NextToken();
 					tok = Require(ctx, TokenId.Ident, "Nom du champ");
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = new ValueNode()
 						{
 							Position = tok.StartPos,
@@ -333,10 +333,10 @@ namespace YScript.Code
 
 					Require(ctx, TokenId.CloseBracket);
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = idxExpr
 					};
 				}
@@ -347,10 +347,10 @@ namespace YScript.Code
 
 					tok = Require(ctx, TokenId.Ident, "Nom de la méthode");
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = new ValueNode()
 						{
 							Position = tok.StartPos,
@@ -358,20 +358,20 @@ namespace YScript.Code
 						}
 					};
 
-					condExp = ParseFunctionCallArgs(ctx, condExp, true, true);
+					prefix = ParseFunctionCallArgs(ctx, prefix, true, true);
 				}
 				else if (acceptCall)
 				{
-					ExpressionNode exp = ParseFunctionCallArgs(ctx, condExp, false, false);
+					ExpressionNode exp = ParseFunctionCallArgs(ctx, prefix, false, false);
 					if (exp == null)
 						break;
-					condExp = exp;
+					prefix = exp;
 				}
 				else
 					break;
 			}
 
-			return condExp;
+			return prefix;
 		}
 
 		protected ExpressionNode ParsePrimary(ParseContext ctx)
