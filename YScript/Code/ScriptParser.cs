@@ -85,7 +85,7 @@ namespace YScript.Code
 
 		protected FunctionNode ParseFunctionBody(ParseContext ctx, FunctionNode func)
 		{
-			Require(ctx, TokenId.OpenParent);
+			Require(ctx, TokenId.OpenParen);
 
 			// The parameter list is either names optionally followed by ", ...", or "..." alone.
 			// The comma is still pending here only because ParseNameList would not eat it before a
@@ -101,7 +101,7 @@ namespace YScript.Code
 			else if (Accept(ctx, TokenId.DotDotDot))
 				func.IsVarArgs = true;
 
-			Require(ctx, TokenId.CloseParent);
+			Require(ctx, TokenId.CloseParen);
 
 			// CurrentFunction is swapped for the duration of the body so the '...' check in
 			// ParsePrimary looks at the innermost function, then restored for the enclosing one.
@@ -134,14 +134,14 @@ namespace YScript.Code
 		/// </summary>
 		protected ExpressionNode ParseTableConstructor(ParseContext ctx)
 		{
-			Token tok = Require(ctx, TokenId.OpenRounded);
+			Token tok = Require(ctx, TokenId.OpenBrace);
 
 			TableConstructNode node = new TableConstructNode()
 			{
 				Position = tok.StartPos,
 			};
 
-			while (ctx.Token.Id != TokenId.CloseRounded && ctx.Token.Id != TokenId.EOF)
+			while (ctx.Token.Id != TokenId.CloseBrace && ctx.Token.Id != TokenId.EOF)
 			{
 				if (Accept(ctx, out tok, TokenId.OpenBracket))
 				{
@@ -194,7 +194,7 @@ namespace YScript.Code
 					break;
 			}
 
-			Require(ctx, TokenId.CloseRounded);
+			Require(ctx, TokenId.CloseBrace);
 
 			return node;
 		}
@@ -208,14 +208,14 @@ namespace YScript.Code
 			CallExprNode node = null;
 
 			var tok = ctx.Token;
-			if (tok.Id == TokenId.OpenParent)
+			if (tok.Id == TokenId.OpenParen)
 			{
 				ctx.NextToken();
 
 				List<ExpressionNode> argsList = new List<ExpressionNode>();
 				ParseExpressionList(ctx, argsList);
 
-				Require(ctx, TokenId.CloseParent);
+				Require(ctx, TokenId.CloseParen);
 
 				node = new CallExprNode(call, argsList)
 				{
@@ -223,7 +223,7 @@ namespace YScript.Code
 					IsMethodCall = methodCall
 				};
 			}
-			else if (tok.Id == TokenId.OpenRounded)
+			else if (tok.Id == TokenId.OpenBrace)
 			{
 				ExpressionNode tableExp = ParseTableConstructor(ctx);
 
@@ -277,26 +277,26 @@ namespace YScript.Code
 		/// </summary>
 		protected ExpressionNode ParsePrefixExp(ParseContext ctx, bool acceptCall)
 		{
-			ExpressionNode condExp;
+			ExpressionNode prefix;
 
 			if (Accept(ctx, out var tok, TokenId.Ident))
-				condExp = new VariableNode()
+				prefix = new VariableNode()
 				{
 					Name = tok.StringValue,
 					Position = tok.StartPos,
 				};
-			else if (ctx.Token.Id == TokenId.OpenParent)
+			else if (ctx.Token.Id == TokenId.OpenParen)
 			{
 				var openPar = ctx.Token;
 				ctx.NextToken();
 
 				ExpressionNode innerExpr = ParseExpression(ctx);
 
-				Require(ctx, TokenId.CloseParent);
+				Require(ctx, TokenId.CloseParen);
 
 				// The ParenExprNode is kept rather than unwrapped, so (f()) stays distinct from
 				// f() in the tree.
-				condExp = new ParenExprNode()
+				prefix = new ParenExprNode()
 				{
 					Position = openPar.StartPos,
 					Inner = innerExpr
@@ -314,10 +314,10 @@ namespace YScript.Code
 					ctx.NextToken();
 					tok = Require(ctx, TokenId.Ident, "Nom du champ");
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = new ValueNode()
 						{
 							Position = tok.StartPos,
@@ -333,10 +333,10 @@ namespace YScript.Code
 
 					Require(ctx, TokenId.CloseBracket);
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = idxExpr
 					};
 				}
@@ -347,10 +347,10 @@ namespace YScript.Code
 
 					tok = Require(ctx, TokenId.Ident, "Nom de la méthode");
 
-					condExp = new IndexedExprNode()
+					prefix = new IndexedExprNode()
 					{
 						Position = next.StartPos,
-						Table = condExp,
+						Table = prefix,
 						Index = new ValueNode()
 						{
 							Position = tok.StartPos,
@@ -358,20 +358,20 @@ namespace YScript.Code
 						}
 					};
 
-					condExp = ParseFunctionCallArgs(ctx, condExp, true, true);
+					prefix = ParseFunctionCallArgs(ctx, prefix, true, true);
 				}
 				else if (acceptCall)
 				{
-					ExpressionNode exp = ParseFunctionCallArgs(ctx, condExp, false, false);
+					ExpressionNode exp = ParseFunctionCallArgs(ctx, prefix, false, false);
 					if (exp == null)
 						break;
-					condExp = exp;
+					prefix = exp;
 				}
 				else
 					break;
 			}
 
-			return condExp;
+			return prefix;
 		}
 
 		protected ExpressionNode ParsePrimary(ParseContext ctx)
@@ -454,7 +454,7 @@ namespace YScript.Code
 					ctx.NextToken();
 					return exp;
 
-				case TokenId.OpenRounded:
+				case TokenId.OpenBrace:
 					return ParseTableConstructor(ctx);
 
 				case TokenId.KwFunction:
@@ -617,7 +617,7 @@ namespace YScript.Code
 		/// </summary>
 		protected int ParseExpressionList(ParseContext ctx, IList<ExpressionNode> target)
 		{
-			if (ctx.Token.Id == TokenId.SemiColon || ctx.Token.Id == TokenId.CloseParent || IsCloseBlockToken(ctx.Token.Id))
+			if (ctx.Token.Id == TokenId.SemiColon || ctx.Token.Id == TokenId.CloseParen || IsCloseBlockToken(ctx.Token.Id))
 				return 0;
 
 			int count = 0;
@@ -1108,7 +1108,7 @@ namespace YScript.Code
 					return ParseForLoop(ctx);
 
 				case TokenId.Ident:
-				case TokenId.OpenParent:
+				case TokenId.OpenParen:
 					exp = ParsePrefixExp(ctx, true);
 
 					// A prefix expression used as a statement must either end in a call or be an
