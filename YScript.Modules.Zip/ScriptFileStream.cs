@@ -61,7 +61,7 @@ namespace YScript.Modules.Zip
         {
             // This relies on SelfIndex being an absolute index that is still valid; the archive
             // methods reset it to 1 on every call because the handle is argument 1 there.
-            _script.GetUserValue(_box.SelfIndex, 1);
+            _script.GetUserValue(_box.SelfIndex, ZipSupport.FileSlot);
             return _script.Top(); // absolute index of the pushed file
         }
 

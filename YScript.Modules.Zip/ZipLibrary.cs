@@ -83,7 +83,7 @@ namespace YScript.Modules.Zip
         /// </summary>
         private static void CloseBackingFile(IScript script, ZipSupport.ArchiveBox box)
         {
-            script.GetUserValue(box.SelfIndex, 1);
+            script.GetUserValue(box.SelfIndex, ZipSupport.FileSlot);
             ZipSupport.IOCloseTop(script);
         }
 
@@ -171,7 +171,7 @@ namespace YScript.Modules.Zip
             int boxIndex = script.Top();
             //Store the file handle into the uservalue of the archive
             script.PushStack(fileIndex);
-            script.SetUserValue(boxIndex, 1);
+            script.SetUserValue(boxIndex, ZipSupport.FileSlot);
             // Removing the file below the handle moves the handle down one slot, so its index is
             // read again from Top on the next line.
             script.Remove(fileIndex);
