@@ -7,7 +7,6 @@ using System.IO.Compression;
 using YScript.Modules.Zip.Locales;
 
 internal static class ZipSupport {
-	internal const string ArchiveMetaName = "YScript.Zip.Archive";
 	internal const int FileSlot = 1;
 
 	internal sealed class ArchiveBox {
