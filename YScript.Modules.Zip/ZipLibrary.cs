@@ -266,13 +266,13 @@ namespace YScript.Modules.Zip
             }
 
             var box = OpenArchiveCore(script, path, archiveMode, ioMode, canRead, canWrite,
-                out _, out string error, out bool construct);
+                out _, out string error, out bool duringConstruction);
             if (box == null)
             {
                 script.PushNil();
-                // construct tells apart "the file could not be opened" from "the file opened but
-                // is not a valid zip", and each gets its own message.
-                if (construct)
+                // duringConstruction tells apart "the file could not be opened" from "the file
+                // opened but is not a valid zip", and each gets its own message.
+                if (duringConstruction)
                     script.PushStringFormat(YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent, path, error);
                 else
                     script.PushStringFormat(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, path, error);
@@ -370,9 +370,9 @@ namespace YScript.Modules.Zip
             if (!ZipSupport.IOFileExists(script, zipPath))
                 return script.Error(YScript.Modules.Zip.Locales.SR.Err_ArchiveNotFound, zipPath);
 
-            var box = OpenArchiveCore(script, zipPath, ZipArchiveMode.Read, "rb", true, false, out _, out string openErr, out bool construct);
+            var box = OpenArchiveCore(script, zipPath, ZipArchiveMode.Read, "rb", true, false, out _, out string openErr, out bool duringConstruction);
             if (box == null)
-                return script.Error(construct ? YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent : YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, zipPath, openErr);
+                return script.Error(duringConstruction ? YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent : YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, zipPath, openErr);
 
             try
             {
