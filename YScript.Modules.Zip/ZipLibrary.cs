@@ -155,8 +155,7 @@ namespace YScript.Modules.Zip
         {
             duringConstruction = false;
 
-            bool opened = ZipSupport.TryIOOpen(script, path, ioMode, out error);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, path, ioMode, out error))
             {
                 archiveIndex = 0;
                 return null!;
@@ -480,9 +479,7 @@ namespace YScript.Modules.Zip
             if (box.Entries.ContainsKey(entryName))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_EntryAlreadyExists, entryName);
 
-            string openError;
-            bool opened = ZipSupport.TryIOOpen(script, sourcePath, "rb", out openError);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, sourcePath, "rb", out string openError))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, sourcePath, openError);
             int fileIndex = script.Top();
 
@@ -556,9 +553,7 @@ namespace YScript.Modules.Zip
             if (!overwrite && ZipSupport.IOFileExists(script, destPath))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileAlreadyExists, destPath);
 
-            string openError;
-            bool opened = ZipSupport.TryIOOpen(script, destPath, "wb", out openError);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, destPath, "wb", out string openError))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, destPath, openError);
             int fileIndex = script.Top();
 
@@ -633,10 +628,9 @@ namespace YScript.Modules.Zip
                 // size of the result grows with the entry.
                 using (var ms = new MemoryStream())
                 {
-                    byte[] content;
                     using (var stream = entry.Open())
                         stream.CopyTo(ms);
-                    content = ms.ToArray();
+                    byte[] content = ms.ToArray();
 
                     // Latin-1: one byte, one character.
                     script.PushString(ZipSupport.BytesToBinaryString(content, 0, content.Length));
@@ -674,9 +668,7 @@ namespace YScript.Modules.Zip
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_EntryAlreadyExists, name);
                 if (!ZipSupport.IOFileExists(script, source))
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_FileNotFound, source);
-                string openError;
-                bool opened = ZipSupport.TryIOOpen(script, source, "rb", out openError);
-                if (!opened)
+                if (!ZipSupport.TryIOOpen(script, source, "rb", out string openError))
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, source, openError);
                 int fileIndex = script.Top();
 
