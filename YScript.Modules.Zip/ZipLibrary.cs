@@ -309,9 +309,9 @@ namespace YScript.Modules.Zip
             while (true)
             {
                 script.PushStack(fileIndex);
-                int mi = script.Top();
+                int copyIndex = script.Top();
                 script.PushInt(CopyBufferSize);
-                Exception err = script.PCallMethod(mi, "read", 1, out int readCount);
+                Exception err = script.PCallMethod(copyIndex, "read", 1, out int readCount);
                 if (err != null)
                 {
                     string msg = script.ToString(-1);
@@ -346,9 +346,9 @@ namespace YScript.Modules.Zip
             while ((n = src.Read(buf, 0, buf.Length)) > 0)
             {
                 script.PushStack(fileIndex);
-                int mi = script.Top();
+                int copyIndex = script.Top();
                 script.PushString(ZipSupport.BytesToBinaryString(buf, 0, n));
-                Exception err = script.PCallMethod(mi, "write", 1, out int returnCount);
+                Exception err = script.PCallMethod(copyIndex, "write", 1, out int returnCount);
                 if (err != null)
                 {
                     string msg = script.ToString(-1);
