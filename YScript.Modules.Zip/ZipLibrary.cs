@@ -83,7 +83,7 @@ namespace YScript.Modules.Zip
         /// </summary>
         private static void CloseBackingFile(IScript script, ZipSupport.ArchiveBox box)
         {
-            script.GetUserValue(box.SelfIndex, 1);
+            script.GetUserValue(box.SelfIndex, ZipSupport.FileSlot);
             ZipSupport.IOCloseTop(script);
         }
 
@@ -155,8 +155,7 @@ namespace YScript.Modules.Zip
         {
             duringConstruction = false;
 
-            bool opened = ZipSupport.TryIOOpen(script, path, ioMode, out error);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, path, ioMode, out error))
             {
                 archiveIndex = 0;
                 return null!;
@@ -171,7 +170,7 @@ namespace YScript.Modules.Zip
             int boxIndex = script.Top();
             //Store the file handle into the uservalue of the archive
             script.PushStack(fileIndex);
-            script.SetUserValue(boxIndex, 1);
+            script.SetUserValue(boxIndex, ZipSupport.FileSlot);
             // Removing the file below the handle moves the handle down one slot, so its index is
             // read again from Top on the next line.
             script.Remove(fileIndex);
@@ -266,13 +265,13 @@ namespace YScript.Modules.Zip
             }
 
             var box = OpenArchiveCore(script, path, archiveMode, ioMode, canRead, canWrite,
-                out _, out string error, out bool construct);
+                out _, out string error, out bool duringConstruction);
             if (box == null)
             {
                 script.PushNil();
-                // construct tells apart "the file could not be opened" from "the file opened but
-                // is not a valid zip", and each gets its own message.
-                if (construct)
+                // duringConstruction tells apart "the file could not be opened" from "the file
+                // opened but is not a valid zip", and each gets its own message.
+                if (duringConstruction)
                     script.PushStringFormat(YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent, path, error);
                 else
                     script.PushStringFormat(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, path, error);
@@ -310,9 +309,9 @@ namespace YScript.Modules.Zip
             while (true)
             {
                 script.PushStack(fileIndex);
-                int mi = script.Top();
+                int copyIndex = script.Top();
                 script.PushInt(CopyBufferSize);
-                Exception err = script.PCallMethod(mi, "read", 1, out int readCount);
+                Exception err = script.PCallMethod(copyIndex, "read", 1, out int readCount);
                 if (err != null)
                 {
                     string msg = script.ToString(-1);
@@ -347,9 +346,9 @@ namespace YScript.Modules.Zip
             while ((n = src.Read(buf, 0, buf.Length)) > 0)
             {
                 script.PushStack(fileIndex);
-                int mi = script.Top();
+                int copyIndex = script.Top();
                 script.PushString(ZipSupport.BytesToBinaryString(buf, 0, n));
-                Exception err = script.PCallMethod(mi, "write", 1, out int returnCount);
+                Exception err = script.PCallMethod(copyIndex, "write", 1, out int returnCount);
                 if (err != null)
                 {
                     string msg = script.ToString(-1);
@@ -370,9 +369,9 @@ namespace YScript.Modules.Zip
             if (!ZipSupport.IOFileExists(script, zipPath))
                 return script.Error(YScript.Modules.Zip.Locales.SR.Err_ArchiveNotFound, zipPath);
 
-            var box = OpenArchiveCore(script, zipPath, ZipArchiveMode.Read, "rb", true, false, out _, out string openErr, out bool construct);
+            var box = OpenArchiveCore(script, zipPath, ZipArchiveMode.Read, "rb", true, false, out _, out string openErr, out bool duringConstruction);
             if (box == null)
-                return script.Error(construct ? YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent : YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, zipPath, openErr);
+                return script.Error(duringConstruction ? YScript.Modules.Zip.Locales.SR.Err_InvalidArchiveContent : YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, zipPath, openErr);
 
             try
             {
@@ -480,9 +479,7 @@ namespace YScript.Modules.Zip
             if (box.Entries.ContainsKey(entryName))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_EntryAlreadyExists, entryName);
 
-            string openError;
-            bool opened = ZipSupport.TryIOOpen(script, sourcePath, "rb", out openError);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, sourcePath, "rb", out string openError))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, sourcePath, openError);
             int fileIndex = script.Top();
 
@@ -556,9 +553,7 @@ namespace YScript.Modules.Zip
             if (!overwrite && ZipSupport.IOFileExists(script, destPath))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileAlreadyExists, destPath);
 
-            string openError;
-            bool opened = ZipSupport.TryIOOpen(script, destPath, "wb", out openError);
-            if (!opened)
+            if (!ZipSupport.TryIOOpen(script, destPath, "wb", out string openError))
                 script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, destPath, openError);
             int fileIndex = script.Top();
 
@@ -633,10 +628,9 @@ namespace YScript.Modules.Zip
                 // size of the result grows with the entry.
                 using (var ms = new MemoryStream())
                 {
-                    byte[] content;
                     using (var stream = entry.Open())
                         stream.CopyTo(ms);
-                    content = ms.ToArray();
+                    byte[] content = ms.ToArray();
 
                     // Latin-1: one byte, one character.
                     script.PushString(ZipSupport.BytesToBinaryString(content, 0, content.Length));
@@ -674,9 +668,7 @@ namespace YScript.Modules.Zip
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_EntryAlreadyExists, name);
                 if (!ZipSupport.IOFileExists(script, source))
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_FileNotFound, source);
-                string openError;
-                bool opened = ZipSupport.TryIOOpen(script, source, "rb", out openError);
-                if (!opened)
+                if (!ZipSupport.TryIOOpen(script, source, "rb", out string openError))
                     script.Error(YScript.Modules.Zip.Locales.SR.Err_FileOperationFailed, source, openError);
                 int fileIndex = script.Top();
 
