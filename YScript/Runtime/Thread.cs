@@ -54,14 +54,13 @@ namespace YScript.Runtime
         }
 
         /// <summary>
-        /// Hides the base member rather than overriding it, so only the explicit interface call
-        /// reaches this empty body.
+        /// Only the explicit interface call reaches this empty body.
         /// </summary>
-        protected new void TraverseForMark(Action<ICollectableObject> mark, Func<ICollectableObject, bool> isAlive)
+        protected void TraverseForMark(Action<ICollectableObject> mark, Func<ICollectableObject, bool> isAlive)
         {
         }
 
-        protected new void Free()
+        protected void Free()
         {
             Dispose();
         }
