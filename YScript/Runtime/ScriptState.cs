@@ -670,7 +670,7 @@ namespace YScript.Runtime
                 NoYieldCallCount += noYieldCount;
                 // A call level already marked as yielded is simply re-thrown, so the results are
                 // moved only once as the exception passes through nested DoCalls.
-                if (CurrentCall.Status.HasFlag(CallStatus.Yieled))
+                if (CurrentCall.Status.HasFlag(CallStatus.Yielded))
                     throw;
                 int results = call.YieldResults;
                 CallLevel scriptCall = CurrentCall;
@@ -685,7 +685,7 @@ namespace YScript.Runtime
                     scriptCall.Stack[i - shift].SetFrom(scriptCall.Stack[i]);
                 scriptCall.Stack.IncTop(-shift);
                 scriptCall.YieldResults = results;
-                scriptCall.Status |= CallStatus.Yieled;
+                scriptCall.Status |= CallStatus.Yielded;
                 // Every call level above the script level is closed, because execution resumes
                 // from that level and not from the external call that yielded.
                 while (CurrentCall != scriptCall)
@@ -877,7 +877,7 @@ namespace YScript.Runtime
             // it, down to the base level.
             while (CurrentCall.Level > 0)
             {
-                CurrentCall.Status &= ~CallStatus.Yieled;
+                CurrentCall.Status &= ~CallStatus.Yielded;
                 if (CurrentCall.Status.HasFlag(CallStatus.YieldPCall))
                     ErrorHandler = CurrentCall.SaveErrorHandler;
                 int returns;
@@ -4954,10 +4954,10 @@ namespace YScript.Runtime
             CallK = 4,
             YieldPCall = 8,
             /// <summary>
-            /// The flag values are spaced apart and combined as bits. Yieled marks a script level
+            /// The flag values are spaced apart and combined as bits. Yielded marks a script level
             /// that holds results moved there by a yield.
             /// </summary>
-            Yieled = 256,
+            Yielded = 256,
             Hooked = 4096,
         }
 
