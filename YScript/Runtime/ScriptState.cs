@@ -393,14 +393,14 @@ namespace YScript.Runtime
         /// </summary>
         protected class CapturedVariable : ToBeClosed { }
 
-        protected ToBeClosed FindToBeClose(CallLevel call, int index, StackSlot value)
+        protected ToBeClosed FindToBeClosed(CallLevel call, int index, StackSlot value)
         {
             return call.ToBeCloseds.FirstOrDefault(c => c.Id == index && ReferenceEquals(c.Value.Value, value));
         }
 
         protected ToBeClosed SetToBeClosed(CallLevel call, int index, UpValue uv)
         {
-            ToBeClosed tbc = FindToBeClose(call, index, uv.Value);
+            ToBeClosed tbc = FindToBeClosed(call, index, uv.Value);
             if (tbc == null)
             {
                 tbc = new ToBeClosed { Id = index, Value = uv };
@@ -3841,7 +3841,7 @@ namespace YScript.Runtime
                     if (def.InStack)
                     {
                         StackSlot slot = stk[def.Index];
-                        ToBeClosed tbc = FindToBeClose(cl, def.Index, slot);
+                        ToBeClosed tbc = FindToBeClosed(cl, def.Index, slot);
                         if (tbc == null)
                         {
                             upValue = new UpValue(slot, false);
@@ -4340,7 +4340,7 @@ namespace YScript.Runtime
                             // to-be-closed once. A repeated IForPrep on the same slot and value
                             // does not add a duplicate entry.
                             StackSlot closing = stk[instr.A + 3];
-                            if (FindToBeClose(cl, instr.A + 3, closing) == null)
+                            if (FindToBeClosed(cl, instr.A + 3, closing) == null)
                                 SetToBeClosed(cl, instr.A + 3, new UpValue(closing, false));
                             cl.PC += instr.Bx;
                             break;
