@@ -2807,7 +2807,7 @@ namespace YScript.Runtime
             RequireValues(1);
             StackSlot table = GetSlotAsTable(index);
             StackSlot key = CurrentStack[-1];
-            key.SetFrom(((Table)table.RawValue).Get((IScriptValue)key));
+            key.SetFrom(((Table)table.RawValue).Get(key));
             return key.ValueType;
         }
 
@@ -2866,7 +2866,7 @@ namespace YScript.Runtime
             StackSlot table = GetSlotAsTable(index);
             StackSlot value = stack[-1];
             StackSlot key = stack[-2];
-            ((Table)table.RawValue).Set((IScriptValue)key, value);
+            ((Table)table.RawValue).Set(key, value);
             stack.IncTop(-2);
             return this;
         }
