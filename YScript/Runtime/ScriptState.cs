@@ -2033,8 +2033,8 @@ namespace YScript.Runtime
                     GC.Collect(true, true);
                     break;
                 case GcCommand.NextStep:
-                    // Stepping while in the default mode does nothing and returns 0.
-                    if (GC.GcMode == default(GcRunningMode))
+                    // Stepping while in full-collect mode does nothing and returns 0.
+                    if (GC.GcMode == GcRunningMode.FullCollect)
                         return 0;
                     GC.Collect(true, false);
                     break;
