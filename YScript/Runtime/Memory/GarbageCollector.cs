@@ -41,10 +41,6 @@ namespace YScript.Runtime.Memory
             public System.WeakReference<CollectableObjectRef> CollectableRef { get; set; }
         }
 
-        /// <summary>
-        /// Only weak references to handed-out refs are kept, so a ref dropped by its holder stops
-        /// keeping its object alive and its slot is pruned in the next mark phase.
-        /// </summary>
         private readonly IGarbageCollectorHost _host;
 
         private readonly List<ICollectableRoot> _roots = new List<ICollectableRoot>();
@@ -54,6 +50,10 @@ namespace YScript.Runtime.Memory
 
         private ICollectableObject _head;
         private ICollectableObject _free;
+        /// <summary>
+        /// Only weak references to handed-out refs are kept, so a ref dropped by its holder stops
+        /// keeping its object alive and its slot is pruned in the next mark phase.
+        /// </summary>
         private CollectableObjectRefSlot _objRefHead;
         /// <summary>
         /// Set from the force argument of each collection; while true every phase gets an unlimited
