@@ -5,7 +5,8 @@ namespace YScript.Runtime.Values
     public class ToBeClosed
     {
         /// <summary>
-        /// Paired with a captured variable; nothing in this class gives Id any meaning.
+        /// Index of the variable's slot in its function's frame, which lies above the varargs of a
+        /// vararg function.
         /// </summary>
         public int Id { get; set; }
         public UpValue Value { get; set; }
