@@ -1769,8 +1769,8 @@ namespace YScript.Runtime
                 Context.Registry.SetTable(registry);
                 // Registry slot 1 holds the main thread and slot 2 the globals table, which
                 // GetGlobalsTable reads.
-                registry.Set(1, CreateValue(ScriptValueType.Thread, this));
-                registry.Set(2, CreateTable());
+                registry.Set(RegistryIndexes.MainThread, CreateValue(ScriptValueType.Thread, this));
+                registry.Set(RegistryIndexes.Globals, CreateTable());
             }
         }
 
@@ -1782,7 +1782,7 @@ namespace YScript.Runtime
 
         protected IScriptValue GetGlobalsTable()
         {
-            return Context.Registry.AsTable().Get(2);
+            return Context.Registry.AsTable().Get(RegistryIndexes.Globals);
         }
 
         public IScript GetGlobal(string name)
