@@ -393,14 +393,14 @@ namespace YScript.Runtime
         /// </summary>
         protected class CapturedVariable : ToBeClosed { }
 
-        protected ToBeClosed FindToBeClose(CallLevel call, int index, StackSlot value)
+        protected ToBeClosed FindToBeClosed(CallLevel call, int index, StackSlot value)
         {
             return call.ToBeCloseds.FirstOrDefault(c => c.Id == index && ReferenceEquals(c.Value.Value, value));
         }
 
         protected ToBeClosed SetToBeClosed(CallLevel call, int index, UpValue uv)
         {
-            ToBeClosed tbc = FindToBeClose(call, index, uv.Value);
+            ToBeClosed tbc = FindToBeClosed(call, index, uv.Value);
             if (tbc == null)
             {
                 tbc = new ToBeClosed { Id = index, Value = uv };
@@ -670,7 +670,7 @@ namespace YScript.Runtime
                 NoYieldCallCount += noYieldCount;
                 // A call level already marked as yielded is simply re-thrown, so the results are
                 // moved only once as the exception passes through nested DoCalls.
-                if (CurrentCall.Status.HasFlag(CallStatus.Yieled))
+                if (CurrentCall.Status.HasFlag(CallStatus.Yielded))
                     throw;
                 int results = call.YieldResults;
                 CallLevel scriptCall = CurrentCall;
@@ -685,7 +685,7 @@ namespace YScript.Runtime
                     scriptCall.Stack[i - shift].SetFrom(scriptCall.Stack[i]);
                 scriptCall.Stack.IncTop(-shift);
                 scriptCall.YieldResults = results;
-                scriptCall.Status |= CallStatus.Yieled;
+                scriptCall.Status |= CallStatus.Yielded;
                 // Every call level above the script level is closed, because execution resumes
                 // from that level and not from the external call that yielded.
                 while (CurrentCall != scriptCall)
@@ -877,7 +877,7 @@ namespace YScript.Runtime
             // it, down to the base level.
             while (CurrentCall.Level > 0)
             {
-                CurrentCall.Status &= ~CallStatus.Yieled;
+                CurrentCall.Status &= ~CallStatus.Yielded;
                 if (CurrentCall.Status.HasFlag(CallStatus.YieldPCall))
                     ErrorHandler = CurrentCall.SaveErrorHandler;
                 int returns;
@@ -1769,8 +1769,8 @@ namespace YScript.Runtime
                 Context.Registry.SetTable(registry);
                 // Registry slot 1 holds the main thread and slot 2 the globals table, which
                 // GetGlobalsTable reads.
-                registry.Set(1, CreateValue(ScriptValueType.Thread, this));
-                registry.Set(2, CreateTable());
+                registry.Set(RegistryIndexes.MainThread, CreateValue(ScriptValueType.Thread, this));
+                registry.Set(RegistryIndexes.Globals, CreateTable());
             }
         }
 
@@ -1782,7 +1782,7 @@ namespace YScript.Runtime
 
         protected IScriptValue GetGlobalsTable()
         {
-            return Context.Registry.AsTable().Get(2);
+            return Context.Registry.AsTable().Get(RegistryIndexes.Globals);
         }
 
         public IScript GetGlobal(string name)
@@ -2033,8 +2033,8 @@ namespace YScript.Runtime
                     GC.Collect(true, true);
                     break;
                 case GcCommand.NextStep:
-                    // Stepping while in the default mode does nothing and returns 0.
-                    if (GC.GcMode == default(GcRunningMode))
+                    // Stepping while in full-collect mode does nothing and returns 0.
+                    if (GC.GcMode == GcRunningMode.FullCollect)
                         return 0;
                     GC.Collect(true, false);
                     break;
@@ -2807,7 +2807,7 @@ namespace YScript.Runtime
             RequireValues(1);
             StackSlot table = GetSlotAsTable(index);
             StackSlot key = CurrentStack[-1];
-            key.SetFrom(((Table)table.RawValue).Get((IScriptValue)key));
+            key.SetFrom(((Table)table.RawValue).Get(key));
             return key.ValueType;
         }
 
@@ -2866,7 +2866,7 @@ namespace YScript.Runtime
             StackSlot table = GetSlotAsTable(index);
             StackSlot value = stack[-1];
             StackSlot key = stack[-2];
-            ((Table)table.RawValue).Set((IScriptValue)key, value);
+            ((Table)table.RawValue).Set(key, value);
             stack.IncTop(-2);
             return this;
         }
@@ -3841,7 +3841,7 @@ namespace YScript.Runtime
                     if (def.InStack)
                     {
                         StackSlot slot = stk[def.Index];
-                        ToBeClosed tbc = FindToBeClose(cl, def.Index, slot);
+                        ToBeClosed tbc = FindToBeClosed(cl, def.Index, slot);
                         if (tbc == null)
                         {
                             upValue = new UpValue(slot, false);
@@ -4340,7 +4340,7 @@ namespace YScript.Runtime
                             // to-be-closed once. A repeated IForPrep on the same slot and value
                             // does not add a duplicate entry.
                             StackSlot closing = stk[instr.A + 3];
-                            if (FindToBeClose(cl, instr.A + 3, closing) == null)
+                            if (FindToBeClosed(cl, instr.A + 3, closing) == null)
                                 SetToBeClosed(cl, instr.A + 3, new UpValue(closing, false));
                             cl.PC += instr.Bx;
                             break;
@@ -4954,10 +4954,10 @@ namespace YScript.Runtime
             CallK = 4,
             YieldPCall = 8,
             /// <summary>
-            /// The flag values are spaced apart and combined as bits. Yieled marks a script level
+            /// The flag values are spaced apart and combined as bits. Yielded marks a script level
             /// that holds results moved there by a yield.
             /// </summary>
-            Yieled = 256,
+            Yielded = 256,
             Hooked = 4096,
         }
 
