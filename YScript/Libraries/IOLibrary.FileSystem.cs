@@ -18,7 +18,7 @@ namespace YScript.Libraries
         /// message; other exceptions report the innermost cause. A trailing period is trimmed so it
         /// fits the format string.
         /// </summary>
-        private static int PushOpenError(IScript script, string actionName, string filename, Exception e)
+        private static int PushFileError(IScript script, string actionName, string filename, Exception e)
         {
             script.PushNil();
 
@@ -94,7 +94,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_FileOpenActionName, filename, e);
+                return PushFileError(script, SR.Err_FileOpenActionName, filename, e);
             }
         }
 
@@ -113,7 +113,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_DirectoryCreateActionName, path, e);
+                return PushFileError(script, SR.Err_DirectoryCreateActionName, path, e);
             }
         }
 
@@ -135,7 +135,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_DirectoryRemoveActionName, path, e);
+                return PushFileError(script, SR.Err_DirectoryRemoveActionName, path, e);
             }
         }
 
@@ -167,7 +167,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_DirectoryListActionName, path, e);
+                return PushFileError(script, SR.Err_DirectoryListActionName, path, e);
             }
         }
 

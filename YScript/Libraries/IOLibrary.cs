@@ -374,7 +374,7 @@ namespace YScript.Libraries
             {
                 // Failures to open are returned as nil plus a message, the Lua way, instead of
                 // being raised.
-                return PushOpenError(script, SR.Err_FileOpenActionName, filename, e);
+                return PushFileError(script, SR.Err_FileOpenActionName, filename, e);
             }
         }
 
@@ -407,7 +407,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_FileOpenActionName, command, e);
+                return PushFileError(script, SR.Err_FileOpenActionName, command, e);
             }
         }
 
@@ -428,7 +428,7 @@ namespace YScript.Libraries
             }
             catch (Exception e)
             {
-                return PushOpenError(script, SR.Err_FileOpenActionName, filename, e);
+                return PushFileError(script, SR.Err_FileOpenActionName, filename, e);
             }
         }
 
