@@ -160,10 +160,10 @@ namespace YScript.Libraries
             }
             else
             {
-                double base_ = b.Value;
+                double logBase = b.Value;
                 // Base 10 uses Log10 directly; other bases go through Log(x, base), e.g. log(8, 2)
                 // = 3.
-                double res = base_ == 10.0 ? Math.Log10(x) : Math.Log(x, base_);
+                double res = logBase == 10.0 ? Math.Log10(x) : Math.Log(x, logBase);
                 script.PushFloat(res);
             }
             return 1;
