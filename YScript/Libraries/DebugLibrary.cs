@@ -329,9 +329,9 @@ namespace YScript.Libraries
         [Function("setlocal")]
         public int SetLocal(IScript script)
         {
-            var (src, argBase) = GetThreadArg(script);
+            var (thread, argBase) = GetThreadArg(script);
             long level = script.CheckInteger(argBase);
-            var debug = src.GetDebugCall((int)level, DebugInfosKind.None);
+            var debug = thread.GetDebugCall((int)level, DebugInfosKind.None);
             if (debug == null)
                 return script.ArgError(argBase, SR.Err_LevelOutOfRange);
 
