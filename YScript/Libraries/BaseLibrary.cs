@@ -8,7 +8,7 @@ namespace YScript.Libraries {
 
 
     public class BaseLibrary : BaseScriptModule {
-        /// ID of first reserved slot in a closure
+        /// Stack slot above load's arguments that keeps the piece last returned by the reader function
         private const int ReservedSlot = 5;
         private const string SpaceChars = " \f\n\r\t\v";
 
@@ -165,7 +165,7 @@ namespace YScript.Libraries {
 
         [Function("load")]
         public int Load(IScript script) {
-            string filename = script.ToString(1);
+            string chunk = script.ToString(1);
             string mode = ScriptAuxiliary.OptionalString(script, 3, "bt");  /* defaut is "bt" */
             int env = (script.IsNone(4)) ? 0 : 4;  /* 'env' index or 0 if no 'env' */
 
@@ -176,14 +176,14 @@ namespace YScript.Libraries {
                 m = FileMode.Binary;
                 
             ScriptStatus status;
-            if (filename != null) { /* loading a string? */
-                string chunkname = ScriptAuxiliary.OptionalString(script, 2, filename);
+            if (chunk != null) { /* loading a string? */
+                string chunkname = ScriptAuxiliary.OptionalString(script, 2, chunk);
                 // A binary chunk, one byte a character as string.dump gives it, or any chunk where
                 // the mode refuses text, goes through the loader that checks the mode.
-                if (filename.StartsWith(script.Signature[0]) || !m.HasFlag(FileMode.Text))
-                    status = script.Load(new System.IO.MemoryStream(System.Text.Encoding.Latin1.GetBytes(filename)), chunkname, m);
+                if (chunk.StartsWith(script.Signature[0]) || !m.HasFlag(FileMode.Text))
+                    status = script.Load(new System.IO.MemoryStream(System.Text.Encoding.Latin1.GetBytes(chunk)), chunkname, m);
                 else
-                    status = script.Load(filename, chunkname);
+                    status = script.Load(chunk, chunkname);
             } else {  /* loading from the reader function */
                 string chunkname = ScriptAuxiliary.OptionalString(script, 2, "=(load)");
                 ScriptAuxiliary.CheckType(script, 1, "function", ScriptValueType.ExternalFunction, ScriptValueType.ScriptFunction);  /* must be a function */
@@ -250,7 +250,7 @@ namespace YScript.Libraries {
             }
 
             protected class GenericTextReader : ITextReader {
-                private string currentLine;
+                private string currentPiece;
                 private int currentSize;
                 private int currentPos;
 
@@ -271,13 +271,13 @@ namespace YScript.Libraries {
                 /// Returns -1 once the function returns nil or an empty string.
                 /// </summary>
                 private int CheckChar(int move) {
-                    if (currentLine == null || currentPos >= currentSize) {  /* no buffer or all buffer read? */
+                    if (currentPiece == null || currentPos >= currentSize) {  /* no buffer or all buffer read? */
                         Script.CheckStack(2);  /* space for string and message */
                         Script.PushStack(FuncIdx);  /* copy main function */
                         Script.Call(0, 1);  /* call it */
                         if (Script.IsNil(-1) || Script.IsString(-1) && Script.ToString(-1).Length == 0) {  /* function signaled end? */
                             Script.Pop(1);  /* pop result */
-                            currentLine = null;  /* no buffer */
+                            currentPiece = null;  /* no buffer */
                             currentPos = 0;
                             currentSize = 0;
                             return -1;  /* end of chunk */
@@ -289,11 +289,11 @@ namespace YScript.Libraries {
                         // stack while the reader walks it; slots up to ReservedSlot must exist,
                         // which Load ensures by growing the stack first.
                         Script.Replace(ReservedSlot);
-                        currentLine = Script.ToString(ReservedSlot);
-                        currentSize = currentLine.Length;
+                        currentPiece = Script.ToString(ReservedSlot);
+                        currentSize = currentPiece.Length;
                         currentPos = 0;  /* reset pointer */
                     }
-                    char result = currentLine[currentPos];
+                    char result = currentPiece[currentPos];
                     currentPos += move;
                     return result;
                 }
