@@ -127,7 +127,7 @@ namespace YScript.Libraries {
         [Function("ipairs")]
         public int Ipairs(IScript script) {
             ScriptAuxiliary.CheckAny(script, 1);
-            script.PushFunction((ExternalFunction)IpairTraverse);  /* iteration function */
+            script.PushFunction(IpairTraverse);  /* iteration function */
             script.PushStack(1);  /* state */
             script.PushInt(0);  /* initial value */
             return 3;
@@ -334,7 +334,7 @@ namespace YScript.Libraries {
         public int Pairs(IScript script) {
             ScriptAuxiliary.CheckAny(script, 1);
             if (ScriptAuxiliary.GetMetafield(script, 1, "__pairs") == ScriptValueType.Nil) {  /* no metamethod? */
-                script.PushFunction((ExternalFunction)Next);  /* will return generator, */
+                script.PushFunction(Next);  /* will return generator, */
                 script.PushStack(1);  /* state, */
                 script.PushNil();  
             }

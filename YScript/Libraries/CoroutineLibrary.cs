@@ -186,7 +186,7 @@ namespace YScript.Libraries
             var co = script.NewThread();
             script.PushStack(1);
             script.XMove(co, 1);
-            script.PushClosure(new ExternalFunction(WrapIterator), 1);
+            script.PushClosure(WrapIterator, 1);
             return 1;
         }
         [Function("close")]

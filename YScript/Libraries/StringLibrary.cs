@@ -311,7 +311,7 @@ namespace YScript.Libraries
         public int UCodes(IScript script)
         {
             ScriptAuxiliary.CheckString(script, 1);
-            script.PushFunction(new ExternalFunction(UCodesIterator));
+            script.PushFunction(UCodesIterator);
             // Returns iterator, the string as state, and 0 as the initial control value for a
             // generic for loop.
             script.PushStack(1);
@@ -576,7 +576,7 @@ namespace YScript.Libraries
             script.PushString(s);
             script.PushString(p);
             script.PushUserData(new GMatchBox { Pos = (int)init - 1 }, 0);
-            script.PushClosure(new ExternalFunction(GMatchIterator), 3);
+            script.PushClosure(GMatchIterator, 3);
             return 1;
         }
 
