@@ -149,7 +149,7 @@ namespace YScript.Libraries {
         [Function("loadfile")]
         public int LoadFile(IScript script) {
             string filename = ScriptAuxiliary.OptionalString(script, 1, null);
-            string mode = ScriptAuxiliary.OptionalString(script, 2, "bt");  /* defaut is "bt" */
+            string mode = ScriptAuxiliary.OptionalString(script, 2, "bt");  /* default is "bt" */
             // Index 0 marks "no environment"; LoadFinalize checks for it.
             int env = (script.IsNone(3)) ? 0 : 3;  /* 'env' index or 0 if no 'env' */
             
@@ -166,7 +166,7 @@ namespace YScript.Libraries {
         [Function("load")]
         public int Load(IScript script) {
             string chunk = script.ToString(1);
-            string mode = ScriptAuxiliary.OptionalString(script, 3, "bt");  /* defaut is "bt" */
+            string mode = ScriptAuxiliary.OptionalString(script, 3, "bt");  /* default is "bt" */
             int env = (script.IsNone(4)) ? 0 : 4;  /* 'env' index or 0 if no 'env' */
 
             FileMode m = FileMode.BinaryOrText;

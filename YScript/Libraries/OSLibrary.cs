@@ -12,7 +12,7 @@ namespace YScript.Libraries
     [Module("os", IsGlobal = true)]
     public class OSLibrary : BaseScriptModule
     {
-        /* get field from provided table s
+        /* get field from the table at tableIdx
          */
         static long GetDateField(IScript script, int tableIdx, string field, long? defaultValue = null)
         {
@@ -399,7 +399,7 @@ namespace YScript.Libraries
         {
             var name = ScriptAuxiliary.CheckString(script, 1);
             var optid = ScriptAuxiliary.CheckOption(script, 2, "engine", ["engine", "process"]);
-            // when control engine culture, if cultureName is an empty string (""), then the Unicode Consortium's Unicode
+            // when control engine culture, if name is an empty string (""), then the Unicode Consortium's Unicode
             // Common Locale Data Repository (CLDR) root("invariant") culture is used. otherwise use the standard apis.
            
             CultureInfo? culture = CultureInfo.GetCultures(CultureTypes.AllCultures)
