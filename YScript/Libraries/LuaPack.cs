@@ -6,7 +6,7 @@ using YScript.Locales;
 namespace YScript.Libraries
 {
     /// <summary>
-    /// string.pack/unpack/packsize các option chuỗi nhị phân của Lua 5.4.
+    /// string.pack/unpack/packsize with the binary string options of Lua 5.4.
     /// </summary>
     internal static class LuaPack
     {
@@ -26,8 +26,8 @@ namespace YScript.Libraries
         /// </summary>
         private enum KOption
         {
-            Int,        // b h i l j (có dấu)
-            UInt,       // B H I L J T (không dấu)
+            Int,        // b h i l j (signed)
+            UInt,       // B H I L J T (unsigned)
             Float,      // f
             Double,     // d n
             Char,       // c
@@ -35,7 +35,7 @@ namespace YScript.Libraries
             ZeroString, // z
             Padding,    // x
             PaddingAlign, // X
-            Nop,        // đổi setting (endianness/align)
+            Nop,        // changes a setting (endianness/align)
         }
 
         private const int MaxIntSize = 16;
@@ -85,8 +85,8 @@ namespace YScript.Libraries
         }
 
         /// <summary>
-        /// Đọc tuỳ chọn tiếp theo; trả false nếu đã hết. <paramref name="size"/> = 0 nghĩa là không dùng align.
-        /// Nop = tuỳ chọn đổi setting, tiếp tục đọc tuỳ chọn tiếp.
+        /// Reads the next option; returns false when none is left. <paramref name="size"/> = 0 means no alignment.
+        /// An option that changes a setting is applied and reading goes on with the next option.
         /// </summary>
         private static bool NextOption(IScript script, string fmt, ref int i, ref Header header, out KOption opt, out int size)
         {
@@ -155,7 +155,7 @@ namespace YScript.Libraries
             return false;
         }
 
-        /// <summary>Kích thước align thực tế: Char luôn 1 byte; ngược lại min(size, maxAlign).</summary>
+        /// <summary>The actual alignment: always 1 for Char; otherwise min(size, maxAlign).</summary>
         private static int AlignFor(KOption opt, int size, int maxAlign)
         {
             // Alignment is the option size limited by the cap. For example, with "!4" an 'i8' is
@@ -185,7 +185,7 @@ namespace YScript.Libraries
             }
         }
 
-        /// <summary>string.pack: đóng gói các giá trị bắt đầu từ arg <paramref name="firstArg"/> theo format.</summary>
+        /// <summary>string.pack: packs the values from argument <paramref name="firstArg"/> on as the format says.</summary>
         public static string Pack(IScript script, string fmt, int firstArg)
         {
             Header h = NewHeader();
@@ -292,7 +292,7 @@ namespace YScript.Libraries
             return new string(chars);
         }
 
-        /// <summary>Ghi số nguyên <paramref name="size"/> byte theo endianness (Lua lấp byte cao bằng dấu khi size &gt; kích thước native).</summary>
+        /// <summary>Writes an integer of <paramref name="size"/> bytes in the given byte order (like Lua, it fills the high bytes with the sign when size &gt; the native size).</summary>
         private static void PackInt(List<byte> buf, long n, bool little, int size)
         {
             byte[] b = new byte[size];
@@ -318,7 +318,7 @@ namespace YScript.Libraries
 
         private static void AppendBytes(List<byte> buf, byte[] bytes, bool littleEndian)
         {
-            // Chuẩn hoá về little-endian trong bộ đệm, rồi đổi theo endianness yêu cầu.
+            // Brings the bytes to little-endian order, then to the requested byte order.
             if (!BitConverter.IsLittleEndian)
                 Array.Reverse(bytes);
             if (!littleEndian)
@@ -326,7 +326,7 @@ namespace YScript.Libraries
             buf.AddRange(bytes);
         }
 
-        /// <summary>Ghi chuỗi (script string giữ từng byte qua char &lt; 256) ra đúng 1 byte mỗi ký tự.</summary>
+        /// <summary>Writes the string (a script string holds each byte in a char &lt; 256) as exactly 1 byte per char.</summary>
         private static void AppendRawString(List<byte> buf, string s)
         {
             foreach (char c in s)
@@ -359,7 +359,7 @@ namespace YScript.Libraries
             return total;
         }
 
-        /// <summary>string.unpack: trả số giá trị đã đẩy lên stack (giá trị nhị phân + vị trí tiếp theo).</summary>
+        /// <summary>string.unpack: returns the number of values pushed on the stack (the unpacked values + the next position).</summary>
         public static int Unpack(IScript script, string fmt, string data, long initPos)
         {
             // initPos is 1-based. A value of data.Length + 1 is allowed and means an empty tail.
@@ -441,7 +441,7 @@ namespace YScript.Libraries
                 }
             }
             // Returns the position as 1-based. The count includes this extra value.
-            script.PushInt(pos + 1); // vị trí tiếp theo (1-based)
+            script.PushInt(pos + 1); // next position (1-based)
             return count + 1;
         }
 
@@ -451,7 +451,7 @@ namespace YScript.Libraries
                 ScriptAuxiliary.Error(script, YScript.Locales.SRStringLib.Err_DataStringTooShort);
         }
 
-        /// <summary>Đọc số nguyên LE/BE; byte vượt quá kích thước native phải đều bằng bit đầu (nếu có dấu) ngược lại báo lỗi không vừa integer.</summary>
+        /// <summary>Reads a LE/BE integer; bytes beyond the native size must all repeat the sign (if signed), or else an error says it does not fit an integer.</summary>
         private static long UnpackInt(IScript script, string data, int pos, bool little, int size, bool signed)
         {
             ulong res = 0;

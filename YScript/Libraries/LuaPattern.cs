@@ -4,7 +4,7 @@ using YScript.Locales;
 
 namespace YScript.Libraries
 {
-    /// <summary>Lỗi mẫu không hợp lệ.</summary>
+    /// <summary>Error for an invalid pattern.</summary>
     internal sealed class LuaPatternException : Exception
     {
         /// <summary>
@@ -15,7 +15,7 @@ namespace YScript.Libraries
     }
 
     /// <summary>
-    /// Bộ khớp mẫu Lua (gsub/find/match). Hoạt động theo ký tự UTF-16; thao tác class/magic ASCII.
+    /// Lua pattern matcher (gsub/find/match). It works on UTF-16 chars; classes and magic chars are ASCII.
     /// </summary>
     internal sealed class LuaPattern
     {
@@ -33,7 +33,7 @@ namespace YScript.Libraries
         private readonly bool _anchor;
         private readonly int _p0;
 
-        // Trạng thái từng lần khớp (mutable trong Match) — LuaPattern KHÔNG thread-safe.
+        // State of one match attempt (changed by Match), so a LuaPattern is NOT thread-safe.
         private int _level;
         private int _matchDepth;
         /// <summary>
@@ -72,7 +72,7 @@ namespace YScript.Libraries
         private static bool IsPunct(char c) { return IsGraph(c) && !IsAlnum(c); }
         private static bool IsHexDigit(char c) { return IsDigit(c) || (c >= 'a' && c <= 'f') || (c >= 'A' && c <= 'F'); }
 
-        /// <summary>Khớp lớp ký tự Lua: chữ thường class thường, chữ hoa là phủ định; ký tự khác là khớp chính nó.</summary>
+        /// <summary>Matches a Lua character class: a lower-case letter is the class, an upper-case one its negation; any other char matches itself.</summary>
         private static bool MatchClass(char c, char cl)
         {
             bool res;
@@ -97,7 +97,7 @@ namespace YScript.Libraries
             return IsUpper(cl) ? !res : res;
         }
 
-        /// <summary>Trả chỉ số đầu mục tiếp theo của mẫu từ p (xử lý %x, [class]).</summary>
+        /// <summary>Returns the index of the pattern item after the one at p (handles %x and [class]).</summary>
         private int ClassEnd(int p)
         {
             // p must index an item. It returns the index just after the item, and a following
@@ -130,11 +130,11 @@ namespace YScript.Libraries
             return p;
         }
 
-        /// <summary>Khớp có lớp ký tự trong dấu [...]. p trỏ vào '[', ec là vị trí ']'.</summary>
+        /// <summary>Matches a bracket class [...]. p points at '[', ec is the position of ']'.</summary>
         private bool MatchBracketClass(char c, int p, int ec)
         {
             bool sig = true;
-            p++; // bỏ qua '['
+            p++; // skip '['
             // This reads up to the ']' at ec. A range such as a-z is only recognized when p + 2 <
             // ec, so a '-' at the end is a literal.
             if (_pat[p] == '^')
@@ -168,7 +168,7 @@ namespace YScript.Libraries
             return !sig;
         }
 
-        /// <summary>singlematch trên chỉ số thay vì MatchState.</summary>
+        /// <summary>Whether the source char at s matches the single pattern item that starts at p and ends before ep.</summary>
         private bool SingleMatch(int s, int p, int ep)
         {
             // Past the end of the source nothing matches, not even '.'.
@@ -186,7 +186,7 @@ namespace YScript.Libraries
 
         private LuaPatternException Error(string message) { return new LuaPatternException(message); }
 
-        /// <summary>matchbalance: mẫu = %bxy (p trỏ vào x). Trả vị trí sau đóng cặp hoặc -1.</summary>
+        /// <summary>Matches %bxy (p points at x). Returns the position after the closing y, or -1.</summary>
         private int MatchBalance(int s, int p)
         {
             // Both delimiters of %b must be present. For example, "%b(" alone raises an error.
@@ -215,7 +215,7 @@ namespace YScript.Libraries
             return -1;
         }
 
-        /// <summary>max_expand: tham lam, lùi dần tìm điểm khớp phần theo sau.</summary>
+        /// <summary>Greedy repetition: backs off step by step until the rest of the pattern matches.</summary>
         private int MaxExpand(int s, int p, int ep)
         {
             // Counts the longest run of matches, then retries the rest of the pattern from the
@@ -233,7 +233,7 @@ namespace YScript.Libraries
             return -1;
         }
 
-        /// <summary>min_expand: không tham lam, mở rộng từng ký tự.</summary>
+        /// <summary>Lazy repetition: extends the match one char at a time.</summary>
         private int MinExpand(int s, int p, int ep)
         {
             while (true)
@@ -288,7 +288,7 @@ namespace YScript.Libraries
             return res;
         }
 
-        /// <summary>check_capture: idx là số thứ tự do người dùng (1-based), trả chỉ số interval.</summary>
+        /// <summary>idx is the capture number as the pattern writes it (1-based); returns the capture's 0-based slot.</summary>
         private int CheckCapture(int idx)
         {
             // %0 gives -1 and is rejected. The same happens for a capture that is still open, such
@@ -299,7 +299,7 @@ namespace YScript.Libraries
             return idx;
         }
 
-        /// <summary>match_capture: tham chiếu ngược %n.</summary>
+        /// <summary>Back-reference %n.</summary>
         private int MatchCapture(int s, int idx)
         {
             int l = CheckCapture(idx);
@@ -312,7 +312,7 @@ namespace YScript.Libraries
         }
 
         /// <summary>
-        /// Khớp đệ quy tại mẫu index p bắt đầu từ chuỗi index s. Trả chỉ số NGAY SAU vùng khớp, hoặc -1.
+        /// Recursive match of the pattern from index p against the source from index s. Returns the index just after the match, or -1.
         /// </summary>
         private int Match(int s, int p)
         {
@@ -333,7 +333,7 @@ namespace YScript.Libraries
                     char pc = _pat[p];
                     if (pc == '(')
                     {
-                        // start capture (có thể là position capture)
+                        // start capture (possibly a position capture)
                         return p + 1 < _pat.Length && _pat[p + 1] == ')'
                             ? StartCapture(s, p + 2, CapPosition)
                             : StartCapture(s, p + 1, CapUnfinished);
@@ -427,14 +427,14 @@ namespace YScript.Libraries
         {
             // Captures and depth are reset for each starting position, so nothing left over from a
             // failed attempt survives.
-            _level = 0; // MatchState mới cho mỗi lần thử
+            _level = 0; // fresh state for each attempt
             _matchDepth = 0;
             return Match(s, _p0);
         }
 
         public bool Anchored => _anchor;
 
-        /// <summary>Thử các vị trí bắt đầu từ init (0-based) đến hết (1 lần khi có ^). Trả (s,e) hoặc null.</summary>
+        /// <summary>Tries each start position from init (0-based) to the end (only once with ^). Returns (s,e) or null.</summary>
         public (int Start, int End)? FindFrom(int init)
         {
             // It also tries s == _src.Length, so an empty match at the end can be found. For
@@ -450,7 +450,7 @@ namespace YScript.Libraries
             return null;
         }
 
-        /// <summary>Bắt: nếu không có bắt → 1 giá trị whole-match; có bắt → giá trị bắt (position là long 1-based).</summary>
+        /// <summary>Captures: with none, the whole match as one value if wholeIfEmpty is set; otherwise the captured values (a position as a 1-based long).</summary>
         public IEnumerable<object> GetCaptures(int s, int e, bool wholeIfEmpty)
         {
             if (_level == 0)
@@ -472,7 +472,7 @@ namespace YScript.Libraries
             }
         }
 
-        /// <summary>Trả true nếu pattern không chứa ký tự đặc biệt (dùng fast path IndexOf).</summary>
+        /// <summary>True if the pattern has no special chars (so the plain IndexOf search can be used).</summary>
         public static bool HasNoSpecials(string pattern)
         {
             foreach (char c in pattern)

@@ -78,8 +78,8 @@ namespace YScript.Libraries
         static string FormatDate(IScript script, string format, DateTimeOffset dt)
         {
             //try to parse in C#
-            //码表摘抄自 https://learn.microsoft.com/en-us/dotnet/api/system.datetime.tostring
-            //lua 参考实现摘抄自 https://www.lua.org/source/5.4/lstrlib.c.html#str_format，地址 https://www.lua.org/source/5.4/loslib.c.html#os_date
+            //format codes taken from https://learn.microsoft.com/en-us/dotnet/api/system.datetime.tostring
+            //lua reference implementation taken from https://www.lua.org/source/5.4/lstrlib.c.html#str_format, at https://www.lua.org/source/5.4/loslib.c.html#os_date
 
             var sb = new StringBuilder();
             // Only % followed by a letter from the table below is a directive; every other
@@ -430,7 +430,7 @@ namespace YScript.Libraries
             return 1;
         }
         /// <summary>
-        /// cultures() -> {{name="en-US", displayname="英语(美国)"}, ...}
+        /// cultures() -> {{name="en-US", displayname="English (United States)"}, ...}
         /// note: in java/.net platform cultureName is not an invariant unique id used by code.
         /// so it doesn't have a 'compatible' culture name (but LCID will be a int unique id)
         /// </summary>

@@ -367,7 +367,7 @@ namespace YScript.Libraries
 		{
 			string vs = script.Version.ToString(2);
 			string[] packagePaths = new string[] {
-				YScriptPathExeDir+$"{YScriptDirSep}yes{YScriptDirSep}", //专门放置脚本库的位置, yes=yscript
+				YScriptPathExeDir+$"{YScriptDirSep}yes{YScriptDirSep}", //the place kept for script libraries, yes=yscript
 				YScriptPathExeDir+$"{YScriptDirSep}modules{YScriptDirSep}",
 				YScriptPathExeDir+$"{YScriptDirSep}",
 				$".{YScriptDirSep}",
