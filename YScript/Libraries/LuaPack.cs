@@ -110,8 +110,8 @@ namespace YScript.Libraries
                     case 'I': size = ReadSize(script, fmt, ref i, 4); opt = KOption.UInt; return true;
                     case 'l': size = 8; opt = KOption.Int; return true;
                     case 'L': size = 8; opt = KOption.UInt; return true;
-                    case 'j': size = 8; opt = KOption.Int; return true;
-                    case 'J': size = 8; opt = KOption.UInt; return true;
+                    case 'j': size = NativeIntegerSize; opt = KOption.Int; return true;
+                    case 'J': size = NativeIntegerSize; opt = KOption.UInt; return true;
                     // 'T' gets the same fixed 8 bytes as 'j' and 'J' on every platform.
                     case 'T': size = 8; opt = KOption.UInt; return true; // size_t
                     case 'f': size = 4; opt = KOption.Float; return true;
