@@ -8,7 +8,7 @@ namespace YScript
     public static class OpeArithExtensions
     {
         /// <summary>
-        ///     Gets if the operator are used with one oerator.
+        ///     Gets if the operator is used with one operand.
         /// </summary>
         /// <param name="op">The op.</param>
         /// <returns></returns>
@@ -20,7 +20,7 @@ namespace YScript
 
 
         /// <summary>
-        ///     Gets if the operator are used with two operators.
+        ///     Gets if the operator is used with two operands.
         /// </summary>
         /// <param name="op">The op.</param>
         /// <returns></returns>

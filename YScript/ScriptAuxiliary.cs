@@ -182,7 +182,7 @@ namespace YScript
         /// If <paramref name="message"/> is not null (or empty), push string 'message'+'\n' on stack.
         /// Push the stack traceback on to the top of the stack.
         /// </summary>
-        /// <param name="script">Script that make tracebace.</param>
+        /// <param name="script">Script that makes the traceback.</param>
         /// <param name="tracedScript">
         ///     Script/coroutine that is tracing. If the script that makes traceback
         ///     is the same as the script that is tracing, specify <paramref name="script"/>.
@@ -493,17 +493,17 @@ namespace YScript
         }
 
         /// <summary>
-        /// Creates a copy of string <paramref name="str" />, replacing any occurrence of the string <paramref name="seach" />
+        /// Creates a copy of string <paramref name="str" />, replacing any occurrence of the string <paramref name="search" />
         /// by the string <paramref name="replace" />, and push the result on the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="str">Source string.</param>
-        /// <param name="seach">String to replace.</param>
+        /// <param name="search">String to replace.</param>
         /// <param name="replace">Replacer string.</param>
         /// <returns>Replaced string.</returns>
-        public static string GSub(this IScript script, string str, string seach, string replace)
+        public static string GSub(this IScript script, string str, string search, string replace)
         {
-            string res = (str ?? string.Empty).Replace(seach, replace);
+            string res = (str ?? string.Empty).Replace(search, replace);
             script.PushString(res);
             return res;
         }
@@ -650,7 +650,7 @@ namespace YScript
         /// Creates a new table so that it is big enough to hold a library,
         /// ready for use by function <see cref="SetFunctions(YScript.IScript,System.Collections.Generic.IDictionary{string,YScript.ExternalFunction},int)"/>.
         /// </summary>
-        /// <param name="script">Script that create te library.</param>
+        /// <param name="script">Script that creates the library.</param>
         /// <returns></returns>
         public static IScript NewLibraryTable(this IScript script)
             => script.PushNewTable();
@@ -665,7 +665,7 @@ namespace YScript
         /// </param>
         /// <param name="checkVersionStrict">
         /// If strict, then versions <see cref="IScriptHost.Version"/> and <paramref name="checkVersion"/>
-        /// must be equal; otherwise it is sufficient if the last version number from host version is before and currnt version.
+        /// must be equal; otherwise it is sufficient if the last version number from host version is before and current version.
         /// </param>
         /// <returns></returns>
         public static IScript NewLibrary(this IScript script, IDictionary<string, ExternalFunction> functions,
@@ -775,7 +775,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
-        /// <param name="defaultValue">DFefault value to return.</param>
+        /// <param name="defaultValue">Default value to return.</param>
         /// <returns></returns>
         public static string OptionalString(this IScript script, int arg, string defaultValue = null)
             => script.Optional(arg, CheckString, defaultValue);

@@ -52,7 +52,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Warning function for warning conitnues state.
+        /// Warning function for warning continues state.
         /// </summary>
         /// <param name="userData"></param>
         /// <param name="message"></param>

@@ -86,7 +86,7 @@ namespace YScript
         /// Creates a new instance of a <see cref="SyntaxError"/>.
         /// </summary>
         /// <param name="message">Message of this error.</param>
-        /// <param name="position">Positon(line and column) of the error.</param>
+        /// <param name="position">Position (line and column) of the error.</param>
         public SyntaxError(string message, Position? position = null) : base(message)
         {
             Position = position;
@@ -96,7 +96,7 @@ namespace YScript
         /// Creates a new instance of a <see cref="SyntaxError"/>.
         /// </summary>
         /// <param name="error">Script-level error object.</param>
-        /// <param name="position">Positon(line and column) of the error.</param>
+        /// <param name="position">Position (line and column) of the error.</param>
         public SyntaxError(ScriptValue error, Position? position = null) :
             this(error.AsString() ?? error.ToString(), position)
         {

@@ -245,7 +245,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Returns an approriate <see cref="ScriptStatus"/> based on a <see cref="Exception"/>.
+        /// Returns an appropriate <see cref="ScriptStatus"/> based on a <see cref="Exception"/>.
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
@@ -274,7 +274,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Returns true if the status is part of the erorr hierarchy.
+        /// Returns true if the status is part of the error hierarchy.
         /// </summary>
         /// <param name="status"></param>
         /// <returns></returns>

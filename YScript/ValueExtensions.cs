@@ -140,7 +140,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Returns true if the valu eis a table.
+        /// Returns true if the value is a table.
         /// </summary>
         /// <param name="value"></param>
         /// <returns></returns>
@@ -264,7 +264,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Replies true if the type is the same type as the other or if the type is port of the same main type.
+        /// Replies true if the type is the same type as the other or if the type is part of the same main type.
         /// </summary>
         /// <param name="type"></param>
         /// <param name="other"></param>

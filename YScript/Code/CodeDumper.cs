@@ -196,7 +196,7 @@ namespace YScript.Code
 		/// <param name="script">The script.</param>
 		/// <param name="func">The function.</param>
 		/// <param name="output">The output stream.</param>
-		/// <param name="strip">true to strip, false otherise.</param>
+		/// <param name="strip">true to strip, false otherwise.</param>
 		/// <exception cref="System.ArgumentNullException">
 		/// <paramref name="script"/> is null
 		/// or

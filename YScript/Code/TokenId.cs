@@ -78,7 +78,7 @@ namespace YScript.Code
 		[Description("|")]
 		Or,
 		/// <summary>
-		/// The tilda (~) sign
+		/// The tilde (~) sign
 		/// </summary>
 		[Description("~")]
 		Tilde,
