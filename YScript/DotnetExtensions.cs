@@ -107,7 +107,7 @@ namespace YScript
         /// <typeparam name="T">Any type.</typeparam>
         /// <param name="script">The script.</param>
         /// <param name="obj">The object.</param>
-        /// <returns><see cref="script"/></returns>
+        /// <returns><paramref name="script"/></returns>
         public static IScript PushTypedObject<T>(this IScript script, T obj)
         {
             return script.PushObject(obj, typeof(T));

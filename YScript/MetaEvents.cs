@@ -48,7 +48,7 @@ namespace YScript
         public const string IDiv = "__idiv";
 
         /// <summary>
-        ///     Module operation
+        ///     Modulo operation
         /// </summary>
         public const string Mod = "__mod";
 

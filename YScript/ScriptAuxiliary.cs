@@ -337,7 +337,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Get metatable with controlling name from registry and set it onto stack at the index one.
+        /// Get metatable with controlling name from registry and set it as the metatable of the value on top of the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="name">Name of the metatable.</param>
@@ -390,7 +390,7 @@ namespace YScript
         /// Ensure the value of table at <paramref name="idx" /> with controlling name.
         /// If such value is not present or has wrong type,
         /// then sets it to a new table and push the value onto the stack.
-        /// Returns <c>true</c> if the result was first created; otherwise, returns <c>false</c>.
+        /// Returns <c>true</c> if a table was already there; otherwise (a new table was created), returns <c>false</c>.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="idx">Index of table to check value.</param>
@@ -860,7 +860,7 @@ namespace YScript
 
         /// <summary>
         /// Checks whether the function argument <paramref name="arg" /> is of the given type
-        /// and returns its value; if not, raises an error.
+        /// and returns the script; if not, raises an error.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
@@ -881,6 +881,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
+        /// <param name="expectedTypeName">Type name shown in the error message.</param>
         /// <param name="types">Expected types.</param>
         public static IScript CheckType(this IScript script, int arg, string expectedTypeName, params ScriptValueType[] types)
         {
@@ -997,13 +998,13 @@ namespace YScript
         #endregion
 
         /// <summary>
-        /// Read external file and file it and sets it up for execution as a function.
+        /// Reads an external file and sets it up for execution as a function.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="fileName">
         /// Filename to load. If filename is e empty string, standard input is loaded.
         /// </param>
-        /// <param name="mode">Mode to open file (read only).</param>
+        /// <param name="mode">Kinds of chunk (text, binary) that may be loaded.</param>
         /// <returns>Status of the loading.</returns>
         public static ScriptStatus LoadFile(this IScript script, string fileName, FileMode mode = FileMode.BinaryOrText)
         {
@@ -1125,7 +1126,7 @@ namespace YScript
 
         /// <summary>
         /// Read external file and load it with <see cref="LoadFile(IScript,string,FileMode)"/>.
-        /// If there is an error then execute loaded chunk.
+        /// If there is no error, calls the loaded chunk.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="fileName">

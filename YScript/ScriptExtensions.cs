@@ -28,7 +28,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/>.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Action<(ScriptStatus, T)> next)
@@ -58,7 +58,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new status.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), ScriptStatus> next)
@@ -88,7 +88,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), T> next)
@@ -117,7 +117,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), (ScriptStatus, T)> next)
@@ -147,7 +147,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/>.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Action<(ScriptStatus, T)> next)
@@ -176,7 +176,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new status.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), ScriptStatus> next)
@@ -205,7 +205,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), T> next)
@@ -233,7 +233,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), (ScriptStatus, T)> next)
@@ -380,7 +380,7 @@ namespace YScript
         public static bool IsNil(this IScript script, int index) => script.Type(index) == ScriptValueType.Nil;
 
         /// <summary>
-        /// Replies true if the target is null, false, or true.
+        /// Replies true if the target is false or true.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="index"></param>
@@ -404,7 +404,7 @@ namespace YScript
         public static bool IsNoneOrNil(this IScript script, int index) => script.Type(index) <= ScriptValueType.Nil;
 
         /// <summary>
-        /// Moves the top of stack element to the index from the top of the stack, then removes it.
+        /// Moves the top of stack element to the index, shifting up the elements above it.
         /// Returns true if an object was found.
         /// </summary>
         /// <param name="index"></param>
@@ -499,7 +499,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Yields the current execution of a <see cref="IScript"/> thread and parses the provided arguments as result.
+        /// Yields the current execution of a <see cref="IScript"/> thread and passes the provided arguments as result.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="results"></param>

@@ -10,7 +10,7 @@ namespace YScript
     public static class StackExtensions
     {
         /// <summary>
-        /// Gets the index of the top most stack object.
+        /// Gets the number of objects on the stack.
         /// </summary>
         /// <param name="stack"></param>
         /// <returns></returns>

@@ -7,11 +7,11 @@ using System.Text;
 
 namespace YScript.Code
 {
+	/// <summary>
+	/// Writes a readable bytecode listing of a function and all nested functions, recursively.
+	/// </summary>
 	public class CodeDecompiler
 	{
-		/// <summary>
-		/// Writes a readable bytecode listing of a function and all nested functions, recursively.
-		/// </summary>
 		public bool IncludeRemarks { get; set; } = true;
 		public bool IncludeLabels { get; set; } = true;
 		public bool IncludeLineNumbers { get; set; } = true;

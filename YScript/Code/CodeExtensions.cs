@@ -19,7 +19,7 @@ namespace YScript.Code
 		/// <summary>
 		/// Built the token identifier names
 		/// </summary>
-		/// <returns>A list of TokenId and String</returns>
+		/// <returns>A map from TokenId to its name</returns>
 		private static IDictionary<TokenId, String> GetTokenIdNames()
 		{
 			if (_tokensNames == null)

@@ -34,12 +34,12 @@ namespace YScript.Code
         public List<ScriptValue> Constants { get; } = new List<ScriptValue>();
 
         /// <summary>
-        /// List of label -> code position mapping (only filled when in DEBUG mode)
+        /// Map of label -> code position (only filled when in DEBUG mode)
         /// </summary>
         public Dictionary<string, int> Labels { get; } = new Dictionary<string, int>();
 
         /// <summary>
-        /// List of line numbers for each instruction (only filled when in DEBUG mode)
+        /// Map of code position -> line number (only filled when in DEBUG mode)
         /// </summary>
         public Dictionary<int, int> Lines { get; } = new Dictionary<int, int>();
 
@@ -62,10 +62,10 @@ namespace YScript.Code
         public string Name { get; set; }
 
         /// <summary>
-        /// Gets or sets the original source code of the function (only filled when debugging info should be kept)
+        /// Gets or sets the name of the chunk the function comes from (only filled when debugging info should be kept)
         /// </summary>
         /// <value>
-        /// The source.
+        /// The chunk name.
         /// </value>
         public string Source { get; set; }
 
