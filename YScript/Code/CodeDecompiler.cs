@@ -82,10 +82,10 @@ namespace YScript.Code
 					if (oType == InstrOperandType.Register)
 					{
 
-						var var = function.FindLocalVar(value, pc);
+						var localVar = function.FindLocalVar(value, pc);
 
-						if (var != null)
-							return var.Name;
+						if (localVar != null)
+							return localVar.Name;
 					}
 
 					if (oType == InstrOperandType.Constant && function.Constants.Count > value)
@@ -367,12 +367,12 @@ namespace YScript.Code
 				sline, eline, BuildFunctionId(ctx, function)));
 
 
-			var arg_buffer = new StringBuilder();
+			var lineBuffer = new StringBuilder();
 
 			ctx.Output.WriteLine("; .code");
 
 			int address = 0;
-			int last_line_written = 0;
+			int lastLineWritten = 0;
 
 			foreach (var iValue in function.Code)
 			{
@@ -384,10 +384,10 @@ namespace YScript.Code
 
 					// Only increasing lines are printed, so a line revisited after a backward jump
 					// is not repeated.
-					if (line >= 0 && line > last_line_written)
+					if (line >= 0 && line > lastLineWritten)
 					{
 						ctx.Output.WriteLine(String.Format("; line {0}", line));
-						last_line_written = line;
+						lastLineWritten = line;
 					}
 				}
 
@@ -398,19 +398,19 @@ namespace YScript.Code
 						ctx.Output.WriteLine("; :" + string.Join(", :", labels));
 				}
 
-				arg_buffer.Clear();
+				lineBuffer.Clear();
 
-				arg_buffer.Append(string.Format("{0:D6} {1,-12}",
+				lineBuffer.Append(string.Format("{0:D6} {1,-12}",
 					address,
 					instr.OpCode.ToString().ToUpper()));
 
 
-				DecompileArgs(ctx, function, instr, arg_buffer);
-				BuildRemarks(ctx, function, instr, arg_buffer, address);
+				DecompileArgs(ctx, function, instr, lineBuffer);
+				BuildRemarks(ctx, function, instr, lineBuffer, address);
 
 
 				// Trim removes the padding and trailing blank flag when there are no remarks.
-				ctx.Output.WriteLine(arg_buffer.ToString().Trim());
+				ctx.Output.WriteLine(lineBuffer.ToString().Trim());
 				address += 1;
 			}
 

@@ -52,10 +52,10 @@ namespace YScript.Code
 			ctx.DumpInt32(n);
 			for (Int32 i = 0; i < n; i++)
 			{
-				LocalVar var = func.LocalVars[i];
-				ctx.DumpString(var.Name)
-					.DumpInt32(var.StartPC)
-					.DumpInt32(var.EndPC);
+				LocalVar localVar = func.LocalVars[i];
+				ctx.DumpString(localVar.Name)
+					.DumpInt32(localVar.StartPC)
+					.DumpInt32(localVar.EndPC);
 			}
 
 			n = ctx.Strip ? 0 : func.UpValues.Count;
@@ -301,10 +301,10 @@ namespace YScript.Code
 			Int32 n = ctx.ReadInt32();
 			for (Int32 i = 0; i < n; i++)
 			{
-				UpValueDef defs = new UpValueDef();
-				func.UpValues.Add(defs);
-				defs.Index = ctx.ReadByte();
-				defs.InStack = ctx.ReadByte() != 0;
+				UpValueDef def = new UpValueDef();
+				func.UpValues.Add(def);
+				def.Index = ctx.ReadByte();
+				def.InStack = ctx.ReadByte() != 0;
 			}
 		}
 		/// <summary>
@@ -580,8 +580,7 @@ namespace YScript.Code
 			{
 				foreach (UInt32 instruction in val)
 				{
-					Int32 value = (Int32)instruction;
-					Writer.Write(value);
+					Writer.Write((Int32)instruction);
 				}
 				return this;
 			}

@@ -28,8 +28,8 @@ namespace YScript.Code
 				Type tokenIdType = typeof(TokenId);
 				foreach (TokenId id in Enum.GetValues(tokenIdType))
 				{
-					DescriptionAttribute description = (from name in tokenIdType.GetMember(id.ToString())
-														from att in name.GetCustomAttributes<DescriptionAttribute>(false)
+					DescriptionAttribute description = (from member in tokenIdType.GetMember(id.ToString())
+														from att in member.GetCustomAttributes<DescriptionAttribute>(false)
 														select att).FirstOrDefault();
 					dicToken[id] = (description != null ? description.Description : id.ToString().Replace("Kw", String.Empty).ToLower());
 				}

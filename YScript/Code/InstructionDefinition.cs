@@ -61,7 +61,7 @@ namespace YScript.Code
             Action<InstructionDefinition> builder = null,
             string description = null
             ) {
-            var op = new InstructionDefinition()
+            var def = new InstructionDefinition()
             {
                 OpCode = opcode,
                 Format = format,
@@ -71,8 +71,8 @@ namespace YScript.Code
             };
             // The builder runs after the defaults are set so it can override SetA and fill the
             // operand fields. A null builder leaves every operand type at its enum default.
-            builder?.Invoke(op);
-            _definitions[opcode] = op;
+            builder?.Invoke(def);
+            _definitions[opcode] = def;
         }
 
         /// <summary>

@@ -131,13 +131,13 @@ namespace YScript.Code
                 return;
             }
 
-            int temp = pc;
+            int address = pc;
 
-            while(temp >= 0)
+            while(address >= 0)
             {
                 // The scan goes down from pc itself, so an existing entry at the same address
                 // counts as the lower known line.
-                if (Lines.TryGetValue(temp--, out int existingLine))
+                if (Lines.TryGetValue(address--, out int existingLine))
                 {
                     // A new entry is stored only when the line is greater than the nearest lower
                     // entry. With 5 mapped to address 10, line 7 at address 12 is kept, but line 4
@@ -189,13 +189,13 @@ namespace YScript.Code
         /// <returns></returns>
         public LocalVar FindLocalVar(int reg, int pc)
         {
-            foreach (LocalVar var in LocalVars)
+            foreach (LocalVar localVar in LocalVars)
             {
                 // Locals in scope at pc are counted in list order; the one reached when reg drops
                 // below zero is the reg-th live local. With reg 1 and two live locals, the second
                 // one is returned.
-                if (var.StartPC <= pc && pc < var.EndPC && --reg < 0)
-                    return var;
+                if (localVar.StartPC <= pc && pc < localVar.EndPC && --reg < 0)
+                    return localVar;
             }
 
             // No local is live at this pc, or fewer than reg + 1 are, so the register has no debug
