@@ -91,8 +91,8 @@ namespace YScript
 
             // For a value that is not a script value, booleans are compared as host bools, so True
             // equals true.
-            var hostValue = (this.ValueType == ScriptValueType.False) ? (object) false :
-                       (this.ValueType == ScriptValueType.True) ? (object) true : 
+            var hostValue = (this.ValueType == ScriptValueType.False) ? false :
+                       (this.ValueType == ScriptValueType.True) ? true : 
                        this._rawValue;
             return Equals(obj, hostValue);
         }
@@ -168,7 +168,7 @@ namespace YScript
         public static implicit operator int?(ScriptValue value)
         {
             var val = value.AsInt();
-            return val.HasValue ? (int) val.Value : (int?) null;
+            return val.HasValue ? (int) val.Value : null;
         }
 
         /// <summary>
@@ -203,7 +203,7 @@ namespace YScript
         public static implicit operator float?(ScriptValue value)
         {
             var val = value.AsFloat();
-            return val.HasValue ? (float) val.Value : (float?) null;
+            return val.HasValue ? (float) val.Value : null;
         }
 
         /// <summary>
@@ -222,7 +222,7 @@ namespace YScript
         public static implicit operator decimal?(ScriptValue value)
         {
             var val = value.AsFloat();
-            return val.HasValue ? (decimal) val.Value : (decimal?) null;
+            return val.HasValue ? (decimal) val.Value : null;
         }
 
         /// <summary>
