@@ -29,7 +29,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">The script.</param>
         /// <param name="obj">The object.</param>
-        /// <param name="tObj">An optional System.Type of the metatable.</param>
+        /// <param name="tObj">An optional System.Type whose metatable is used instead of the one for the object's own type.</param>
         /// <returns></returns>
         public static IScript PushObject(this IScript script, object obj, Type tObj = null)
         {

@@ -566,7 +566,7 @@ namespace YScript
             {
                 // In method calls the receiver counts as argument 1, so positions shift down by
                 // one, and argument 0 means the receiver itself.
-                --arg; // do not count 'control'
+                --arg; // do not count 'self'
                 if (arg == 0) return script.Error(SR.Err_CallingOnBadSelf, func, extraMessage);
             }
 
@@ -661,11 +661,11 @@ namespace YScript
         /// <param name="script">Script to use.</param>
         /// <param name="functions">Functions of the library.</param>
         /// <param name="checkVersion">
-        /// If <c>not null</c>, then version of the library checks onto current version of the <see cref="IScriptHost"/>.
+        /// If <c>not null</c>, then version of the library checks onto current version of the <see cref="IScript"/>.
         /// </param>
         /// <param name="checkVersionStrict">
-        /// If strict, then versions <see cref="IScriptHost.Version"/> and <paramref name="checkVersion"/>
-        /// must be equal; otherwise it is sufficient if the last version number from host version is before and current version.
+        /// If strict, then versions <see cref="IScript.Version"/> and <paramref name="checkVersion"/>
+        /// must be equal; otherwise it is sufficient if the script version is not before <paramref name="checkVersion"/>.
         /// </param>
         /// <returns></returns>
         public static IScript NewLibrary(this IScript script, IDictionary<string, ExternalFunction> functions,
@@ -908,7 +908,7 @@ namespace YScript
         /// The parameter <paramref name="defaultValue" />, when present, specifies
         /// a default value to the option used when there is no argument in this position.
         /// </summary>
-        /// <param name="options">Table to access.</param>
+        /// <param name="options">Names of the allowed options.</param>
         /// <param name="arg">Argument position in stack.</param>
         /// <param name="defaultValue">Default value for <paramref name="arg"/> or null without default value.</param>
         /// <returns></returns>

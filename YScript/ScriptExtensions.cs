@@ -327,9 +327,10 @@ namespace YScript
         }
         
         /// <summary>
-        /// Registers a value on the stack as a C# function.
+        /// Registers a C# function as the global variable <paramref name="name"/>.
         /// </summary>
         /// <param name="script"></param>
+        /// <param name="func"></param>
         /// <param name="name"></param>
         /// <returns></returns>
         public static IScript Register(this IScript script, ExternalFunction func, string name)
@@ -513,7 +514,7 @@ namespace YScript
 
         /// <summary>
         /// Calls a method with the specified amount of arguments.<br />
-        /// The function is accessed with -(args + 1) from the top of the stack.
+        /// The object is accessed with -(args + 1) from the top of the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="args"></param>
@@ -533,7 +534,7 @@ namespace YScript
 
         /// <summary>
         /// Calls a method in a protected way with the specified amount of arguments.<br />
-        /// The function is accessed with -(args + 1) from the top of the stack.
+        /// The object is accessed with -(args + 1) from the top of the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="args"></param>

@@ -12,12 +12,12 @@ namespace YScript.Code
 	public static class CodeExtensions
 	{
 		/// <summary>
-		/// The _tokens names
+		/// The token names, built on first use
 		/// </summary>
 		private static IDictionary<TokenId, String> _tokensNames;
 
 		/// <summary>
-		/// Built the token identifier names
+		/// Builds the token identifier names
 		/// </summary>
 		/// <returns>A map from TokenId to its name</returns>
 		private static IDictionary<TokenId, String> GetTokenIdNames()

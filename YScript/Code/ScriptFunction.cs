@@ -70,7 +70,7 @@ namespace YScript.Code
         public string Source { get; set; }
 
         /// <summary>
-        /// Gets or sets a value indicating whether this instance is var arguments (function has "..." in parameters or "arg" is used)
+        /// Gets or sets a value indicating whether this instance is var arguments (function has "..." in parameters)
         /// </summary>
         /// <value>
         /// <c>true</c> if this instance is var arguments; otherwise, <c>false</c>.
@@ -78,7 +78,7 @@ namespace YScript.Code
         public bool IsVarArgs { get; set; }
 
         /// <summary>
-        /// Gets or sets the number of parameters (to correctly handle arguments supply, only used when simulating closures)
+        /// Gets or sets the number of fixed parameters
         /// </summary>
         /// <value>
         /// The parameters count.
