@@ -148,8 +148,8 @@ namespace YScript.Code
 					{
 						// B counts arguments plus one, with 0 meaning all up to the stack top: B=3
 						// prints "2 in".
-						var a = value - 1;
-						return (instr.K ? "(self) + " : string.Empty) + (a < 0 ? "all" : a.ToString()) + " in";
+						var argCount = value - 1;
+						return (instr.K ? "(self) + " : string.Empty) + (argCount < 0 ? "all" : argCount.ToString()) + " in";
 					}
 
 					if (format == InstructionFormat.B &&
@@ -157,8 +157,8 @@ namespace YScript.Code
 						)
 					{
 						// CallM reserves one more slot for self, so B=4 prints "(self) + 2 in".
-						var b = value - 2;
-						return "(self) + " + (b < 0 ? "all" : b.ToString()) + " in";
+						var argCount = value - 2;
+						return "(self) + " + (argCount < 0 ? "all" : argCount.ToString()) + " in";
 					}
 
 					if ((format == InstructionFormat.B && instr.OpCode == OpCode.Return) ||
