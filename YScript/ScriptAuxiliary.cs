@@ -184,8 +184,8 @@ namespace YScript
         /// </summary>
         /// <param name="script">Script that makes the traceback.</param>
         /// <param name="tracedScript">
-        ///     Script/coroutine that is tracing. If the script that makes traceback
-        ///     is the same as the script that is tracing, specify <paramref name="script"/>.
+        ///     Script/coroutine that is traced. If the script that makes traceback
+        ///     is the same as the script that is traced, specify <paramref name="script"/>.
         /// </param>
         /// <param name="message">Message for traceback.</param>
         /// <param name="level">Level to start tracing.</param>
