@@ -20,7 +20,7 @@ namespace YScript
     public static class DotnetExtensions
     {
         /// <summary>
-        ///     The registry table for registered objects.
+        ///     The registry table that holds the metatables of registered types, by type name.
         /// </summary>
         public const string DotnetRegistry = "_DOTNET";
 

@@ -615,7 +615,7 @@ namespace YScript
 
         /// <summary>
         /// Fills in the table on top of the stack with pairs of <paramref name="functions"/>,
-        /// and pops the table from the stack.
+        /// and pops the upvalues, leaving the table on the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="functions">Functions to register.</param>
@@ -677,8 +677,8 @@ namespace YScript
         }
 
         /// <summary>
-        /// If table "<c>package.</c><paramref name="moduleName" />" in loaded table is true (a module has been load),
-        /// push the registry table and find field of package table. Because there module has been load.
+        /// If the entry <paramref name="moduleName" /> of the loaded table is true (the module has been loaded),
+        /// push that value.
         /// 
         /// If not, calls function <paramref name="openFunc" /> with Lua string <paramref name="moduleName" /> as an argument
         /// and sets the call result to loaded[<paramref name="moduleName" />], as if it was require.

@@ -288,7 +288,7 @@ namespace YScript
         #endregion
 
         /// <summary>
-        /// Pushes the main table onto the stack.
+        /// Pushes the global table onto the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <returns></returns>
