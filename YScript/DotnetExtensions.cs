@@ -20,7 +20,7 @@ namespace YScript
     public static class DotnetExtensions
     {
         /// <summary>
-        ///     The registry table for registered objects.
+        ///     The registry table that holds the metatables of registered types, by type name.
         /// </summary>
         public const string DotnetRegistry = "_DOTNET";
 
@@ -29,7 +29,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">The script.</param>
         /// <param name="obj">The object.</param>
-        /// <param name="tObj">An optional System.Type of the metatable.</param>
+        /// <param name="tObj">An optional System.Type whose metatable is used instead of the one for the object's own type.</param>
         /// <returns></returns>
         public static IScript PushObject(this IScript script, object obj, Type tObj = null)
         {
@@ -107,7 +107,7 @@ namespace YScript
         /// <typeparam name="T">Any type.</typeparam>
         /// <param name="script">The script.</param>
         /// <param name="obj">The object.</param>
-        /// <returns><see cref="script"/></returns>
+        /// <returns><paramref name="script"/></returns>
         public static IScript PushTypedObject<T>(this IScript script, T obj)
         {
             return script.PushObject(obj, typeof(T));

@@ -182,10 +182,10 @@ namespace YScript
         /// If <paramref name="message"/> is not null (or empty), push string 'message'+'\n' on stack.
         /// Push the stack traceback on to the top of the stack.
         /// </summary>
-        /// <param name="script">Script that make tracebace.</param>
+        /// <param name="script">Script that makes the traceback.</param>
         /// <param name="tracedScript">
-        ///     Script/coroutine that is tracing. If the script that makes traceback
-        ///     is the same as the script that is tracing, specify <paramref name="script"/>.
+        ///     Script/coroutine that is traced. If the script that makes traceback
+        ///     is the same as the script that is traced, specify <paramref name="script"/>.
         /// </param>
         /// <param name="message">Message for traceback.</param>
         /// <param name="level">Level to start tracing.</param>
@@ -337,7 +337,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Get metatable with controlling name from registry and set it onto stack at the index one.
+        /// Get metatable with controlling name from registry and set it as the metatable of the value on top of the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="name">Name of the metatable.</param>
@@ -390,7 +390,7 @@ namespace YScript
         /// Ensure the value of table at <paramref name="idx" /> with controlling name.
         /// If such value is not present or has wrong type,
         /// then sets it to a new table and push the value onto the stack.
-        /// Returns <c>true</c> if the result was first created; otherwise, returns <c>false</c>.
+        /// Returns <c>true</c> if a table was already there; otherwise (a new table was created), returns <c>false</c>.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="idx">Index of table to check value.</param>
@@ -493,17 +493,17 @@ namespace YScript
         }
 
         /// <summary>
-        /// Creates a copy of string <paramref name="str" />, replacing any occurrence of the string <paramref name="seach" />
+        /// Creates a copy of string <paramref name="str" />, replacing any occurrence of the string <paramref name="search" />
         /// by the string <paramref name="replace" />, and push the result on the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="str">Source string.</param>
-        /// <param name="seach">String to replace.</param>
+        /// <param name="search">String to replace.</param>
         /// <param name="replace">Replacer string.</param>
         /// <returns>Replaced string.</returns>
-        public static string GSub(this IScript script, string str, string seach, string replace)
+        public static string GSub(this IScript script, string str, string search, string replace)
         {
-            string res = (str ?? string.Empty).Replace(seach, replace);
+            string res = (str ?? string.Empty).Replace(search, replace);
             script.PushString(res);
             return res;
         }
@@ -566,7 +566,7 @@ namespace YScript
             {
                 // In method calls the receiver counts as argument 1, so positions shift down by
                 // one, and argument 0 means the receiver itself.
-                --arg; // do not count 'control'
+                --arg; // do not count 'self'
                 if (arg == 0) return script.Error(SR.Err_CallingOnBadSelf, func, extraMessage);
             }
 
@@ -615,7 +615,7 @@ namespace YScript
 
         /// <summary>
         /// Fills in the table on top of the stack with pairs of <paramref name="functions"/>,
-        /// and pops the table from the stack.
+        /// and pops the upvalues, leaving the table on the stack.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="functions">Functions to register.</param>
@@ -650,7 +650,7 @@ namespace YScript
         /// Creates a new table so that it is big enough to hold a library,
         /// ready for use by function <see cref="SetFunctions(YScript.IScript,System.Collections.Generic.IDictionary{string,YScript.ExternalFunction},int)"/>.
         /// </summary>
-        /// <param name="script">Script that create te library.</param>
+        /// <param name="script">Script that creates the library.</param>
         /// <returns></returns>
         public static IScript NewLibraryTable(this IScript script)
             => script.PushNewTable();
@@ -661,11 +661,11 @@ namespace YScript
         /// <param name="script">Script to use.</param>
         /// <param name="functions">Functions of the library.</param>
         /// <param name="checkVersion">
-        /// If <c>not null</c>, then version of the library checks onto current version of the <see cref="IScriptHost"/>.
+        /// If <c>not null</c>, then version of the library checks onto current version of the <see cref="IScript"/>.
         /// </param>
         /// <param name="checkVersionStrict">
-        /// If strict, then versions <see cref="IScriptHost.Version"/> and <paramref name="checkVersion"/>
-        /// must be equal; otherwise it is sufficient if the last version number from host version is before and currnt version.
+        /// If strict, then versions <see cref="IScript.Version"/> and <paramref name="checkVersion"/>
+        /// must be equal; otherwise it is sufficient if the script version is not before <paramref name="checkVersion"/>.
         /// </param>
         /// <returns></returns>
         public static IScript NewLibrary(this IScript script, IDictionary<string, ExternalFunction> functions,
@@ -677,8 +677,8 @@ namespace YScript
         }
 
         /// <summary>
-        /// If table "<c>package.</c><paramref name="moduleName" />" in loaded table is true (a module has been load),
-        /// push the registry table and find field of package table. Because there module has been load.
+        /// If the entry <paramref name="moduleName" /> of the loaded table is true (the module has been loaded),
+        /// push that value.
         /// 
         /// If not, calls function <paramref name="openFunc" /> with Lua string <paramref name="moduleName" /> as an argument
         /// and sets the call result to loaded[<paramref name="moduleName" />], as if it was require.
@@ -775,7 +775,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
-        /// <param name="defaultValue">DFefault value to return.</param>
+        /// <param name="defaultValue">Default value to return.</param>
         /// <returns></returns>
         public static string OptionalString(this IScript script, int arg, string defaultValue = null)
             => script.Optional(arg, CheckString, defaultValue);
@@ -860,7 +860,7 @@ namespace YScript
 
         /// <summary>
         /// Checks whether the function argument <paramref name="arg" /> is of the given type
-        /// and returns its value; if not, raises an error.
+        /// and returns the script; if not, raises an error.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
@@ -881,6 +881,7 @@ namespace YScript
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="arg">Argument to check.</param>
+        /// <param name="expectedTypeName">Type name shown in the error message.</param>
         /// <param name="types">Expected types.</param>
         public static IScript CheckType(this IScript script, int arg, string expectedTypeName, params ScriptValueType[] types)
         {
@@ -907,7 +908,7 @@ namespace YScript
         /// The parameter <paramref name="defaultValue" />, when present, specifies
         /// a default value to the option used when there is no argument in this position.
         /// </summary>
-        /// <param name="options">Table to access.</param>
+        /// <param name="options">Names of the allowed options.</param>
         /// <param name="arg">Argument position in stack.</param>
         /// <param name="defaultValue">Default value for <paramref name="arg"/> or null without default value.</param>
         /// <returns></returns>
@@ -997,13 +998,13 @@ namespace YScript
         #endregion
 
         /// <summary>
-        /// Read external file and file it and sets it up for execution as a function.
+        /// Reads an external file and sets it up for execution as a function.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="fileName">
         /// Filename to load. If filename is e empty string, standard input is loaded.
         /// </param>
-        /// <param name="mode">Mode to open file (read only).</param>
+        /// <param name="mode">Kinds of chunk (text, binary) that may be loaded.</param>
         /// <returns>Status of the loading.</returns>
         public static ScriptStatus LoadFile(this IScript script, string fileName, FileMode mode = FileMode.BinaryOrText)
         {
@@ -1125,7 +1126,7 @@ namespace YScript
 
         /// <summary>
         /// Read external file and load it with <see cref="LoadFile(IScript,string,FileMode)"/>.
-        /// If there is an error then execute loaded chunk.
+        /// If there is no error, calls the loaded chunk.
         /// </summary>
         /// <param name="script">Script to use.</param>
         /// <param name="fileName">

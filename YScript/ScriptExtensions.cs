@@ -28,7 +28,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/>.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Action<(ScriptStatus, T)> next)
@@ -58,7 +58,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new status.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), ScriptStatus> next)
@@ -88,7 +88,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), T> next)
@@ -117,7 +117,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Then<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), (ScriptStatus, T)> next)
@@ -147,7 +147,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/>.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Action<(ScriptStatus, T)> next)
@@ -176,7 +176,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new status.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), ScriptStatus> next)
@@ -205,7 +205,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), T> next)
@@ -233,7 +233,7 @@ namespace YScript
         /// <summary>
         /// Calls a function with a <see cref="ScriptStatus"/> and the current return value if the current status is <b>NOT</b> <see cref="ScriptStatus.Ok"/> and returns its return value as the new return value.
         /// </summary>
-        /// <param name="status"></param>
+        /// <param name="prev"></param>
         /// <param name="next"></param>
         /// <returns></returns>
         public static (ScriptStatus, T) Else<T>(this (ScriptStatus, T) prev, Func<(ScriptStatus, T), (ScriptStatus, T)> next)
@@ -245,7 +245,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Returns an approriate <see cref="ScriptStatus"/> based on a <see cref="Exception"/>.
+        /// Returns an appropriate <see cref="ScriptStatus"/> based on a <see cref="Exception"/>.
         /// </summary>
         /// <param name="error"></param>
         /// <returns></returns>
@@ -274,7 +274,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Returns true if the status is part of the erorr hierarchy.
+        /// Returns true if the status is part of the error hierarchy.
         /// </summary>
         /// <param name="status"></param>
         /// <returns></returns>
@@ -288,7 +288,7 @@ namespace YScript
         #endregion
 
         /// <summary>
-        /// Pushes the main table onto the stack.
+        /// Pushes the global table onto the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <returns></returns>
@@ -327,9 +327,10 @@ namespace YScript
         }
         
         /// <summary>
-        /// Registers a value on the stack as a C# function.
+        /// Registers a C# function as the global variable <paramref name="name"/>.
         /// </summary>
         /// <param name="script"></param>
+        /// <param name="func"></param>
         /// <param name="name"></param>
         /// <returns></returns>
         public static IScript Register(this IScript script, ExternalFunction func, string name)
@@ -380,7 +381,7 @@ namespace YScript
         public static bool IsNil(this IScript script, int index) => script.Type(index) == ScriptValueType.Nil;
 
         /// <summary>
-        /// Replies true if the target is null, false, or true.
+        /// Replies true if the target is false or true.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="index"></param>
@@ -404,7 +405,7 @@ namespace YScript
         public static bool IsNoneOrNil(this IScript script, int index) => script.Type(index) <= ScriptValueType.Nil;
 
         /// <summary>
-        /// Moves the top of stack element to the index from the top of the stack, then removes it.
+        /// Moves the top of stack element to the index, shifting up the elements above it.
         /// Returns true if an object was found.
         /// </summary>
         /// <param name="index"></param>
@@ -499,7 +500,7 @@ namespace YScript
         }
 
         /// <summary>
-        /// Yields the current execution of a <see cref="IScript"/> thread and parses the provided arguments as result.
+        /// Yields the current execution of a <see cref="IScript"/> thread and passes the provided arguments as result.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="results"></param>
@@ -513,7 +514,7 @@ namespace YScript
 
         /// <summary>
         /// Calls a method with the specified amount of arguments.<br />
-        /// The function is accessed with -(args + 1) from the top of the stack.
+        /// The object is accessed with -(args + 1) from the top of the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="args"></param>
@@ -533,7 +534,7 @@ namespace YScript
 
         /// <summary>
         /// Calls a method in a protected way with the specified amount of arguments.<br />
-        /// The function is accessed with -(args + 1) from the top of the stack.
+        /// The object is accessed with -(args + 1) from the top of the stack.
         /// </summary>
         /// <param name="script"></param>
         /// <param name="args"></param>

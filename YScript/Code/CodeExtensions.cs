@@ -12,14 +12,14 @@ namespace YScript.Code
 	public static class CodeExtensions
 	{
 		/// <summary>
-		/// The _tokens names
+		/// The token names, built on first use
 		/// </summary>
 		private static IDictionary<TokenId, String> _tokensNames;
 
 		/// <summary>
-		/// Built the token identifier names
+		/// Builds the token identifier names
 		/// </summary>
-		/// <returns>A list of TokenId and String</returns>
+		/// <returns>A map from TokenId to its name</returns>
 		private static IDictionary<TokenId, String> GetTokenIdNames()
 		{
 			if (_tokensNames == null)
@@ -28,8 +28,8 @@ namespace YScript.Code
 				Type tokenIdType = typeof(TokenId);
 				foreach (TokenId id in Enum.GetValues(tokenIdType))
 				{
-					DescriptionAttribute description = (from name in tokenIdType.GetMember(id.ToString())
-														from att in name.GetCustomAttributes<DescriptionAttribute>(false)
+					DescriptionAttribute description = (from member in tokenIdType.GetMember(id.ToString())
+														from att in member.GetCustomAttributes<DescriptionAttribute>(false)
 														select att).FirstOrDefault();
 					dicToken[id] = (description != null ? description.Description : id.ToString().Replace("Kw", String.Empty).ToLower());
 				}

@@ -34,12 +34,12 @@ namespace YScript.Code
         public List<ScriptValue> Constants { get; } = new List<ScriptValue>();
 
         /// <summary>
-        /// List of label -> code position mapping (only filled when in DEBUG mode)
+        /// Map of label -> code position (only filled when in DEBUG mode)
         /// </summary>
         public Dictionary<string, int> Labels { get; } = new Dictionary<string, int>();
 
         /// <summary>
-        /// List of line numbers for each instruction (only filled when in DEBUG mode)
+        /// Map of code position -> line number (only filled when in DEBUG mode)
         /// </summary>
         public Dictionary<int, int> Lines { get; } = new Dictionary<int, int>();
 
@@ -62,15 +62,15 @@ namespace YScript.Code
         public string Name { get; set; }
 
         /// <summary>
-        /// Gets or sets the original source code of the function (only filled when debugging info should be kept)
+        /// Gets or sets the name of the chunk the function comes from (only filled when debugging info should be kept)
         /// </summary>
         /// <value>
-        /// The source.
+        /// The chunk name.
         /// </value>
         public string Source { get; set; }
 
         /// <summary>
-        /// Gets or sets a value indicating whether this instance is var arguments (function has "..." in parameters or "arg" is used)
+        /// Gets or sets a value indicating whether this instance is var arguments (function has "..." in parameters)
         /// </summary>
         /// <value>
         /// <c>true</c> if this instance is var arguments; otherwise, <c>false</c>.
@@ -78,7 +78,7 @@ namespace YScript.Code
         public bool IsVarArgs { get; set; }
 
         /// <summary>
-        /// Gets or sets the number of parameters (to correctly handle arguments supply, only used when simulating closures)
+        /// Gets or sets the number of fixed parameters
         /// </summary>
         /// <value>
         /// The parameters count.
@@ -131,13 +131,13 @@ namespace YScript.Code
                 return;
             }
 
-            int temp = pc;
+            int address = pc;
 
-            while(temp >= 0)
+            while(address >= 0)
             {
                 // The scan goes down from pc itself, so an existing entry at the same address
                 // counts as the lower known line.
-                if (Lines.TryGetValue(temp--, out int existingLine))
+                if (Lines.TryGetValue(address--, out int existingLine))
                 {
                     // A new entry is stored only when the line is greater than the nearest lower
                     // entry. With 5 mapped to address 10, line 7 at address 12 is kept, but line 4
@@ -189,13 +189,13 @@ namespace YScript.Code
         /// <returns></returns>
         public LocalVar FindLocalVar(int reg, int pc)
         {
-            foreach (LocalVar var in LocalVars)
+            foreach (LocalVar localVar in LocalVars)
             {
                 // Locals in scope at pc are counted in list order; the one reached when reg drops
                 // below zero is the reg-th live local. With reg 1 and two live locals, the second
                 // one is returned.
-                if (var.StartPC <= pc && pc < var.EndPC && --reg < 0)
-                    return var;
+                if (localVar.StartPC <= pc && pc < localVar.EndPC && --reg < 0)
+                    return localVar;
             }
 
             // No local is live at this pc, or fewer than reg + 1 are, so the register has no debug
