@@ -1010,7 +1010,7 @@ namespace YScript.Dotnet
 				else if (!TryGetCachedOverload(dotnetMethod.Methods, effectiveArgs, script, culture, out method, out callParams))
 				{
 					int bestConvertible = int.MaxValue;
-					int bestParams = 0;
+					int bestParamsUsed = 0;
 					for (int i = 0; i < dotnetMethod.Methods.Length; i++)
 					{
 						MethodInfo candidate = dotnetMethod.Methods[i];
@@ -1021,12 +1021,12 @@ namespace YScript.Dotnet
 
 						// A candidate replaces the current best when it consumes more script args,
 						// or as many with fewer coercions.
-						if (built.ParamsUsed > bestParams || (built.ParamsUsed == bestParams && built.ConvertibleCount < bestConvertible))
+						if (built.ParamsUsed > bestParamsUsed || (built.ParamsUsed == bestParamsUsed && built.ConvertibleCount < bestConvertible))
 						{
 							method = candidate;
 							callParams = built.Params;
 							bestConvertible = built.ConvertibleCount;
-							bestParams = built.ParamsUsed;
+							bestParamsUsed = built.ParamsUsed;
 						}
 					}
 
