@@ -9,7 +9,7 @@ using YScript.Locales;
 namespace YScript.Dotnet
 {
 	/// <summary>
-	/// An helper class that provides methods to easily work with objects though <see cref="System.Reflection"/>.
+	/// A helper class that provides methods to easily work with objects through <see cref="System.Reflection"/>.
 	/// </summary>
 	public static class DotnetHelpers
 	{
@@ -531,10 +531,8 @@ namespace YScript.Dotnet
 		}
 
 		/// <summary>
-		/// Gets a value indicating whether the specified script value of a script function can be
-		/// converted to a target type that reference the whole script function as first argument.
-		/// This means, target type (possibly a delegate) could refers a whole script function (that
-		/// already contains itself as first argument).
+		/// Gets a value indicating whether the specified script value matches the target type
+		/// without coercion.
 		/// </summary>
 		/// <param name="value">The value.</param>
 		/// <param name="targetType">Type of the target.</param>
@@ -1122,7 +1120,7 @@ namespace YScript.Dotnet
 		/// Creates a delegate wrapping a script function.
 		/// </summary>
 		/// <param name="script">The script.</param>
-		/// <param name="func">The of script function value.</param>
+		/// <param name="func">The script function value.</param>
 		/// <param name="delegateType">The type of the delegate.</param>
 		/// <param name="culture">The culture.</param>
 		/// <returns>
