@@ -50,9 +50,9 @@ namespace YScript.Dotnet
 
 			// Slot 1 holds the type reference itself, so the remaining Top()-1 slots starting at
 			// index 2 are the constructor arguments.
-			var top = script.Top() - 1;
-			var args = new ScriptValue[top];
-			for (int i = 0; i < top; i++)
+			var argCount = script.Top() - 1;
+			var args = new ScriptValue[argCount];
+			for (int i = 0; i < argCount; i++)
 				args[i] = script.Get(i + 2);
 
 			return DotnetLibrary.ConstructInstance(script, dt.Type, args);

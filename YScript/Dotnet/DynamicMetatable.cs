@@ -27,9 +27,9 @@ namespace YScript.Dotnet
 			var self = script.CheckType(1, ScriptValueType.UserData).ToUserData(1);
 
 			// Arguments start at slot 2; with only self on the stack the array is empty.
-			var top = script.Top() - 1;
-			var args = new ScriptValue[top];
-			for (int i = 0; i < top; i++)
+			var argCount = script.Top() - 1;
+			var args = new ScriptValue[argCount];
+			for (int i = 0; i < argCount; i++)
 				args[i] = script.Get(i + 2);
 
 			bool hasReturnValue;
