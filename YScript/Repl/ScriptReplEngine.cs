@@ -307,7 +307,7 @@ namespace YScript.Repl
         /// Moves to a previous item in history queue.
         /// </summary>
         /// <returns>Returns the line to be loaded from History.</returns>
-        /// <remarks>This saves the current user input to the current history position.</remarks>
+        /// <remarks>A line found is also put into <see cref="CurrentLine"/>.</remarks>
         public virtual string MovePrevHistory()
         {
             if (CurrentHistory < 0)
@@ -332,7 +332,7 @@ namespace YScript.Repl
         /// Moves to a next item in history queue.
         /// </summary>
         /// <returns>Returns the line to be loaded from History.</returns>
-        /// <remarks>This saves the current user input to the current history position.</remarks>
+        /// <remarks>A line found is also put into <see cref="CurrentLine"/>.</remarks>
         public virtual string MoveNextHistory()
         {
             if (CurrentHistory >= 0)
