@@ -484,17 +484,15 @@ namespace YScript.Repl
                 line = "return " + line.TrimStart('=');
             }
 
-            ScriptStatus status = ScriptStatus.Error;
             // Input is first tried as an expression so bare values are printed; if that fails to
             // load, it is loaded again as a statement.
             // first try to return as expression
-            string retLine = "return " + line;
-            status = Script.Load(retLine, ReplScriptName);
+            ScriptStatus status = Script.Load("return " + line, ReplScriptName);
             if (status != ScriptStatus.Ok)
             {
                 Script.Pop(1);
             }
-            // if it's not an REPL command evaluate the script line
+            // if it did not load as an expression, load it as a statement
             if (status != ScriptStatus.Ok)
             {
                 status = Script.Load(line, ReplScriptName);
