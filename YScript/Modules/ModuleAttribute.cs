@@ -22,7 +22,7 @@ namespace YScript.Modules
         }
 
         /// <summary>
-        /// Gets a the module name.
+        /// Gets the module name.
         /// </summary>
         /// <remarks>
         /// If the name is not resolved, the corresponding class name will be used.

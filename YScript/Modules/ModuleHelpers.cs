@@ -76,8 +76,8 @@ namespace YScript.Modules
         /// <param name="source">The source from which script functions should be extracted.</param>
         /// <remarks>
         /// For each method in source object, a script function is extracted if it is not ignored by a <see cref="IgnoreAttribute"/>,
-        /// and is convertible to <see cref="ExternalFunction"/>. It if has a <see cref="FunctionAttribute"/>, with a non-null <see cref="FunctionAttribute.Name"/>,
-        /// that will be used as the function name, otherwise the .NET method's name will be used.
+        /// and is convertible to <see cref="ExternalFunction"/>. If it has a <see cref="FunctionAttribute"/>, with a non-blank <see cref="FunctionAttribute.Name"/>,
+        /// that will be used as the function name, otherwise the .NET method's name in lower case will be used.
         /// </remarks>
         public static void ExtractFunctions(Dictionary<string, ExternalFunction> funcs, object source)
         {
