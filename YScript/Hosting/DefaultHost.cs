@@ -22,14 +22,13 @@ namespace YScript.Hosting {
 	/// </summary>
 	/// <remarks>
 	/// While this type is oriented toward interactive tools and command-line files, it is also usable for
-	/// any console application. (For console applications, only the <see cref="Output"/> and
-	/// <see cref="ErrorOutput"/> properties are relevant, since <see cref="WriteString(string, HostOutput)"/>,
-	/// <see cref="WriteLineString(string, HostOutput)"/>, and <see cref="ClearOutput(HostOutput?)"/>
-	/// are the only members used by <see cref="ScriptConsoleHost"/>. For other applications, these properties
-	/// can be ignored.)
+	/// any console application. (Standard output and error are recorded in the <see cref="Output"/> and
+	/// <see cref="ErrorOutput"/> buffers, which <see cref="ClearOutput(HostOutput?)"/> empties;
+	/// <see cref="ScriptConsoleHost"/> overrides <see cref="StandardOutput"/> and <see cref="StandardError"/>
+	/// to write to the console instead.)
 	/// </remarks>
 	public class DefaultHost : IScriptHost {
-		#region Properties pertaining to ScriptConsoleHost
+		#region Output buffers
 		/// <summary>
 		/// The buffer into which standard output is recorded.
 		/// </summary>
@@ -71,7 +70,7 @@ namespace YScript.Hosting {
 		public virtual bool HasProcessCultureControl => false;
 		#endregion
 
-		#region Methods pertaining to ScriptConsoleHost
+		#region Output methods
 		/// <inheritdoc/>
 		public virtual void ClearOutput(HostOutput? output = null) {
 			// Null clears both buffers; a specific value clears only the matching one.
