@@ -47,8 +47,8 @@ namespace YScript.Hosting
         string GetTempFileName();
 
         /// <summary>
-        /// GetEncodingByCodePage may need the code pages encoding provider for non-default code
-        /// pages.
+        /// Both this and GetEncodingByCodePage may need the code pages encoding provider for
+        /// non-default code pages.
         /// </summary>
         Encoding GetEncodingByName(string name);
         Encoding GetEncodingByCodePage(int codepage);
