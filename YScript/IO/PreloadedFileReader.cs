@@ -95,14 +95,14 @@ namespace YScript.IO
 
         public override string ReadToEnd()
         {
-            var sb = string.Empty;
+            var queued = string.Empty;
             if (Preloaded != null)
             {
-                sb = new string(Preloaded.ToArray());
+                queued = new string(Preloaded.ToArray());
                 Preloaded = null;
             }
 
-            return sb + FileReader.ReadToEnd();
+            return queued + FileReader.ReadToEnd();
         }
 
         public override byte ReadByte() => FileReader.ReadByte();
@@ -138,14 +138,14 @@ namespace YScript.IO
 
         public override string ReadString()
         {
-            var sb = string.Empty;
+            var queued = string.Empty;
             if (Preloaded != null)
             {
-                sb = new string(Preloaded.ToArray());
+                queued = new string(Preloaded.ToArray());
                 Preloaded = null;
             }
 
-            return sb + FileReader.ReadString();
+            return queued + FileReader.ReadString();
         }
 
         public override double ReadDouble() => FileReader.ReadDouble();
