@@ -183,7 +183,7 @@ namespace YScript.Modules.Http
                 return script.Error(SR.Err_RequestFailed, inner?.Message ?? string.Empty);
             }
 
-            //   [1] = Response
+            // Upvalue 1 holds the request and upvalue 2, when there is one, the tofile target.
             int? tofileIndex = hasToFile ? script.UpValIndex(2) : null;
             PushResponseFromRaw(script, task.Result, script.UpValIndex(1), tofileIndex);
             return 1;
