@@ -88,7 +88,7 @@ internal static class HttpSupport {
         script.GetUserValue(clientIndex, ClientHandlersSlot);
         var listIndex = script.Top();
         // RawLen stops at the first nil in the sequence, so handlers after a hole are never run.
-        var count = (int)script.RawLen(listIndex);
+        var count = script.RawLen(listIndex);
         for (var i = 1; i <= count; i++) {
             script.RawGetI(listIndex, i);
             script.PushStack(reqIndex);
