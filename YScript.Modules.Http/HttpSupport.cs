@@ -183,13 +183,13 @@ internal static class HttpSupport {
             script.GetField(-1, "open");
             script.PushStack(targetIndex);
             script.PushString("wb");
-            var status = script.PCall(2, out var nresults);
+            var error = script.PCall(2, out var nresults);
             // Removes the io table that sits below the results, so only the io.open results
             // remain.
             script.Remove(script.Top() - nresults);
             // io.open reports failure as nil plus a message rather than by raising an error, so a
             // nil first result is treated as a failure.
-            if (status != null || script.IsNoneOrNil(-nresults)) {
+            if (error != null || script.IsNoneOrNil(-nresults)) {
                 script.Pop(nresults > 0 ? nresults : 1);
                 script.Error(SR.Err_FileTargetNotWritable);
             }
@@ -218,9 +218,9 @@ internal static class HttpSupport {
             script.GetField(-1, "open");
             script.PushStack(targetIndex);
             script.PushString("rb");
-            var status = script.PCall(2, out var nresults);
+            var error = script.PCall(2, out var nresults);
             script.Remove(script.Top() - nresults);
-            if (status != null || script.IsNoneOrNil(-nresults)) {
+            if (error != null || script.IsNoneOrNil(-nresults)) {
                 script.Pop(nresults > 0 ? nresults : 1);
                 script.Error(SR.Err_FileTargetNotReadable);
             }
@@ -244,8 +244,8 @@ internal static class HttpSupport {
         script.PushStack(fileIndex);
         var selfIndex = script.Top();
         script.PushString(chunk);
-        var status = script.PCallMethod(selfIndex, "write", 1, out _, 0);
-        if (status != null) {
+        var error = script.PCallMethod(selfIndex, "write", 1, out _, 0);
+        if (error != null) {
             script.Pop(1);
             script.Error(SR.Err_FileTargetNotWritable);
         }
@@ -260,8 +260,8 @@ internal static class HttpSupport {
         script.PushStack(fileIndex);
         var selfIndex = script.Top();
         script.PushString("a");
-        var status = script.PCallMethod(selfIndex, "read", 1, out _, 1);
-        if (status != null) {
+        var error = script.PCallMethod(selfIndex, "read", 1, out _, 1);
+        if (error != null) {
             script.Pop(1);
             script.Error(SR.Err_FileTargetNotReadable);
         }
@@ -305,8 +305,8 @@ internal static class HttpSupport {
     private static bool TryRequireJson(IScript script) {
         script.GetGlobal("require");
         script.PushString("json");
-        var status = script.PCall(1, out _, 1);
-        if (status != null) {
+        var error = script.PCall(1, out _, 1);
+        if (error != null) {
             script.Pop(1);
             return false;
         }
