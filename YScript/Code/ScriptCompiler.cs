@@ -1322,12 +1322,12 @@ public class ScriptCompiler : IAstVisitor
 
         CompileListOfExpressions(expr.Args, out var lastState);
 
-        int params_;
+        int argCount;
         // A trailing call or `...` passes all its values, so the argument count is open-ended.
         if (IsMultiReturns(lastState.Kind))
         {
             SetMultiReturns(lastState);
-            params_ = MultiReturns;
+            argCount = MultiReturns;
         }
         else
         {
@@ -1338,7 +1338,7 @@ public class ScriptCompiler : IAstVisitor
 
             // Counts the registers above the callee. Example: callee in R3 with two arguments in
             // R4 and R5, top at 6, gives 6 - 4 = 2.
-            params_ = Current.Function.Register - (funcState.Register + 1);
+            argCount = Current.Function.Register - (funcState.Register + 1);
         }
 
         // Method-style indexed calls that are not marked SelfMethod use the CallM form.
@@ -1351,8 +1351,8 @@ public class ScriptCompiler : IAstVisitor
             Kind = ExprKind.Call,
             Register = funcState.Register,
             Info = selfAccess
-                ? CodeGenerator.EmitCallM(funcState.Register, params_, 0, expr.Position)
-                : CodeGenerator.EmitCall(funcState.Register, params_, 0, methodCall, expr.Position),
+                ? CodeGenerator.EmitCallM(funcState.Register, argCount, 0, expr.Position)
+                : CodeGenerator.EmitCall(funcState.Register, argCount, 0, methodCall, expr.Position),
         };
 
         // After the call only the callee slot stays reserved, where the first result will appear.
@@ -1506,13 +1506,13 @@ public class ScriptCompiler : IAstVisitor
 
         if (elemCount > 0)
         {
-            int params_;
+            int itemCount;
             // A trailing multi-value item expands at runtime. Count 0 tells SetList to take
             // everything up to the stack top.
             if (IsMultiReturns(lastExpr.Kind))
             {
                 SetMultiReturns(lastExpr);
-                params_ = 0;
+                itemCount = 0;
             }
             else
             {
@@ -1523,10 +1523,10 @@ public class ScriptCompiler : IAstVisitor
 
                 // Example: three array items placed from firstReg = 5 leave the top at 8, giving a
                 // count of 3.
-                params_ = Current.Function.Register - firstReg;
+                itemCount = Current.Function.Register - firstReg;
             }
 
-            CodeGenerator.EmitSetList(state.Register, stored, params_, expr.Position);
+            CodeGenerator.EmitSetList(state.Register, stored, itemCount, expr.Position);
             // The array registers are released once SetList has consumed them.
             Current.Function.Register = firstReg;
         }
@@ -2172,7 +2172,7 @@ public class ScriptCompiler : IAstVisitor
 
                 // When the left side is a constant and the right side is already in or headed for
                 // a register, the right side is discharged first to keep register order.
-                bool SRC_IN_REG = IsTargetReg(exprB.Kind) && IsBinaryOperand(exprA.Kind);
+                bool srcInReg = IsTargetReg(exprB.Kind) && IsBinaryOperand(exprA.Kind);
 
                 // can apply konstant optimization (x + k)?
                 bool kConstant = op != BinaryOperator.Shl && op != BinaryOperator.Shr;
@@ -2207,9 +2207,9 @@ public class ScriptCompiler : IAstVisitor
                 if (kConstant && IsOneOfKind(ExprKind.Const, ref exprA, ref exprB, true, out flip))
                 {
                     DischargeExprToAnyReg(exprA);
-                    SRC_IN_REG = false;
+                    srcInReg = false;
                 }
-                else if (SRC_IN_REG)
+                else if (srcInReg)
                 {
                     DischargeAll(exprB, exprA);
                 }
@@ -3055,11 +3055,11 @@ public class ScriptCompiler : IAstVisitor
 
         int expCount = CompileListOfExpressions(stat.Returns, out var lastExp);
 
-        int params_;
+        int returnCount;
         if (IsMultiReturns(lastExp.Kind))
         {
             SetMultiReturns(lastExp);
-            params_ = MultiReturns;
+            returnCount = MultiReturns;
         }
         else
         {
@@ -3074,13 +3074,13 @@ public class ScriptCompiler : IAstVisitor
             }
 
             // The return values are the registers placed since the statement began.
-            params_ = Current.Function.Register - baseReg;
+            returnCount = Current.Function.Register - baseReg;
         }
 
-        if (params_ != 0)
+        if (returnCount != 0)
         {
             // A return with no values uses the dedicated Return0 form.
-            CodeGenerator.EmitReturn(baseReg, params_, stat.Position);
+            CodeGenerator.EmitReturn(baseReg, returnCount, stat.Position);
         }
         else
         {
