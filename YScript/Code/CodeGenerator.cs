@@ -729,11 +729,11 @@ namespace YScript.Code
             return AddCode(Instruction.EncodeABx(OpCode.ForLoop, reg, Function.Code.Count - (startLoop.Address - 1)));
         }
 
-        public int EmitIForPrep(int reg, JumpReference endLoop, Position position)
+        public int EmitIForPrep(int reg, JumpReference iteratorCall, Position position)
         {
             ProcessPosition(position);
             int adr = AddCode(Instruction.EncodeABx(OpCode.IForPrep, reg, 0));
-            endLoop.Instructions.Add(adr);
+            iteratorCall.Instructions.Add(adr);
             return adr;
         }
         public int EmitIForCall(int reg, int count, Position position)

@@ -436,10 +436,10 @@ public class ScriptCompiler : IAstVisitor
         public CompileContext FindCurrentLoop()
         {
             // Don't search further than current function. This allow separation between functions.
-            var function = Function.Level;
+            var level = Function.Level;
             // Stops at the function boundary, so break or continue can never jump into an
             // enclosing function's loop.
-            for (var c = this; c != null && c.Function.Level == function; c = c.Previous)
+            for (var c = this; c != null && c.Function.Level == level; c = c.Previous)
             {
                 if (c.IsLoop)
                 {
@@ -2420,9 +2420,9 @@ public class ScriptCompiler : IAstVisitor
                 return true;
             case DoStatement doStat:
                 return BlockAlwaysReturns(doStat);
-            case ConditionalStatement et:
+            case ConditionalStatement branch:
             {
-                for (var stat = et; stat != null; stat = stat.Next)
+                for (var stat = branch; stat != null; stat = stat.Next)
                 {
                     if (!BlockAlwaysReturns(stat))
                     {
@@ -2506,8 +2506,8 @@ public class ScriptCompiler : IAstVisitor
         {
             foreach (var node in stat.Targets)
             {
-                var name = (VariableNode)node;
-                names.Add(Current.NewLocalVar(name.Name, NoRegister, name.IsConst));
+                var variable = (VariableNode)node;
+                names.Add(Current.NewLocalVar(variable.Name, NoRegister, variable.IsConst));
             }
         }
 
@@ -2848,27 +2848,27 @@ public class ScriptCompiler : IAstVisitor
     {
         var jEnd = CodeGenerator.CreateJumpRef(false, "_endif");
 
-        for (var et = stat; et != null; et = et.Next)
+        for (var branch = stat; branch != null; branch = branch.Next)
         {
             // The label name only tags the jump reference; the reference itself is not kept.
-            var name = et == stat ? "_if" : et.Condition != null ? "_elseif" : "_else";
+            var name = branch == stat ? "_if" : branch.Condition != null ? "_elseif" : "_else";
             CodeGenerator.CreateJumpRef(true, name);
 
             ExprState exState = null;
 
-            if (et.Condition != null)
+            if (branch.Condition != null)
             {
-                exState = CompileExpression(et.Condition);
+                exState = CompileExpression(branch.Condition);
                 exState = GotoNextIfTrue(exState);
             }
 
 
-            CompileBlock(et, true);
+            CompileBlock(branch, true);
 
-            if (et.Next != null)
+            if (branch.Next != null)
             {
                 // No jump to the end is needed after the last branch.
-                CodeGenerator.EmitJmp(jEnd, et.EndPosition);
+                CodeGenerator.EmitJmp(jEnd, branch.EndPosition);
             }
 
             // A false condition skips past this branch's body and end-jump to the next branch.

@@ -718,7 +718,7 @@ namespace YScript.Code
 			Token tok = Require(ctx, TokenId.Ident, "Nom de fonction");
 			node.Name = tok.StringValue;
 
-			AssignableExprNode varName = new VariableNode()
+			AssignableExprNode target = new VariableNode()
 			{
 				Name = tok.StringValue,
 				Position = tok.StartPos
@@ -727,9 +727,9 @@ namespace YScript.Code
 			while (Accept(ctx, out Token dot, TokenId.Dot))
 			{
 				tok = Require(ctx, TokenId.Ident);
-				varName = new IndexedExprNode()
+				target = new IndexedExprNode()
 				{
-					Table = varName,
+					Table = target,
 					Index = new ValueNode()
 					{
 						Value = ctx.ScriptCode.Script.CreateValue(tok.StringValue),
@@ -744,9 +744,9 @@ namespace YScript.Code
 			if (Accept(ctx, out Token colon, TokenId.Colon))
 			{
 				tok = Require(ctx, TokenId.Ident);
-				varName = new IndexedExprNode()
+				target = new IndexedExprNode()
 				{
-					Table = varName,
+					Table = target,
 					Index = new ValueNode()
 					{
 						Value = ctx.ScriptCode.Script.CreateValue(tok.StringValue),
@@ -764,7 +764,7 @@ namespace YScript.Code
 			return new AssignStatement()
 			{
 				Position = fn.StartPos,
-				Targets = { varName },
+				Targets = { target },
 				Values = { node }
 			};
 		}
