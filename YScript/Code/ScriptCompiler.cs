@@ -2728,7 +2728,7 @@ public class ScriptCompiler : IAstVisitor
 
         var cState = CompileExpression(stat.Call);
         // Requests zero results (C = 1), so a statement call leaves nothing behind.
-        SetReturns(cState, 0, MultiReturns);
+        SetReturns(cState, 0, NoRegister);
 
         // Unlock.
         Current.Function.Register = bReg;
