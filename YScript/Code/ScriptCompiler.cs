@@ -314,7 +314,7 @@ public class ScriptCompiler : IAstVisitor
         public CodeGenerator.JumpReference LoopEnd { get; set; }
 
         /// <summary>
-        ///     Retourne le nombre de variables locales créées en incrémentant la base de registre.
+        ///     Gets or sets the number of locals this block created, each of which raised the function's local register base.
         /// </summary>
         public int LocalRegs { get; set; }
 
@@ -608,7 +608,7 @@ public class ScriptCompiler : IAstVisitor
     }
 
     /// <summary>
-    ///     Compiles an expression and retourns its current state.
+    ///     Compiles an expression and returns its current state.
     /// </summary>
     /// <param name="expr"><see cref="ExpressionNode" /> to be compiled.</param>
     /// <param name="prev">Compile state of the previous expression in list (if any).</param>
@@ -858,8 +858,8 @@ public class ScriptCompiler : IAstVisitor
 
     /// <summary>
     ///     Tries to patch an instruction by putting its destination register in its A argument.
-    ///     If destination register is <see cref="NoRegister" /> or equals A, turn ins instruction into <see cref="OpCode.Test" />.
-    ///     <param name="pc">Program coutner to be patched.</param>
+    ///     If destination register is <see cref="NoRegister" /> or equals B, the tested register, turns the instruction into <see cref="OpCode.Test" />.
+    ///     <param name="pc">Program counter to be patched.</param>
     ///     <param name="reg">Destination register.</param>
     ///     <returns>Returns <c>true</c> if an instruction was patched.</returns>
     /// </summary>
@@ -963,7 +963,7 @@ public class ScriptCompiler : IAstVisitor
     }
 
     /// <summary>
-    ///     Converts an expression into a value and dischages it into the next register.
+    ///     Converts an expression into a value and discharges it into the next register.
     /// </summary>
     protected void AssignExprToNextRegister(ExprState state)
     {
@@ -2395,7 +2395,7 @@ public class ScriptCompiler : IAstVisitor
     {
         CompileBlock(function.Body, false);
 
-        // Auto return if non is declared.
+        // Auto return if none is declared.
         if (!BlockAlwaysReturns(function.Body))
         {
             CodeGenerator.EmitReturn0(function.EndPosition);
@@ -2571,7 +2571,7 @@ public class ScriptCompiler : IAstVisitor
             }
             else if (target.Kind == ExprKind.Local && (stat.IsLocal || targetCount == 1))
             {
-                // Avoid useless temporary &  direcly assign to targets if possible. With several
+                // Avoid useless temporary &  directly assign to targets if possible. With several
                 // targets every value must be evaluated before any local changes.
                 if (!stat.IsLocal && target.IsConst)
                 {
@@ -2630,7 +2630,7 @@ public class ScriptCompiler : IAstVisitor
                 int assignCount = targetCount - valueCount + (lastTarget != null ? 1 : 0);
                 var targetReg = Current.Function.ReserveRegisters(assignCount);
 
-                // Reserve locals valueCount - targetCount for future assigment.
+                // Reserve locals targetCount - valueCount for future assignment.
                 if (lastValue != null)
                 {
                     SetReturns(lastValue, assignCount, targetReg);
@@ -2900,7 +2900,7 @@ public class ScriptCompiler : IAstVisitor
         var exStart = CompileExpression(stat.Init);
         AssignExprToRegister(exStart, state.Register);
 
-        // Condition expression
+        // Limit expression
         var exStop = CompileExpression(stat.Limit);
         AssignExprToRegister(exStop, stop.Register);
 
@@ -2966,7 +2966,7 @@ public class ScriptCompiler : IAstVisitor
             // We can handle it using a multi-return call on remaining registers.
             int reqSize = Math.Max(0, 4 - (expCount - 1));
             SetReturns(lastExp, reqSize, baseReg + expCount - 1);
-            // Decrement and remove local value form stack.
+            // Decrement and remove local value from stack.
             expCount += reqSize - 1;
             FreeRegister(lastExp);
         }

@@ -346,7 +346,7 @@ namespace YScript.Code
 		/// Reads a long string
 		/// </summary>
 		/// <param name="output">The output string.</param>
-		/// <param name="forComments">if set to <c>true</c> the long string is to be interpreted as a multilin comment.</param>
+		/// <param name="forComments">if set to <c>true</c> the long string is to be interpreted as a multiline comment.</param>
 		/// <returns>
 		/// false if the current position is not at a long string
 		/// </returns>
