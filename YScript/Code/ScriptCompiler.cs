@@ -202,7 +202,7 @@ public class ScriptCompiler : IAstVisitor
         public ScriptFunction Function { get; }
 
         /// <summary>
-        ///     Gets or sets the level where the parent function is defined.
+        ///     Gets or sets the nesting level of this function; the script's own function is at 0.
         /// </summary>
         public int Level { get; set; }
 
@@ -1885,8 +1885,8 @@ public class ScriptCompiler : IAstVisitor
     /// <summary>
     ///     Generates a test instruction followed by a jump.
     ///     <param name="op">Operator.</param>
-    ///     <param name="reg">Expression register.</param>
-    ///     <param name="set">Destination register.</param>
+    ///     <param name="reg">Tested register of Test, or destination register of TestSet.</param>
+    ///     <param name="set">Tested register of TestSet, copied to reg when the jump is taken.</param>
     ///     <param name="cond">Invert condition.</param>
     ///     <param name="pos">Position.</param>
     /// </summary>
@@ -2364,12 +2364,12 @@ public class ScriptCompiler : IAstVisitor
     /// All values except the last are placed in consecutive registers. The last is left pending so
     /// the caller can expand a multi-value tail. An empty list yields a Void state.
     /// </summary>
-    protected int CompileListOfExpressions(IEnumerable<ExpressionNode> expr, out ExprState lastExpr)
+    protected int CompileListOfExpressions(IEnumerable<ExpressionNode> expressions, out ExprState lastExpr)
     {
         int count = 0;
         lastExpr = null;
 
-        foreach (var expression in expr)
+        foreach (var expression in expressions)
         {
             if (lastExpr != null)
             {
