@@ -1744,38 +1744,38 @@ public class ScriptCompiler : IAstVisitor
         {
             DischargeExprToAnyReg(exprA);
             var coOp = OpCode.EqI;
-            // Here coInv = true means the condition jumps when the comparison holds. ~= uses false
+            // Here jumpIfTrue = true means the condition jumps when the comparison holds. ~= uses false
             // to invert that.
-            var coInv = true;
+            var jumpIfTrue = true;
             switch (op)
             {
                 case BinaryOperator.Eq:
                     coOp = OpCode.EqI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Ne:
                     coOp = OpCode.EqI;
-                    coInv = false;
+                    jumpIfTrue = false;
                     break;
                 case BinaryOperator.Lt:
                     coOp = flipped ? OpCode.GtI : OpCode.LtI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Le:
                     coOp = flipped ? OpCode.GeI : OpCode.LeI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Gt:
                     coOp = flipped ? OpCode.LtI : OpCode.GtI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Ge:
                     coOp = flipped ? OpCode.LeI : OpCode.GeI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
             }
 
-            CodeGenerator.EmitRelI(coOp, exprA.Register, (int)exprB.IntValue, coInv, expr.Position);
+            CodeGenerator.EmitRelI(coOp, exprA.Register, (int)exprB.IntValue, jumpIfTrue, expr.Position);
             hasBeenOptimized = true;
         }
         else if (flipped)
@@ -1795,8 +1795,8 @@ public class ScriptCompiler : IAstVisitor
                 // NumberToConstant, so string literals fall through to the register path.
                 if (NumberToConstant(exprB, true))
                 {
-                    bool invert = expr.Operator == BinaryOperator.Eq;
-                    CodeGenerator.EmitEqK(exprA.Register, exprB.Info, invert, expr.Position);
+                    bool jumpIfTrue = expr.Operator == BinaryOperator.Eq;
+                    CodeGenerator.EmitEqK(exprA.Register, exprB.Info, jumpIfTrue, expr.Position);
                     hasBeenOptimized = true;
                 }
             }
@@ -1813,29 +1813,29 @@ public class ScriptCompiler : IAstVisitor
                 DischargeExprToAnyReg(exprB);
             }
 
-            bool invert = true;
+            bool jumpIfTrue = true;
             switch (op)
             {
                 case BinaryOperator.Eq:
-                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Ne:
-                    invert = false;
-                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, invert, expr.Position);
+                    jumpIfTrue = false;
+                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Lt:
-                    CodeGenerator.EmitLt(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitLt(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Le:
-                    CodeGenerator.EmitLe(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitLe(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Gt:
                     // > and >= are emitted as < and <= with the operands swapped, since there are
                     // no register-register Gt or Ge forms.
-                    CodeGenerator.EmitLt(exprB.Register, exprA.Register, invert, expr.Position);
+                    CodeGenerator.EmitLt(exprB.Register, exprA.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Ge:
-                    CodeGenerator.EmitLe(exprB.Register, exprA.Register, invert, expr.Position);
+                    CodeGenerator.EmitLe(exprB.Register, exprA.Register, jumpIfTrue, expr.Position);
                     break;
             }
         }
@@ -1887,7 +1887,7 @@ public class ScriptCompiler : IAstVisitor
     ///     <param name="op">Operator.</param>
     ///     <param name="reg">Tested register of Test, or destination register of TestSet.</param>
     ///     <param name="set">Tested register of TestSet, copied to reg when the jump is taken.</param>
-    ///     <param name="cond">Invert condition.</param>
+    ///     <param name="cond">Truth value of the tested register on which the jump is taken.</param>
     ///     <param name="pos">Position.</param>
     /// </summary>
     protected int MakeConditionalJump(OpCode op, int reg, int set, bool cond, Position pos)
