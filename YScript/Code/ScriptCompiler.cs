@@ -217,7 +217,7 @@ public class ScriptCompiler : IAstVisitor
         public int Register { get; set; }
 
         /// <summary>
-        ///     Gets or sets the base register for local variable. Returns instruction move values up to this register.
+        ///     Gets or sets the number of registers held by locals; FreeRegister releases no register below it.
         /// </summary>
         public int LocalRegs { get; set; }
 
