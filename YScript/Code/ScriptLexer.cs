@@ -424,7 +424,7 @@ namespace YScript.Code
 		}
 
 		/// <summary>
-		/// Reads a string escape sequence (normal string, different of a long string)
+		/// Reads a quoted string with its escape sequences, or else a long string (see ReadLongString())
 		/// </summary>
 		/// <param name="output">The output string.</param>
 		/// <returns>false if the current position is not at a string</returns>
