@@ -202,7 +202,7 @@ public class ScriptCompiler : IAstVisitor
         public ScriptFunction Function { get; }
 
         /// <summary>
-        ///     Gets or sets the level where the parent function is defined.
+        ///     Gets or sets the nesting level of this function; the script's own function is at 0.
         /// </summary>
         public int Level { get; set; }
 
@@ -217,7 +217,7 @@ public class ScriptCompiler : IAstVisitor
         public int Register { get; set; }
 
         /// <summary>
-        ///     Gets or sets the base register for local variable. Returns instruction move values up to this register.
+        ///     Gets or sets the number of registers held by locals; FreeRegister releases no register below it.
         /// </summary>
         public int LocalRegs { get; set; }
 
@@ -314,7 +314,7 @@ public class ScriptCompiler : IAstVisitor
         public CodeGenerator.JumpReference LoopEnd { get; set; }
 
         /// <summary>
-        ///     Retourne le nombre de variables locales créées en incrémentant la base de registre.
+        ///     Gets or sets the number of locals this block created, each of which raised the function's local register base.
         /// </summary>
         public int LocalRegs { get; set; }
 
@@ -436,10 +436,10 @@ public class ScriptCompiler : IAstVisitor
         public CompileContext FindCurrentLoop()
         {
             // Don't search further than current function. This allow separation between functions.
-            var function = Function.Level;
+            var level = Function.Level;
             // Stops at the function boundary, so break or continue can never jump into an
             // enclosing function's loop.
-            for (var c = this; c != null && c.Function.Level == function; c = c.Previous)
+            for (var c = this; c != null && c.Function.Level == level; c = c.Previous)
             {
                 if (c.IsLoop)
                 {
@@ -608,7 +608,7 @@ public class ScriptCompiler : IAstVisitor
     }
 
     /// <summary>
-    ///     Compiles an expression and retourns its current state.
+    ///     Compiles an expression and returns its current state.
     /// </summary>
     /// <param name="expr"><see cref="ExpressionNode" /> to be compiled.</param>
     /// <param name="prev">Compile state of the previous expression in list (if any).</param>
@@ -858,8 +858,8 @@ public class ScriptCompiler : IAstVisitor
 
     /// <summary>
     ///     Tries to patch an instruction by putting its destination register in its A argument.
-    ///     If destination register is <see cref="NoRegister" /> or equals A, turn ins instruction into <see cref="OpCode.Test" />.
-    ///     <param name="pc">Program coutner to be patched.</param>
+    ///     If destination register is <see cref="NoRegister" /> or equals B, the tested register, turns the instruction into <see cref="OpCode.Test" />.
+    ///     <param name="pc">Program counter to be patched.</param>
     ///     <param name="reg">Destination register.</param>
     ///     <returns>Returns <c>true</c> if an instruction was patched.</returns>
     /// </summary>
@@ -963,7 +963,7 @@ public class ScriptCompiler : IAstVisitor
     }
 
     /// <summary>
-    ///     Converts an expression into a value and dischages it into the next register.
+    ///     Converts an expression into a value and discharges it into the next register.
     /// </summary>
     protected void AssignExprToNextRegister(ExprState state)
     {
@@ -1322,12 +1322,12 @@ public class ScriptCompiler : IAstVisitor
 
         CompileListOfExpressions(expr.Args, out var lastState);
 
-        int params_;
+        int argCount;
         // A trailing call or `...` passes all its values, so the argument count is open-ended.
         if (IsMultiReturns(lastState.Kind))
         {
             SetMultiReturns(lastState);
-            params_ = MultiReturns;
+            argCount = MultiReturns;
         }
         else
         {
@@ -1338,7 +1338,7 @@ public class ScriptCompiler : IAstVisitor
 
             // Counts the registers above the callee. Example: callee in R3 with two arguments in
             // R4 and R5, top at 6, gives 6 - 4 = 2.
-            params_ = Current.Function.Register - (funcState.Register + 1);
+            argCount = Current.Function.Register - (funcState.Register + 1);
         }
 
         // Method-style indexed calls that are not marked SelfMethod use the CallM form.
@@ -1351,8 +1351,8 @@ public class ScriptCompiler : IAstVisitor
             Kind = ExprKind.Call,
             Register = funcState.Register,
             Info = selfAccess
-                ? CodeGenerator.EmitCallM(funcState.Register, params_, 0, expr.Position)
-                : CodeGenerator.EmitCall(funcState.Register, params_, 0, methodCall, expr.Position),
+                ? CodeGenerator.EmitCallM(funcState.Register, argCount, 0, expr.Position)
+                : CodeGenerator.EmitCall(funcState.Register, argCount, 0, methodCall, expr.Position),
         };
 
         // After the call only the callee slot stays reserved, where the first result will appear.
@@ -1506,13 +1506,13 @@ public class ScriptCompiler : IAstVisitor
 
         if (elemCount > 0)
         {
-            int params_;
+            int itemCount;
             // A trailing multi-value item expands at runtime. Count 0 tells SetList to take
             // everything up to the stack top.
             if (IsMultiReturns(lastExpr.Kind))
             {
                 SetMultiReturns(lastExpr);
-                params_ = 0;
+                itemCount = 0;
             }
             else
             {
@@ -1523,10 +1523,10 @@ public class ScriptCompiler : IAstVisitor
 
                 // Example: three array items placed from firstReg = 5 leave the top at 8, giving a
                 // count of 3.
-                params_ = Current.Function.Register - firstReg;
+                itemCount = Current.Function.Register - firstReg;
             }
 
-            CodeGenerator.EmitSetList(state.Register, stored, params_, expr.Position);
+            CodeGenerator.EmitSetList(state.Register, stored, itemCount, expr.Position);
             // The array registers are released once SetList has consumed them.
             Current.Function.Register = firstReg;
         }
@@ -1744,38 +1744,38 @@ public class ScriptCompiler : IAstVisitor
         {
             DischargeExprToAnyReg(exprA);
             var coOp = OpCode.EqI;
-            // Here coInv = true means the condition jumps when the comparison holds. ~= uses false
+            // Here jumpIfTrue = true means the condition jumps when the comparison holds. ~= uses false
             // to invert that.
-            var coInv = true;
+            var jumpIfTrue = true;
             switch (op)
             {
                 case BinaryOperator.Eq:
                     coOp = OpCode.EqI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Ne:
                     coOp = OpCode.EqI;
-                    coInv = false;
+                    jumpIfTrue = false;
                     break;
                 case BinaryOperator.Lt:
                     coOp = flipped ? OpCode.GtI : OpCode.LtI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Le:
                     coOp = flipped ? OpCode.GeI : OpCode.LeI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Gt:
                     coOp = flipped ? OpCode.LtI : OpCode.GtI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
                 case BinaryOperator.Ge:
                     coOp = flipped ? OpCode.LeI : OpCode.GeI;
-                    coInv = true;
+                    jumpIfTrue = true;
                     break;
             }
 
-            CodeGenerator.EmitRelI(coOp, exprA.Register, (int)exprB.IntValue, coInv, expr.Position);
+            CodeGenerator.EmitRelI(coOp, exprA.Register, (int)exprB.IntValue, jumpIfTrue, expr.Position);
             hasBeenOptimized = true;
         }
         else if (flipped)
@@ -1795,8 +1795,8 @@ public class ScriptCompiler : IAstVisitor
                 // NumberToConstant, so string literals fall through to the register path.
                 if (NumberToConstant(exprB, true))
                 {
-                    bool invert = expr.Operator == BinaryOperator.Eq;
-                    CodeGenerator.EmitEqK(exprA.Register, exprB.Info, invert, expr.Position);
+                    bool jumpIfTrue = expr.Operator == BinaryOperator.Eq;
+                    CodeGenerator.EmitEqK(exprA.Register, exprB.Info, jumpIfTrue, expr.Position);
                     hasBeenOptimized = true;
                 }
             }
@@ -1813,29 +1813,29 @@ public class ScriptCompiler : IAstVisitor
                 DischargeExprToAnyReg(exprB);
             }
 
-            bool invert = true;
+            bool jumpIfTrue = true;
             switch (op)
             {
                 case BinaryOperator.Eq:
-                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Ne:
-                    invert = false;
-                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, invert, expr.Position);
+                    jumpIfTrue = false;
+                    CodeGenerator.EmitEq(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Lt:
-                    CodeGenerator.EmitLt(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitLt(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Le:
-                    CodeGenerator.EmitLe(exprA.Register, exprB.Register, invert, expr.Position);
+                    CodeGenerator.EmitLe(exprA.Register, exprB.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Gt:
                     // > and >= are emitted as < and <= with the operands swapped, since there are
                     // no register-register Gt or Ge forms.
-                    CodeGenerator.EmitLt(exprB.Register, exprA.Register, invert, expr.Position);
+                    CodeGenerator.EmitLt(exprB.Register, exprA.Register, jumpIfTrue, expr.Position);
                     break;
                 case BinaryOperator.Ge:
-                    CodeGenerator.EmitLe(exprB.Register, exprA.Register, invert, expr.Position);
+                    CodeGenerator.EmitLe(exprB.Register, exprA.Register, jumpIfTrue, expr.Position);
                     break;
             }
         }
@@ -1885,9 +1885,9 @@ public class ScriptCompiler : IAstVisitor
     /// <summary>
     ///     Generates a test instruction followed by a jump.
     ///     <param name="op">Operator.</param>
-    ///     <param name="reg">Expression register.</param>
-    ///     <param name="set">Destination register.</param>
-    ///     <param name="cond">Invert condition.</param>
+    ///     <param name="reg">Tested register of Test, or destination register of TestSet.</param>
+    ///     <param name="set">Tested register of TestSet, copied to reg when the jump is taken.</param>
+    ///     <param name="cond">Truth value of the tested register on which the jump is taken.</param>
     ///     <param name="pos">Position.</param>
     /// </summary>
     protected int MakeConditionalJump(OpCode op, int reg, int set, bool cond, Position pos)
@@ -2172,7 +2172,7 @@ public class ScriptCompiler : IAstVisitor
 
                 // When the left side is a constant and the right side is already in or headed for
                 // a register, the right side is discharged first to keep register order.
-                bool SRC_IN_REG = IsTargetReg(exprB.Kind) && IsBinaryOperand(exprA.Kind);
+                bool srcInReg = IsTargetReg(exprB.Kind) && IsBinaryOperand(exprA.Kind);
 
                 // can apply konstant optimization (x + k)?
                 bool kConstant = op != BinaryOperator.Shl && op != BinaryOperator.Shr;
@@ -2207,9 +2207,9 @@ public class ScriptCompiler : IAstVisitor
                 if (kConstant && IsOneOfKind(ExprKind.Const, ref exprA, ref exprB, true, out flip))
                 {
                     DischargeExprToAnyReg(exprA);
-                    SRC_IN_REG = false;
+                    srcInReg = false;
                 }
-                else if (SRC_IN_REG)
+                else if (srcInReg)
                 {
                     DischargeAll(exprB, exprA);
                 }
@@ -2364,12 +2364,12 @@ public class ScriptCompiler : IAstVisitor
     /// All values except the last are placed in consecutive registers. The last is left pending so
     /// the caller can expand a multi-value tail. An empty list yields a Void state.
     /// </summary>
-    protected int CompileListOfExpressions(IEnumerable<ExpressionNode> expr, out ExprState lastExpr)
+    protected int CompileListOfExpressions(IEnumerable<ExpressionNode> expressions, out ExprState lastExpr)
     {
         int count = 0;
         lastExpr = null;
 
-        foreach (var expression in expr)
+        foreach (var expression in expressions)
         {
             if (lastExpr != null)
             {
@@ -2395,7 +2395,7 @@ public class ScriptCompiler : IAstVisitor
     {
         CompileBlock(function.Body, false);
 
-        // Auto return if non is declared.
+        // Auto return if none is declared.
         if (!BlockAlwaysReturns(function.Body))
         {
             CodeGenerator.EmitReturn0(function.EndPosition);
@@ -2420,9 +2420,9 @@ public class ScriptCompiler : IAstVisitor
                 return true;
             case DoStatement doStat:
                 return BlockAlwaysReturns(doStat);
-            case ConditionalStatement et:
+            case ConditionalStatement branch:
             {
-                for (var stat = et; stat != null; stat = stat.Next)
+                for (var stat = branch; stat != null; stat = stat.Next)
                 {
                     if (!BlockAlwaysReturns(stat))
                     {
@@ -2506,8 +2506,8 @@ public class ScriptCompiler : IAstVisitor
         {
             foreach (var node in stat.Targets)
             {
-                var name = (VariableNode)node;
-                names.Add(Current.NewLocalVar(name.Name, NoRegister, name.IsConst));
+                var variable = (VariableNode)node;
+                names.Add(Current.NewLocalVar(variable.Name, NoRegister, variable.IsConst));
             }
         }
 
@@ -2571,7 +2571,7 @@ public class ScriptCompiler : IAstVisitor
             }
             else if (target.Kind == ExprKind.Local && (stat.IsLocal || targetCount == 1))
             {
-                // Avoid useless temporary &  direcly assign to targets if possible. With several
+                // Avoid useless temporary &  directly assign to targets if possible. With several
                 // targets every value must be evaluated before any local changes.
                 if (!stat.IsLocal && target.IsConst)
                 {
@@ -2630,7 +2630,7 @@ public class ScriptCompiler : IAstVisitor
                 int assignCount = targetCount - valueCount + (lastTarget != null ? 1 : 0);
                 var targetReg = Current.Function.ReserveRegisters(assignCount);
 
-                // Reserve locals valueCount - targetCount for future assigment.
+                // Reserve locals targetCount - valueCount for future assignment.
                 if (lastValue != null)
                 {
                     SetReturns(lastValue, assignCount, targetReg);
@@ -2728,7 +2728,7 @@ public class ScriptCompiler : IAstVisitor
 
         var cState = CompileExpression(stat.Call);
         // Requests zero results (C = 1), so a statement call leaves nothing behind.
-        SetReturns(cState, 0, MultiReturns);
+        SetReturns(cState, 0, NoRegister);
 
         // Unlock.
         Current.Function.Register = bReg;
@@ -2848,27 +2848,27 @@ public class ScriptCompiler : IAstVisitor
     {
         var jEnd = CodeGenerator.CreateJumpRef(false, "_endif");
 
-        for (var et = stat; et != null; et = et.Next)
+        for (var branch = stat; branch != null; branch = branch.Next)
         {
             // The label name only tags the jump reference; the reference itself is not kept.
-            var name = et == stat ? "_if" : et.Condition != null ? "_elseif" : "_else";
+            var name = branch == stat ? "_if" : branch.Condition != null ? "_elseif" : "_else";
             CodeGenerator.CreateJumpRef(true, name);
 
             ExprState exState = null;
 
-            if (et.Condition != null)
+            if (branch.Condition != null)
             {
-                exState = CompileExpression(et.Condition);
+                exState = CompileExpression(branch.Condition);
                 exState = GotoNextIfTrue(exState);
             }
 
 
-            CompileBlock(et, true);
+            CompileBlock(branch, true);
 
-            if (et.Next != null)
+            if (branch.Next != null)
             {
                 // No jump to the end is needed after the last branch.
-                CodeGenerator.EmitJmp(jEnd, et.EndPosition);
+                CodeGenerator.EmitJmp(jEnd, branch.EndPosition);
             }
 
             // A false condition skips past this branch's body and end-jump to the next branch.
@@ -2900,7 +2900,7 @@ public class ScriptCompiler : IAstVisitor
         var exStart = CompileExpression(stat.Init);
         AssignExprToRegister(exStart, state.Register);
 
-        // Condition expression
+        // Limit expression
         var exStop = CompileExpression(stat.Limit);
         AssignExprToRegister(exStop, stop.Register);
 
@@ -2966,7 +2966,7 @@ public class ScriptCompiler : IAstVisitor
             // We can handle it using a multi-return call on remaining registers.
             int reqSize = Math.Max(0, 4 - (expCount - 1));
             SetReturns(lastExp, reqSize, baseReg + expCount - 1);
-            // Decrement and remove local value form stack.
+            // Decrement and remove local value from stack.
             expCount += reqSize - 1;
             FreeRegister(lastExp);
         }
@@ -3055,11 +3055,11 @@ public class ScriptCompiler : IAstVisitor
 
         int expCount = CompileListOfExpressions(stat.Returns, out var lastExp);
 
-        int params_;
+        int returnCount;
         if (IsMultiReturns(lastExp.Kind))
         {
             SetMultiReturns(lastExp);
-            params_ = MultiReturns;
+            returnCount = MultiReturns;
         }
         else
         {
@@ -3074,13 +3074,13 @@ public class ScriptCompiler : IAstVisitor
             }
 
             // The return values are the registers placed since the statement began.
-            params_ = Current.Function.Register - baseReg;
+            returnCount = Current.Function.Register - baseReg;
         }
 
-        if (params_ != 0)
+        if (returnCount != 0)
         {
             // A return with no values uses the dedicated Return0 form.
-            CodeGenerator.EmitReturn(baseReg, params_, stat.Position);
+            CodeGenerator.EmitReturn(baseReg, returnCount, stat.Position);
         }
         else
         {

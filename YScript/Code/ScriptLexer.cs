@@ -346,7 +346,7 @@ namespace YScript.Code
 		/// Reads a long string
 		/// </summary>
 		/// <param name="output">The output string.</param>
-		/// <param name="forComments">if set to <c>true</c> the long string is to be interpreted as a multilin comment.</param>
+		/// <param name="forComments">if set to <c>true</c> the long string is to be interpreted as a multiline comment.</param>
 		/// <returns>
 		/// false if the current position is not at a long string
 		/// </returns>
@@ -424,7 +424,7 @@ namespace YScript.Code
 		}
 
 		/// <summary>
-		/// Reads a string escape sequence (normal string, different of a long string)
+		/// Reads a quoted string with its escape sequences, or else a long string (see ReadLongString())
 		/// </summary>
 		/// <param name="output">The output string.</param>
 		/// <returns>false if the current position is not at a string</returns>
