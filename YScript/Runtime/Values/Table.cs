@@ -45,8 +45,8 @@ namespace YScript.Runtime.Values
             // values, "kv" both. Any other value keeps both strong.
             var metamode = Metatable?.Get("__mode");
             string modeName = metamode.HasValue ? (string)metamode.Value : null;
-            bool mode_key = modeName == "k" || modeName == "kv";
-            bool mode_value = modeName == "v" || modeName == "kv";
+            bool weakKeys = modeName == "k" || modeName == "kv";
+            bool weakValues = modeName == "v" || modeName == "kv";
 
             // 先遍历数组
             int gcCount = 0;    //  已经被标记回收的项的数量，当数量不为0时，需要重新整理表
@@ -56,7 +56,7 @@ namespace YScript.Runtime.Values
                 if ((obj = _arrayPart[i].RawValue as ICollectableObject) != null)
                 {
                     // 弱表
-                    if (mode_value)
+                    if (weakValues)
                     {
                         if (isAlive(obj) == false)
                         {
@@ -80,7 +80,7 @@ namespace YScript.Runtime.Values
                 if ((obj = node.Key.RawValue as ICollectableObject) != null)
                 {
                     // 弱表
-                    if (mode_key)
+                    if (weakKeys)
                     {
                         if (isAlive(obj) == false)
                             needClearNode = true;
@@ -92,7 +92,7 @@ namespace YScript.Runtime.Values
                 if ((obj = node.Value.RawValue as ICollectableObject) != null)
                 {
                     // 弱表
-                    if (mode_value)
+                    if (weakValues)
                     {
                         if (isAlive(obj) == false)
                             needClearNode = true;
