@@ -45,8 +45,8 @@ namespace YScript.Runtime.Values
             // values, "kv" both. Any other value keeps both strong.
             var metamode = Metatable?.Get("__mode");
             string modeName = metamode.HasValue ? (string)metamode.Value : null;
-            bool weakKeys = modeName == "k" || modeName == "kv";
-            bool weakValues = modeName == "v" || modeName == "kv";
+            bool weakKeys = modeName == TableWeakModes.WeakKeyMode || modeName == TableWeakModes.WeakKeyValueMode;
+            bool weakValues = modeName == TableWeakModes.WeakValueMode || modeName == TableWeakModes.WeakKeyValueMode;
 
             // 先遍历数组
             int gcCount = 0;    //  已经被标记回收的项的数量，当数量不为0时，需要重新整理表
