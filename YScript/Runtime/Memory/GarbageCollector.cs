@@ -694,10 +694,10 @@ namespace YScript.Runtime.Memory
                     // Trigger ratio, compared in either direction: with LastCount 100 and GcPause
                     // 200 a cycle starts only once the count reaches 200 or falls to 50. A cycle
                     // already started goes on with every step.
-                    int secCount = Count + RootCount;
-                    if (Status == GcStatus.Paused && ((secCount == 0 && LastCount == 0) ||
-                        (LastCount > 0 && LastCount <= secCount && (secCount * 100 / LastCount) < GcPause) ||
-                        (secCount > 0 && secCount <= LastCount && (LastCount * 100 / secCount) < GcPause)))
+                    int currentCount = Count + RootCount;
+                    if (Status == GcStatus.Paused && ((currentCount == 0 && LastCount == 0) ||
+                        (LastCount > 0 && LastCount <= currentCount && (currentCount * 100 / LastCount) < GcPause) ||
+                        (currentCount > 0 && currentCount <= LastCount && (LastCount * 100 / currentCount) < GcPause)))
                     {
                         // unable objects increased lower than trigger ratio
                         return;
