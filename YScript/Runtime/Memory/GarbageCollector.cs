@@ -122,7 +122,7 @@ namespace YScript.Runtime.Memory
         /// (determined in a range from 10% to 1000%).
         /// </summary>
         /// <remarks>
-        /// If the value is 200, another GC cycle would not start unless count has grown by 200%. This setting
+        /// If the value is 200, another GC cycle would not start unless count has doubled or halved. This setting
         /// determines the modulation between two maximums, the GC trigger limit will be updated every GC cycle
         /// accordingly.
         /// </remarks>
@@ -145,7 +145,7 @@ namespace YScript.Runtime.Memory
         /// </summary>
         /// <remarks>
         /// Higher values results in longer steps, smaller values results in shorter steps. This setting is
-        /// inverselly proportional to the GC time per step, but, in the case of full GC cycle mode, this has
+        /// proportional to the GC time per step, but, in the case of full GC cycle mode, this has
         /// no effect and would run a full collection frame anyway. In the incremental mode, this setting affects
         /// how many steps would a full GC cycle have.
         /// </remarks>
@@ -466,7 +466,7 @@ namespace YScript.Runtime.Memory
                         // delete ref-node
                         CollectableObjectRefSlot tmp = refSlot;
 
-                        // remove prev
+                        // unlink from prev
                         if (prev != null)
                         {
                             prev.Next = refSlot.Next;
