@@ -47,7 +47,7 @@ namespace YScript.Runtime
         protected int? ErrorHandler;
 
         /// <summary>
-        /// Protected call depth (0 means top-level, no panic possible)
+        /// Protected call depth (0 means no protected call is active, so an escaping error raises panic)
         /// </summary>
         protected int ProtectedCallDepth;
 
