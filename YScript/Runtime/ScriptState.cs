@@ -3877,7 +3877,7 @@ namespace YScript.Runtime
                 // PC is post-incremented, so while an instruction runs it already points at the
                 // next one. Jump offsets, FunctionNameFromCall (which uses PC - 1) and LoadKX's
                 // extra word all rely on this.
-                instr = (Instruction)func.Code[cl.PC++];
+                instr = func.Code[cl.PC++];
                 switch (instr.OpCode)
                 {
                     case OpCode.Return:
@@ -3924,7 +3924,7 @@ namespace YScript.Runtime
                             int reg = instr.A;
                             // LoadKX takes its constant index from the Ax field of the following
                             // instruction word. Consuming that word here advances PC past it.
-                            instr = (Instruction)func.Code[cl.PC++];
+                            instr = func.Code[cl.PC++];
                             R(reg).SetFrom(K(instr.Ax));
                             break;
                         }
