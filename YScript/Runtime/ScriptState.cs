@@ -4923,9 +4923,9 @@ namespace YScript.Runtime
         /// </summary>
         protected class HookDebugInfos : CallDebugInfos
         {
-            public HookDebugInfos(ScriptState script, Stack.Stack stack, CallLevel callLevel, HookEvents hook, int currentLine) : base(script, stack, callLevel)
+            public HookDebugInfos(ScriptState script, Stack.Stack stack, CallLevel callLevel, HookEvents hookEvent, int currentLine) : base(script, stack, callLevel)
             {
-                HookEvent = hook;
+                HookEvent = hookEvent;
                 CurrentLine = currentLine;
             }
         }
