@@ -122,7 +122,6 @@ namespace YScript.Runtime.Stack
         }
         protected bool GrowStack(int count, bool raiseError)
         {
-            int oldTop = StackSize;
             if (StackSize > MaxStackSize)
             {
                 if (raiseError)
@@ -132,7 +131,7 @@ namespace YScript.Runtime.Stack
                 return false;
             }
             // 尝试扩充为2倍大
-            int newSize = oldTop * 2;
+            int newSize = StackSize * 2;
             int minSize = Slots.Count + count + ExtraStackSize;
             // 但不超过最大栈空间
             if (newSize > MaxStackSize)
@@ -232,12 +231,11 @@ namespace YScript.Runtime.Stack
             {
                 throw new ArgumentOutOfRangeException(nameof(index), "Index need to be greater than 0.");
             }
-            var openBase = index;
-            if (openBase > StackSize)
+            if (index > StackSize)
             {
                 throw new ArgumentOutOfRangeException(nameof(index), "Index is out of stack.");
             }
-            return new StackFrame(this, openBase);
+            return new StackFrame(this, index);
         }
     }
 }
