@@ -69,7 +69,7 @@ namespace YScript.Runtime.Stack
             ValueType = closure.Self != null ? ScriptValueType.ScriptMethod : ScriptValueType.ScriptClosure;
         }
 
-        public void SetUserData(YScript.Runtime.Values.UserData udata)
+        public void SetUserData(UserData udata)
         {
             RawValue = udata ?? throw new ArgumentNullException(nameof(udata));
             ValueType = ScriptValueType.UserData;
