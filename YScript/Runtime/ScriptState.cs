@@ -47,7 +47,7 @@ namespace YScript.Runtime
         protected int? ErrorHandler;
 
         /// <summary>
-        /// Protected call depth (0 means top-level, no panic possible)
+        /// Protected call depth (0 means no protected call is active, so an escaping error raises panic)
         /// </summary>
         protected int ProtectedCallDepth;
 
@@ -3877,7 +3877,7 @@ namespace YScript.Runtime
                 // PC is post-incremented, so while an instruction runs it already points at the
                 // next one. Jump offsets, FunctionNameFromCall (which uses PC - 1) and LoadKX's
                 // extra word all rely on this.
-                instr = (Instruction)func.Code[cl.PC++];
+                instr = func.Code[cl.PC++];
                 switch (instr.OpCode)
                 {
                     case OpCode.Return:
@@ -3924,7 +3924,7 @@ namespace YScript.Runtime
                             int reg = instr.A;
                             // LoadKX takes its constant index from the Ax field of the following
                             // instruction word. Consuming that word here advances PC past it.
-                            instr = (Instruction)func.Code[cl.PC++];
+                            instr = func.Code[cl.PC++];
                             R(reg).SetFrom(K(instr.Ax));
                             break;
                         }
@@ -4923,9 +4923,9 @@ namespace YScript.Runtime
         /// </summary>
         protected class HookDebugInfos : CallDebugInfos
         {
-            public HookDebugInfos(ScriptState script, Stack.Stack stack, CallLevel callLevel, HookEvents hook, int currentLine) : base(script, stack, callLevel)
+            public HookDebugInfos(ScriptState script, Stack.Stack stack, CallLevel callLevel, HookEvents hookEvent, int currentLine) : base(script, stack, callLevel)
             {
-                HookEvent = hook;
+                HookEvent = hookEvent;
                 CurrentLine = currentLine;
             }
         }
