@@ -130,10 +130,10 @@ namespace YScript.Runtime.Stack
                 }
                 return false;
             }
-            // 尝试扩充为2倍大
+            // Tries to double the size
             int newSize = StackSize * 2;
             int minSize = Slots.Count + count + ExtraStackSize;
-            // 但不超过最大栈空间
+            // but not past the largest stack size
             if (newSize > MaxStackSize)
             {
                 newSize = MaxStackSize;
@@ -142,12 +142,12 @@ namespace YScript.Runtime.Stack
             {
                 newSize = minSize;
             }
-            // 如果得到的栈足够容纳需要的空间，则直接返回
+            // When the stack so sized holds the space needed, it is resized and that is all
             if (newSize <= MaxStackSize)
             {
                 return ResizeStack(newSize);
             }
-            // 程序到这里表示加上需要的空间后超出了最大栈空间的大小，于是抛出栈空间不足的错误
+            // Here the space needed goes past the largest stack size, so a stack overflow is raised
             ResizeStack(ErrorStackSize);
             if (raiseError)
             {

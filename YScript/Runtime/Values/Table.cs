@@ -48,14 +48,14 @@ namespace YScript.Runtime.Values
             bool weakKeys = modeName == TableWeakModes.WeakKeyMode || modeName == TableWeakModes.WeakKeyValueMode;
             bool weakValues = modeName == TableWeakModes.WeakValueMode || modeName == TableWeakModes.WeakKeyValueMode;
 
-            // 先遍历数组
-            int gcCount = 0;    //  已经被标记回收的项的数量，当数量不为0时，需要重新整理表
+            // The array part first
+            int gcCount = 0;    // Entries cleared as dead; when there are any, the table needs a cleanup
             for (int i = 0, cnt = _arrayPart.Count; i < cnt; i++)
             {
                 ICollectableObject obj;
                 if ((obj = _arrayPart[i].RawValue as ICollectableObject) != null)
                 {
-                    // 弱表
+                    // Weak table
                     if (weakValues)
                     {
                         if (isAlive(obj) == false)
@@ -70,16 +70,16 @@ namespace YScript.Runtime.Values
                         mark(obj);
                 }
             }
-            // 遍历表
+            // Then the hash list
             var node = _hashHead;
             while (node != null)
             {
                 bool needClearNode = false;
                 ICollectableObject obj;
-                // key 和 value 只要其中一个被回收，整个项就会被回收
+                // When either the key or the value is dead, the whole entry is cleared
                 if ((obj = node.Key.RawValue as ICollectableObject) != null)
                 {
-                    // 弱表
+                    // Weak table
                     if (weakKeys)
                     {
                         if (isAlive(obj) == false)
@@ -91,7 +91,7 @@ namespace YScript.Runtime.Values
 
                 if ((obj = node.Value.RawValue as ICollectableObject) != null)
                 {
-                    // 弱表
+                    // Weak table
                     if (weakValues)
                     {
                         if (isAlive(obj) == false)
@@ -109,7 +109,7 @@ namespace YScript.Runtime.Values
                 }
                 node = node.Next;
             }
-            // 标记 Metatable
+            // Marks the metatable
             if (Metatable != null)
                 mark(Metatable);
             // Nothing is compacted here, so a walk over a weak table goes on after a collection;
@@ -141,10 +141,10 @@ namespace YScript.Runtime.Values
         private ScriptValue MakeKeyValue(string idx) => idx != null ? new ScriptValue(ScriptValueType.String, idx) : ScriptValue.Nil;
 
         /// <summary>
-        /// 检查 value 可以表示为无符号整数的索引，如果可以，返回无符号整数的值，否则返回 -1
+        /// Checks whether value can stand as a positive integer index: returns that index if it can, -1 otherwise
         /// </summary>
-        /// <param name="value">需要被转换的值。</param>
-        /// <returns>索引值</returns>
+        /// <param name="value">The value to convert.</param>
+        /// <returns>The index</returns>
         private int MakeIntegerKey(double value)
         {
             // The double is truncated and the cast must round-trip, so only exact positive
@@ -294,9 +294,9 @@ namespace YScript.Runtime.Values
         }
 
         /// <summary>
-        /// 清理无效数据：<br/>
-        /// 1. Node 中的空值<br/>
-        /// 2. Array 中的空洞<br/>
+        /// Cleans up entries that hold nothing:<br/>
+        /// 1. nil values in the nodes<br/>
+        /// 2. holes in the array<br/>
         /// </summary>
         private void CollectNilEntries()
         {
@@ -471,15 +471,15 @@ namespace YScript.Runtime.Values
             return this;
         }
         /// <summary>
-        /// 给表设置一个值，相当于 t[key] = value
+        /// Sets a value in the table, as t[key] = value does
         /// </summary>
-        /// <param name="key">键</param>
-        /// <param name="value">值</param>
+        /// <param name="key">The key</param>
+        /// <param name="value">The value</param>
         /// <returns>t</returns>
         /// <remarks>
-        /// 参照: http://www.lua.org/manual/5.4/manual.html#lua_settable <br/>
-        /// 当 key == nil 时抛出一个错误<br />
-        /// 当 key == NaN 时抛出一个错误<br />
+        /// See: http://www.lua.org/manual/5.4/manual.html#lua_settable <br/>
+        /// Throws an error when key == nil<br />
+        /// Throws an error when key == NaN<br />
         /// </remarks>
         public Table Set(IScriptValue key, IScriptValue value)
         {
@@ -541,12 +541,12 @@ namespace YScript.Runtime.Values
         }
 
         /// <summary>
-        /// 获取表中的一个数据项
+        /// Gets an entry of the table
         /// </summary>
-        /// <param name="key">键</param>
-        /// <returns>如果不存在，则返回 nil，否则返回对应的值。</returns>
+        /// <param name="key">The key</param>
+        /// <returns>nil when the key is absent, else its value.</returns>
         /// <remarks>
-        /// 如果 key 对应的值是一个 Table，那么获取其值的过程不会触发元方法<br />
+        /// When the value under key is a table, getting it calls no metamethod<br />
         /// </remarks>
         public ScriptValue? RawGet(IScriptValue key)
         {
@@ -607,10 +607,10 @@ namespace YScript.Runtime.Values
         }
 
         /// <summary>
-        /// 获取下一个键值，只能用于 for 循环。
+        /// Gets the next key and value, for a walk over the table.
         /// </summary>
-        /// <param name="key">键</param>
-        /// <returns>返回指定 key 的下一个项的数据，如果 key 为最后一个项，返回 nil</returns>
+        /// <param name="key">The key</param>
+        /// <returns>The entry after key; nil when key is the last one</returns>
         public (ScriptValue key, ScriptValue value) Next(IScriptValue key)
         {
             // Entries that hold nil (cleared fields, array holes) are skipped and nothing is
@@ -632,7 +632,7 @@ namespace YScript.Runtime.Values
             }
             else
             {
-                // 遍历链表. A positive integer key found in neither part was trimmed off the
+                // Walks the hash list. A positive integer key found in neither part was trimmed off the
                 // array's end during the walk, which goes on at the head of the hash list.
                 node = FindNode(key);
                 node = node != null ? node.Next : idx > 0 ? _hashHead : null;
