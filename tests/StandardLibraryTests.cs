@@ -46,7 +46,7 @@ public class StandardLibraryTests
     [Fact]
     public void Table()
     {
-        Assert.Equal("0,1,2,3,4\t4\t0\t2,3\n3 2 1\t1,1,2,3\t2\t3\n1\t2\t3\tnil\n", Yes.Run("""
+        Assert.Equal("0,1,2,3,4\t4\t0\t2,3\n3 2 1\t1,1,2,3\t2\t3\n1\t2\t3\tnil\ntrue\t4\t6\tnil\t2\n", Yes.Run("""
             local t = {1, 2, 3}
             table.insert(t, 4) table.insert(t, 1, 0)
             print(table.concat(t, ","), table.remove(t), table.remove(t, 1), table.concat(t, ",", 2))
@@ -54,6 +54,8 @@ public class StandardLibraryTests
             print(table.concat(t, " "), table.concat(table.move({1, 2, 3}, 1, 3, 2), ","), table.unpack({1, 2, 3}, 2))
             local m = table.merge(true, {y = {a = 1}}, {y = {b = 2}, z = 3})
             print(m.y.a, m.y.b, m.z, table.merge({y = {a = 1}}, {y = {}}).y.a)
+            local v = {y = {a = 1}}
+            print(table.merge(false, v, {d = 4, y = {b = 2}}, 5, {e = 6}) == v, v.d, v.e, v.y.a, v.y.b)
             """));
         Assert.Contains("invalid order function for sorting", Yes.Error("table.sort({3, 1, 2}, function() return true end)"));
         Assert.Equal("1\t2\t3\ttoo many results to unpack\tbad argument #1 to 'table.concat' (table expected, got no value)\n", Yes.Run("""

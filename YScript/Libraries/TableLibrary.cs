@@ -429,7 +429,7 @@ namespace YScript.Libraries
                 start = 2;
             }
 
-            int target = deep ? 2 : 1;
+            int target = start - 1;
             // The top is read once before merging, so values pushed during the loop are not
             // treated as sources. Arguments that are not tables are skipped.
             int lastSource = script.Top();
